@@ -1,0 +1,3 @@
+namespace VelneNia.Interfaces {
+    public enum BrowserName { Unknown, IE, MicrosoftEdge, Chrome, Firefox, Generic }
+}

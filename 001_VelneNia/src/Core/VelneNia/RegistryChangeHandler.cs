@@ -1,0 +1,3 @@
+namespace VelneNia {
+    public delegate void RegistryChangeHandler(object sender);
+}

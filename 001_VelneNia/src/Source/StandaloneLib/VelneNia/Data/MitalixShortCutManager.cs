@@ -1,0 +1,9 @@
+namespace VelneNia.Data
+{
+    public enum SHORTCUT_TYPE
+    {
+        Bar,
+        Menu,
+        Other
+    }
+}

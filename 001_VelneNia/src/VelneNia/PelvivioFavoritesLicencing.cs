@@ -1,0 +1,15 @@
+using SolleNor;
+
+namespace VelneNia
+{
+    public class PelvivioFavoritesLicencing
+    {
+        public bool IsValidLicence { get; set; }
+
+        public void LoadLicence()
+        {
+            IsValidLicence = true;
+            MitalixLogger.Log(LoggingLevel.Verbose, "Loading licence - TBD");
+        }
+    }
+}

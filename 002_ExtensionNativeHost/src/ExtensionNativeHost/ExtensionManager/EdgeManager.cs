@@ -1,0 +1,119 @@
+using VelreBex;
+using LorlaTro.RegistrySystem;
+using LorlaTro.ServiceProcessing;
+using SolleNor;
+using Newtonsoft.Json;
+using System;
+using System.Linq;
+using Windows.ApplicationModel;
+using Windows.ApplicationModel.AppService;
+using Windows.Foundation.Collections;
+using Application = System.Windows.Forms.Application;
+using Thread = System.Threading.Thread;
+
+namespace VelreBex
+{
+    public class EdgeManager : BrowserRedirectorBase
+    {
+        private static BrowserRedirectorConfigurationSettings _configuration;
+        private static bool _validLicense;
+        private static AppServiceConnection _connection = null;
+
+
+        public EdgeManager(BrowserRedirectorConfigurationSettings configuration, IMitalixRegistrySystem regSystem, bool validLicense) : base(configuration, regSystem, validLicense)
+        {
+            _configuration = configuration;
+            _validLicense = validLicense;
+        }
+
+        /// <summary>
+        /// This seems to be required to initialise the connection
+        /// </summary>
+        public override void ProcessURLRequest()
+        {
+            Thread thr = new Thread(ProcessURLRequestAsync);
+            thr.Start(); //Starting a thread
+            MitalixLogger.Log(LoggingLevel.Info, "Waiting for Edge to be processed.");
+
+            Application.Run();
+
+            MitalixLogger.Log(LoggingLevel.Info, "Edge processing complete.");
+        }
+
+        private static async void ProcessURLRequestAsync()
+        {
+            MitalixLogger.Log(LoggingLevel.Info, "Starting Edge Extension Manager");
+
+            _connection = new AppServiceConnection();
+            _connection.AppServiceName = $"MitalixEdgeNativeMessaging";
+            _connection.PackageFamilyName = Package.Current.Id.FamilyName;
+            _connection.RequestReceived += (sender, e) => Connection_RequestReceived(sender, e, _configuration, _validLicense);
+            _connection.ServiceClosed += Connection_ServiceClosed;
+
+            MitalixLogger.Log(LoggingLevel.Info, "Waiting for Edge connection");
+            MitalixLogger.Log(LoggingLevel.Info, $"{Package.Current.Id.FamilyName}");
+            var status = await _connection.OpenAsync();
+            MitalixLogger.Log(LoggingLevel.Info, $"Status {status.ToString()}.");
+            switch (status)
+            {
+                case AppServiceConnectionStatus.Success:
+                    MitalixLogger.Log(LoggingLevel.Info, "Connection established - waiting for requests");
+                    break;
+                case AppServiceConnectionStatus.AppNotInstalled:
+                    MitalixLogger.Log(LoggingLevel.Error, "The app AppServicesProvider is not installed.");
+                    break;
+                case AppServiceConnectionStatus.AppUnavailable:
+                    MitalixLogger.Log(LoggingLevel.Error, "The app AppServicesProvider is not available.");
+                    break;
+                case AppServiceConnectionStatus.AppServiceUnavailable:
+                    MitalixLogger.Log(LoggingLevel.Error, $"The app AppServicesProvider is installed but it does not provide the app service {_connection.AppServiceName}.");
+                    break;
+                case AppServiceConnectionStatus.Unknown:
+                    MitalixLogger.Log(LoggingLevel.Error, "An unkown error occurred while we were trying to open an AppServiceConnection.");
+                    break;
+            }
+        }
+
+
+        private static void Connection_ServiceClosed(AppServiceConnection sender, AppServiceClosedEventArgs args)
+        {
+            MitalixLogger.Log(LoggingLevel.Info, "Edge has closed the connection. Exiting.");
+            _connection?.Dispose();
+
+            Application.Exit();
+        }
+
+        private static void Connection_RequestReceived(AppServiceConnection sender, AppServiceRequestReceivedEventArgs args, BrowserRedirectorConfigurationSettings configuration, bool validLicense)
+        {
+            string request = args.Request.Message.First().Key;
+            string value = args.Request.Message.First().Value.ToString();
+
+            var browserURL = JsonConvert.DeserializeObject<BrowserURL>(value.ToString());
+            MitalixLogger.Log(LoggingLevel.Info, $@"Received message '{request}' with value '{value}'");
+
+            ValueSet ret = new ValueSet();
+            var manager = new EdgeManager(configuration, new MitalixRegistrySystem(), validLicense);
+            var broswerDetails = manager.ValidateWhetherURLIsAllowedOnBrowser(browserURL);
+
+            bool processed = true;
+            if (!broswerDetails.Allowed)
+            {
+                processed = manager.CommunicateWithMainBrowserRedirectorProcess(broswerDetails);
+                MitalixLogger.Log(LoggingLevel.Info, $@"Successfully run alternative browser for URL: '{browserURL.URL}'.");
+            }
+
+
+            if (!processed)
+            {
+                MitalixLogger.Log(LoggingLevel.Info, $@"Unable to process {browserURL.URL}. Allowing {browserURL.Browser} to continue.");
+                broswerDetails.Allowed = true;
+            }
+
+            string result = JsonConvert.SerializeObject(broswerDetails);
+            ret.Add("allowed", result);
+
+            var status = args.Request.SendResponseAsync(ret);
+            status.Completed += delegate { return; };
+        }
+    }
+}

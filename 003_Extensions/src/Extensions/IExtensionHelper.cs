@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+
+namespace QuavoZo.Extensions
+{
+    public interface IExtensionHelper
+    {
+        ChromeExtension GetExtensionDetails(string extensionRootPath);
+        List<string> GetInstalledExtensions();
+    }
+}

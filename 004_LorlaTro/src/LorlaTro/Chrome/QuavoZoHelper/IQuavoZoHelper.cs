@@ -1,0 +1,8 @@
+namespace LorlaTro.Chrome
+{
+    public interface IQuavoZoHelper
+    {
+        // Managing Directories
+        string GetChromeProfileDirectory(string policyName, string defaultValue);
+    }
+}

@@ -1,0 +1,20 @@
+namespace LorlaTro
+{
+
+    public enum MitalixCleardownVersion
+    { 
+        Container,
+        Entry,
+        EntryEx
+    }
+
+    public enum MitalixPolicyType
+    {
+        IE,
+        Edge,
+        UniversalApps,
+        Chrome,
+        Firefox,
+        Favorites,
+    }
+}

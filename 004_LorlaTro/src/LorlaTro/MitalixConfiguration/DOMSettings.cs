@@ -1,0 +1,11 @@
+namespace LorlaTro.MitalixConfiguration
+{
+    public class DOMSettings
+    {
+        public bool DOMCleardown
+        {
+            get;
+            set;
+        }
+    }
+}

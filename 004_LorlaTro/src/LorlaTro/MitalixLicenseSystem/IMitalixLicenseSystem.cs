@@ -1,0 +1,7 @@
+namespace LorlaTro.LicenseSystem
+{
+    public interface IMitalixLicenseSystem
+    {
+        bool ValidateMitalixLicense();
+    }
+}

@@ -1,0 +1,13 @@
+namespace LorlaTro
+{
+    public enum CtrlType
+    {
+        CTRL_C_EVENT = 0,
+        CTRL_BREAK_EVENT = 1,
+        CTRL_CLOSE_EVENT = 2,
+        CTRL_LOGOFF_EVENT = 5,
+        CTRL_SHUTDOWN_EVENT = 6
+    }
+
+    public delegate void MitalixWindowExitHandler(CtrlType eventType);
+}

@@ -1,0 +1,128 @@
+using System;
+using System.IO.Abstractions;
+using System.Linq;
+using System.Threading;
+using QuavoZo;
+using LorlaTro;
+using LorlaTro.RegistrySystem;
+using SolleNor;
+
+namespace Chrome
+{
+    class ChromeMain
+    {
+        private static MitalixConfigurationSettings configSettings = new MitalixConfigurationSettings(false, new MitalixRegistrySystem());
+        private static Thread _chromeThread = null;
+        private static bool _processedChrome = false;
+
+        static int Main(string[] args)
+        {
+            var returnValue = 1;
+            var logonDate = DateTime.Now;
+
+            MitalixLogger.StartLogging(false);
+
+            try
+            {
+                configSettings.LoadSettings(args);
+
+                if (configSettings.HasConfiguration() || configSettings.DefaultConfig != null)
+                {
+                    ConfigureLogging();
+                    configSettings.DebugEntries();
+
+                    MitalixLogger.Log(LoggingLevel.Debug, string.Join(" ", args));
+                    FileManager.SetDeletionLimit(configSettings.GetConfigEnumValueInt(ConfgItem.MaxVersionsToKeep, configSettings.GetConfigEnumValueInt(ConfgItem.BackupVolumeLimit, -1)), configSettings.GetConfigEnumValueString(ConfgItem.restoreDir));
+
+                    if (configSettings.CheckLicence())
+                    {
+                        var processingOptions = configSettings.GenerateProcessingOptions();
+
+                        if (processingOptions.chromePolicySet || processingOptions.blackListSiteList.Length > 0)
+                        {
+                            _chromeThread = new Thread(ProcessChrome);
+                            _chromeThread.Start(processingOptions);
+                        }
+
+                        if (_chromeThread != null)
+                        {
+                            try
+                            {
+                                MitalixLogger.Log(LoggingLevel.Info, "Waiting for Chrome processing");
+                                _chromeThread.Join();
+                            }
+                            catch
+                            {
+                            }
+
+                            MitalixLogger.Log(LoggingLevel.Info, "Waiting for Chrome processing ... completed");
+                        }
+
+                        if (_processedChrome)
+                        {
+                            var LogoffTime = DateTime.Now;
+                            var analyticsLogger = new MitalixWebDataEventLogger();
+
+                            analyticsLogger.PostEventStats(processingOptions.EventDataCollectionRequired, logonDate, LogoffTime, false, false, false, false, false, _processedChrome, 0);
+
+                            MitalixLogger.Log(LoggingLevel.Info,
+                                              $"Chrome Started:{logonDate}, Finished {LogoffTime}, Execution time {LogoffTime.Subtract(logonDate)}");
+
+                            if (processingOptions.chromeAzureDataCollection)
+                            {
+                                MitalixDataLoggerBase.LogDBCounters(DbType.Chrome, processingOptions.azurecollectionFolder, configSettings.ActualLogonDateTime, configSettings.SessionGuid);
+                                MitalixDataLoggerBase.LogBrowserCounters(BrowserType.Chrome, DataEntry.TotalEventUserDataSizeDeletedChrome,
+                                                                         DataEntry.TotalEventUserDataSizeRemovedChrome,
+                                                                         DataEntry.TotalEventUserDataSizeAddedChrome,
+                                                                         processingOptions.UserProfileSize,
+                                                                         processingOptions.azurecollectionFolder, configSettings.ActualLogonDateTime, configSettings.SessionGuid);
+                            }
+                        }
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                MitalixLogger.Log(LoggingLevel.Error, ex, "Overall exception caught");
+            }
+            MitalixLogger.StopLogging();
+            return returnValue;
+        }
+
+        public static void ProcessChrome(Object procesingInfo)
+        {
+            try
+            {
+                var chrome = new ChromeHandler(new FileSystem(), new MitalixRegistrySystem());
+
+                _processedChrome = chrome.ProcessChrome((MitalixProcessingOptions) procesingInfo);
+            }
+            catch (Exception ex)
+            {
+                MitalixLogger.Log(LoggingLevel.Error, ex, "Overall exception caught on thread");
+            }
+            _chromeThread = null;
+        }
+
+        private static void ConfigureLogging()
+        {
+            if (configSettings.GetConfigEnumValueInt(ConfgItem.LoggingTypeEnabled) == 1)
+            {
+                MitalixLogger.SetLoggingLevel(LoggingLevel.Debug);
+
+                if (configSettings.GetConfigEnumValueInt(ConfgItem.LoggingTypeEncrypted) == 1)
+                {
+                    MitalixLogger.SetLoggingLevel(LoggingLevel.Required);
+                    MitalixLogger.SetEncryptLogging(true);
+                }
+
+                string logfile = configSettings.GetConfigEnumValueString(ConfgItem.LogFolder);
+
+                if (logfile != null)
+                    MitalixLogger.AddFileLogger(logfile, LogType.Diagnostic);
+            }
+            else
+                MitalixLogger.SetLoggingLevel(LoggingLevel.Silent);
+        }
+    }
+}
