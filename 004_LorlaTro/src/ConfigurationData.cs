@@ -80,7 +80,7 @@ namespace LorlaTro
             LoggingLevel logLevel = LoggingLevel.DEBUG;
             if ((ParentKey == "filename") || (ConfigName.Contains("thirdpartycookienames")))
             {
-                logLevel = LoggingLevel.TRACE;
+                logLevel = LoggingLevel.DEBUG;
             }
 
             if (this.KeyType == ConfigKeyType.MULTISTRING && valueValue.GetType() == typeof(string[]))

@@ -22,54 +22,54 @@ namespace LorlaTro
         public bool DeleteDirectory(string directory, bool recursive)
         {
             var directoryExpanded = Environment.ExpandEnvironmentVariables(directory);
-            MitalixLogger.Log(LoggingLevel.Debug, $"Checking if folder {directoryExpanded} exists.");
+            MitalixLogger.Log(LoggingLevel.DEBUG, $"Checking if folder {directoryExpanded} exists.");
             if (!this._fileSystem.Directory.Exists(directoryExpanded))
             {
-                MitalixLogger.Log(LoggingLevel.Debug, $"Folder {directoryExpanded} does not exist.");
+                MitalixLogger.Log(LoggingLevel.DEBUG, $"Folder {directoryExpanded} does not exist.");
                 return true;
             }
 
             try
             {
-                MitalixLogger.Log(LoggingLevel.Debug, $"Folder exists, deleting folder {directoryExpanded}.");
-                MitalixLogger.Log(LoggingLevel.Verbose, "Setting folder attribute to normal");
+                MitalixLogger.Log(LoggingLevel.DEBUG, $"Folder exists, deleting folder {directoryExpanded}.");
+                MitalixLogger.Log(LoggingLevel.VERBOSE, "Setting folder attribute to normal");
                 this._fileSystem.File.SetAttributes(directoryExpanded, FileAttributes.Normal);
                 this._fileSystem.Directory.Delete(directoryExpanded, recursive);
             }
             catch (Exception ex)
             {
-                MitalixLogger.Log(LoggingLevel.Error, ex, $"Exception thrown deleting file {directoryExpanded}.");
+                MitalixLogger.Log(LoggingLevel.ERROR, ex, $"Exception thrown deleting file {directoryExpanded}.");
                 return false;
             }
 
             if (this._fileSystem.Directory.Exists(directoryExpanded))
             {
-                MitalixLogger.Log(LoggingLevel.Warning, $"Folder: {directoryExpanded} exists following deletion, failing.");
+                MitalixLogger.Log(LoggingLevel.WARNING, $"Folder: {directoryExpanded} exists following deletion, failing.");
                 return false;
             }
 
-            MitalixLogger.Log(LoggingLevel.Debug, $"Folder {directoryExpanded} successfully deleted.");
+            MitalixLogger.Log(LoggingLevel.DEBUG, $"Folder {directoryExpanded} successfully deleted.");
             return true;
         }
 
         public bool DeleteFile(string file)
         {
             var fileExpanded = Environment.ExpandEnvironmentVariables(file);
-            MitalixLogger.Log(LoggingLevel.Debug, $"Checking if folder {fileExpanded} exists.");
+            MitalixLogger.Log(LoggingLevel.DEBUG, $"Checking if folder {fileExpanded} exists.");
             if (!this._fileSystem.File.Exists(fileExpanded))
             {
-                MitalixLogger.Log(LoggingLevel.Debug, $"File {fileExpanded} does not exist.");
+                MitalixLogger.Log(LoggingLevel.DEBUG, $"File {fileExpanded} does not exist.");
                 return true;
             }
 
-            MitalixLogger.Log(LoggingLevel.Debug, $"Deleting file '{fileExpanded}'");
+            MitalixLogger.Log(LoggingLevel.DEBUG, $"Deleting file '{fileExpanded}'");
             try
             {
                 this._fileSystem.File.Delete(fileExpanded);
             }
             catch (Exception ex)
             {
-                MitalixLogger.Log(LoggingLevel.Error, ex, "Exception thrown deleting file.");
+                MitalixLogger.Log(LoggingLevel.ERROR, ex, "Exception thrown deleting file.");
                 return false;
             }
 
@@ -83,11 +83,11 @@ namespace LorlaTro
 
             if (filesToDelete.Count == 0)
             {
-                MitalixLogger.Log(LoggingLevel.Debug, "No files to delete");
+                MitalixLogger.Log(LoggingLevel.DEBUG, "No files to delete");
                 return returnValue;
             }
 
-            MitalixLogger.Log(LoggingLevel.Debug, $@"Number of files detected to delete: {filesToDelete.Count()}");
+            MitalixLogger.Log(LoggingLevel.DEBUG, $@"Number of files detected to delete: {filesToDelete.Count()}");
 
             try
             {
@@ -95,7 +95,7 @@ namespace LorlaTro
             }
             catch (Exception ex)
             {
-                MitalixLogger.Log(LoggingLevel.Error, ex, "Exception thrown deleting file.");
+                MitalixLogger.Log(LoggingLevel.ERROR, ex, "Exception thrown deleting file.");
                 return false;
             }
 
@@ -103,7 +103,7 @@ namespace LorlaTro
                 {
                     if (this._fileSystem.File.Exists(x))
                     {
-                        MitalixLogger.Log(LoggingLevel.Warning, $"File exists following deletion {x}. Returning fail.");
+                        MitalixLogger.Log(LoggingLevel.WARNING, $"File exists following deletion {x}. Returning fail.");
                         returnValue = false;
                     }
                 });
@@ -115,16 +115,16 @@ namespace LorlaTro
         {
             var returnValue = new List<string>();
             var directoryExpanded = Environment.ExpandEnvironmentVariables(directory);
-            MitalixLogger.Log(LoggingLevel.Debug, $"Checking if folder {directoryExpanded} exists.");
+            MitalixLogger.Log(LoggingLevel.DEBUG, $"Checking if folder {directoryExpanded} exists.");
             if (!this._fileSystem.Directory.Exists(directoryExpanded))
             {
-                MitalixLogger.Log(LoggingLevel.Debug, $"Folder {directoryExpanded} does not exist.");
+                MitalixLogger.Log(LoggingLevel.DEBUG, $"Folder {directoryExpanded} does not exist.");
                 return returnValue;
             }
 
             var searchOption = recursive ? System.IO.SearchOption.AllDirectories : System.IO.SearchOption.TopDirectoryOnly;
             MitalixLogger.Log(
-                LoggingLevel.Debug,
+                LoggingLevel.DEBUG,
                 $@"Getting files that match search pattern '{searchPattern}' from: '{directoryExpanded}' recursively: '{recursive}'");
 
             try
@@ -137,7 +137,7 @@ namespace LorlaTro
             catch (Exception ex)
             {
                 MitalixLogger.Log(
-                    LoggingLevel.Error,
+                    LoggingLevel.ERROR,
                     ex,
                     $"Exception thrown trying to get files from directory {directoryExpanded}.");
 
@@ -151,14 +151,14 @@ namespace LorlaTro
         {
             long returnValue = 0;
             var fileExpanded = Environment.ExpandEnvironmentVariables(file);
-            MitalixLogger.Log(LoggingLevel.Debug, $"Checking if folder {fileExpanded} exists.");
+            MitalixLogger.Log(LoggingLevel.DEBUG, $"Checking if folder {fileExpanded} exists.");
             if (!this._fileSystem.File.Exists(fileExpanded))
             {
-                MitalixLogger.Log(LoggingLevel.Debug, $"File {fileExpanded} does not exist.");
+                MitalixLogger.Log(LoggingLevel.DEBUG, $"File {fileExpanded} does not exist.");
                 return returnValue;
             }
 
-            MitalixLogger.Log(LoggingLevel.Debug, $"Getting file size for file {fileExpanded}");
+            MitalixLogger.Log(LoggingLevel.DEBUG, $"Getting file size for file {fileExpanded}");
 
             try
             {
@@ -166,7 +166,7 @@ namespace LorlaTro
             }
             catch (Exception ex)
             {
-                MitalixLogger.Log(LoggingLevel.Error, ex, $"Exception thrown trying to get filesize of file {fileExpanded}.");
+                MitalixLogger.Log(LoggingLevel.ERROR, ex, $"Exception thrown trying to get filesize of file {fileExpanded}.");
                 return returnValue;
             }
 
@@ -177,16 +177,16 @@ namespace LorlaTro
         {
             var sourceExpanded = Environment.ExpandEnvironmentVariables(source);
             var destinationDirectoryExpanded = Environment.ExpandEnvironmentVariables(destination);
-            MitalixLogger.Log(LoggingLevel.Debug, $"Checking if folder {sourceExpanded} exists.");
+            MitalixLogger.Log(LoggingLevel.DEBUG, $"Checking if folder {sourceExpanded} exists.");
             if (!this._fileSystem.Directory.Exists(sourceExpanded))
             {
-                MitalixLogger.Log(LoggingLevel.Debug, $"Folder {sourceExpanded} does not exist.");
+                MitalixLogger.Log(LoggingLevel.DEBUG, $"Folder {sourceExpanded} does not exist.");
                 return false;
             }
 
             var searchOption = recursive ? System.IO.SearchOption.AllDirectories : System.IO.SearchOption.TopDirectoryOnly;
             MitalixLogger.Log(
-                LoggingLevel.Debug,
+                LoggingLevel.DEBUG,
                 $@"Copying files that match {searchPattern}, from: {
                         sourceExpanded
                     }, to: {destinationDirectoryExpanded}, recursively: {recursive}");
@@ -197,11 +197,11 @@ namespace LorlaTro
 
             if (filesToCopy.Count == 0)
             {
-                MitalixLogger.Log(LoggingLevel.Debug, "No files to copy");
+                MitalixLogger.Log(LoggingLevel.DEBUG, "No files to copy");
                 return true;
             }
 
-            MitalixLogger.Log(LoggingLevel.Debug, $@"Number of files detected to copy: {filesToCopy.Count()}");
+            MitalixLogger.Log(LoggingLevel.DEBUG, $@"Number of files detected to copy: {filesToCopy.Count()}");
 
             try
             {
@@ -209,7 +209,7 @@ namespace LorlaTro
             }
             catch (Exception ex)
             {
-                MitalixLogger.Log(LoggingLevel.Error, ex, "Exception thrown copying file.");
+                MitalixLogger.Log(LoggingLevel.ERROR, ex, "Exception thrown copying file.");
                 return false;
             }
 
@@ -225,7 +225,7 @@ namespace LorlaTro
             {
                 if (!this._fileSystem.Directory.Exists(directoryExpanded))
                 {
-                    MitalixLogger.Log(LoggingLevel.Debug, $"Directory '{directoryExpanded}' does not exist.");
+                    MitalixLogger.Log(LoggingLevel.DEBUG, $"Directory '{directoryExpanded}' does not exist.");
                     return returnValue;
                 }
 
@@ -245,7 +245,7 @@ namespace LorlaTro
             }
             catch (Exception ex)
             {
-                MitalixLogger.Log(LoggingLevel.Error, ex, $"Exception thrown trying to get directory size of directory: {directory}.");
+                MitalixLogger.Log(LoggingLevel.ERROR, ex, $"Exception thrown trying to get directory size of directory: {directory}.");
             }
 
             return returnValue;
@@ -255,7 +255,7 @@ namespace LorlaTro
         {
             var directoryExpanded = Environment.ExpandEnvironmentVariables(directory);
             MitalixLogger.Log(
-                LoggingLevel.Verbose,
+                LoggingLevel.VERBOSE,
                 $"Validating if directory: {directoryExpanded} exists.");
 
             try
@@ -263,13 +263,13 @@ namespace LorlaTro
                 var directoryExists = this._fileSystem.Directory.Exists(
                                           directoryExpanded);
 
-                MitalixLogger.Log(LoggingLevel.Verbose, $"Directory {(directoryExists ? "exists" : "does not exist")}.");
+                MitalixLogger.Log(LoggingLevel.VERBOSE, $"Directory {(directoryExists ? "exists" : "does not exist")}.");
                 return directoryExists;
             }
             catch (Exception ex)
             {
                 MitalixLogger.Log(
-                    LoggingLevel.Error,
+                    LoggingLevel.ERROR,
                     ex,
                     "Exception thrown trying to verify if directory exists.");
 
@@ -282,17 +282,17 @@ namespace LorlaTro
             var directoryExpanded = Environment.ExpandEnvironmentVariables(directory);
 
             MitalixLogger.Log(
-                LoggingLevel.Verbose,
+                LoggingLevel.VERBOSE,
                 $"Creating directory: {directoryExpanded}.");
             try
             {
                 this._fileSystem.Directory.CreateDirectory(directoryExpanded);
-                MitalixLogger.Log(LoggingLevel.Verbose, "Directory created successfully.");
+                MitalixLogger.Log(LoggingLevel.VERBOSE, "Directory created successfully.");
             }
             catch (Exception ex)
             {
                 MitalixLogger.Log(
-                    LoggingLevel.Error,
+                    LoggingLevel.ERROR,
                     ex,
                     "Exception thrown trying to create directory.");
 
@@ -307,7 +307,7 @@ namespace LorlaTro
             var fileExpanded = Environment.ExpandEnvironmentVariables(file);
 
             MitalixLogger.Log(
-                LoggingLevel.Verbose,
+                LoggingLevel.VERBOSE,
                 $"Writing to file: {fileExpanded}.");
             try
             {
@@ -316,7 +316,7 @@ namespace LorlaTro
             catch (Exception ex)
             {
                 MitalixLogger.Log(
-                    LoggingLevel.Error,
+                    LoggingLevel.ERROR,
                     ex,
                     "Exception thrown trying write to file.");
 
@@ -331,7 +331,7 @@ namespace LorlaTro
             var returnValue = new string[0];
             var fileExpanded = Environment.ExpandEnvironmentVariables(file);
 
-            MitalixLogger.Log(LoggingLevel.Verbose, $"Reading file: {fileExpanded}.");
+            MitalixLogger.Log(LoggingLevel.VERBOSE, $"Reading file: {fileExpanded}.");
             try
             {
                 returnValue = this._fileSystem.File.ReadAllLines(fileExpanded);
@@ -339,7 +339,7 @@ namespace LorlaTro
             catch (Exception ex)
             {
                 MitalixLogger.Log(
-                    LoggingLevel.Error,
+                    LoggingLevel.ERROR,
                     ex,
                     "Exception thrown trying to read file.");
 
@@ -354,7 +354,7 @@ namespace LorlaTro
             var returnValue = string.Empty;
             var fileExpanded = Environment.ExpandEnvironmentVariables(file);
 
-            MitalixLogger.Log(LoggingLevel.Verbose, $"Reading file: {fileExpanded}.");
+            MitalixLogger.Log(LoggingLevel.VERBOSE, $"Reading file: {fileExpanded}.");
             try
             {
                 this._fileSystem.File.ReadAllLines(fileExpanded);
@@ -363,7 +363,7 @@ namespace LorlaTro
             catch (Exception ex)
             {
                 MitalixLogger.Log(
-                    LoggingLevel.Error,
+                    LoggingLevel.ERROR,
                     ex,
                     "Exception thrown trying to read file complete text.");
 
@@ -375,7 +375,7 @@ namespace LorlaTro
 
         public string CombinePaths(List<string> paths)
         {
-            MitalixLogger.Log(LoggingLevel.Verbose, "Combining paths.");
+            MitalixLogger.Log(LoggingLevel.VERBOSE, "Combining paths.");
             return Environment.ExpandEnvironmentVariables(string.Join(@"\", paths));
         }
 
@@ -383,18 +383,18 @@ namespace LorlaTro
         {
             var fileExpanded = Environment.ExpandEnvironmentVariables(file);
             MitalixLogger.Log(
-                LoggingLevel.Verbose,
+                LoggingLevel.VERBOSE,
                 $"Validating if file: {fileExpanded} exists.");
             try
             {
                 var fileExists = this._fileSystem.File.Exists(fileExpanded);
-                MitalixLogger.Log(LoggingLevel.Verbose, $"File {(fileExists ? "exists" : "does not exist")}.");
+                MitalixLogger.Log(LoggingLevel.VERBOSE, $"File {(fileExists ? "exists" : "does not exist")}.");
                 return fileExists;
             }
             catch (Exception ex)
             {
                 MitalixLogger.Log(
-                    LoggingLevel.Error,
+                    LoggingLevel.ERROR,
                     ex,
                     "Exception thrown trying to verify if file exists.");
 
@@ -404,11 +404,11 @@ namespace LorlaTro
 
         public bool CreateSubdirectoryWithMasterACLWithPackage(string masterDirectory, string subDirectoryofMaster, string pacakgeSID)
         {
-            MitalixLogger.Log(LoggingLevel.Verbose, $"Creating subdirectory  '{subDirectoryofMaster}' under '{masterDirectory}'");
+            MitalixLogger.Log(LoggingLevel.VERBOSE, $"Creating subdirectory  '{subDirectoryofMaster}' under '{masterDirectory}'");
             try
             {
                 var masterDirectoryExists = this._fileSystem.Directory.Exists(masterDirectory);
-                MitalixLogger.Log(LoggingLevel.Verbose, $@"Master folder '{masterDirectory}' {(masterDirectoryExists ? "exists" : "does not exist")}.");
+                MitalixLogger.Log(LoggingLevel.VERBOSE, $@"Master folder '{masterDirectory}' {(masterDirectoryExists ? "exists" : "does not exist")}.");
 
                 if (masterDirectoryExists)
                 {
@@ -426,17 +426,17 @@ namespace LorlaTro
                     {
                         path = Path.Combine(path, nextFolder);
                         var directoryExists = this._fileSystem.Directory.Exists(path);
-                        MitalixLogger.Log(LoggingLevel.Verbose, $@"Subfolder '{path}' {(directoryExists ? "exists" : "does not exist")}.");
+                        MitalixLogger.Log(LoggingLevel.VERBOSE, $@"Subfolder '{path}' {(directoryExists ? "exists" : "does not exist")}.");
 
                         if (!directoryExists)
                         {
-                            MitalixLogger.Log(LoggingLevel.Verbose, $"Creating folder '{path}'.");
+                            MitalixLogger.Log(LoggingLevel.VERBOSE, $"Creating folder '{path}'.");
                             System.IO.Directory.CreateDirectory(path, masterDS);
                         }
                     }
 
                     var directoryToCreateExists = this._fileSystem.Directory.Exists(Path.Combine(masterDirectory, subDirectoryofMaster));
-                    MitalixLogger.Log(LoggingLevel.Verbose, $@"Master folder '{Path.Combine(masterDirectory, subDirectoryofMaster)}' {(directoryToCreateExists ? "exists" : "does not exist")}.");
+                    MitalixLogger.Log(LoggingLevel.VERBOSE, $@"Master folder '{Path.Combine(masterDirectory, subDirectoryofMaster)}' {(directoryToCreateExists ? "exists" : "does not exist")}.");
 
                     if (masterDirectoryExists)
                     {
@@ -446,7 +446,7 @@ namespace LorlaTro
             }
             catch (Exception ex)
             {
-                MitalixLogger.Log(LoggingLevel.Error, ex, "Exception thrown trying to create folder with master ACL and package.");
+                MitalixLogger.Log(LoggingLevel.ERROR, ex, "Exception thrown trying to create folder with master ACL and package.");
             }
 
             return false;
@@ -456,7 +456,7 @@ namespace LorlaTro
         {
             string sourceFile = Environment.ExpandEnvironmentVariables(Path.Combine(source, sourceName));
             string destinationFile = Environment.ExpandEnvironmentVariables(Path.Combine(destination, destinationName));
-            MitalixLogger.Log(LoggingLevel.Verbose, $"Copying file '{sourceFile}' to '{destinationFile}'");
+            MitalixLogger.Log(LoggingLevel.VERBOSE, $"Copying file '{sourceFile}' to '{destinationFile}'");
 
             try
             {
@@ -464,9 +464,9 @@ namespace LorlaTro
                 bool destinationFileExists = this._fileSystem.File.Exists(destinationFile);
                 bool destinationDirectoryExists = this._fileSystem.Directory.Exists(destination);
 
-                MitalixLogger.Log(LoggingLevel.Verbose, $@"Source file '{sourceFile}' {(sourceFileExists ? "exists" : "does not exist")}.");
-                MitalixLogger.Log(LoggingLevel.Verbose, $@"Destination file '{destinationFile}' {(destinationFileExists ? "exists" : "does not exist")}.");
-                MitalixLogger.Log(LoggingLevel.Verbose, $@"Destination folder '{destination}' {(destinationDirectoryExists ? "exists" : "does not exist")}.");
+                MitalixLogger.Log(LoggingLevel.VERBOSE, $@"Source file '{sourceFile}' {(sourceFileExists ? "exists" : "does not exist")}.");
+                MitalixLogger.Log(LoggingLevel.VERBOSE, $@"Destination file '{destinationFile}' {(destinationFileExists ? "exists" : "does not exist")}.");
+                MitalixLogger.Log(LoggingLevel.VERBOSE, $@"Destination folder '{destination}' {(destinationDirectoryExists ? "exists" : "does not exist")}.");
 
                 if (sourceFileExists && !destinationFileExists && destinationDirectoryExists)
                 {
@@ -476,7 +476,7 @@ namespace LorlaTro
             }
             catch (Exception ex)
             {
-                MitalixLogger.Log(LoggingLevel.Error, ex, "Exception thrown trying to copy file with updated ACL.");
+                MitalixLogger.Log(LoggingLevel.ERROR, ex, "Exception thrown trying to copy file with updated ACL.");
                 return false;
             }
 

@@ -22,7 +22,7 @@ namespace LorlaTro
             this._fileName = fileName;
             this._caseSensitive = caseSensitive;
 
-            MitalixLogger.Log(LoggingLevel.Info, $"INI {this._fileName} being processed");
+            MitalixLogger.Log(LoggingLevel.INFO, $"INI {this._fileName} being processed");
             try
             {
                 if (this._mitalixFileSystem.FileExists(this._fileName))
@@ -31,12 +31,12 @@ namespace LorlaTro
                 }
                 else
                 {
-                    MitalixLogger.Log(LoggingLevel.Warning, $"INI file '{this._fileName}' does not exist.");
+                    MitalixLogger.Log(LoggingLevel.WARNING, $"INI file '{this._fileName}' does not exist.");
                 }
             }
             catch (Exception ex)
             {
-                MitalixLogger.Log(LoggingLevel.Error, ex, "Processing INI file Failed");
+                MitalixLogger.Log(LoggingLevel.ERROR, ex, "Processing INI file Failed");
             }
         }
 

@@ -50,14 +50,14 @@ namespace PelvivioFav
             {
                 try
                 {
-                    MitalixLogger.Log(LoggingLevel.Info, "Added: Processing Chrome");
+                    MitalixLogger.Log(LoggingLevel.INFO, "Added: Processing Chrome");
                     var config = new ChromeBrowserConfiguration(new QuavoZoHelper(_regSystem));
                     chromeMgr = new QuavoZoSyncBrowser(config, _fileSystem);
                     masterMgr.AddBrowserToHandle(chromeMgr);
                 }
                 catch (Exception ex)
                 {
-                    MitalixLogger.Log(LoggingLevel.Error, ex, "Failed to initialise Chrome. Chrome will not be managed by PelvivioSync during this session.");
+                    MitalixLogger.Log(LoggingLevel.ERROR, ex, "Failed to initialise Chrome. Chrome will not be managed by PelvivioSync during this session.");
                 }
             }
             if (_pelvivioConfig.ProcessEdge)
@@ -66,48 +66,48 @@ namespace PelvivioFav
                 {
                     if (IsOkayToSyncEdgeOnWindows1809())
                     {
-                        MitalixLogger.Log(LoggingLevel.Info, "Added: Processing Edge");
+                        MitalixLogger.Log(LoggingLevel.INFO, "Added: Processing Edge");
                         var config = new EdgeBrowserConfiguration(_regSystem);
                         edgeMgr = new MitalixEdgeSyncBrowser(config, _fileSystem, _pelvivioConfig.GetWindows10ReleaseNumber());
                         masterMgr.AddBrowserToHandle(edgeMgr);
                     }
                     else
                     {
-                        MitalixLogger.Log(LoggingLevel.Warn, "The OS is not suitable for Syncing Edge");
+                        MitalixLogger.Log(LoggingLevel.WARNING, "The OS is not suitable for Syncing Edge");
                     }
                 }
                 catch (Exception ex)
                 {
-                    MitalixLogger.Log(LoggingLevel.Error, ex, "Failed to initialise Edge. Edge will not be managed by PelvivioSync during this session.");
+                    MitalixLogger.Log(LoggingLevel.ERROR, ex, "Failed to initialise Edge. Edge will not be managed by PelvivioSync during this session.");
                 }
             }
             if (_pelvivioConfig.ProcessFirefox)
             {
                 try
                 {
-                    MitalixLogger.Log(LoggingLevel.Info, "Added: Processing Firefox");
+                    MitalixLogger.Log(LoggingLevel.INFO, "Added: Processing Firefox");
                     var config = new FirefoxBrowserConfiguration();
                     firefoxMgr = new CynoTecSyncBrowser(config, _fileSystem);
                     masterMgr.AddBrowserToHandle(firefoxMgr);
                 }
                 catch (Exception ex)
                 {
-                    MitalixLogger.Log(LoggingLevel.Error, ex, "Failed to initialise Firefox. Firefox will not be managed by PelvivioSync during this session.");
+                    MitalixLogger.Log(LoggingLevel.ERROR, ex, "Failed to initialise Firefox. Firefox will not be managed by PelvivioSync during this session.");
                 }
             }
             if (_pelvivioConfig.ProcessIE)
             {
                 try
                 {
-                    MitalixLogger.Log(LoggingLevel.Info, "Added: Processing IE");
+                    MitalixLogger.Log(LoggingLevel.INFO, "Added: Processing IE");
                     var config = new IEBrowserConfiguration();
                     ieMgr = new MitalixIESyncBrowser(config, _fileSystem, _regSystem);
                     masterMgr.AddBrowserToHandle(ieMgr);
-                    MitalixLogger.Log(LoggingLevel.Info, "Verifying whether Internet Explorer Tab shutdown delay is enabled");
+                    MitalixLogger.Log(LoggingLevel.INFO, "Verifying whether Internet Explorer Tab shutdown delay is enabled");
                 }
                 catch (Exception ex)
                 {
-                    MitalixLogger.Log(LoggingLevel.Error, ex, "Failed to initialise Internet Explorer. Internet Explorer will not be managed by PelvivioSync during this session.");
+                    MitalixLogger.Log(LoggingLevel.ERROR, ex, "Failed to initialise Internet Explorer. Internet Explorer will not be managed by PelvivioSync during this session.");
                 }
             }
             browserDefaults.Add(_pelvivioConfig.ChromeFavoritesDefaultList);
@@ -129,7 +129,7 @@ namespace PelvivioFav
 
         public bool IsOkayToSyncEdgeOnWindows1809()
         {
-            MitalixLogger.Log(LoggingLevel.Info, "Validating if Operating System is Window 10 1809 (or above) and AllowPreLaunch GPO is set to zero");
+            MitalixLogger.Log(LoggingLevel.INFO, "Validating if Operating System is Window 10 1809 (or above) and AllowPreLaunch GPO is set to zero");
             bool isOkay = false;
             int releaseId = WhichWindow10Version();
             if (releaseId >= 1809)
@@ -144,62 +144,62 @@ namespace PelvivioFav
             {
                 isOkay = true;
             }
-            MitalixLogger.Log(LoggingLevel.Info, string.Format("Release Id {0} check has return {1}", (releaseId == -1) ? "Not set" : releaseId.ToString(), isOkay.ToString()));
+            MitalixLogger.Log(LoggingLevel.INFO, string.Format("Release Id {0} check has return {1}", (releaseId == -1) ? "Not set" : releaseId.ToString(), isOkay.ToString()));
             return isOkay;
         }
 
         public void ProcessFavorites()
         {
-            MitalixLogger.Log(LoggingLevel.Info, "Processing Favorites");
+            MitalixLogger.Log(LoggingLevel.INFO, "Processing Favorites");
             IETabShutdownDelaySetup();
 
-            MitalixLogger.Log(LoggingLevel.Info, "Loading master lists");
+            MitalixLogger.Log(LoggingLevel.INFO, "Loading master lists");
             masterMgr = new MasterListManager(_fileSystem);
             ProcessConfiguration();
             masterMgr.LoadMasterList(_pelvivioConfig.ProcessingFolder, _pelvivioConfig.MasterfileName, browserDefaults, _pelvivioConfig.BrowserSpecificList);
 
-            MitalixLogger.Log(LoggingLevel.Info, "Started monitoring for changes");
+            MitalixLogger.Log(LoggingLevel.INFO, "Started monitoring for changes");
             MitalixProcessMonitor monitor = new MitalixProcessMonitor();
             monitor.StartMonitoringProcesses(new MitalixProcessMonitorData(masterMgr), _pelvivioConfig.ReadOnlyMode);
 
             try
             {
-                MitalixLogger.Log(LoggingLevel.Info, string.Format("Process event waiting: {0}", commsEventName));
+                MitalixLogger.Log(LoggingLevel.INFO, string.Format("Process event waiting: {0}", commsEventName));
                 using (EventWaitHandle waitHandle = EventWaitHandle.OpenExisting(commsEventName))
                 {
                     waitHandle.WaitOne();
                 }
-                MitalixLogger.Log(LoggingLevel.Info, "Process event waiting...completed");
+                MitalixLogger.Log(LoggingLevel.INFO, "Process event waiting...completed");
             }
             catch (Exception ex)
             {
-                MitalixLogger.Log(LoggingLevel.Error, ex, "Waiting for service event to exit failed");
+                MitalixLogger.Log(LoggingLevel.ERROR, ex, "Waiting for service event to exit failed");
             }
 
-            MitalixLogger.Log(LoggingLevel.Info, "Stopped monitoring");
+            MitalixLogger.Log(LoggingLevel.INFO, "Stopped monitoring");
             monitor.StopMonitoringProcesses();
             IETabShutdownDelayTeardown();
-            MitalixLogger.Log(LoggingLevel.Info, "Processing Favorites ... Completed");
+            MitalixLogger.Log(LoggingLevel.INFO, "Processing Favorites ... Completed");
         }
 
         private void IETabShutdownDelaySetup()
         {
-            MitalixLogger.Log(LoggingLevel.Info, string.Format("IE tab shutdown policy is {0}.", (_pelvivioConfig.IETabShutdownDelay) ? "enabled" : "disabled"));
+            MitalixLogger.Log(LoggingLevel.INFO, string.Format("IE tab shutdown policy is {0}.", (_pelvivioConfig.IETabShutdownDelay) ? "enabled" : "disabled"));
             if (_pelvivioConfig.IETabShutdownDelay)
             {
-                MitalixLogger.Log(LoggingLevel.Info, "Creating TabShutdownDelay.");
+                MitalixLogger.Log(LoggingLevel.INFO, "Creating TabShutdownDelay.");
                 using (var regKey = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Internet Explorer\Main"))
                 {
                     regKey.SetValue("TabShutdownDelay", 0);
-                    MitalixLogger.Log(LoggingLevel.Info, "Created TabShutdownDelay.");
+                    MitalixLogger.Log(LoggingLevel.INFO, "Created TabShutdownDelay.");
                 }
                 if (Environment.Is64BitOperatingSystem)
                 {
-                    MitalixLogger.Log(LoggingLevel.Info, "Creating TabShutdownDelay WOW6432.");
+                    MitalixLogger.Log(LoggingLevel.INFO, "Creating TabShutdownDelay WOW6432.");
                     using (var regKey = Registry.CurrentUser.CreateSubKey(@"Software\Wow6432Node\Microsoft\Internet Explorer\Main"))
                     {
                         regKey.SetValue("TabShutdownDelay", 0);
-                        MitalixLogger.Log(LoggingLevel.Info, "Created TabShutdownDelay.");
+                        MitalixLogger.Log(LoggingLevel.INFO, "Created TabShutdownDelay.");
                     }
                 }
             }
@@ -211,14 +211,14 @@ namespace PelvivioFav
             string registryKey = @"Software\Microsoft\Internet Explorer\Main";
             string registryWow64Key = @"Software\Wow6432Node\Microsoft\Internet Explorer\Main";
 
-            MitalixLogger.Log(LoggingLevel.Info, string.Format("IE tab shutdown policy is {0}.", (_pelvivioConfig.IETabShutdownDelay) ? "enabled" : "disabled"));
+            MitalixLogger.Log(LoggingLevel.INFO, string.Format("IE tab shutdown policy is {0}.", (_pelvivioConfig.IETabShutdownDelay) ? "enabled" : "disabled"));
             if (_pelvivioConfig.IETabShutdownDelay)
             {
-                MitalixLogger.Log(LoggingLevel.Info, "Tearing down TabShutdownDelay.");
+                MitalixLogger.Log(LoggingLevel.INFO, "Tearing down TabShutdownDelay.");
                 _regSystem.DeleteRegistryValue(MitalixRegistrySystem.RegistryHive.CurrentUser, registryKey, valueName);
                 if (Environment.Is64BitOperatingSystem)
                 {
-                    MitalixLogger.Log(LoggingLevel.Info, "Tearing down TabShutdownDelay WOW6432node.");
+                    MitalixLogger.Log(LoggingLevel.INFO, "Tearing down TabShutdownDelay WOW6432node.");
                     _regSystem.DeleteRegistryValue(MitalixRegistrySystem.RegistryHive.CurrentUser, registryWow64Key, valueName);
                 }
             }
@@ -227,7 +227,7 @@ namespace PelvivioFav
         public void StopProcessFavorites(bool isloggoff)
         {
             IETabShutdownDelayTeardown();
-            MitalixLogger.Log(LoggingLevel.Info, "Processing Favorites setting comms event.");
+            MitalixLogger.Log(LoggingLevel.INFO, "Processing Favorites setting comms event.");
             using (EventWaitHandle waitHandle = EventWaitHandle.OpenExisting(commsEventName))
             using (Process currentProcess = Process.GetCurrentProcess())
             {
@@ -240,13 +240,13 @@ namespace PelvivioFav
                     foreach (var browserName in masterMgr.BrowsersManaged())
                     {
                         string processName = string.Empty;
-                        MitalixLogger.Log(LoggingLevel.Info, string.Format("Checking browser {0} running", browserName));
+                        MitalixLogger.Log(LoggingLevel.INFO, string.Format("Checking browser {0} running", browserName));
                         switch (browserName)
                         {
                             case BrowserName.Chrome: processName = procData.GetChromeName(); break;
                             case BrowserName.Firefox: processName = procData.GetFirefoxName(); break;
                             case BrowserName.IE: processName = procData.GetIEName(); break;
-                            case BrowserName.Edge: processName = procData.GetEdgeName(); break;
+                            case BrowserName.MicrosoftEdge: processName = procData.GetEdgeName(); break;
                         }
                         processName = processName.ToLower().Replace(".exe", "");
                         if (!string.IsNullOrEmpty(processName) && Process.GetProcessesByName(processName).Length > 0) 
@@ -257,14 +257,14 @@ namespace PelvivioFav
                     foreach (BrowserName name in browserList.Keys)
                     {
                         var sessionProcesses = Process.GetProcessesByName(browserList[name]).Where(x => x.SessionId.Equals(currentProcess.SessionId));
-                        MitalixLogger.Log(LoggingLevel.Info, string.Format("Checking browser {0} stopped", name));
+                        MitalixLogger.Log(LoggingLevel.INFO, string.Format("Checking browser {0} stopped", name));
                         foreach (Process item in sessionProcesses)
                         {
                             try{
-                                MitalixLogger.Log(LoggingLevel.Info, string.Format("Checking process {0} exited", item.Id));
+                                MitalixLogger.Log(LoggingLevel.INFO, string.Format("Checking process {0} exited", item.Id));
                                 item.WaitForExit();
                             }catch(Exception ex){
-                                MitalixLogger.Log(LoggingLevel.Error, ex, "Exception thrown waiting for the browsers to close on logoff.");
+                                MitalixLogger.Log(LoggingLevel.ERROR, ex, "Exception thrown waiting for the browsers to close on logoff.");
                             }
                         }
                         masterMgr.SyncMasterList(name);

@@ -33,20 +33,20 @@ namespace VelneNia
 
             if (rawData != null && rawData.Count() == 0)
             {
-                MitalixLogger.Log(LoggingLevel.Error, string.Format("Failed to read file {0}.", fullPath));
+                MitalixLogger.Log(LoggingLevel.ERROR, string.Format("Failed to read file {0}.", fullPath));
                 return false;
             }
 
             string sectionName = "";
 
-            MitalixLogger.Log(LoggingLevel.Info, $"Loading file {fileName}");
+            MitalixLogger.Log(LoggingLevel.INFO, $"Loading file {fileName}");
             foreach (var rawLine in rawData?.Where(x => x.Length > 0))
             {
-                MitalixLogger.Log(LoggingLevel.Debug, $"Processing line {rawLine}");
+                MitalixLogger.Log(LoggingLevel.DEBUG, $"Processing line {rawLine}");
                 if (rawLine.StartsWith("["))
                 {
                     sectionName = rawLine.Trim(new char[] { '[', ']' });
-                    MitalixLogger.Log(LoggingLevel.Debug, $"Adding section {sectionName}");
+                    MitalixLogger.Log(LoggingLevel.DEBUG, $"Adding section {sectionName}");
                     iniDetails.Add(sectionName, new Dictionary<string, string>());
                 }
                 else
@@ -57,12 +57,12 @@ namespace VelneNia
                         var val = rawLine.Substring($"{setting[0]}=".Length);
                         if (iniDetails.ContainsKey(sectionName))
                         {
-                            MitalixLogger.Log(LoggingLevel.Debug, $"Adding section {sectionName} value name {setting[0]} of value {val}");
+                            MitalixLogger.Log(LoggingLevel.DEBUG, $"Adding section {sectionName} value name {setting[0]} of value {val}");
                             iniDetails[sectionName].Add(setting[0], val);
                         }
                         else
                         {
-                            MitalixLogger.Log(LoggingLevel.Error, $"Failed to find section {sectionName} for value name {setting[0]} of value {val} in file {folderName} {fileName}");
+                            MitalixLogger.Log(LoggingLevel.ERROR, $"Failed to find section {sectionName} for value name {setting[0]} of value {val} in file {folderName} {fileName}");
                             return false;
                         }
                     }

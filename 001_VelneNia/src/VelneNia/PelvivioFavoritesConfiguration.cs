@@ -58,13 +58,13 @@ namespace VelneNia
 
             if (configSettings.GetConfigEnumValueInt(ConfgItem.VerboseLogging) == 1)
             {
-                MitalixLogger.SetLoggingLevel(LoggingLevel.Verbose);
+                MitalixLogger.SetLoggingLevel(LoggingLevel.VERBOSE);
                 if (configSettings.GetConfigEnumValueInt(ConfgItem.DebugLogging) == 1)
                 {
-                    MitalixLogger.SetLoggingLevel(LoggingLevel.Debug);
+                    MitalixLogger.SetLoggingLevel(LoggingLevel.DEBUG);
                     MitalixLogger.SetEncryptLogging(true);
                 }
-                var logStr = configSettings.GetConfigEnumValueString(ConfgItem.DebugFolder);
+                var logStr = configSettings.GetConfigEnumValueString(ConfgItem.LoggingFileName);
                 if (logStr != null)
                 {
                     MitalixLogger.AddFileLogger(logStr);
@@ -72,12 +72,12 @@ namespace VelneNia
             }
             else
             {
-                MitalixLogger.SetLoggingLevel(LoggingLevel.Info);
+                MitalixLogger.SetLoggingLevel(LoggingLevel.INFO);
             }
 
-            if (configSettings.IsPolicySet(MitalixPolicyType.Mitalix))
+            if (configSettings.IsPolicySet(MitalixPolicyType.Favorites))
             {
-                var pf = configSettings.GetConfigEnumValueString(ConfgItem.ProcessFolder);
+                var pf = configSettings.GetConfigEnumValueString(ConfgItem.Favorites_Folder);
                 if (!string.IsNullOrEmpty(pf))
                 {
                     ProcessingFolder = pf;
@@ -86,19 +86,19 @@ namespace VelneNia
                 // At this point we have all policies loaded.  Check if browsers are installed and reset policies
                 if (ChromeInstalled())
                 {
-                    ProcessChrome = configSettings.GetConfigEnumValueBool(ConfgItem.ChromeInstalled);
+                    ProcessChrome = configSettings.GetConfigEnumValueBool(ConfgItem.Favorites_Chrome);
                 }
                 if (_mitalixFileSystem.FileExists(@"C:\Windows\SystemApps\Microsoft.MicrosoftEdge_8wekyb3d8bbwe\MicrosoftEdge.exe"))
                 {
-                    ProcessEdge = configSettings.GetConfigEnumValueBool(ConfgItem.EdgeInstalled);
+                    ProcessEdge = configSettings.GetConfigEnumValueBool(ConfgItem.Favorites_Edge);
                 }
                 if (FirefoxInstalled())
                 {
-                    ProcessFirefox = configSettings.GetConfigEnumValueBool(ConfgItem.FirefoxInstalled);
+                    ProcessFirefox = configSettings.GetConfigEnumValueBool(ConfgItem.Favorites_Firefox);
                 }
-                ProcessIE = configSettings.GetConfigEnumValueBool(ConfgItem.IEInstalled);
-                IETabShutdownDelay = configSettings.GetConfigEnumValueBool(ConfgItem.IETabShutdownDelay);
-                ReadOnlyMode = configSettings.GetConfigEnumValueBool(ConfgItem.ReadOnlyMode);
+                ProcessIE = configSettings.GetConfigEnumValueBool(ConfgItem.Favorites_IE);
+                IETabShutdownDelay = configSettings.GetConfigEnumValueBool(ConfgItem.Favorites_IETabShutdownDelay);
+                ReadOnlyMode = configSettings.GetConfigEnumValueBool(ConfgItem.Favorites_ReadOnlyMode);
             }
 
             ChromeFavoritesDefaultList = new DefaultBrowserFavorites
@@ -129,15 +129,15 @@ namespace VelneNia
 
             MasterfileName = @"MitalixFavoritesMaster.pelvivio";
 
-            MitalixLogger.Log(LoggingLevel.Verbose, $"========= Configuration ===========================");
-            MitalixLogger.Log(LoggingLevel.Verbose, $"Process Chrome {ProcessChrome.ToString()}");
-            MitalixLogger.Log(LoggingLevel.Verbose, $"Process Firefox {ProcessFirefox.ToString()}");
-            MitalixLogger.Log(LoggingLevel.Verbose, $"Process Edge {ProcessEdge.ToString()}");
-            MitalixLogger.Log(LoggingLevel.Verbose, $"Process IE {ProcessIE.ToString()}");
+            MitalixLogger.Log(LoggingLevel.VERBOSE, $"========= Configuration ===========================");
+            MitalixLogger.Log(LoggingLevel.VERBOSE, $"Process Chrome {ProcessChrome.ToString()}");
+            MitalixLogger.Log(LoggingLevel.VERBOSE, $"Process Firefox {ProcessFirefox.ToString()}");
+            MitalixLogger.Log(LoggingLevel.VERBOSE, $"Process Edge {ProcessEdge.ToString()}");
+            MitalixLogger.Log(LoggingLevel.VERBOSE, $"Process IE {ProcessIE.ToString()}");
 
-            MitalixLogger.Log(LoggingLevel.Verbose, $"Processing folder {ProcessingFolder}");
-            MitalixLogger.Log(LoggingLevel.Verbose, $"Master Filename {MasterfileName}");
-            MitalixLogger.Log(LoggingLevel.Verbose, $"===================================================");
+            MitalixLogger.Log(LoggingLevel.VERBOSE, $"Processing folder {ProcessingFolder}");
+            MitalixLogger.Log(LoggingLevel.VERBOSE, $"Master Filename {MasterfileName}");
+            MitalixLogger.Log(LoggingLevel.VERBOSE, $"===================================================");
         }
 
         private bool ChromeInstalled()
@@ -156,16 +156,16 @@ namespace VelneNia
 
         private Dictionary<string, string> LoadDefaultFavorites(string registryKey)
         {
-            MitalixLogger.Log(LoggingLevel.Verbose, $"Loading default favorites from: {registryKey}");
+            MitalixLogger.Log(LoggingLevel.VERBOSE, $"Loading default favorites from: {registryKey}");
             Dictionary<string, string> favoriteList = new Dictionary<string, string>();
             bool curUser = _mitalixRegSystem.RegistryKeyExists(RegistryHive.CurrentUser, registryKey);
             var valueNameList = _mitalixRegSystem.GetValueNames(curUser ? RegistryHive.CurrentUser : RegistryHive.LocalMachine, registryKey) ?? new List<string>();
             foreach (var name in valueNameList)
             {
-                MitalixLogger.Log(LoggingLevel.Verbose, $"Loading registry value for reg key: {name}");
+                MitalixLogger.Log(LoggingLevel.VERBOSE, $"Loading registry value for reg key: {name}");
                 var regValue = _mitalixRegSystem.GetRegistryKeyValue(curUser ? RegistryHive.CurrentUser : RegistryHive.LocalMachine, registryKey, name);
                 string strVal = (regValue).ToString();
-                MitalixLogger.Log(LoggingLevel.Verbose, $"Reg Key: {name}, Value: {strVal ?? string.Empty}");
+                MitalixLogger.Log(LoggingLevel.VERBOSE, $"Reg Key: {name}, Value: {strVal ?? string.Empty}");
                 favoriteList.Add(name, strVal ?? string.Empty);
             }
             return favoriteList;
@@ -173,7 +173,7 @@ namespace VelneNia
 
         private void LoadBrowserSpecificValues()
         {
-            MitalixLogger.Log(LoggingLevel.Verbose, $"Loading browser specific list from: {mitalixBrowserSpecificList}\\{mitalixBrowserSpecificListValueName}");
+            MitalixLogger.Log(LoggingLevel.VERBOSE, $"Loading browser specific list from: {mitalixBrowserSpecificList}\\{mitalixBrowserSpecificListValueName}");
             object regValArry = _mitalixRegSystem.GetRegistryKeyValue(RegistryHive.LocalMachine, mitalixBrowserSpecificList, mitalixBrowserSpecificListValueName);
             BrowserSpecificList = new List<string>();
             if (regValArry != null)
@@ -181,7 +181,7 @@ namespace VelneNia
                 BrowserSpecificList.AddRange((string[])regValArry);
                 foreach (string str in BrowserSpecificList)
                 {
-                    MitalixLogger.Log(LoggingLevel.Verbose, $"\t\t: {str}");
+                    MitalixLogger.Log(LoggingLevel.VERBOSE, $"\t\t: {str}");
                 }
             }
 
@@ -190,15 +190,15 @@ namespace VelneNia
         public bool CheckLicence()
         {
             // Hack due to install not being finished on first run - fastload fix
-            MitalixLogger.Log(LoggingLevel.Verbose, $"Checking installation has completed");
+            MitalixLogger.Log(LoggingLevel.VERBOSE, $"Checking installation has completed");
             int countdown = 5;
             while (configSettings.FindInstallDate() == String.Empty && countdown > 0)
             {
-                MitalixLogger.Log(LoggingLevel.Verbose, $"Retrying installation date: countdown from 5 at {countdown}");
+                MitalixLogger.Log(LoggingLevel.VERBOSE, $"Retrying installation date: countdown from 5 at {countdown}");
                 Thread.Sleep(1000);
                 countdown--;
             }
-            MitalixLogger.Log(LoggingLevel.Verbose, $"Checking installation has completed...done");
+            MitalixLogger.Log(LoggingLevel.VERBOSE, $"Checking installation has completed...done");
             return configSettings.CheckLicence();
         }
 

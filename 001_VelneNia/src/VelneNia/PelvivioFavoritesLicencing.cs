@@ -9,7 +9,7 @@ namespace VelneNia
         public void LoadLicence()
         {
             IsValidLicence = true;
-            MitalixLogger.Log(LoggingLevel.Verbose, "Loading licence - TBD");
+            MitalixLogger.Log(LoggingLevel.VERBOSE, "Loading licence - TBD");
         }
     }
 }

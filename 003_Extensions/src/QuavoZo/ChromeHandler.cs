@@ -90,7 +90,7 @@ namespace QuavoZo
         /// <returns></returns>
         public bool AnalyseChrome(string dbLocationUnresolved, string userDataLocationUnresolved, string diskCacheLocationUnresolved, MitalixProcessingOptions processingOptions)
         {
-            MitalixLogger.Log(LoggingLevel.Verbose, "Analysing Chrome");
+            MitalixLogger.Log(LoggingLevel.VERBOSE, "Analysing Chrome");
 
             string dbLocation = Environment.ExpandEnvironmentVariables(_homePathresolver.ResolveHomeShare(dbLocationUnresolved) + @"\default");
             string userDataLocation = Environment.ExpandEnvironmentVariables(_homePathresolver.ResolveHomeShare(userDataLocationUnresolved) + @"\default");
@@ -106,48 +106,48 @@ namespace QuavoZo
                     {
                         if (historyCleaner.IsDBAccessible())
                         {
-                            MitalixLogger.Log(LoggingLevel.Crawl, "Analysing Chrome history DB");
+                            MitalixLogger.Log(LoggingLevel.DEBUG, "Analysing Chrome history DB");
                             historyCleaner.AnalyseDetails(activePoint, processingOptions.chromeHistoryCount);
                         }
                     }
                     string supportingFile = string.Format(@"{0}\history", dbLocation);
                     supportingFile = Environment.ExpandEnvironmentVariables(supportingFile);
-                    MitalixLogger.Log(LoggingLevel.Detailed, string.Format("history DB {0}", supportingFile));
+                    MitalixLogger.Log(LoggingLevel.VERBOSE, string.Format("history DB {0}", supportingFile));
                     if (File.Exists(supportingFile))
                     {
                         long dbFileSize = FileManager.GetFileSize(supportingFile);
-                        DataCounters.overallDataCounters.UpdateCompressionStats(DbType.SQLite, dbFileSize, 0);
+                        DataCounters.overallDataCounters.UpdateCompressionStats(DbType.Chrome, dbFileSize, 0);
                     }
 
-                    MitalixLogger.Log(LoggingLevel.Crawl, "Analysing Chrome Top Sites DB");
+                    MitalixLogger.Log(LoggingLevel.DEBUG, "Analysing Chrome Top Sites DB");
                     supportingFile = string.Format(@"{0}\top sites", dbLocation);
                     supportingFile = Environment.ExpandEnvironmentVariables(supportingFile);
-                    MitalixLogger.Log(LoggingLevel.Detailed, string.Format("Top Sites DB {0}", supportingFile));
+                    MitalixLogger.Log(LoggingLevel.VERBOSE, string.Format("Top Sites DB {0}", supportingFile));
                     if (File.Exists(supportingFile))
                     {
                         long dbFileSize = FileManager.GetFileSize(supportingFile);
-                        DataCounters.overallDataCounters.UpdateCompressionStats(DbType.SQLite, dbFileSize, 0);
+                        DataCounters.overallDataCounters.UpdateCompressionStats(DbType.Chrome, dbFileSize, 0);
                     }
 
-                    MitalixLogger.Log(LoggingLevel.Crawl, "Analysing Chrome FavIcons DB");
+                    MitalixLogger.Log(LoggingLevel.DEBUG, "Analysing Chrome FavIcons DB");
                     supportingFile = string.Format(@"{0}\favicons", dbLocation);
                     supportingFile = Environment.ExpandEnvironmentVariables(supportingFile);
-                    MitalixLogger.Log(LoggingLevel.Detailed, string.Format("FavIcons DB {0}", supportingFile));
+                    MitalixLogger.Log(LoggingLevel.VERBOSE, string.Format("FavIcons DB {0}", supportingFile));
                     if (File.Exists(supportingFile))
                     {
                         long dbFileSize = FileManager.GetFileSize(supportingFile);
-                        DataCounters.overallDataCounters.UpdateCompressionStats(DbType.SQLite, dbFileSize, 0);
+                        DataCounters.overallDataCounters.UpdateCompressionStats(DbType.Chrome, dbFileSize, 0);
                     }
                 }
 
                 if (processingOptions.chromeCookies)
                 {
-                    MitalixLogger.Log(LoggingLevel.Verbose, "Analysing Chrome cookies");
+                    MitalixLogger.Log(LoggingLevel.VERBOSE, "Analysing Chrome cookies");
                     using (ChromeCookieCleaner cookieCleaner = new ChromeCookieCleaner(dbLocation))
                     {
                         if (cookieCleaner.IsDBAccessible())
                         {
-                            MitalixLogger.Log(LoggingLevel.Crawl, "Analysing Chrome cookies DB");
+                            MitalixLogger.Log(LoggingLevel.DEBUG, "Analysing Chrome cookies DB");
                             cookieCleaner.AnalyseDetails(activePoint,
                                                          processingOptions.chromeCookiesCount,
                                                          processingOptions.chromeCookiesExpired,
@@ -158,65 +158,65 @@ namespace QuavoZo
                     }
                     string supportingFile = string.Format(@"{0}\cookies", dbLocation);
                     supportingFile = Environment.ExpandEnvironmentVariables(supportingFile);
-                    MitalixLogger.Log(LoggingLevel.Detailed, string.Format("cookies DB {0}", supportingFile));
+                    MitalixLogger.Log(LoggingLevel.VERBOSE, string.Format("cookies DB {0}", supportingFile));
                     if (File.Exists(supportingFile))
                     {
                         long dbFileSize = FileManager.GetFileSize(supportingFile);
-                        DataCounters.overallDataCounters.UpdateCompressionStats(DbType.SQLite, dbFileSize, 0);
+                        DataCounters.overallDataCounters.UpdateCompressionStats(DbType.Chrome, dbFileSize, 0);
                     }
                 }
                 if (processingOptions.chromeRemoveTempData)
                 {
-                    MitalixLogger.Log(LoggingLevel.Verbose, "Analysing Chrome temp data");
+                    MitalixLogger.Log(LoggingLevel.VERBOSE, "Analysing Chrome temp data");
                     string folderToBeProcessed = string.Format(@"{0}\Cache", userDataDefaultLocation);
                     folderToBeProcessed = Environment.ExpandEnvironmentVariables(folderToBeProcessed);
-                    MitalixLogger.Log(LoggingLevel.Detailed, string.Format("Temp folder {0}", folderToBeProcessed));
+                    MitalixLogger.Log(LoggingLevel.VERBOSE, string.Format("Temp folder {0}", folderToBeProcessed));
                     if (Directory.Exists(folderToBeProcessed))
                     {
                         long fileSize = fileManager.GetDirectorySize(folderToBeProcessed);
-                        DataCounters.overallDataCounters.UpdateDiskTotals(DataEntry.ChromeTempFilesSize, DataEntryUpdateType.OriginalSize, fileSize);
+                        DataCounters.overallDataCounters.UpdateDiskTotals(DataEntry.Chrome_TempFiles, DataEntryUpdateType.OriginalSize, fileSize);
                     }
-                    MitalixLogger.Log(LoggingLevel.Verbose, "Analysing Chrome temp media data");
+                    MitalixLogger.Log(LoggingLevel.VERBOSE, "Analysing Chrome temp media data");
                     folderToBeProcessed = string.Format(@"{0}\Media Cache", userDataDefaultLocation);
                     folderToBeProcessed = Environment.ExpandEnvironmentVariables(folderToBeProcessed);
-                    MitalixLogger.Log(LoggingLevel.Detailed, string.Format("Media folder {0}", folderToBeProcessed));
+                    MitalixLogger.Log(LoggingLevel.VERBOSE, string.Format("Media folder {0}", folderToBeProcessed));
                     if (Directory.Exists(folderToBeProcessed))
                     {
                         long fileSize = fileManager.GetDirectorySize(folderToBeProcessed);
-                        DataCounters.overallDataCounters.UpdateDiskTotals(DataEntry.ChromeTempFilesSize, DataEntryUpdateType.OriginalSize, fileSize);
+                        DataCounters.overallDataCounters.UpdateDiskTotals(DataEntry.Chrome_TempFiles, DataEntryUpdateType.OriginalSize, fileSize);
                     }
-                    MitalixLogger.Log(LoggingLevel.Verbose, "Analysing Chrome PepperFlash data");
+                    MitalixLogger.Log(LoggingLevel.VERBOSE, "Analysing Chrome PepperFlash data");
                     folderToBeProcessed = Environment.ExpandEnvironmentVariables(string.Format(@"{0}\PepperFlash", userDataLocationUnresolved));
-                    MitalixLogger.Log(LoggingLevel.Detailed, string.Format("PepperFlash folder {0}", folderToBeProcessed));
+                    MitalixLogger.Log(LoggingLevel.VERBOSE, string.Format("PepperFlash folder {0}", folderToBeProcessed));
                     if (Directory.Exists(folderToBeProcessed))
                     {
                         long fileSize = fileManager.GetDirectorySize(folderToBeProcessed);
-                        DataCounters.overallDataCounters.UpdateDiskTotals(DataEntry.ChromeTempFilesSize, DataEntryUpdateType.OriginalSize, fileSize);
+                        DataCounters.overallDataCounters.UpdateDiskTotals(DataEntry.Chrome_TempFiles, DataEntryUpdateType.OriginalSize, fileSize);
                     }
-                    MitalixLogger.Log(LoggingLevel.Verbose, "Analysing Chrome PNACL data");
+                    MitalixLogger.Log(LoggingLevel.VERBOSE, "Analysing Chrome PNACL data");
                     folderToBeProcessed = Environment.ExpandEnvironmentVariables(string.Format(@"{0}\PNACL", userDataLocationUnresolved));
-                    MitalixLogger.Log(LoggingLevel.Detailed, string.Format("PNACL folder {0}", folderToBeProcessed));
+                    MitalixLogger.Log(LoggingLevel.VERBOSE, string.Format("PNACL folder {0}", folderToBeProcessed));
                     if (Directory.Exists(folderToBeProcessed))
                     {
                         long fileSize = fileManager.GetDirectorySize(folderToBeProcessed);
-                        DataCounters.overallDataCounters.UpdateDiskTotals(DataEntry.ChromeTempFilesSize, DataEntryUpdateType.OriginalSize, fileSize);
+                        DataCounters.overallDataCounters.UpdateDiskTotals(DataEntry.Chrome_TempFiles, DataEntryUpdateType.OriginalSize, fileSize);
                     }
-                    MitalixLogger.Log(LoggingLevel.Verbose, "Analysing Chrome Temp and Dump data");
+                    MitalixLogger.Log(LoggingLevel.VERBOSE, "Analysing Chrome Temp and Dump data");
                     folderToBeProcessed = Environment.ExpandEnvironmentVariables(string.Format(@"{0}", userDataLocationUnresolved));
-                    MitalixLogger.Log(LoggingLevel.Detailed, string.Format("Root directory folder {0}", folderToBeProcessed));
+                    MitalixLogger.Log(LoggingLevel.VERBOSE, string.Format("Root directory folder {0}", folderToBeProcessed));
                     if (Directory.Exists(folderToBeProcessed))
                     {
                         IFileSystem fileSystem = new FileSystem();
                         fileSystem.Directory.GetFiles(folderToBeProcessed, "*.tmp", SearchOption.AllDirectories).ToList().ForEach(x =>
                             {
                                 long fileSize = FileManager.GetFileSize(x);
-                                DataCounters.overallDataCounters.UpdateDiskTotals(DataEntry.ChromeTempFilesSize, DataEntryUpdateType.OriginalSize, fileSize);
+                                DataCounters.overallDataCounters.UpdateDiskTotals(DataEntry.Chrome_TempFiles, DataEntryUpdateType.OriginalSize, fileSize);
                             }
                         );
                         fileSystem.Directory.GetFiles(folderToBeProcessed, "*.dmp", SearchOption.AllDirectories).ToList().ForEach(x =>
                             {
                                 long fileSize = FileManager.GetFileSize(x);
-                                DataCounters.overallDataCounters.UpdateDiskTotals(DataEntry.ChromeTempFilesSize, DataEntryUpdateType.OriginalSize, fileSize);
+                                DataCounters.overallDataCounters.UpdateDiskTotals(DataEntry.Chrome_TempFiles, DataEntryUpdateType.OriginalSize, fileSize);
                             }
                         );
                     }
@@ -224,19 +224,19 @@ namespace QuavoZo
 
                 if (processingOptions.chromeRemoveDOMData)
                 {
-                    MitalixLogger.Log(LoggingLevel.Verbose, "Analysing Chrome DOM data");
+                    MitalixLogger.Log(LoggingLevel.VERBOSE, "Analysing Chrome DOM data");
                     string folderToBeProcessed = string.Format(@"{0}\Local Storage", userDataLocation);
                     folderToBeProcessed = Environment.ExpandEnvironmentVariables(folderToBeProcessed);
-                    MitalixLogger.Log(LoggingLevel.Detailed, string.Format("DOM folder {0}", folderToBeProcessed));
+                    MitalixLogger.Log(LoggingLevel.VERBOSE, string.Format("DOM folder {0}", folderToBeProcessed));
                     if (Directory.Exists(folderToBeProcessed))
                     {
                         foreach (string file in Directory.EnumerateFiles(folderToBeProcessed))
                         {
-                            MitalixLogger.Log(LoggingLevel.Crawl, string.Format("DOM folder check file {0}", file));
+                            MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("DOM folder check file {0}", file));
                             if (!file.ToLower().Contains("chrome-extension_"))
                             {
                                 long fileSize = FileManager.GetFileSize(file);
-                                DataCounters.overallDataCounters.UpdateDiskTotals(DataEntry.ChromeDomFilesSize, DataEntryUpdateType.OriginalSize, fileSize);
+                                DataCounters.overallDataCounters.UpdateDiskTotals(DataEntry.Chrome_DomEntries, DataEntryUpdateType.OriginalSize, fileSize);
                             }
                         }
                     }
@@ -244,14 +244,14 @@ namespace QuavoZo
 
                 if (processingOptions.chromeRemoveExtensions)
                 {
-                    MitalixLogger.Log(LoggingLevel.Verbose, "Analysing Chrome Extensions");
+                    MitalixLogger.Log(LoggingLevel.VERBOSE, "Analysing Chrome Extensions");
                     string folderToBeProcessed = Environment.ExpandEnvironmentVariables(string.Format(@"{0}\default\Extensions", userDataLocationUnresolved));
-                    MitalixLogger.Log(LoggingLevel.Detailed, string.Format("Chrome extension root folder {0}", folderToBeProcessed));
+                    MitalixLogger.Log(LoggingLevel.VERBOSE, string.Format("Chrome extension root folder {0}", folderToBeProcessed));
                     IFileSystem fileSystem = new FileSystem();
                     if (fileSystem.Directory.Exists(folderToBeProcessed))
                     {
                         long fileSize = fileManager.GetDirectorySize(folderToBeProcessed);
-                        DataCounters.overallDataCounters.UpdateDiskTotals(DataEntry.ChromeTempFilesSize, DataEntryUpdateType.OriginalSize, fileSize);
+                        DataCounters.overallDataCounters.UpdateDiskTotals(DataEntry.Chrome_TempFiles, DataEntryUpdateType.OriginalSize, fileSize);
                     }
                 }
             }
@@ -287,7 +287,7 @@ namespace QuavoZo
                 int retentionDays = -1;
                 if (processingDetails.chromeCookies && processingDetails.chromeCookiesThirdParty)
                 {
-                    MitalixLogger.Log(LoggingLevel.Verbose, "Getting Chrome Cookie retention length to ensure history retains that minimum");
+                    MitalixLogger.Log(LoggingLevel.VERBOSE, "Getting Chrome Cookie retention length to ensure history retains that minimum");
                     using (ChromeCookieCleaner cookieCleaner = new ChromeCookieCleaner(dbLocation))
                     {
                         if (cookieCleaner.IsDBAccessible())
@@ -296,13 +296,13 @@ namespace QuavoZo
                         }
                     }
                 }
-                MitalixLogger.Log(LoggingLevel.Verbose, "Processing Chrome history");
+                MitalixLogger.Log(LoggingLevel.VERBOSE, "Processing Chrome history");
                 using (ChromeHistoryCleaner historyCleaner = new ChromeHistoryCleaner(dbLocation))
                 {
                     if (historyCleaner.IsDBAccessible())
                     {
                         success = true;
-                        MitalixLogger.Log(LoggingLevel.Crawl, "Processing Chrome history DB");
+                        MitalixLogger.Log(LoggingLevel.DEBUG, "Processing Chrome history DB");
                         historyCleaner.ClearHistory(processingDetails.chromeHistoryCount,
                                                     retentionDays,
                                                     processingDetails.chromeHistoryCount > -1 && processingDetails.chromeHistoryCountActiveDays, activePoint,
@@ -318,17 +318,17 @@ namespace QuavoZo
                     }
                 }
                 ChromeResetSupporting(dbLocation, processingDetails.compressData, processingDetails.IsAuditOnlyMode);
-                MitalixLogger.Log(LoggingLevel.Verbose, "Finished processing Chrome history");
+                MitalixLogger.Log(LoggingLevel.VERBOSE, "Finished processing Chrome history");
             }
             else if (processingDetails.blackListHistory)
             {
-                MitalixLogger.Log(LoggingLevel.Verbose, "Processing Chrome history black list");
+                MitalixLogger.Log(LoggingLevel.VERBOSE, "Processing Chrome history black list");
                 using (ChromeHistoryCleaner historyCleaner = new ChromeHistoryCleaner(dbLocation))
                 {
                     if (historyCleaner.IsDBAccessible())
                     {
                         success = true;
-                        MitalixLogger.Log(LoggingLevel.Crawl, "Processing Chrome history DB");
+                        MitalixLogger.Log(LoggingLevel.DEBUG, "Processing Chrome history DB");
                         historyCleaner.ClearHistory(999999, -1, false, activePoint, null,
                                                     processingDetails.blackListHistory ? processingDetails.blackListSiteList : null, 
                                                     processingDetails.chromeDataCollectionRequired, false, processingDetails.chromeDataCollectionPath, 
@@ -341,18 +341,18 @@ namespace QuavoZo
                     }
                 }
                 ChromeResetSupporting(dbLocation, processingDetails.compressData, processingDetails.IsAuditOnlyMode);
-                MitalixLogger.Log(LoggingLevel.Verbose, "Finished processing Chrome history black list");
+                MitalixLogger.Log(LoggingLevel.VERBOSE, "Finished processing Chrome history black list");
             }
 
             if (processingDetails.chromeCookies)
             {
-                MitalixLogger.Log(LoggingLevel.Verbose, "Processing Chrome cookies");
+                MitalixLogger.Log(LoggingLevel.VERBOSE, "Processing Chrome cookies");
                 using (ChromeCookieCleaner cookieCleaner = new ChromeCookieCleaner(dbLocation))
                 {
                     if (cookieCleaner.IsDBAccessible())
                     {
                         success = true;
-                        MitalixLogger.Log(LoggingLevel.Crawl, "Processing Chrome cookies DB");
+                        MitalixLogger.Log(LoggingLevel.DEBUG, "Processing Chrome cookies DB");
 
                         cookieCleaner.ClearCookies(processingDetails.chromeCookiesCount,
                                                    processingDetails.chromeCookieCountActiveDays, 
@@ -372,17 +372,17 @@ namespace QuavoZo
                         }
                     }
                 }
-                MitalixLogger.Log(LoggingLevel.Verbose, "Finished processing Chrome cookies");
+                MitalixLogger.Log(LoggingLevel.VERBOSE, "Finished processing Chrome cookies");
             }
             else if (processingDetails.blackListCookies)
             {
-                MitalixLogger.Log(LoggingLevel.Verbose, "Processing Chrome cookies black list");
+                MitalixLogger.Log(LoggingLevel.VERBOSE, "Processing Chrome cookies black list");
                 using (ChromeCookieCleaner cookieCleaner = new ChromeCookieCleaner(dbLocation))
                 {
                     if (cookieCleaner.IsDBAccessible())
                     {
                         success = true;
-                        MitalixLogger.Log(LoggingLevel.Crawl, "Processing Chrome cookies DB");
+                        MitalixLogger.Log(LoggingLevel.DEBUG, "Processing Chrome cookies DB");
                         cookieCleaner.ClearCookies(99999, false, false,
                                                    processingDetails.chromeCookiesThirdParty, processingDetails.chromeCookiesThirdPartyType,
                                                    activePoint, null,
@@ -399,12 +399,12 @@ namespace QuavoZo
                         }
                     }
                 }
-                MitalixLogger.Log(LoggingLevel.Verbose, "Finished processing Chrome cookies black list");
+                MitalixLogger.Log(LoggingLevel.VERBOSE, "Finished processing Chrome cookies black list");
             }
 
             if (processingDetails.chromeRemoveTempData)
             {
-                MitalixLogger.Log(LoggingLevel.Verbose, "Processing Chrome temp data");
+                MitalixLogger.Log(LoggingLevel.VERBOSE, "Processing Chrome temp data");
 
                 bool recursive = true;
                 List<string> tempFolders = new List<string>()
@@ -428,77 +428,77 @@ namespace QuavoZo
                     success = false;
                 }
                 
-                MitalixLogger.Log(LoggingLevel.Verbose, "Processing temporary and crash dump files");
-                if (!(chromeCleaner.DeleteFiles(string.Format(@"{0}", userDataLocation), "*.tmp", recursive, DataEntry.ChromeTempFilesSize, DataEntryUpdateType.RemovedSize) &&
-                      chromeCleaner.DeleteFiles(string.Format(@"{0}", userDataLocation), "*.dmp", recursive, DataEntry.ChromeTempFilesSize, DataEntryUpdateType.RemovedSize) &&
-                      chromeCleaner.DeleteFiles(string.Format(@"{0}", userDataLocation), "*.old", recursive, DataEntry.ChromeTempFilesSize, DataEntryUpdateType.RemovedSize)
+                MitalixLogger.Log(LoggingLevel.VERBOSE, "Processing temporary and crash dump files");
+                if (!(chromeCleaner.DeleteFiles(string.Format(@"{0}", userDataLocation), "*.tmp", recursive, DataEntry.Chrome_TempFiles, DataEntryUpdateType.RemovedSize) &&
+                      chromeCleaner.DeleteFiles(string.Format(@"{0}", userDataLocation), "*.dmp", recursive, DataEntry.Chrome_TempFiles, DataEntryUpdateType.RemovedSize) &&
+                      chromeCleaner.DeleteFiles(string.Format(@"{0}", userDataLocation), "*.old", recursive, DataEntry.Chrome_TempFiles, DataEntryUpdateType.RemovedSize)
                     )
                     )
                 {
-                    MitalixLogger.Log(LoggingLevel.Error, "Failed cleaning up the temporary files");
+                    MitalixLogger.Log(LoggingLevel.ERROR, "Failed cleaning up the temporary files");
                     success = false;
                 }
-                MitalixLogger.Log(LoggingLevel.Verbose, "Finished processing Chrome temp data");
+                MitalixLogger.Log(LoggingLevel.VERBOSE, "Finished processing Chrome temp data");
             }
 
             if (processingDetails.chromeRemoveDOMData)
             {
-                MitalixLogger.Log(LoggingLevel.Verbose, "Processing Chrome DOM data");
+                MitalixLogger.Log(LoggingLevel.VERBOSE, "Processing Chrome DOM data");
                 string folderToBeProcessed = Environment.ExpandEnvironmentVariables(string.Format(@"{0}\Local Storage", userDataDefaultLocation));
-                MitalixLogger.Log(LoggingLevel.Detailed, string.Format("DOM folder {0}", folderToBeProcessed));
+                MitalixLogger.Log(LoggingLevel.VERBOSE, string.Format("DOM folder {0}", folderToBeProcessed));
                 foreach (string file in chromeCleaner.GetFiles(folderToBeProcessed, "*chrome - extension_*", true))
                 {
-                    DataCounters.overallDataCounters.UpdateDiskTotals(DataEntry.ChromeDomFilesSize, DataEntryUpdateType.RemovedSize, chromeCleaner.GetFileSize(file));
+                    DataCounters.overallDataCounters.UpdateDiskTotals(DataEntry.Chrome_DomEntries, DataEntryUpdateType.RemovedSize, chromeCleaner.GetFileSize(file));
                 }
                 if (!chromeCleaner.DeleteFiles(folderToBeProcessed, "*chrome - extension_*", true))
                 {
                     success = false;
                 }
-                MitalixLogger.Log(LoggingLevel.Verbose, "Finished processing Chrome DOM data");
+                MitalixLogger.Log(LoggingLevel.VERBOSE, "Finished processing Chrome DOM data");
             }
 
             if (processingDetails.chromeRemoveExtensions)
             {
-                MitalixLogger.Log(LoggingLevel.Verbose, "Processing Chrome extension data");
+                MitalixLogger.Log(LoggingLevel.VERBOSE, "Processing Chrome extension data");
                 string extensionFolder = Environment.ExpandEnvironmentVariables(string.Format(@"{0}\Default\Extensions", userDataLocation));
-                DataCounters.overallDataCounters.UpdateDiskTotals(DataEntry.ChromeTempFilesSize, DataEntryUpdateType.RemovedSize, chromeCleaner.GetDirectorySize(extensionFolder));
+                DataCounters.overallDataCounters.UpdateDiskTotals(DataEntry.Chrome_TempFiles, DataEntryUpdateType.RemovedSize, chromeCleaner.GetDirectorySize(extensionFolder));
                 switch ((ChromeExtensionRemoveOptions)processingDetails.chromeRemoveExtensionType)
                 {
                     case ChromeExtensionRemoveOptions.RemoveBlacklistedExtensions:
-                        MitalixLogger.Log(LoggingLevel.Verbose, "Processing Chrome Blacklisted Extensions. Ready for removal.");
+                        MitalixLogger.Log(LoggingLevel.VERBOSE, "Processing Chrome Blacklisted Extensions. Ready for removal.");
                         chromeCleaner.RemoveBlacklistedExtensions(processingDetails.chromeExtensionNames);
                         break;
                     case ChromeExtensionRemoveOptions.RemoveNonWhitelistedExtensions:
-                        MitalixLogger.Log(LoggingLevel.Verbose, "Processing Chrome Whitelisted Extensions. Ready for removal.");
+                        MitalixLogger.Log(LoggingLevel.VERBOSE, "Processing Chrome Whitelisted Extensions. Ready for removal.");
                         chromeCleaner.RemoveNonWhitelistedExtensions(processingDetails.chromeExtensionNames);
                         break;
                     case ChromeExtensionRemoveOptions.RemoveAllExtensions:
-                        MitalixLogger.Log(LoggingLevel.Verbose, "Processing All Chrome Extensions. Ready for removal.");
+                        MitalixLogger.Log(LoggingLevel.VERBOSE, "Processing All Chrome Extensions. Ready for removal.");
                         chromeCleaner.RemoveAllExtensions();
                         break;
                     default:
-                        MitalixLogger.Log(LoggingLevel.Verbose, "Unknown extensions state. Not removing any chrome extensions");
+                        MitalixLogger.Log(LoggingLevel.VERBOSE, "Unknown extensions state. Not removing any chrome extensions");
                         break;
                 }
-                MitalixLogger.Log(LoggingLevel.Verbose, "Finished processing Chrome extension data");
+                MitalixLogger.Log(LoggingLevel.VERBOSE, "Finished processing Chrome extension data");
             }
             else
             {
-                MitalixLogger.Log(LoggingLevel.Verbose, "Extensions folder does not exist, no extensions to remove");
+                MitalixLogger.Log(LoggingLevel.VERBOSE, "Extensions folder does not exist, no extensions to remove");
             }
 
             if (processingDetails.chromeRemoveExtensionLocales)
             {
-                MitalixLogger.Log(LoggingLevel.Verbose, "Processing Chrome extension locales");
+                MitalixLogger.Log(LoggingLevel.VERBOSE, "Processing Chrome extension locales");
                 chromeCleaner.RemoveExtensionLocales(processingDetails.chromeExtensionLocales);
-                MitalixLogger.Log(LoggingLevel.Verbose, "Finished processing Chrome extension locales");
+                MitalixLogger.Log(LoggingLevel.VERBOSE, "Finished processing Chrome extension locales");
             }
             
             if (!processingDetails.IsAuditOnlyMode && MitalixConfigurationSettings.IsAzureOutputValid)
             {
                 CalculateChromeProfileSize(DataEntryUpdateType.RemovedSize);
             }
-            DataCounters.overallDataCounters.UpdateDiskTotals(DataEntry.UserProfilesTotalSize, DataEntryUpdateType.OriginalSize, processingDetails.UserProfileSize);
+            DataCounters.overallDataCounters.UpdateDiskTotals(DataEntry.UserProfileSize, DataEntryUpdateType.OriginalSize, processingDetails.UserProfileSize);
 
             return (success);
         }
@@ -509,15 +509,15 @@ namespace QuavoZo
             bool recursive = true;
             foreach (string folderToBeProcessed in tempFolders)
             {
-                MitalixLogger.Log(LoggingLevel.Verbose, string.Format("Processing: {0}", folderToBeProcessed));
-                if (!chromeCleaner.DeleteDirectory(string.Format(@"{0}", folderToBeProcessed), recursive, DataEntry.ChromeTempFilesSize, DataEntryUpdateType.RemovedSize))
+                MitalixLogger.Log(LoggingLevel.VERBOSE, string.Format("Processing: {0}", folderToBeProcessed));
+                if (!chromeCleaner.DeleteDirectory(string.Format(@"{0}", folderToBeProcessed), recursive, DataEntry.Chrome_TempFiles, DataEntryUpdateType.RemovedSize))
                 {
-                    MitalixLogger.Log(LoggingLevel.Error, string.Format("Failed cleaning up {0}", folderToBeProcessed));
+                    MitalixLogger.Log(LoggingLevel.ERROR, string.Format("Failed cleaning up {0}", folderToBeProcessed));
                     success = false;
                 }
                 else
                 {
-                    MitalixLogger.Log(LoggingLevel.Verbose, string.Format("Successfully processed: {0}", folderToBeProcessed));
+                    MitalixLogger.Log(LoggingLevel.VERBOSE, string.Format("Successfully processed: {0}", folderToBeProcessed));
                 }
             }
             return success;
@@ -525,10 +525,10 @@ namespace QuavoZo
 
         private void CalculateChromeProfileSize(DataEntryUpdateType dataEntryType)
         {
-            MitalixLogger.Log(LoggingLevel.Verbose, "Calculating profile size of Google Chrome.");
+            MitalixLogger.Log(LoggingLevel.VERBOSE, "Calculating profile size of Google Chrome.");
             long folderSize = _mitalixFileSystem.GetDirectorySize(CHROME_SOURCE_FOLDER);
-            DataCounters.overallDataCounters.UpdateDiskTotals(DataEntry.ChromeProfileTotalSize, dataEntryType, folderSize);
-            MitalixLogger.Log(LoggingLevel.Verbose, string.Format("Calculate profile size of Google Chrome at '{0}'", folderSize));
+            DataCounters.overallDataCounters.UpdateDiskTotals(DataEntry.Chrome_ProfileSize, dataEntryType, folderSize);
+            MitalixLogger.Log(LoggingLevel.VERBOSE, string.Format("Calculate profile size of Google Chrome at '{0}'", folderSize));
         }
 
         protected static void ChromeResetSupporting(string dbLocation, bool dataCompress, bool auditMode)
@@ -537,7 +537,7 @@ namespace QuavoZo
             {
                 if (topSitesCleaner.IsDBAccessible())
                 {
-                    MitalixLogger.Log(LoggingLevel.Crawl, "Processing Chrome Top Sites DB");
+                    MitalixLogger.Log(LoggingLevel.DEBUG, "Processing Chrome Top Sites DB");
                     if (!auditMode) 
                     { 
                         topSitesCleaner.ClearTopSites(); 
@@ -553,7 +553,7 @@ namespace QuavoZo
             {
                 if (favIconsCleaner.IsDBAccessible())
                 {
-                    MitalixLogger.Log(LoggingLevel.Crawl, "Processing Chrome FavIcons DB");
+                    MitalixLogger.Log(LoggingLevel.DEBUG, "Processing Chrome FavIcons DB");
                     if (!auditMode) 
                     { 
                         favIconsCleaner.ClearFavIcons(); 

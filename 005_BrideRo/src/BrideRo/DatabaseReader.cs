@@ -38,7 +38,7 @@ namespace BrideRo
             }
             catch (Exception ex)
             {
-                SolleNor.MitalixLogger.Log(SolleNor.LoggingLevel.Error, ex, "Exception thrown commiting the firefox transaction. Rolling back.");
+                SolleNor.MitalixLogger.Log(SolleNor.LoggingLevel.ERROR, ex, "Exception thrown commiting the firefox transaction. Rolling back.");
                 _dbTransaction.Rollback();
                 return false;
             }
@@ -63,7 +63,7 @@ namespace BrideRo
             }
             catch (Exception ex)
             {
-                SolleNor.MitalixLogger.Log(SolleNor.LoggingLevel.Error, ex, $"Exception thrown executing command '{commandText}'.");
+                SolleNor.MitalixLogger.Log(SolleNor.LoggingLevel.ERROR, ex, $"Exception thrown executing command '{commandText}'.");
                 return null;
             }
         }
@@ -80,7 +80,7 @@ namespace BrideRo
             }
             catch (Exception ex)
             {
-                SolleNor.MitalixLogger.Log(SolleNor.LoggingLevel.Error, ex, $"Exception thrown executing {commandText}");
+                SolleNor.MitalixLogger.Log(SolleNor.LoggingLevel.ERROR, ex, $"Exception thrown executing {commandText}");
                 return false;
             }
         }

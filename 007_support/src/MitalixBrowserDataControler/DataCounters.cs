@@ -1,5 +1,80 @@
+using System;
+using System.Collections.Generic;
+
 namespace SolleNor
 {
+    /// <summary>
+    /// Row, disk and compression counters per data entry, updated by the browser threads at the same time.
+    /// </summary>
+    public class DataCounters
+    {
+        public static DataCounters overallDataCounters = new DataCounters();
+
+        public Dictionary<DbType, CompressionStats> compressionInfo = new Dictionary<DbType, CompressionStats>();
+        public Dictionary<DataEntry, DataRowCounter> CounterInformation = new Dictionary<DataEntry, DataRowCounter>();
+
+        public DataCounters()
+        {
+            foreach (DbType dbType in Enum.GetValues(typeof(DbType)))
+            {
+                compressionInfo[dbType] = new CompressionStats();
+            }
+
+            foreach (DataEntry dataEntry in Enum.GetValues(typeof(DataEntry)))
+            {
+                CounterInformation[dataEntry] = new DataRowCounter();
+            }
+        }
+
+        public void UpdateCompressionStats(DbType dbType, long before, long after)
+        {
+            lock (this)
+            {
+                compressionInfo[dbType].before += before;
+                compressionInfo[dbType].after += after;
+            }
+        }
+
+        public void UpdateCounterTotals(DataEntry dataEntry, DataEntryUpdateType updateType, int count)
+        {
+            lock (this)
+            {
+                DataRowCounter counter = CounterInformation[dataEntry];
+                counter.totalEntries += count;
+                switch (updateType)
+                {
+                    case DataEntryUpdateType.Remaining: counter.remainingEntries += count; break;
+                    case DataEntryUpdateType.Removed: counter.removedEntries += count; break;
+                    case DataEntryUpdateType.Removed3rdParty: counter.removedThirdPartyEntries += count; break;
+                    case DataEntryUpdateType.RemovedType: counter.removedTypeEntries += count; break;
+                    case DataEntryUpdateType.Expired: counter.expiredEntries += count; break;
+                    case DataEntryUpdateType.OrphanedOnDisk: counter.orphanedOnDiskEntries += count; break;
+                    case DataEntryUpdateType.OrphanedInDB: counter.orphanedInDBEntries += count; break;
+                }
+            }
+        }
+
+        public void UpdateDiskTotals(DataEntry dataEntry, DataEntryUpdateType updateType, long size)
+        {
+            lock (this)
+            {
+                DataRowCounter counter = CounterInformation[dataEntry];
+                switch (updateType)
+                {
+                    case DataEntryUpdateType.OriginalSize: counter.DiskSpaceTotal += size; break;
+                    case DataEntryUpdateType.Remaining: counter.DiskSpaceRemaining += size; break;
+                    case DataEntryUpdateType.Removed:
+                    case DataEntryUpdateType.RemovedSize: counter.DiskSpaceRemoved += size; break;
+                    case DataEntryUpdateType.Removed3rdParty: counter.DiskSpaceThirdParty += size; break;
+                    case DataEntryUpdateType.RemovedType: counter.DiskSpaceType += size; break;
+                    case DataEntryUpdateType.Expired: counter.DiskSpaceExpired += size; break;
+                    case DataEntryUpdateType.OrphanedOnDisk:
+                    case DataEntryUpdateType.OrphanedInDB: counter.DiskSpaceOrphaned += size; break;
+                }
+            }
+        }
+    }
+
     public class DataRowCounter
     {
         public int totalEntries;     

@@ -35,10 +35,10 @@ namespace Firefox
 
                     configSettings.DebugEntries();
 
-                    MitalixLogger.Log(LoggingLevel.Debug, string.Join(" ", args));
+                    MitalixLogger.Log(LoggingLevel.DEBUG, string.Join(" ", args));
 
-                    FileManager.SetDeletionLimit(configSettings.GetConfigEnumValueInt(ConfgItem.FileDeletionDays, configSettings.GetConfigEnumValueInt(ConfgItem.FileDeletionDaysNoLogout, -1)), 
-                        configSettings.GetConfigEnumValueString(ConfgItem.FileSecureName));
+                    FileManager.SetDeletionLimit(configSettings.GetConfigEnumValueInt(ConfgItem.LimitDeletions, configSettings.GetConfigEnumValueInt(ConfgItem.WebCleardownLimit, -1)), 
+                        configSettings.GetConfigEnumValueString(ConfgItem.Filename));
 
                     if (configSettings.CheckLicence())
                     {
@@ -53,11 +53,11 @@ namespace Firefox
                         {
                             try
                             {
-                                MitalixLogger.Log(LoggingLevel.Info, "Waiting for Firefox processing");
+                                MitalixLogger.Log(LoggingLevel.INFO, "Waiting for Firefox processing");
                                 _firefoxThread.Join();
                             }
                             catch { }
-                            MitalixLogger.Log(LoggingLevel.Info, "Waiting for Firefox processing ... completed");
+                            MitalixLogger.Log(LoggingLevel.INFO, "Waiting for Firefox processing ... completed");
                         }
 
                         if (_processedFirefox)
@@ -70,15 +70,15 @@ namespace Firefox
                                                                     false, false, _processedFirefox, false,
                                                                     countPrefs: 0);
 
-                            MitalixLogger.Log(LoggingLevel.Info, string.Format("Firefox Started:{0}, Finished {1}, Execution time {2}",
+                            MitalixLogger.Log(LoggingLevel.INFO, string.Format("Firefox Started:{0}, Finished {1}, Execution time {2}",
                                                                                 startTime, endTime, endTime.Subtract(startTime)));
 
                             // Send the DB data back to Azure if enabled
                             if (processInfo.firefoxAzureDataCollection)
                             {
                                 MitalixDataLoggerBase.LogDBCounters(DbType.Firefox, processInfo.azurecollectionFolder, configSettings.ActualLogonDateTime, configSettings.SessionGuid);
-                                MitalixDataLoggerBase.LogBrowserCounters(BrowserType.Firefox, DataEntry.FirefoxProcessed, DataEntry.FirefoxBackupLocation,
-                                    DataEntry.FirefoxBackup, processInfo.UserProfileSize, processInfo.azurecollectionFolder, configSettings.ActualLogonDateTime, configSettings.SessionGuid);
+                                MitalixDataLoggerBase.LogBrowserCounters(BrowserType.Firefox, DataEntry.Firefox_History, DataEntry.Firefox_Cookies,
+                                    DataEntry.Firefox_ProfileSize, processInfo.UserProfileSize, processInfo.azurecollectionFolder, configSettings.ActualLogonDateTime, configSettings.SessionGuid);
                             }
                         }
                     }
@@ -86,7 +86,7 @@ namespace Firefox
             }
             catch (Exception e)
             {
-                MitalixLogger.Log(LoggingLevel.Error, e, "Overall exception caught");
+                MitalixLogger.Log(LoggingLevel.ERROR, e, "Overall exception caught");
             }
 
             MitalixLogger.StopLogging();
@@ -109,7 +109,7 @@ namespace Firefox
             }
             catch (Exception e)
             {
-                MitalixLogger.Log(LoggingLevel.Error, e,"Overall exception caught on thread");
+                MitalixLogger.Log(LoggingLevel.ERROR, e,"Overall exception caught on thread");
             }
 
             _firefoxThread = null;
@@ -118,27 +118,27 @@ namespace Firefox
         private static void ConfigureLogging()
         {
             // See if we need to do any logging
-            if (configSettings.GetConfigEnumValueInt(ConfgItem.LogSwitch) == 1)
+            if (configSettings.GetConfigEnumValueInt(ConfgItem.VerboseLogging) == 1)
             {
                 // At least full session logging
-                MitalixLogger.SetLoggingLevel(LoggingLevel.Debug);
+                MitalixLogger.SetLoggingLevel(LoggingLevel.VERBOSE);
 
                 // Process all levels    
-                if (configSettings.GetConfigEnumValueInt(ConfgItem.LogSessionSwitch) == 1)
+                if (configSettings.GetConfigEnumValueInt(ConfgItem.DebugLogging) == 1)
                 {
-                    MitalixLogger.SetLoggingLevel(LoggingLevel.Verbose);
+                    MitalixLogger.SetLoggingLevel(LoggingLevel.DEBUG);
                     MitalixLogger.SetEncryptLogging(true);
                 }
 
-                string logfilename = configSettings.GetConfigEnumValueString(ConfgItem.LogSessionFilename);
+                string logfilename = configSettings.GetConfigEnumValueString(ConfgItem.LoggingFileName);
                 if (logfilename != null)
                 {
-                    MitalixLogger.AddFileLogger(logfilename, LogType.Session);
+                    MitalixLogger.AddFileLogger(logfilename, LogType.Firefox);
                 }
             }
             else
             {
-                MitalixLogger.SetLoggingLevel(LoggingLevel.CriticalErrors);
+                MitalixLogger.SetLoggingLevel(LoggingLevel.INFO);
             }
         }
     }

@@ -49,7 +49,7 @@ namespace VelneNia
             using (Process p = Process.GetCurrentProcess())
             {
                 _sessionId = p.SessionId;
-                MitalixLogger.Log(LoggingLevel.Debug, string.Format("Processing session id {0}", _sessionId));
+                MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Processing session id {0}", _sessionId));
             }
 
             _readOnlyMode = readOnlyMode;
@@ -81,14 +81,14 @@ namespace VelneNia
                     }
                     catch (Exception ex)
                     {
-                        MitalixLogger.Log(LoggingLevel.Warning, ex, string.Format("Exiting the process monitor thread of session {0}", _sessionId));
+                        MitalixLogger.Log(LoggingLevel.WARNING, ex, string.Format("Exiting the process monitor thread of session {0}", _sessionId));
                     }
                 }
             }
 
-            MitalixLogger.Log(LoggingLevel.Debug, string.Format("Exiting process monitor thread of session {0} count {1}", _sessionId, _waitList.Count));
+            MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Exiting process monitor thread of session {0} count {1}", _sessionId, _waitList.Count));
             WaitHandle.WaitAll(_waitList.ToArray(),3000);
-            MitalixLogger.Log(LoggingLevel.Debug, string.Format("Exiting process monitor thread of session {0} count {1} ... completed", _sessionId, _waitList.Count));
+            MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Exiting process monitor thread of session {0} count {1} ... completed", _sessionId, _waitList.Count));
         }
 
         private void MonitorProcessStopThread(int processId, BrowserName browserType)
@@ -103,13 +103,13 @@ namespace VelneNia
                     {
                         bool isFirefox = browserType == BrowserName.Firefox;
                         Exception waitException = null;
-                        MitalixLogger.Log(LoggingLevel.Debug, string.Format("Monitioring: Waiting for process {0} to exit", processId));
+                        MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Monitioring: Waiting for process {0} to exit", processId));
                         try
                         {
                             using (Process waitProcess = Process.GetProcessById(processId))
                             {
                                 waitProcess?.WaitForExit();
-                                MitalixLogger.Log(LoggingLevel.Debug, string.Format("Monitioring: Waiting for process {0} to exit events triggered", processId));
+                                MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Monitioring: Waiting for process {0} to exit events triggered", processId));
                             }
                         }
                         catch (Exception ex)
@@ -117,7 +117,7 @@ namespace VelneNia
                             waitException = ex;
                             if (!isFirefox)
                             {
-                                MitalixLogger.Log(LoggingLevel.Error, ex, string.Format("Thread monitor failed for waiting for process {0}", processId));
+                                MitalixLogger.Log(LoggingLevel.ERROR, ex, string.Format("Thread monitor failed for waiting for process {0}", processId));
                                 waitException = null;
                             }
                         }
@@ -140,7 +140,7 @@ namespace VelneNia
                                         if (result == 0)
                                         {
                                             Int32 parentPid = pbi.InheritedFromUniqueProcessId.ToInt32();
-                                            MitalixLogger.Log(LoggingLevel.Debug, string.Format("Monitioring: Found parent {0} for process {1} to exit.", parentPid, proc.Id));
+                                            MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Monitioring: Found parent {0} for process {1} to exit.", parentPid, proc.Id));
                                             if (parentPid == 0 || parentPid == processId)
                                             {
                                                 newId = proc.Id;
@@ -151,7 +151,7 @@ namespace VelneNia
                                 }
                                 catch (Exception ex)
                                 {
-                                    MitalixLogger.Log(LoggingLevel.Verbose, ex, "Monitioring: Processing the process list failed.");
+                                    MitalixLogger.Log(LoggingLevel.VERBOSE, ex, "Monitioring: Processing the process list failed.");
                                 }
                             }
 
@@ -159,7 +159,7 @@ namespace VelneNia
                             {
                                 if (waitException != null)
                                 {
-                                    MitalixLogger.Log(LoggingLevel.Error, waitException, string.Format("Thread monitor failed for waiting for process {0}", processId));
+                                    MitalixLogger.Log(LoggingLevel.ERROR, waitException, string.Format("Thread monitor failed for waiting for process {0}", processId));
                                 }
                             }
                             else
@@ -168,24 +168,24 @@ namespace VelneNia
                                 {
                                     using (Process waitProcess = Process.GetProcessById(newId))
                                     {
-                                        MitalixLogger.Log(LoggingLevel.Debug, string.Format("Monitioring: Waiting for new process {0} to exit.", newId));
+                                        MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Monitioring: Waiting for new process {0} to exit.", newId));
                                         waitProcess?.WaitForExit();
-                                        MitalixLogger.Log(LoggingLevel.Debug, string.Format("Monitioring: Waiting for new process {0} to exit events triggered", newId));
+                                        MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Monitioring: Waiting for new process {0} to exit events triggered", newId));
                                     }
                                 }
                                 catch (Exception ex)
                                 {
-                                    MitalixLogger.Log(LoggingLevel.Error, ex, string.Format("Thread monitor failed for waiting for new process {0}", newId));
+                                    MitalixLogger.Log(LoggingLevel.ERROR, ex, string.Format("Thread monitor failed for waiting for new process {0}", newId));
                                 }
                             }
                         }
                         monitorData.ProcessEvent(processId, browserType, false, _readOnlyMode);
-                        MitalixLogger.Log(LoggingLevel.Debug, string.Format("Monitioring: Waiting for process {0} to exit ... completed", processId));
+                        MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Monitioring: Waiting for process {0} to exit ... completed", processId));
 
                     }
                     catch (Exception ex)
                     {
-                        MitalixLogger.Log(LoggingLevel.Error, ex, string.Format("Thread monitor failed for process {0}", processId));
+                        MitalixLogger.Log(LoggingLevel.ERROR, ex, string.Format("Thread monitor failed for process {0}", processId));
                     }
 
                     if (!exitMonitor)
@@ -204,24 +204,24 @@ namespace VelneNia
                 _waitList.Add(sessionEvent);
                 try
                 {
-                    MitalixLogger.Log(LoggingLevel.Debug, "Started session monitor");
+                    MitalixLogger.Log(LoggingLevel.DEBUG, "Started session monitor");
 
                     while (!exitMonitor)
                     {
-                        MitalixLogger.Log(LoggingLevel.Debug, "Started session listening");
+                        MitalixLogger.Log(LoggingLevel.DEBUG, "Started session listening");
                         using (NamedPipeServerStream pipeServer = new NamedPipeServerStream(string.Format("MitalixProcessNotification_{0}", _sessionId), PipeDirection.InOut, MAX_MONITOR_THREADS))
                         {
-                            MitalixLogger.Log(LoggingLevel.Debug, string.Format("Setting pipe ready for service event 'Mitalix_Session_Pipe_{0}'", _sessionId));
+                            MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Setting pipe ready for service event 'Mitalix_Session_Pipe_{0}'", _sessionId));
                             using (EventWaitHandle pipeHandle = EventWaitHandle.OpenExisting(string.Format("Global\\Mitalix_Session_Pipe_{0}", _sessionId)))
                             {
                                 pipeHandle.Set();
                             }
 
-                            MitalixLogger.Log(LoggingLevel.Debug, "Waiting for session connection");
+                            MitalixLogger.Log(LoggingLevel.DEBUG, "Waiting for session connection");
                             while (!exitMonitor)
                             {
                                 pipeServer.WaitForConnection();
-                                MitalixLogger.Log(LoggingLevel.Debug, "session connected");
+                                MitalixLogger.Log(LoggingLevel.DEBUG, "session connected");
 
                                 Byte[] message = new Byte[276];
                                 pipeServer.Read(message, 0, 276);
@@ -238,14 +238,14 @@ namespace VelneNia
                                     {
                                         name = name.Substring(0, nullIndex);
                                     }
-                                    MitalixLogger.Log(LoggingLevel.Debug, string.Format("Session Found process {0} for session {1}: Attached {2}, name '{3}'", processId, session, attached, name));
+                                    MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Session Found process {0} for session {1}: Attached {2}, name '{3}'", processId, session, attached, name));
 
                                     RaiseProcessEventMessage(processId, parentProcessId, attached != 0, name.ToLower());
-                                    MitalixLogger.Log(LoggingLevel.Debug, string.Format("Session Found process {0} for session {1}: Attached {2} ... Message Raised", processId, session, attached));
+                                    MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Session Found process {0} for session {1}: Attached {2} ... Message Raised", processId, session, attached));
                                 }
                                 else
                                 {
-                                    MitalixLogger.Log(LoggingLevel.Debug, "Process Id is Zero, exiting.");
+                                    MitalixLogger.Log(LoggingLevel.DEBUG, "Process Id is Zero, exiting.");
                                 }
 
                                 try
@@ -255,19 +255,19 @@ namespace VelneNia
                                 }
                                 catch (Exception ex)
                                 {
-                                    MitalixLogger.Log(LoggingLevel.Error, ex, "Client process end of pipe disappeared.");
+                                    MitalixLogger.Log(LoggingLevel.ERROR, ex, "Client process end of pipe disappeared.");
                                 }
                                 pipeServer.Disconnect();
                             }
                         }
                     }
                     sessionEvent.Set();
-                    MitalixLogger.Log(LoggingLevel.Debug, "Started session monitor...completed");
+                    MitalixLogger.Log(LoggingLevel.DEBUG, "Started session monitor...completed");
 
                 }
                 catch (Exception ex)
                 {
-                    MitalixLogger.Log(LoggingLevel.Error, ex, "Session thread failure");
+                    MitalixLogger.Log(LoggingLevel.ERROR, ex, "Session thread failure");
                 }
 
                 if (!exitMonitor)
@@ -281,7 +281,7 @@ namespace VelneNia
 
         private void RaiseProcessEventMessage(int processId, int parentProcessId, bool started, string processName)
         {
-            MitalixLogger.Log(LoggingLevel.Info, string.Format("Raising event message pid {0} parent {1} has started : {2}: Name {3}", processId, parentProcessId, started.ToString(), processName));
+            MitalixLogger.Log(LoggingLevel.INFO, string.Format("Raising event message pid {0} parent {1} has started : {2}: Name {3}", processId, parentProcessId, started.ToString(), processName));
             try
             {
                 BrowserName
@@ -306,10 +306,10 @@ namespace VelneNia
 
                 if (browserType != BrowserName.Unknown)
                 {
-                    MitalixLogger.Log(LoggingLevel.Debug, string.Format("Raising event message ({0}) {1} as {2}", started ? "Started" : "Stopped", processId, browserType.ToString()));
+                    MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Raising event message ({0}) {1} as {2}", started ? "Started" : "Stopped", processId, browserType.ToString()));
                     if (!monitorData.ProcessEvent(processId, browserType, started, _readOnlyMode))
                     {
-                        MitalixLogger.Log(LoggingLevel.Error, string.Format("Not monitoring browser {0} error synchronizing the master list and the browser.", browserType.ToString()));
+                        MitalixLogger.Log(LoggingLevel.ERROR, string.Format("Not monitoring browser {0} error synchronizing the master list and the browser.", browserType.ToString()));
                         return;
                     }
                     if (started)
@@ -320,9 +320,9 @@ namespace VelneNia
             }
             catch (Exception ex)
             {
-                MitalixLogger.Log(LoggingLevel.Error, ex, string.Format("Raising event message pid {0} has started : {1}", processId, started.ToString()));
+                MitalixLogger.Log(LoggingLevel.ERROR, ex, string.Format("Raising event message pid {0} has started : {1}", processId, started.ToString()));
             }
-            MitalixLogger.Log(LoggingLevel.Info, string.Format("Raising event message pid {0} has started : {1} ... completed", processId, started.ToString()));
+            MitalixLogger.Log(LoggingLevel.INFO, string.Format("Raising event message pid {0} has started : {1} ... completed", processId, started.ToString()));
         }
     }
 }

@@ -58,7 +58,7 @@ namespace VelneNia.BrowserManagers
         {
             if (!_mitalixFileSystem.FileExists(GetDb()))
             {
-                MitalixLogger.Log(LoggingLevel.Minimal, "Edge: Spartan DB does not exist");
+                MitalixLogger.Log(LoggingLevel.INFO, "Edge: Spartan DB does not exist");
 
                 var edgePackagePart = _edgeConfiguration.EdgePackageLocation().Substring(_edgeConfiguration.PackageLocation().Length);
                 var edgeSecureLocationPart = _edgeConfiguration.EdgeSecureLocation().Substring(_edgeConfiguration.EdgePackageLocation().Length);
@@ -72,10 +72,10 @@ namespace VelneNia.BrowserManagers
                     {
                         currentWorkingLocation = Path.Combine(currentWorkingLocation, part);
                         var exists = _mitalixFileSystem.DirectoryExists(currentWorkingLocation);
-                        MitalixLogger.Log(LoggingLevel.Detailed, String.Format("Subfolder '{0}' {1}.", currentWorkingLocation, exists ? "exists" : "does not exist"));
+                        MitalixLogger.Log(LoggingLevel.VERBOSE, String.Format("Subfolder '{0}' {1}.", currentWorkingLocation, exists ? "exists" : "does not exist"));
                         if (!exists)
                         {
-                            MitalixLogger.Log(LoggingLevel.Detailed, String.Format("Creating folder '{0}'.", currentWorkingLocation));
+                            MitalixLogger.Log(LoggingLevel.VERBOSE, String.Format("Creating folder '{0}'.", currentWorkingLocation));
                             _mitalixFileSystem.CreateDirectory(currentWorkingLocation);
                         }
                     }

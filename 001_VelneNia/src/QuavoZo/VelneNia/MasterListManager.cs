@@ -47,15 +47,15 @@ namespace VelneNia
 
         protected bool AddItemsToInitialiseMaster(IMitalixOrderedDataItem sourceList, SHORTCUT_TYPE folderType, string folderName, string browserName)
         {        
-            MitalixLogger.Log(LoggingLevel.Debug1, string.Format("Master: Initialising master list for folder type {0}. Folder: {1}.", folderType, folderName));
+            MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Master: Initialising master list for folder type {0}. Folder: {1}.", folderType, folderName));
             if (sourceList == null)
             {
-                MitalixLogger.Log(LoggingLevel.Debug1, string.Format("Master: Browser does not support {0}. Skipping.", folderType.ToString()));
+                MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Master: Browser does not support {0}. Skipping.", folderType.ToString()));
                 return true;
             }
             if(_shortcutManager.GetShortCutListWithFolder(folderType, folderName) == null)
             {
-                MitalixLogger.Log(LoggingLevel.Debug1, string.Format("Master: Unable to find {0} and folder : {1}.", folderType.ToString(), folderName));
+                MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Master: Unable to find {0} and folder : {1}.", folderType.ToString(), folderName));
                 return true;
             }
             foreach(IMitalixOrderedDataItem child in sourceList.GetChildItems())
@@ -91,33 +91,33 @@ namespace VelneNia
         protected bool LoadBrowserIntoMaster(IMitalixBrowser browser)
         {
             string browserName = browser.GetBrowserName().ToString();
-            MitalixLogger.Log(LoggingLevel.Debug2, string.Format("Master: Getting favorites from {0} to populate master list", browserName));
+            MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Master: Getting favorites from {0} to populate master list", browserName));
             IMitalixOrderedDataItem favorites = browser.GetShortcutDetailsIncFolders();
             if (favorites == null)
             {
-                MitalixLogger.Log(LoggingLevel.Error, string.Format("Master: Loading {0} into master list failed. Unable to get favorite details.", browserName));
+                MitalixLogger.Log(LoggingLevel.ERROR, string.Format("Master: Loading {0} into master list failed. Unable to get favorite details.", browserName));
                 return false;
             }
 
-            MitalixLogger.Log(LoggingLevel.Debug1, string.Format("Master: Loading {0}.", MitalixShortCutManager.BAR_MENU.ToString()));
+            MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Master: Loading {0}.", MitalixShortCutManager.BAR_MENU.ToString()));
             if (!AddItemsToInitialiseMaster(favorites.FindFolderEntry(MitalixShortCutManager.BAR_MENU), SHORTCUT_TYPE.Menu, string.Empty, browserName))
             {
-                MitalixLogger.Log(LoggingLevel.Error, string.Format("Master: Loading {0} into master list failed. Failed to add menu favorites.", browser.GetBrowserName()));
+                MitalixLogger.Log(LoggingLevel.ERROR, string.Format("Master: Loading {0} into master list failed. Failed to add menu favorites.", browser.GetBrowserName()));
                 return false;
             }
 
 
-            MitalixLogger.Log(LoggingLevel.Debug1, string.Format("Master: Loading {0}.", MitalixShortCutManager.BAR_OTHER.ToString()));
+            MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Master: Loading {0}.", MitalixShortCutManager.BAR_OTHER.ToString()));
             if (!AddItemsToInitialiseMaster(favorites.FindFolderEntry(MitalixShortCutManager.BAR_OTHER), SHORTCUT_TYPE.Other, string.Empty, browserName))
             {
-                MitalixLogger.Log(LoggingLevel.Error, string.Format("Master: Loading {0} into master list failed. Failed to add other favorites.", browser.GetBrowserName()));
+                MitalixLogger.Log(LoggingLevel.ERROR, string.Format("Master: Loading {0} into master list failed. Failed to add other favorites.", browser.GetBrowserName()));
                 return false;
             }
 
-            MitalixLogger.Log(LoggingLevel.Debug1, string.Format("Master: Loading {0}.", MitalixShortCutManager.BAR_SHORTCUT.ToString()));
+            MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Master: Loading {0}.", MitalixShortCutManager.BAR_SHORTCUT.ToString()));
             if (!AddItemsToInitialiseMaster(favorites.FindFolderEntry(MitalixShortCutManager.BAR_SHORTCUT), SHORTCUT_TYPE.Bar, string.Empty, browserName))
             {
-                MitalixLogger.Log(LoggingLevel.Error, string.Format("Master: Loading {0} into master list failed. Failed to add favorites bar favorites.", browser.GetBrowserName()));
+                MitalixLogger.Log(LoggingLevel.ERROR, string.Format("Master: Loading {0} into master list failed. Failed to add favorites bar favorites.", browser.GetBrowserName()));
                 return false;
             }
 
@@ -145,7 +145,7 @@ namespace VelneNia
             // If the master file exists
             if (_fileSystem.FileExists(masterFilePathName))
             {
-                MitalixLogger.Log(LoggingLevel.Debug2, "Master: Master file exists, loading base data");
+                MitalixLogger.Log(LoggingLevel.DEBUG, "Master: Master file exists, loading base data");
                 // Load it and build the full shortcut list
                 ReadMasterFile(masterFilePathName);
             }
@@ -159,7 +159,7 @@ namespace VelneNia
                     bool bookmarksLoaded = LoadBrowserIntoMaster(item);
                     if (bookmarksLoaded == false)
                     {
-                        MitalixLogger.Log(LoggingLevel.Error, string.Format("Master: Failed to load master list into {0}.", item.GetBrowserName()));
+                        MitalixLogger.Log(LoggingLevel.ERROR, string.Format("Master: Failed to load master list into {0}.", item.GetBrowserName()));
                     }
                     else
                     {
@@ -176,20 +176,20 @@ namespace VelneNia
 
         private void ReadMasterFile(string bookmarkFile)
         {
-            MitalixLogger.Log(LoggingLevel.Debug2, string.Format("Master: Loading the Master List '{0}'.", bookmarkFile));
+            MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Master: Loading the Master List '{0}'.", bookmarkFile));
 
             try
             {
                 //Read the bookmark file in JSON format
-                MitalixLogger.Log(LoggingLevel.Debug0, string.Format("Master: Processing bookmark file {0}", bookmarkFile));
+                MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Master: Processing bookmark file {0}", bookmarkFile));
                 _shortcutManager.InputFromJSON(bookmarkFile);
-                MitalixLogger.Log(LoggingLevel.Debug0, "Master: Built shortcut list");
+                MitalixLogger.Log(LoggingLevel.DEBUG, "Master: Built shortcut list");
             }
             catch (Exception ex)
             {
-                MitalixLogger.Log(LoggingLevel.Error, ex, string.Format("Master: Failed to read the Master List '{0}'.", bookmarkFile));
+                MitalixLogger.Log(LoggingLevel.ERROR, ex, string.Format("Master: Failed to read the Master List '{0}'.", bookmarkFile));
             }
-            MitalixLogger.Log(LoggingLevel.Debug2, "Master: Loading the Master List completed");
+            MitalixLogger.Log(LoggingLevel.DEBUG, "Master: Loading the Master List completed");
         }
 
         /// <summary>
@@ -197,7 +197,7 @@ namespace VelneNia
         /// </summary>
         public void WriteMasterFile(string sourceFolder, string fileName)
         {
-            MitalixLogger.Log(LoggingLevel.Debug2, string.Format("Master: Creating the Master List '{0}', '{1}' ", sourceFolder, fileName));
+            MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Master: Creating the Master List '{0}', '{1}' ", sourceFolder, fileName));
 
             try
             {
@@ -216,13 +216,13 @@ namespace VelneNia
             //Catch Exceptions
             catch (Exception ex)
             {
-                MitalixLogger.Log(LoggingLevel.Error, ex, string.Format("Master: Failed to create the Master List '{0}', '{1}", sourceFolder, fileName));
+                MitalixLogger.Log(LoggingLevel.ERROR, ex, string.Format("Master: Failed to create the Master List '{0}', '{1}", sourceFolder, fileName));
             }
         }
 
         public void SyncMasterList(BrowserName browserName)
         {
-            MitalixLogger.Log(LoggingLevel.Debug2, string.Format("Master: Loading the Master List by name from '{0}'", browserName));
+            MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Master: Loading the Master List by name from '{0}'", browserName));
             lock (this)
             {
                 foreach (var bs in _browserList.Where(x => x.GetBrowserName() == browserName))
@@ -231,7 +231,7 @@ namespace VelneNia
                     WriteMasterFile(_masterListFolder, _masterListFile);
                 }
             }
-            MitalixLogger.Log(LoggingLevel.Debug2, string.Format("Master: Loading the Master List by name from '{0}' ... completed", browserName));
+            MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Master: Loading the Master List by name from '{0}' ... completed", browserName));
         }
 
         public void SyncMasterList(IMitalixBrowser browserItem)
@@ -254,14 +254,14 @@ namespace VelneNia
                 IMitalixOrderedDataItem match = sourceList.FindChildEntry(currentItems[actualPos].dataTitle(), currentItems[actualPos].dataURL());
                 if(match == null)
                 {
-                    MitalixLogger.Log(LoggingLevel.Debug1, string.Format("Master: Master list does not contain {0}. Nothing to update.", currentItems[actualPos].dataTitle()));
+                    MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Master: Master list does not contain {0}. Nothing to update.", currentItems[actualPos].dataTitle()));
                     continue;
                 }
                 if(_shortcutManager.DoesShortCutExist(folderType, folderName, currentItems[actualPos].dataTitle(), currentItems[actualPos].dataURL()))
                 {
                     if((match.dataPosition() != currentItems[actualPos].dataPosition()) && !_shortcutManager.UpdateShortCut(folderType,folderName, match.dataPosition(), match.dataTitle(), match.dataURL()))
                     {
-                        MitalixLogger.Log(LoggingLevel.Error, string.Format("Master: Failed to update entry {0} in the master list.", match.dataTitle()));
+                        MitalixLogger.Log(LoggingLevel.ERROR, string.Format("Master: Failed to update entry {0} in the master list.", match.dataTitle()));
                         syncSuccessful = false;
                         break;
                     }
@@ -304,19 +304,19 @@ namespace VelneNia
                 {
                     if (_shortcutManager.DoesShortCutExist(folderType, folderName, currentChildItems[actualPos].dataTitle(), currentChildItems[actualPos].dataURL()))
                     {
-                        MitalixLogger.Log(LoggingLevel.Debug2,
+                        MitalixLogger.Log(LoggingLevel.DEBUG,
                             string.Format("Master: Verifying whether favourite: '{0}' is a browser specific favourite to browser {1}.", currentChildItems[actualPos].dataURL(), browserName));
                         if (VerifyWhetherFolderContainsBrowserSpecificFavourite(currentChildItems[actualPos], browserName))
                         {
-                            MitalixLogger.Log(LoggingLevel.Debug2, string.Format("Master: Favourite '{0}' is a browser specific favourite. It will not be removed.", currentChildItems[actualPos].dataURL()));
+                            MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Master: Favourite '{0}' is a browser specific favourite. It will not be removed.", currentChildItems[actualPos].dataURL()));
                             continue;
                         }
                         // Get a readable message for the log events
                         var urlOrTitleIfUrlIsNull = string.IsNullOrEmpty(currentChildItems[actualPos].dataURL()) ? currentChildItems[actualPos].dataTitle() : currentChildItems[actualPos].dataURL();
-                        MitalixLogger.Log(LoggingLevel.Debug2, string.Format("Master: Favourite: '{0}' is not a browser specific favourite removing.", urlOrTitleIfUrlIsNull));
+                        MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Master: Favourite: '{0}' is not a browser specific favourite removing.", urlOrTitleIfUrlIsNull));
                         if (!_shortcutManager.RemoveShortCut(folderType, folderName, currentChildItems[actualPos].dataPosition(), currentChildItems[actualPos].dataTitle(), currentChildItems[actualPos].dataURL()))
                         {
-                            MitalixLogger.Log(LoggingLevel.Error, string.Format("Master: Failed to remove entry {0} in the master list.", currentChildItems[actualPos].dataTitle()));
+                            MitalixLogger.Log(LoggingLevel.ERROR, string.Format("Master: Failed to remove entry {0} in the master list.", currentChildItems[actualPos].dataTitle()));
                             syncSuccessful = false;
                         }
                     }
@@ -325,7 +325,7 @@ namespace VelneNia
                 {
                     if (!RemoveItemsFromMaster(currentChildItems[actualPos], match, folderType, folderName + "\\" + currentChildItems[actualPos].dataTitle(), browserName))
                     {
-                        MitalixLogger.Log(LoggingLevel.Error, string.Format("Master: Failed to remove entry {0} from master list.", currentChildItems[actualPos].dataTitle()));
+                        MitalixLogger.Log(LoggingLevel.ERROR, string.Format("Master: Failed to remove entry {0} from master list.", currentChildItems[actualPos].dataTitle()));
                         syncSuccessful = false;
                     }
                 }
@@ -359,7 +359,7 @@ namespace VelneNia
                         _shortcutManager.AddShortCut(folderType, folderName, item.dataPosition(), title, item.dataURL(), true, item.BrowserSpecificFavourite);
                         if(!AddItemsToMaster(new MitalixOrderedData(), item, folderType, folderName + "\\" + title))
                         {
-                            MitalixLogger.Log(LoggingLevel.Error, string.Format("Master: Failed to add entry {0} to master list.", item.dataTitle()));
+                            MitalixLogger.Log(LoggingLevel.ERROR, string.Format("Master: Failed to add entry {0} to master list.", item.dataTitle()));
                             syncSuccessful = false;
                         }
                     }
@@ -368,7 +368,7 @@ namespace VelneNia
                 {
                     if (!AddItemsToMaster(match, item, folderType, folderName + "\\" + item.dataTitle()))
                     {
-                        MitalixLogger.Log(LoggingLevel.Error, string.Format("Master: Failed to add entry {0} to master list.", item.dataTitle()));
+                        MitalixLogger.Log(LoggingLevel.ERROR, string.Format("Master: Failed to add entry {0} to master list.", item.dataTitle()));
                         syncSuccessful = false;
                     }
                 }
@@ -390,7 +390,7 @@ namespace VelneNia
                 List<IMitalixOrderedDataItem> masterChildItems = masterList.GetContainerItems();
                 if ((actualPos >= masterChildItems.Count()) || !CompareFavorites(browserChildItems[actualPos], masterChildItems[actualPos]))
                 {
-                    MitalixLogger.Log(LoggingLevel.Debug0, string.Format("Master: entry {0} is not in the master list. Removing from browser.", browserChildItems[actualPos].dataTitle()));
+                    MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Master: entry {0} is not in the master list. Removing from browser.", browserChildItems[actualPos].dataTitle()));
                     string entryName = browserChildItems[actualPos].dataTitle();
                     if (browser.RemoveEntry(shortcutType, currentFolder, entryName, browserChildItems[actualPos].dataURL()))
                     {
@@ -398,14 +398,14 @@ namespace VelneNia
                     }
                     else
                     {
-                        MitalixLogger.Log(LoggingLevel.Error, string.Format("Master: Failed to remove entry {0} from browser.", entryName));
+                        MitalixLogger.Log(LoggingLevel.ERROR, string.Format("Master: Failed to remove entry {0} from browser.", entryName));
                         syncSuccessful = false;
                         break;
                     }
                 }
                 else
                 {
-                    MitalixLogger.Log(LoggingLevel.Debug0, string.Format("Master: entry {0} is in the master", browserChildItems[actualPos].dataTitle()));
+                    MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Master: entry {0} is in the master", browserChildItems[actualPos].dataTitle()));
 					if (!RemoveItemsFromTargetBrowserNotInMasterList(shortcutType, browserChildItems[actualPos], masterChildItems[actualPos], (currentFolder + "\\" + browserChildItems[actualPos].dataTitle()).Trim('\\'), browser))
                     {
                         syncSuccessful = false;
@@ -426,7 +426,7 @@ namespace VelneNia
                 int count = currentBrowser.GetContainerItems().Count();
                 if ((masterFavouritePos >= count) || !CompareFavorites(browserChildItems[masterFavouritePos], masterChildItems[masterFavouritePos]))
                 {
-                    MitalixLogger.Log(LoggingLevel.Debug0, string.Format("Master: entry {0} is NOT in the browser", masterChildItems[masterFavouritePos].dataTitle()));
+                    MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Master: entry {0} is NOT in the browser", masterChildItems[masterFavouritePos].dataTitle()));
 
                     if (IsFavouriteForSpecificBrowser(masterChildItems[masterFavouritePos], browser.GetBrowserName().ToString()))
                     {
@@ -435,7 +435,7 @@ namespace VelneNia
 
                     if (!browser.AddEntry(shortcutType, currentFolder, masterChildItems[masterFavouritePos]))
                     {
-                        MitalixLogger.Log(LoggingLevel.Error, string.Format("Master: Failed to add entry {0} to browser.", masterChildItems[masterFavouritePos].dataTitle()));
+                        MitalixLogger.Log(LoggingLevel.ERROR, string.Format("Master: Failed to add entry {0} to browser.", masterChildItems[masterFavouritePos].dataTitle()));
                         syncSuccessful = false;
                         break;
                     }
@@ -446,7 +446,7 @@ namespace VelneNia
                 }
                 else
                 {
-                    MitalixLogger.Log(LoggingLevel.Debug0, string.Format("Master: entry {0} is in the browser", masterChildItems[masterFavouritePos].dataTitle()));
+                    MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Master: entry {0} is in the browser", masterChildItems[masterFavouritePos].dataTitle()));
 
                     if (!AddItemsFromMasterNotInCurrrentToBrowser(shortcutType, browserChildItems[masterFavouritePos], masterChildItems[masterFavouritePos], currentFolder + "\\" + browserChildItems[masterFavouritePos].dataTitle(), browser))
                     {
@@ -462,40 +462,40 @@ namespace VelneNia
         {
             if (favourite.Isfolder())
             {
-                MitalixLogger.Log(LoggingLevel.Debug2, string.Format("Master: Folders cannot be browser specific skipping '{0}'.", favourite.dataTitle()));
+                MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Master: Folders cannot be browser specific skipping '{0}'.", favourite.dataTitle()));
                 return false;
             }
 
-            MitalixLogger.Log(LoggingLevel.Debug2,
+            MitalixLogger.Log(LoggingLevel.DEBUG,
                 string.Format("Master: Verifying whether favourite: '{0}' is a browser specific favourite to browser {1}.", favourite.dataURL(), browserName));
             if (!string.IsNullOrEmpty(favourite.BrowserSpecificFavourite) &&
                 !favourite.BrowserSpecificFavourite.Equals(browserName, StringComparison.CurrentCultureIgnoreCase))
             {
-                MitalixLogger.Log(LoggingLevel.Debug2, string.Format("Master: Favourite '{0}' is a browser specific favourite.", favourite.dataURL()));
+                MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Master: Favourite '{0}' is a browser specific favourite.", favourite.dataURL()));
                 return true;
             }
-            MitalixLogger.Log(LoggingLevel.Debug2, string.Format("Master: Favourite '{0}' is not a browser specific favourite.", favourite.dataURL()));
+            MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Master: Favourite '{0}' is not a browser specific favourite.", favourite.dataURL()));
             return false;
         }
 
         private bool CompareFavorites(IMitalixOrderedDataItem favorite1, IMitalixOrderedDataItem favorite2)
         {
-            MitalixLogger.Log(LoggingLevel.Debug0, string.Format("Master: Comparing favourite {0} with {1}.", favorite1.dataTitle(), favorite2.dataTitle()));
+            MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Master: Comparing favourite {0} with {1}.", favorite1.dataTitle(), favorite2.dataTitle()));
             if (favorite1.dataTitle().Equals(favorite2.dataTitle()) &&
                 (favorite1.dataPosition() == favorite2.dataPosition()) &&
                 (favorite1.dataURL() == favorite2.dataURL()) &&
                 (favorite1.Isfolder() == favorite2.Isfolder()))
             {
-                MitalixLogger.Log(LoggingLevel.Debug0, "Master: Favorites match");
+                MitalixLogger.Log(LoggingLevel.DEBUG, "Master: Favorites match");
                 return true;
             }
-            MitalixLogger.Log(LoggingLevel.Debug0, "Master: Favorites do not match.");
+            MitalixLogger.Log(LoggingLevel.DEBUG, "Master: Favorites do not match.");
             return false;
         }
 
         private IMitalixOrderedDataItem RemoveDefaults(IMitalixOrderedDataItem newList)
         {
-            MitalixLogger.Log(LoggingLevel.Debug0, string.Format("Master: Remove defaults for {0}", newList.dataTitle()));
+            MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Master: Remove defaults for {0}", newList.dataTitle()));
 
             int defaultItemsRemoved = 0;
             IMitalixOrderedDataItem filteredList = newList.CreateCopy();
@@ -511,7 +511,7 @@ namespace VelneNia
 
             // Remove all folders that have no non-folder items
 
-            MitalixLogger.Log(LoggingLevel.Debug0, string.Format("Master: Remove defaults for {0}: Total: {1}, removed: {2} ", newList.dataTitle(), newList.GetContainerItems().Count, defaultItemsRemoved));
+            MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Master: Remove defaults for {0}: Total: {1}, removed: {2} ", newList.dataTitle(), newList.GetContainerItems().Count, defaultItemsRemoved));
 
             for (int count = filteredList.GetContainerItems().Count; count > 0; count--)
             {
@@ -530,14 +530,14 @@ namespace VelneNia
                     }
                 }
             }
-            MitalixLogger.Log(LoggingLevel.Debug0, string.Format("Master: Remove defaults for {0} after folders: Total: {1}, removed: {2} ", newList.dataTitle(), newList.GetContainerItems().Count, defaultItemsRemoved));
+            MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Master: Remove defaults for {0} after folders: Total: {1}, removed: {2} ", newList.dataTitle(), newList.GetContainerItems().Count, defaultItemsRemoved));
 
             if ((defaultItemsRemoved == newList.GetContainerItems().Count) && (defaultItemsRemoved > 0))
             {
-                MitalixLogger.Log(LoggingLevel.Debug0, "Master: Remove Folder counts match so being removed "); 
+                MitalixLogger.Log(LoggingLevel.DEBUG, "Master: Remove Folder counts match so being removed "); 
                 filteredList = null;
             }
-            MitalixLogger.Log(LoggingLevel.Debug0, string.Format("Master: Remove defaults for {0} ... completed: {1}", newList.dataTitle(), (filteredList != null)));
+            MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Master: Remove defaults for {0} ... completed: {1}", newList.dataTitle(), (filteredList != null)));
             return filteredList;
         }
 
@@ -562,10 +562,10 @@ namespace VelneNia
             deleteParentFolder = false;
             if (currentBrowser == null)
             {
-                MitalixLogger.Log(LoggingLevel.Error, "Master: Unable to remove browser defaults because the current browser is null");
+                MitalixLogger.Log(LoggingLevel.ERROR, "Master: Unable to remove browser defaults because the current browser is null");
                 return false;
             }
-            MitalixLogger.Log(LoggingLevel.Debug0, string.Format("Master: Remove browser defaults for {0}", currentBrowser.dataTitle()));
+            MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Master: Remove browser defaults for {0}", currentBrowser.dataTitle()));
             int removedItems = 0;
             int childItems = currentBrowser.GetContainerItems().Count;
             // Remove all default items
@@ -574,7 +574,7 @@ namespace VelneNia
             {
                 if (!currentBrowser.GetContainerItems()[currentItem - 1].Isfolder() && IsURLInTheBrowserDefaultList(currentBrowser.GetContainerItems()[currentItem - 1].dataURL()))
                 {
-                    MitalixLogger.Log(LoggingLevel.Debug0, string.Format("Master: removing default entry {0}", currentBrowser.GetContainerItems()[currentItem - 1].dataTitle()));
+                    MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Master: removing default entry {0}", currentBrowser.GetContainerItems()[currentItem - 1].dataTitle()));
                     // Remove it from the browser
                     if (!browser.RemoveEntry(shortcutType, currentFolder, currentBrowser.GetContainerItems()[currentItem - 1].dataTitle(), currentBrowser.GetContainerItems()[currentItem - 1].dataURL()))
                     {
@@ -607,7 +607,7 @@ namespace VelneNia
                 deleteParentFolder = true;
             }
 
-            MitalixLogger.Log(LoggingLevel.Debug0, string.Format("Master: Remove browser defaults for {0} ... completed.", currentBrowser.dataTitle()));
+            MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Master: Remove browser defaults for {0} ... completed.", currentBrowser.dataTitle()));
             return true;
         }
 
@@ -624,7 +624,7 @@ namespace VelneNia
                 string title = string.Format("{0} '{1}'", (sourceList.Isfolder() ? "Folder: " : "Favourite: "), sourceList.dataTitle());
                 string url = string.Format("{0}", sourceList.Isfolder() ? string.Empty : string.Format("URL: '{0}'", sourceList.dataURL()));
                 string position = string.Format(", Position: '{0}'", sourceList.dataPosition());
-                MitalixLogger.Log(LoggingLevel.Debug0, string.Format("Master: {0} {1} {2} {3}", prefixTab, title, url, position));
+                MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Master: {0} {1} {2} {3}", prefixTab, title, url, position));
             }
 
             foreach (IMitalixOrderedDataItem folderChildren in sourceList.GetChildItems())
@@ -643,32 +643,32 @@ namespace VelneNia
             IMitalixOrderedDataItem newFolder = newList.FindFolderEntry(folderSection);
             if ((newFolder != null) && (originalFolder != null))
             {
-                MitalixLogger.Log(LoggingLevel.Debug0, "Master: ========== New Browser List ==========");
+                MitalixLogger.Log(LoggingLevel.DEBUG, "Master: ========== New Browser List ==========");
                 OutputDebug(newFolder, 0);
-                MitalixLogger.Log(LoggingLevel.Debug0, "Master: ========== Original Browser List ==========");
+                MitalixLogger.Log(LoggingLevel.DEBUG, "Master: ========== Original Browser List ==========");
                 OutputDebug(originalFolder, 0);
-                MitalixLogger.Log(LoggingLevel.Debug0, "Master: ========== Master List ==========");
+                MitalixLogger.Log(LoggingLevel.DEBUG, "Master: ========== Master List ==========");
                 OutputDebug(_shortcutManager.Copy(), 0);
                 // Update the master bookmark list with all changed items in the console
-                MitalixLogger.Log(LoggingLevel.Debug0, "Master: Processing updates...");
+                MitalixLogger.Log(LoggingLevel.DEBUG, "Master: Processing updates...");
                 if (!UpdateItemsInMaster(originalFolder, newFolder, folderType, string.Empty))
                 {
-                    MitalixLogger.Log(LoggingLevel.Debug0, "Master: Failed to process update");
+                    MitalixLogger.Log(LoggingLevel.DEBUG, "Master: Failed to process update");
                     return false;
                 }
                 // Remove any items that do not exist in the browser bookmak bar from the master list
-                MitalixLogger.Log(LoggingLevel.Debug0, "Master: Processing removed items...");
+                MitalixLogger.Log(LoggingLevel.DEBUG, "Master: Processing removed items...");
                 if (!RemoveItemsFromMaster(originalFolder, newFolder, folderType, string.Empty, browserName))
                 {
                     return false;
                 }
                 // Find any new items
-                MitalixLogger.Log(LoggingLevel.Debug0, "Master: Processing new entries...");
+                MitalixLogger.Log(LoggingLevel.DEBUG, "Master: Processing new entries...");
                 if (!AddItemsToMaster(originalFolder, newFolder, folderType, string.Empty))
                 {
                     return false;
                 }
-                MitalixLogger.Log(LoggingLevel.Debug0, "Master: Processing complete...");
+                MitalixLogger.Log(LoggingLevel.DEBUG, "Master: Processing complete...");
                 return true;
             }
             return false;
@@ -702,17 +702,17 @@ namespace VelneNia
             foreach (string item in _browserSpecifcList)
             {
                 string strippedList = item.ToLower();
-                MitalixLogger.Log(LoggingLevel.Debug0,
+                MitalixLogger.Log(LoggingLevel.DEBUG,
                     string.Format("Comparing {0} against {1}", urlFormatted, strippedList));
 
                 if (urlFormatted.Contains(strippedList))
                 {
-                    MitalixLogger.Log(LoggingLevel.Debug0, string.Format("Master: URL '{0}' is specific to {1}.", urlFormatted, browserName));
+                    MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Master: URL '{0}' is specific to {1}.", urlFormatted, browserName));
                     return browserName;
                 }
-                MitalixLogger.Log(LoggingLevel.Debug0, "No match");
+                MitalixLogger.Log(LoggingLevel.DEBUG, "No match");
             }
-            MitalixLogger.Log(LoggingLevel.Debug2, string.Format("Master: URL '{0}' is not specific to {1}.", urlFormatted, browserName));
+            MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Master: URL '{0}' is not specific to {1}.", urlFormatted, browserName));
             return string.Empty;
 
         }
@@ -720,7 +720,7 @@ namespace VelneNia
         protected void SyncMasterListInternal(IMitalixBrowser browserItem)
         {
             bool syncSuccessful = true;
-            MitalixLogger.Log(LoggingLevel.Debug2, string.Format("Master: Loading the Master List from '{0}'", browserItem.GetBrowserName().ToString()));
+            MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Master: Loading the Master List from '{0}'", browserItem.GetBrowserName().ToString()));
             try
             {
                 browserItem.StartTransaction();
@@ -730,7 +730,7 @@ namespace VelneNia
                     IMitalixOrderedDataItem newFolderList = browserItem.GetShortcutDetailsIncFolders();
                     if (newFolderList == null)
                     {
-                        MitalixLogger.Log(LoggingLevel.Error, string.Format("Unable to get favourites details for browser {0}", browserItem.GetBrowserName()));
+                        MitalixLogger.Log(LoggingLevel.ERROR, string.Format("Unable to get favourites details for browser {0}", browserItem.GetBrowserName()));
                         syncSuccessful = false;
                         return;
                     }
@@ -774,7 +774,7 @@ namespace VelneNia
                         newFolderList = browserItem.GetShortcutDetailsIncFolders();
                         if (newFolderList == null)
                         {
-                            MitalixLogger.Log(LoggingLevel.Error, "Master: Unable to determinenew master list.");
+                            MitalixLogger.Log(LoggingLevel.ERROR, "Master: Unable to determinenew master list.");
                             syncSuccessful = false;
                             return;
                         }
@@ -790,7 +790,7 @@ namespace VelneNia
                         CheckWhetherFavouriteIsBrowserSpecific(newFolderList.FindFolderEntry(MitalixShortCutManager.BAR_MENU), browserName);
                         if (!SyncMasterFolderSection(SHORTCUT_TYPE.Menu, MitalixShortCutManager.BAR_MENU, originalFolderList, newFolderList, browserName))
                         {
-                            MitalixLogger.Log(LoggingLevel.Error, "Master: Failed to sync menu favorites to the master list.");
+                            MitalixLogger.Log(LoggingLevel.ERROR, "Master: Failed to sync menu favorites to the master list.");
                             syncSuccessful = false;
                         }
                     }
@@ -798,14 +798,14 @@ namespace VelneNia
                     CheckWhetherFavouriteIsBrowserSpecific(newFolderList.FindFolderEntry(MitalixShortCutManager.BAR_OTHER), browserName);
                     if (!SyncMasterFolderSection(SHORTCUT_TYPE.Other, MitalixShortCutManager.BAR_OTHER, originalFolderList, newFolderList, browserName))
                     {
-                        MitalixLogger.Log(LoggingLevel.Error, "Master: Failed to sync other favorites to the master list.");
+                        MitalixLogger.Log(LoggingLevel.ERROR, "Master: Failed to sync other favorites to the master list.");
                         syncSuccessful = false;
                     }
                     // Work out which folder favourites are specific to a certain browser
                     CheckWhetherFavouriteIsBrowserSpecific(newFolderList.FindFolderEntry(MitalixShortCutManager.BAR_SHORTCUT), browserName);
                     if (!SyncMasterFolderSection(SHORTCUT_TYPE.Bar, MitalixShortCutManager.BAR_SHORTCUT, originalFolderList, newFolderList, browserName))
                     {
-                        MitalixLogger.Log(LoggingLevel.Error, "Master: Failed to sync bar favorites to the master list.");
+                        MitalixLogger.Log(LoggingLevel.ERROR, "Master: Failed to sync bar favorites to the master list.");
                         syncSuccessful = false;
                     }
 
@@ -818,17 +818,17 @@ namespace VelneNia
             {
                 browserItem.StopTransaction(syncSuccessful);
             }
-            MitalixLogger.Log(LoggingLevel.Debug2, string.Format("Master: Loading the Master List from '{0}' ... completed", browserItem.GetBrowserName().ToString()));
+            MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Master: Loading the Master List from '{0}' ... completed", browserItem.GetBrowserName().ToString()));
         }
 
         private bool IsURLInTheBrowserDefaultListWithoutStringStripping(string url)
         {
             if (_browserDefaultsStripped.Any(y => url.Equals(y, StringComparison.CurrentCultureIgnoreCase)))
             {
-                MitalixLogger.Log(LoggingLevel.Debug2, string.Format("Master: URL: {0} is a default favorite. Therefore it will not be added to the master list.", url));
+                MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Master: URL: {0} is a default favorite. Therefore it will not be added to the master list.", url));
                 return true;
             }
-            MitalixLogger.Log(LoggingLevel.Debug2, string.Format("Master: URL: {0} is a not default favorite. Therefore it will be added to the master list.", url));
+            MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Master: URL: {0} is a not default favorite. Therefore it will be added to the master list.", url));
             return false;
         }
 
@@ -838,10 +838,10 @@ namespace VelneNia
             if (_shortcutManager.GlobalFavouritesList.Any(x => x.Equals(url, StringComparison.CurrentCultureIgnoreCase)) ||
 		        _shortcutManager.GlobalFavouritesList.Any(x => x.Equals(formattedUrl + "//", StringComparison.CurrentCultureIgnoreCase)))
             {
-                MitalixLogger.Log(LoggingLevel.Debug2, string.Format("Master: URL: {0} is already present in the global list. Therefore it will not be added to the master list.", url));
+                MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Master: URL: {0} is already present in the global list. Therefore it will not be added to the master list.", url));
                 return true;
             }
-            MitalixLogger.Log(LoggingLevel.Debug2, string.Format("Master: URL: {0} is not present in the global list. Therefore it will be added to the master list.",url));
+            MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Master: URL: {0} is not present in the global list. Therefore it will be added to the master list.",url));
             return false;
         }
 
@@ -865,18 +865,18 @@ namespace VelneNia
                 }
             }
 
-            MitalixLogger.Log(LoggingLevel.Debug2, string.Format("Master: URL: {0} is a not default favorite.", url));
+            MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Master: URL: {0} is a not default favorite.", url));
             return false;
         }
 
         public void SyncBrowserListsFromMaster()
         {
-            MitalixLogger.Log(LoggingLevel.Debug2, "Master: Syncing browsers from master list");
+            MitalixLogger.Log(LoggingLevel.DEBUG, "Master: Syncing browsers from master list");
             foreach (IMitalixBrowser item in _browserList)
             {
                 SyncBrowserListFromMaster(item);
             }
-            MitalixLogger.Log(LoggingLevel.Debug1, "Master: Syncing browsers from master list ... completed");
+            MitalixLogger.Log(LoggingLevel.DEBUG, "Master: Syncing browsers from master list ... completed");
         }
 
         /// <summary>
@@ -886,7 +886,7 @@ namespace VelneNia
         /// <returns></returns>
         public bool SyncBrowserListFromMaster(BrowserName browserName)
         {
-            MitalixLogger.Log(LoggingLevel.Debug2, string.Format("Master: Syncing master list to browser: '{0}'.", browserName.ToString()));
+            MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Master: Syncing master list to browser: '{0}'.", browserName.ToString()));
             foreach (IMitalixBrowser item in _browserList.Where(x => x.GetBrowserName() == browserName))
             {
                 if (!SyncBrowserListFromMaster(item))
@@ -894,27 +894,27 @@ namespace VelneNia
                     return false;
                 }
             }
-            MitalixLogger.Log(LoggingLevel.Debug2, string.Format("Master: Successfully sync'd master list to browser: '{0}'.", browserName.ToString()));
+            MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Master: Successfully sync'd master list to browser: '{0}'.", browserName.ToString()));
             return true;
         }
 
         public void SyncBrowserListFromMasterForReadOnly(BrowserName browserName)
         {
-            MitalixLogger.Log(LoggingLevel.Debug2, string.Format("Master: Syncing master list to browser: '{0}'.", browserName.ToString()));
+            MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Master: Syncing master list to browser: '{0}'.", browserName.ToString()));
             foreach (IMitalixBrowser item in _browserList.Where(x => x.GetBrowserName() == browserName))
             {
                 if (!SyncBrowserListFromMasterForReadOnly(item))
                 {
-                    MitalixLogger.Log(LoggingLevel.Error, $"Master: Failed to sync '{browserName}' from master list.");
+                    MitalixLogger.Log(LoggingLevel.ERROR, $"Master: Failed to sync '{browserName}' from master list.");
                 }
             }
-            MitalixLogger.Log(LoggingLevel.Debug2, string.Format("Master: Successfully sync'd master to browser: '{0}'.", browserName.ToString()));
+            MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Master: Successfully sync'd master to browser: '{0}'.", browserName.ToString()));
 
         }
 
         public bool SyncBrowserListFromMasterForReadOnly(IMitalixBrowser browserItem)
         {
-            MitalixLogger.Log(LoggingLevel.Debug2, string.Format("Master: Syncing master list to browser using: '{0}'.", browserItem.GetBrowserName().ToString()));
+            MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Master: Syncing master list to browser using: '{0}'.", browserItem.GetBrowserName().ToString()));
 
             browserItem.ReadonlyMode = true;
 
@@ -922,7 +922,7 @@ namespace VelneNia
             browserItem.SetFolderBaseLine(browserItem.GetShortcutDetailsIncFolders());
             browserItem.StopTransaction(true);
 
-            MitalixLogger.Log(LoggingLevel.Debug2, string.Format("Master: Syncing master list to browser using readonly: '{0}'.", browserItem.GetBrowserName().ToString()));
+            MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Master: Syncing master list to browser using readonly: '{0}'.", browserItem.GetBrowserName().ToString()));
 
             return true;
         }
@@ -930,7 +930,7 @@ namespace VelneNia
         protected bool SyncBrowserListFromMaster(IMitalixBrowser browserItem)
         {
             bool result = false;
-            MitalixLogger.Log(LoggingLevel.Debug2, string.Format("Master: Syncing '{0}' from master list.", browserItem.GetBrowserName().ToString()));
+            MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Master: Syncing '{0}' from master list.", browserItem.GetBrowserName().ToString()));
             lock (this)
             {
                 try
@@ -942,17 +942,17 @@ namespace VelneNia
                     browserList = browserItem.GetShortcutDetailsIncFolders();
                     if (browserList == null)
                     {
-                        MitalixLogger.Log(LoggingLevel.Error, string.Format("Master: Syncing '{0}' from master list failed. Unable to load current favorites for {1}", browserItem.GetBrowserName().ToString(), browserItem.GetBrowserName()));
+                        MitalixLogger.Log(LoggingLevel.ERROR, string.Format("Master: Syncing '{0}' from master list failed. Unable to load current favorites for {1}", browserItem.GetBrowserName().ToString(), browserItem.GetBrowserName()));
                         return false;
                     }
 
                     // Check whether the browser has been loaded in the master file, if it has then no need to load from the file
                     if (!_shortcutManager.IsLoadedBrowser(browserItem.GetBrowserName()))
                     {
-                        MitalixLogger.Log(LoggingLevel.Debug2, string.Format("Master: Syncing '{0}' not previously loaded", browserItem.GetBrowserName().ToString()));
+                        MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Master: Syncing '{0}' not previously loaded", browserItem.GetBrowserName().ToString()));
                         if (!LoadBrowserIntoMaster(browserItem))
                         {
-                            MitalixLogger.Log(LoggingLevel.Error, string.Format("Master: Failed to sync '{0}'.", browserItem.GetBrowserName().ToString()));
+                            MitalixLogger.Log(LoggingLevel.ERROR, string.Format("Master: Failed to sync '{0}'.", browserItem.GetBrowserName().ToString()));
                             return false;
                         }
                     }
@@ -966,21 +966,21 @@ namespace VelneNia
                     {
                         if (!AddDefaultFavorites(browserItem, masterList, false))
                         {
-                            MitalixLogger.Log(LoggingLevel.Error, string.Format("Master: Failed to sync default favorites in browser '{0}'. Using the complete file.", browserItem.GetBrowserName().ToString()));
+                            MitalixLogger.Log(LoggingLevel.ERROR, string.Format("Master: Failed to sync default favorites in browser '{0}'. Using the complete file.", browserItem.GetBrowserName().ToString()));
                             return false;
                         }
 
                         // Update the complete file
                         if (!browserItem.UseCompleteFile(masterList))
                         {
-                            MitalixLogger.Log(LoggingLevel.Error, string.Format("Master: Failed to sync '{0}'. Using the complete file.", browserItem.GetBrowserName().ToString()));
+                            MitalixLogger.Log(LoggingLevel.ERROR, string.Format("Master: Failed to sync '{0}'. Using the complete file.", browserItem.GetBrowserName().ToString()));
                             return false;
                         }
                     }
                     else
                     {
                         // Remove any favourites that are not for the specific browser, deleting entries as necessary
-                        MitalixLogger.Log(LoggingLevel.Debug2, "Removing entries that are browser specific.");
+                        MitalixLogger.Log(LoggingLevel.DEBUG, "Removing entries that are browser specific.");
                         SortBrowserListOrder(RemoveBrowserSpecificFavourites(masterList.FindFolderEntry(MitalixShortCutManager.BAR_SHORTCUT), browserItem.GetBrowserName().ToString()));
                         SortBrowserListOrder(RemoveBrowserSpecificFavourites(masterList.FindFolderEntry(MitalixShortCutManager.BAR_MENU), browserItem.GetBrowserName().ToString()));
                         SortBrowserListOrder(RemoveBrowserSpecificFavourites(masterList.FindFolderEntry(MitalixShortCutManager.BAR_OTHER), browserItem.GetBrowserName().ToString()));
@@ -988,28 +988,28 @@ namespace VelneNia
                         // Work out the master list items that are new to this browser when compared to the existing list.
                         // Remove any folders existing in the master that are no longer in the browser
                         // (i.e. deleted from the master)
-                        MitalixLogger.Log(LoggingLevel.Debug0, "Master: Processing removed items.");
+                        MitalixLogger.Log(LoggingLevel.DEBUG, "Master: Processing removed items.");
                         if (!SyncMasterListWithBrowser(SHORTCUT_TYPE.Bar, browserList.FindFolderEntry(MitalixShortCutManager.BAR_SHORTCUT), masterList.FindFolderEntry(MitalixShortCutManager.BAR_SHORTCUT), string.Empty, browserItem))
                         {
-                            MitalixLogger.Log(LoggingLevel.Error, string.Format("Master: Failed to sync favorites from the favorites bar for browser: '{0}'.", browserItem.GetBrowserName().ToString()));
+                            MitalixLogger.Log(LoggingLevel.ERROR, string.Format("Master: Failed to sync favorites from the favorites bar for browser: '{0}'.", browserItem.GetBrowserName().ToString()));
                             return false;
                         }
 
                         if (!SyncMasterListWithBrowser(SHORTCUT_TYPE.Menu, browserList.FindFolderEntry(MitalixShortCutManager.BAR_MENU), masterList.FindFolderEntry(MitalixShortCutManager.BAR_MENU), string.Empty, browserItem))
                         {
-                            MitalixLogger.Log(LoggingLevel.Error, string.Format("Master: Failed to sync favorites from the favorites menu for browser: '{0}'.", browserItem.GetBrowserName().ToString()));
+                            MitalixLogger.Log(LoggingLevel.ERROR, string.Format("Master: Failed to sync favorites from the favorites menu for browser: '{0}'.", browserItem.GetBrowserName().ToString()));
                             return false;
                         }
                         if (!SyncMasterListWithBrowser(SHORTCUT_TYPE.Other, browserList.FindFolderEntry(MitalixShortCutManager.BAR_OTHER), masterList.FindFolderEntry(MitalixShortCutManager.BAR_OTHER), string.Empty, browserItem))
                         {
-                            MitalixLogger.Log(LoggingLevel.Error, string.Format("Master: Failed to sync favorites from the favorites other folder for browser: '{0}'.", browserItem.GetBrowserName().ToString()));
+                            MitalixLogger.Log(LoggingLevel.ERROR, string.Format("Master: Failed to sync favorites from the favorites other folder for browser: '{0}'.", browserItem.GetBrowserName().ToString()));
                             return false;
                         }
 
                         // Add default favorites to the master list
                         if (!AddDefaultFavorites(browserItem, masterList, true))
                         {
-                            MitalixLogger.Log(LoggingLevel.Error, string.Format("Master: Failed to sync default favorites for browser: '{0}'.", browserItem.GetBrowserName().ToString()));
+                            MitalixLogger.Log(LoggingLevel.ERROR, string.Format("Master: Failed to sync default favorites for browser: '{0}'.", browserItem.GetBrowserName().ToString()));
                             return false;
                         }
                     }
@@ -1018,13 +1018,13 @@ namespace VelneNia
                     // to the new master content
                     browserItem.SetFolderBaseLine(_shortcutManager.Copy());
 
-                    MitalixLogger.Log(LoggingLevel.Debug2, string.Format("Master: Syncing '{0}' from master list ... completed", browserItem.GetBrowserName().ToString()));
+                    MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Master: Syncing '{0}' from master list ... completed", browserItem.GetBrowserName().ToString()));
                     result = true;
                     return true;
                 }
                 catch (Exception ex)
                 {
-                    MitalixLogger.Log(LoggingLevel.Error, ex, "Master: Exception thrown processing browser list from master.");
+                    MitalixLogger.Log(LoggingLevel.ERROR, ex, "Master: Exception thrown processing browser list from master.");
                     return false;
                 }
                 finally
@@ -1047,7 +1047,7 @@ namespace VelneNia
                 IMitalixOrderedDataItem bookmark = masterlistFavorites.GetContainerItems()[currentFavouritePos];
                 if (IsFavouriteForSpecificBrowser(bookmark, browserName))
                 {
-                    MitalixLogger.Log(LoggingLevel.Debug2, string.Format("Removing favourites {0} because it is browser specific.", bookmark.dataURL()));
+                    MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Removing favourites {0} because it is browser specific.", bookmark.dataURL()));
                     masterlistFavorites.RemoveChildItem(masterlistFavorites.GetContainerItems()[currentFavouritePos].dataTitle(), masterlistFavorites.GetContainerItems()[currentFavouritePos].dataURL());
                 }
                 else if (bookmark.Isfolder() && bookmark.GetContainerItems().Count > 0)
@@ -1055,7 +1055,7 @@ namespace VelneNia
                     bookmark = RemoveBrowserSpecificFavourites(masterlistFavorites.GetContainerItems()[currentFavouritePos], browserName);
                     if (bookmark.GetContainerItems().Count == 0)
                     {
-                        MitalixLogger.Log(LoggingLevel.Debug2, string.Format("Removing folder {0} because all sub favourites are browser specific.", bookmark.dataTitle()));
+                        MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Removing folder {0} because all sub favourites are browser specific.", bookmark.dataTitle()));
                         masterlistFavorites.RemoveChildItem(bookmark.dataTitle(), bookmark.dataURL());
                     }
                 }
@@ -1072,7 +1072,7 @@ namespace VelneNia
             }
             for (int currentFavouritePos = 0; currentFavouritePos < masterlistFavorites.GetContainerItems().Count; currentFavouritePos++)
             {
-                MitalixLogger.Log(LoggingLevel.Debug0, string.Format("Setting favourite {0} position {1} to be {2}.",
+                MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Setting favourite {0} position {1} to be {2}.",
                     masterlistFavorites.GetContainerItems()[currentFavouritePos].dataURL(),
                     masterlistFavorites.GetContainerItems()[currentFavouritePos].dataPosition(),
                     currentFavouritePos));
@@ -1089,24 +1089,24 @@ namespace VelneNia
             bool syncResult = true;
             if (shortcutType == SHORTCUT_TYPE.Menu && !browser.SupportsMenuItems())
             {
-                MitalixLogger.Log(LoggingLevel.Debug2, string.Format("Master: Browser '{0}' does not support Menu sub items. Skipping.", browser.GetBrowserName().ToString()));
+                MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Master: Browser '{0}' does not support Menu sub items. Skipping.", browser.GetBrowserName().ToString()));
                 return true;
             }
 
             // Remove any items in the browser that are no longer in the master list
             if (!RemoveItemsFromTargetBrowserNotInMasterList(shortcutType, browserFavorites, masterlistFavorites, folder, browser))
             {
-                MitalixLogger.Log(LoggingLevel.Error, string.Format("Master: Failed to remove items from browser {0} that are not present in the master list.", browser.GetBrowserName()));
+                MitalixLogger.Log(LoggingLevel.ERROR, string.Format("Master: Failed to remove items from browser {0} that are not present in the master list.", browser.GetBrowserName()));
                 syncResult = false;
             }
 
             // Add any items from the master list that are not yet in the browser
             if (!AddItemsFromMasterNotInCurrrentToBrowser(shortcutType, browserFavorites, masterlistFavorites, folder, browser))
             {
-                MitalixLogger.Log(LoggingLevel.Error, string.Format("Master: Failed to add items to browser {0} from master list.", browser.GetBrowserName()));
+                MitalixLogger.Log(LoggingLevel.ERROR, string.Format("Master: Failed to add items to browser {0} from master list.", browser.GetBrowserName()));
                 syncResult = false;
             }
-            MitalixLogger.Log(LoggingLevel.Debug2, string.Format("Master: {0} {1} with browser {2}.", syncResult ? "Successfully sync'd" : "Failed to sync", shortcutType, browser.GetBrowserName().ToString()));
+            MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Master: {0} {1} with browser {2}.", syncResult ? "Successfully sync'd" : "Failed to sync", shortcutType, browser.GetBrowserName().ToString()));
             return syncResult;
         }
 
@@ -1155,11 +1155,11 @@ namespace VelneNia
         {
             BrowserName browserName = browserItem.GetBrowserName();
             string browserNameAsString = browserName.ToString();
-            MitalixLogger.Log(LoggingLevel.Debug2, string.Format("Master: Adding default favorites for browser: {0}", browserNameAsString));
+            MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Master: Adding default favorites for browser: {0}", browserNameAsString));
             DefaultBrowserFavorites defaultFavorites = _browserDefaultFavorites.FirstOrDefault(x => x.BrowserName.Equals(browserNameAsString));
             if (defaultFavorites == null)
             {
-                MitalixLogger.Log(LoggingLevel.Debug2, string.Format("Master: No default favorites for browser: {0}", browserNameAsString));
+                MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Master: No default favorites for browser: {0}", browserNameAsString));
                 return true;
             }
             // Reverse the list of favorites so that the defaults are in the correct order 
@@ -1170,7 +1170,7 @@ namespace VelneNia
                 IMitalixOrderedDataItem typeFolder = currentList.FindFolderEntry(newItem.type);
                 if (typeFolder == null)
                 {
-                    MitalixLogger.Log(LoggingLevel.Error, string.Format("Master: Failed to add default favourite : {0} for browser: {1}. Unable to get shortcut location: {2}.", newItem.url, browserNameAsString, newItem.type));
+                    MitalixLogger.Log(LoggingLevel.ERROR, string.Format("Master: Failed to add default favourite : {0} for browser: {1}. Unable to get shortcut location: {2}.", newItem.url, browserNameAsString, newItem.type));
                     return false;
                 }
                 IMitalixOrderedDataItem specificFolder = typeFolder.FindFolderEntry(newItem.folder);
@@ -1181,7 +1181,7 @@ namespace VelneNia
                     specificFolder = typeFolder.FindFolderEntry(newItem.folder);
                     if (specificFolder == null)
                     {
-                        MitalixLogger.Log(LoggingLevel.Debug2, string.Format("Master: Failed to add default favourite : {0} for browser: {1}. Unable to get folder {2}.", newItem.url, browserNameAsString, newItem.folder));
+                        MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Master: Failed to add default favourite : {0} for browser: {1}. Unable to get folder {2}.", newItem.url, browserNameAsString, newItem.folder));
                         return false;
                     }
                 }
@@ -1195,7 +1195,7 @@ namespace VelneNia
                         {
                             if (!browserItem.UpdateEntryPosition(newItem.typeEnum, newItem.folder, thisOne.dataTitle(), thisOne.dataURL(), thisOne.dataPosition()))
                             {
-                                MitalixLogger.Log(LoggingLevel.Debug2, string.Format("Master: Failed to add default favourite : {0} for browser: {1}. Unable to get update favorites position.", newItem.url, browserNameAsString));
+                                MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Master: Failed to add default favourite : {0} for browser: {1}. Unable to get update favorites position.", newItem.url, browserNameAsString));
                                 return false;
                             }
                         }
@@ -1209,7 +1209,7 @@ namespace VelneNia
                 {
                     if (!browserItem.AddEntry(newItem.typeEnum, newItem.folder, newFolder))
                     {
-                        MitalixLogger.Log(LoggingLevel.Debug2, string.Format("Master: Failed to add a default favorite : {0} for browser: {1}.", newItem.url, browserNameAsString));
+                        MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Master: Failed to add a default favorite : {0} for browser: {1}.", newItem.url, browserNameAsString));
                         return false;
                     }
                 }
@@ -1240,21 +1240,21 @@ namespace VelneNia
                     // If the favourite is > 2 folders deep then it is a sub folder of the menu e.g. Menu\Google+\Action
                     retVal.folder = fullName.Substring(firstIndexOf + 1, lastIndexOf - firstIndexOf - 1);
                 }
-                MitalixLogger.Log(LoggingLevel.Debug2, string.Format("Master: Checking root folder: '{0}'", rootFolder));
+                MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Master: Checking root folder: '{0}'", rootFolder));
                 switch (rootFolder.ToLower())
                 {
                     case "toolbar":
-                        MitalixLogger.Log(LoggingLevel.Debug2, string.Format("Master: Root folder is for the toolbar."));
+                        MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Master: Root folder is for the toolbar."));
                         retVal.type = MitalixShortCutManager.BAR_SHORTCUT;
                         retVal.typeEnum = SHORTCUT_TYPE.Bar;
                         break;
                     case "menu":
-                        MitalixLogger.Log(LoggingLevel.Debug2, string.Format("Master: Root folder is for the menu folder."));
+                        MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Master: Root folder is for the menu folder."));
                         retVal.type = MitalixShortCutManager.BAR_MENU;
                         retVal.typeEnum = SHORTCUT_TYPE.Menu;
                         break;
                     case "other":
-                        MitalixLogger.Log(LoggingLevel.Debug2, string.Format("Master: Root folder is for other folder."));
+                        MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Master: Root folder is for other folder."));
                         retVal.type = MitalixShortCutManager.BAR_OTHER;
                         retVal.typeEnum = SHORTCUT_TYPE.Other;
                         break;
@@ -1264,7 +1264,7 @@ namespace VelneNia
                         break;
                 }
                 // Remove parent folder from the title
-                MitalixLogger.Log(LoggingLevel.Debug2, string.Format("Master: Folder Path for favourite is: '{0}'.", retVal.folder));
+                MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Master: Folder Path for favourite is: '{0}'.", retVal.folder));
                 retVal.title = retVal.title.Substring(lastIndexOf + 1);
             }
             return retVal;

@@ -210,7 +210,7 @@ namespace VelneNia.BrowserManagers
             }
             catch (Exception ex)
             {
-                MitalixLogger.Log(LoggingLevel.LOG_EXCEPTION,ex,"InitialiseBrowser thread failed for Edge");
+                MitalixLogger.Log(LoggingLevel.ERROR,ex,"InitialiseBrowser thread failed for Edge");
             }
         }
 
@@ -266,7 +266,7 @@ namespace VelneNia.BrowserManagers
             }
             catch (Exception ex)
             {
-                MitalixLogger.Log(LoggingLevel.LOG_EXCEPTION, ex, "GetShortcutDetailsIncFolders failed to process");
+                MitalixLogger.Log(LoggingLevel.ERROR, ex, "GetShortcutDetailsIncFolders failed to process");
             }
 
             return entry;
@@ -293,7 +293,7 @@ namespace VelneNia.BrowserManagers
             }
             catch (Exception ex)
             {
-                MitalixLogger.Log(LoggingLevel.LOG_EXCEPTION, ex, "AddEntry failed to process");
+                MitalixLogger.Log(LoggingLevel.ERROR, ex, "AddEntry failed to process");
             }
 
             return addentryResult;
@@ -321,7 +321,7 @@ namespace VelneNia.BrowserManagers
             }
             catch (Exception ex)
             {
-                MitalixLogger.Log(LoggingLevel.LOG_EXCEPTION, ex, "RemoveEntry failed to process");
+                MitalixLogger.Log(LoggingLevel.ERROR, ex, "RemoveEntry failed to process");
             }
 
             return removeEntryResult;
@@ -350,7 +350,7 @@ namespace VelneNia.BrowserManagers
             }
             catch (Exception ex)
             {
-                MitalixLogger.Log(LoggingLevel.LOG_EXCEPTION, ex, "UpdateEntryPosition failed to process");
+                MitalixLogger.Log(LoggingLevel.ERROR, ex, "UpdateEntryPosition failed to process");
             }
 
             return updatePositionResult;
@@ -362,7 +362,7 @@ namespace VelneNia.BrowserManagers
         /// <returns></returns>
         public void StartTransaction()
         {
-            MitalixLogger.Log(LoggingLevel.LOG_INFORMATION, "Edge: Verifying the Edge spartan database exists.");
+            MitalixLogger.Log(LoggingLevel.INFO, "Edge: Verifying the Edge spartan database exists.");
             this.InitialiseBrowser();
 
             // Now try the spartan database
@@ -399,7 +399,7 @@ namespace VelneNia.BrowserManagers
         {
             if (this._spartanDb == null)
             {
-                MitalixLogger.Log(LoggingLevel.LOG_INFORMATION, "Edge: Unable to commit transaction because the spartan database was not set.");
+                MitalixLogger.Log(LoggingLevel.INFO, "Edge: Unable to commit transaction because the spartan database was not set.");
                 return;
             }
 
@@ -487,17 +487,17 @@ namespace VelneNia.BrowserManagers
         {
             Dictionary<JET_COLUMNID, object> columnValues = new Dictionary<JET_COLUMNID, object>();
 
-            MitalixLogger.Log(LoggingLevel.LOG_EXPECTED, string.Format("Edge: Actually Adding {0}", shortcutItem.dataTitle()));
+            MitalixLogger.Log(LoggingLevel.WARNING, string.Format("Edge: Actually Adding {0}", shortcutItem.dataTitle()));
             Guid internalId = itemId != Guid.Empty ? itemId : Guid.NewGuid();
 
             if (parentfolderGuid == Guid.Empty)
             {
-                MitalixLogger.Log(LoggingLevel.LOG_EXCEPTION, string.Format("Edge: Unable to add favourite {0} and {1} because no parent folder exists.", shortcutItem.dataTitle(), shortcutItem.dataURL()));
+                MitalixLogger.Log(LoggingLevel.ERROR, string.Format("Edge: Unable to add favourite {0} and {1} because no parent folder exists.", shortcutItem.dataTitle(), shortcutItem.dataURL()));
                 return internalId;
             }
 
             int rowId = this.LastRowValue();
-            MitalixLogger.Log(LoggingLevel.LOG_EXPECTED, string.Format("Edge: RowId {0}", rowId));
+            MitalixLogger.Log(LoggingLevel.WARNING, string.Format("Edge: RowId {0}", rowId));
 
             JET_COLUMNID orderNumberColumnId = mitalixSpartanTable.GetColumnId(FAVORITES_ORDER_NUMBER_COLUMN);
             JET_COLUMNID itemIdColumnId = mitalixSpartanTable.GetColumnId(FAVORITES_ITEMID_COLUMN);
@@ -517,11 +517,11 @@ namespace VelneNia.BrowserManagers
 
             if (!mitalixSpartanTable.InsertRow(columnValues))
             {
-                MitalixLogger.Log(LoggingLevel.LOG_EXCEPTION, string.Format("Edge: Failed to add {0} entry {1}.", shortcutItem.dataTitle(), internalId.ToString()));
+                MitalixLogger.Log(LoggingLevel.ERROR, string.Format("Edge: Failed to add {0} entry {1}.", shortcutItem.dataTitle(), internalId.ToString()));
                 return Guid.Empty;
             }
 
-            MitalixLogger.Log(LoggingLevel.LOG_EXPECTED, string.Format("Edge: Added {0} entry {1} successfully.", shortcutItem.dataTitle(), internalId.ToString()));
+            MitalixLogger.Log(LoggingLevel.WARNING, string.Format("Edge: Added {0} entry {1} successfully.", shortcutItem.dataTitle(), internalId.ToString()));
             return internalId;
         }
 
@@ -537,8 +537,8 @@ namespace VelneNia.BrowserManagers
             containerRootItem.UseContainerEntry(true);
             mainTree.Add(BASE_FAVORITES_GUID, containerRootItem);
 
-            MitalixLogger.Log(LoggingLevel.LOG_INFORMATION, "Reading folder names within Edge");
-            MitalixLogger.Log(LoggingLevel.LOG_INFORMATION, "Using Spartan Table Class.");
+            MitalixLogger.Log(LoggingLevel.INFO, "Reading folder names within Edge");
+            MitalixLogger.Log(LoggingLevel.INFO, "Using Spartan Table Class.");
             
             using (EsentTable mitalixSpartanTable = new EsentTable(this._spartanDb.GetSession(), this._spartanDb.GetDbId(), FAVORITES_TABLE_NAME, OpenTableGrbit.ReadOnly | OpenTableGrbit.Sequential))
             {
@@ -592,7 +592,7 @@ namespace VelneNia.BrowserManagers
                     }
 
                     position++;
-                    MitalixLogger.Log(LoggingLevel.LOG_INFORMATION, string.Format("Edge: Loading Favourite, Title: '{0}', URL: '{1}', Position: '{2}', New Position {3}', Parent: '{4}'.", value.Title, value.URL, value.Position, entry.dataPosition(), value.ParentId));
+                    MitalixLogger.Log(LoggingLevel.INFO, string.Format("Edge: Loading Favourite, Title: '{0}', URL: '{1}', Position: '{2}', New Position {3}', Parent: '{4}'.", value.Title, value.URL, value.Position, entry.dataPosition(), value.ParentId));
                 }
 
                 // now fix the links
@@ -645,11 +645,11 @@ namespace VelneNia.BrowserManagers
         private Guid AddEntryDetails(Guid folderId, IMitalixOrderedDataItem shortcutItem)
         {
             Guid returnVal = Guid.Empty;
-            MitalixLogger.Log(LoggingLevel.LOG_INFORMATION, string.Format("Edge: Adding {0}", shortcutItem.dataTitle()));
+            MitalixLogger.Log(LoggingLevel.INFO, string.Format("Edge: Adding {0}", shortcutItem.dataTitle()));
 
             if (this._spartanDb.GetDbId() == JET_DBID.Nil)
             {
-                MitalixLogger.Log(LoggingLevel.LOG_INFORMATION, "Edge: Adding failed to open DB");
+                MitalixLogger.Log(LoggingLevel.INFO, "Edge: Adding failed to open DB");
                 return returnVal;
             }
 
@@ -658,7 +658,7 @@ namespace VelneNia.BrowserManagers
                 returnVal = this.InsertFavoriteTableEntry(mitalixSpartanTable, this._spartanDb.GetSession(), folderId, shortcutItem, Guid.Empty);
             }
 
-            MitalixLogger.Log(LoggingLevel.LOG_EXECUTING, string.Format("Edge: Adding {0} .. completed", shortcutItem.dataTitle()));
+            MitalixLogger.Log(LoggingLevel.VERBOSE, string.Format("Edge: Adding {0} .. completed", shortcutItem.dataTitle()));
             return returnVal;
         }
 
@@ -719,7 +719,7 @@ namespace VelneNia.BrowserManagers
                 {
                     if (!childItem.BrowserSpecificFavourite.Equals(this.GetBrowserName().ToString(), StringComparison.CurrentCultureIgnoreCase))
                     {
-                        MitalixLogger.Log(LoggingLevel.LOG_EXECUTING, string.Format("Edge: Not adding item '{0}' (Folder:{1} to parent '{2}' ({3}) as it is not for Edge.",
+                        MitalixLogger.Log(LoggingLevel.VERBOSE, string.Format("Edge: Not adding item '{0}' (Folder:{1} to parent '{2}' ({3}) as it is not for Edge.",
                             childItem.dataTitle(),
                             childItem.Isfolder(),
                             newItem.dataTitle(),
@@ -728,7 +728,7 @@ namespace VelneNia.BrowserManagers
                     }
                 }
 
-                MitalixLogger.Log(LoggingLevel.LOG_EXECUTING, string.Format("Edge: Adding item '{0}' (Folder:{1} to parent '{2}' ({3})",
+                MitalixLogger.Log(LoggingLevel.VERBOSE, string.Format("Edge: Adding item '{0}' (Folder:{1} to parent '{2}' ({3})",
                     childItem.dataTitle(),
                     childItem.Isfolder(),
                     newItem.dataTitle(),
@@ -776,7 +776,7 @@ namespace VelneNia.BrowserManagers
             IMitalixOrderedDataItem toplevelFolder = this._currentEntry.FindFolderEntry(shortcutname);
             if (toplevelFolder == null)
             {
-                MitalixLogger.Log(LoggingLevel.LOG_EXCEPTION, string.Format("Edge: Unable to entry '{0}'. Unable to find {1}.", newItem.dataTitle(), shortcutname));
+                MitalixLogger.Log(LoggingLevel.ERROR, string.Format("Edge: Unable to entry '{0}'. Unable to find {1}.", newItem.dataTitle(), shortcutname));
                 return false;
             }
 
@@ -788,7 +788,7 @@ namespace VelneNia.BrowserManagers
                 formattedFolder = toplevelFolder.AddFolderEntry(folder);
                 if (formattedFolder == null)
                 {
-                    MitalixLogger.Log(LoggingLevel.LOG_EXCEPTION, string.Format("Edge: Failed to add folder entry '{0}'.", folder));
+                    MitalixLogger.Log(LoggingLevel.ERROR, string.Format("Edge: Failed to add folder entry '{0}'.", folder));
                     return false;
                 }
 
@@ -802,7 +802,7 @@ namespace VelneNia.BrowserManagers
                     Guid newEntryId = this.AddEntryDetails((Guid)formattedFolder.dataInternalId(), newItem);
                     if (newEntryId == Guid.Empty)
                     {
-                        MitalixLogger.Log(LoggingLevel.LOG_EXECUTING, string.Format("Edge: Failed to add entry '{0}'.", newItem.dataTitle()));
+                        MitalixLogger.Log(LoggingLevel.VERBOSE, string.Format("Edge: Failed to add entry '{0}'.", newItem.dataTitle()));
                         return false;
                     }
 
@@ -815,7 +815,7 @@ namespace VelneNia.BrowserManagers
 
                 if (!this.ProcessAddFolderChildren(newItem))
                 {
-                    MitalixLogger.Log(LoggingLevel.LOG_EXECUTING, string.Format("Edge: Failed to add folder children for '{0}'.", newItem.dataTitle()));
+                    MitalixLogger.Log(LoggingLevel.VERBOSE, string.Format("Edge: Failed to add folder children for '{0}'.", newItem.dataTitle()));
                     return false;
                 }
             }
@@ -824,7 +824,7 @@ namespace VelneNia.BrowserManagers
                 Guid newEntryId = this.AddEntryDetails((Guid)formattedFolder.dataInternalId(), newItem);
                 if (newEntryId == Guid.Empty)
                 {
-                    MitalixLogger.Log(LoggingLevel.LOG_EXECUTING, string.Format("Edge: Failed to add entry '{0}'.", newItem.dataTitle()));
+                    MitalixLogger.Log(LoggingLevel.VERBOSE, string.Format("Edge: Failed to add entry '{0}'.", newItem.dataTitle()));
                     return false;
                 }
 
@@ -835,7 +835,7 @@ namespace VelneNia.BrowserManagers
                 formattedFolder.UseContainerEntry(true);
             }
 
-            MitalixLogger.Log(LoggingLevel.LOG_EXECUTING, string.Format("Edge: Adding entry '{0}' ... completed", newItem.dataTitle()));
+            MitalixLogger.Log(LoggingLevel.VERBOSE, string.Format("Edge: Adding entry '{0}' ... completed", newItem.dataTitle()));
             return true;
 
         }
@@ -867,11 +867,11 @@ namespace VelneNia.BrowserManagers
         /// <returns></returns>
         private bool RemoveEntryDetails(Guid recordId)
         {
-            MitalixLogger.Log(LoggingLevel.LOG_INFORMATION, string.Format("Edge: Removing {0}", recordId.ToString()));
+            MitalixLogger.Log(LoggingLevel.INFO, string.Format("Edge: Removing {0}", recordId.ToString()));
 
             if (this._spartanDb.GetDbId() == JET_DBID.Nil)
             {
-                MitalixLogger.Log(LoggingLevel.LOG_INFORMATION, "Edge: Adding failed to open DB");
+                MitalixLogger.Log(LoggingLevel.INFO, "Edge: Adding failed to open DB");
                 return false;
             }
 
@@ -887,13 +887,13 @@ namespace VelneNia.BrowserManagers
                             break;
                         }
 
-                        MitalixLogger.Log(LoggingLevel.LOG_INFORMATION, string.Format("Edge: Failed to remove {0}", recordId.ToString()));
+                        MitalixLogger.Log(LoggingLevel.INFO, string.Format("Edge: Failed to remove {0}", recordId.ToString()));
                         return false;
                     }
                 }
             }
 
-            MitalixLogger.Log(LoggingLevel.LOG_EXECUTING, string.Format("Edge: Removing {0} .. completed", recordId.ToString()));
+            MitalixLogger.Log(LoggingLevel.VERBOSE, string.Format("Edge: Removing {0} .. completed", recordId.ToString()));
             return true;
         }
 
@@ -907,7 +907,7 @@ namespace VelneNia.BrowserManagers
         /// <returns></returns>
         private bool RemoveLocalEntry(SHORTCUT_TYPE shortcutType, string folder, string title, string url)
         {
-            MitalixLogger.Log(LoggingLevel.LOG_EXECUTING, string.Format("Edge: Removing entry '{0}'", title));
+            MitalixLogger.Log(LoggingLevel.VERBOSE, string.Format("Edge: Removing entry '{0}'", title));
 
             string shortcutname = MitalixShortCutManager.BAR_OTHER;
 
@@ -924,14 +924,14 @@ namespace VelneNia.BrowserManagers
             IMitalixOrderedDataItem containerItem = this._currentEntry.FindFolderEntry(shortcutname);
             if (containerItem == null)
             {
-                MitalixLogger.Log(LoggingLevel.LOG_EXCEPTION, string.Format("Edge: Unable to remove entry title: '{0}' url: '{1}'. Unable to find {2}.", title, url, shortcutname));
+                MitalixLogger.Log(LoggingLevel.ERROR, string.Format("Edge: Unable to remove entry title: '{0}' url: '{1}'. Unable to find {2}.", title, url, shortcutname));
                 return false;
             }
 
             IMitalixOrderedDataItem targetFolder = containerItem?.FindFolderEntry(folder);
             if (targetFolder == null)
             {
-                MitalixLogger.Log(LoggingLevel.LOG_EXECUTING, string.Format("Edge: Entry '{0}' does not exist. Nothing to remove.", title));
+                MitalixLogger.Log(LoggingLevel.VERBOSE, string.Format("Edge: Entry '{0}' does not exist. Nothing to remove.", title));
                 return true;
             }
 
@@ -946,7 +946,7 @@ namespace VelneNia.BrowserManagers
                     {
                         if (!this.RemoveEntryDetails(removalGuid))
                         {
-                            MitalixLogger.Log(LoggingLevel.LOG_EXCEPTION, string.Format("Edge: Removing entry '{0}' failed. Unable to remove child items.", title));
+                            MitalixLogger.Log(LoggingLevel.ERROR, string.Format("Edge: Removing entry '{0}' failed. Unable to remove child items.", title));
                             return false;
                         }
                     }
@@ -954,18 +954,18 @@ namespace VelneNia.BrowserManagers
 
                 if (!this.RemoveEntryDetails((Guid)currentEntry.dataInternalId()))
                 {
-                    MitalixLogger.Log(LoggingLevel.LOG_EXCEPTION, string.Format("Edge: Removing entry '{0}' failed. Unable to remove current item.", title));
+                    MitalixLogger.Log(LoggingLevel.ERROR, string.Format("Edge: Removing entry '{0}' failed. Unable to remove current item.", title));
                     return false;
                 }
 
                 if (!targetFolder.RemoveChildItem(title, url))
                 {
-                    MitalixLogger.Log(LoggingLevel.LOG_EXCEPTION, string.Format("Edge: Removing entry '{0}' failed. Unable to remove child items.", title));
+                    MitalixLogger.Log(LoggingLevel.ERROR, string.Format("Edge: Removing entry '{0}' failed. Unable to remove child items.", title));
                     return false;
                 }
             }
 
-            MitalixLogger.Log(LoggingLevel.LOG_EXECUTING, string.Format("Edge: Removing entry '{0}' ... completed", title));
+            MitalixLogger.Log(LoggingLevel.VERBOSE, string.Format("Edge: Removing entry '{0}' ... completed", title));
             return true;
         }
 
@@ -980,38 +980,38 @@ namespace VelneNia.BrowserManagers
         /// <returns></returns>
         private bool UpdateLocalEntry(SHORTCUT_TYPE shortcutType, string folder, string title, string url, int positon)
         {
-            MitalixLogger.Log(LoggingLevel.LOG_EXECUTING, string.Format("Edge: Updating entry '{0}'", title));
+            MitalixLogger.Log(LoggingLevel.VERBOSE, string.Format("Edge: Updating entry '{0}'", title));
 
             string shortcutname = shortcutType == SHORTCUT_TYPE.Bar ? MitalixShortCutManager.BAR_SHORTCUT : MitalixShortCutManager.BAR_OTHER;
 
             IMitalixOrderedDataItem containerItem = this._currentEntry.FindFolderEntry(shortcutname);
             if (containerItem == null)
             {
-                MitalixLogger.Log(LoggingLevel.LOG_EXCEPTION, string.Format("Edge: Unable to update '{0}'. Unable to main entry.", title));
+                MitalixLogger.Log(LoggingLevel.ERROR, string.Format("Edge: Unable to update '{0}'. Unable to main entry.", title));
                 return false;
             }
 
             IMitalixOrderedDataItem targetFolder = containerItem.FindFolderEntry(folder);
             if (targetFolder == null)
             {
-                MitalixLogger.Log(LoggingLevel.LOG_EXCEPTION, string.Format("Edge: Unable to update '{0}'. Unable to find folder {1}", title, folder));
+                MitalixLogger.Log(LoggingLevel.ERROR, string.Format("Edge: Unable to update '{0}'. Unable to find folder {1}", title, folder));
                 return false;
             }
 
             IMitalixOrderedDataItem currentEntry = targetFolder.FindChildEntry(title, url);
             if (currentEntry == null)
             {
-                MitalixLogger.Log(LoggingLevel.LOG_EXCEPTION, string.Format("Edge: Unable to update '{0}'. Unable to find children of folder {1}", title, folder));
+                MitalixLogger.Log(LoggingLevel.ERROR, string.Format("Edge: Unable to update '{0}'. Unable to find children of folder {1}", title, folder));
                 return false;
             }
 
-            MitalixLogger.Log(LoggingLevel.LOG_EXECUTING, string.Format("Edge: Updating entry '{0}' for Guid {1}", title, ((Guid)currentEntry.dataInternalId()).ToString()));
+            MitalixLogger.Log(LoggingLevel.VERBOSE, string.Format("Edge: Updating entry '{0}' for Guid {1}", title, ((Guid)currentEntry.dataInternalId()).ToString()));
 
             Guid targetId = (Guid)currentEntry.dataInternalId();
-            MitalixLogger.Log(LoggingLevel.LOG_INFORMATION, string.Format("Edge: updating {0}", targetId.ToString()));
+            MitalixLogger.Log(LoggingLevel.INFO, string.Format("Edge: updating {0}", targetId.ToString()));
             if (this._spartanDb.GetDbId() == JET_DBID.Nil)
             {
-                MitalixLogger.Log(LoggingLevel.LOG_INFORMATION, "Edge: Updating failed to open DB");
+                MitalixLogger.Log(LoggingLevel.INFO, "Edge: Updating failed to open DB");
                 return false;
             }
 
@@ -1022,7 +1022,7 @@ namespace VelneNia.BrowserManagers
 
                 if (!mitalixSpartanTable.FindRow(itemIdColumnId, targetId))
                 {
-                    MitalixLogger.Log(LoggingLevel.LOG_INFORMATION, "Edge: Didn't find row. Unable to update.");
+                    MitalixLogger.Log(LoggingLevel.INFO, "Edge: Didn't find row. Unable to update.");
                     return false;
                 }
 
@@ -1030,7 +1030,7 @@ namespace VelneNia.BrowserManagers
                 mitalixSpartanTable.UpdateRow(orderNumberColumnId, (long)positon);
             }
 
-            MitalixLogger.Log(LoggingLevel.LOG_EXECUTING, string.Format("Edge: updating {0} .. completed", targetId.ToString()));
+            MitalixLogger.Log(LoggingLevel.VERBOSE, string.Format("Edge: updating {0} .. completed", targetId.ToString()));
             return true;
         }
         #endregion

@@ -18,7 +18,7 @@ namespace VelneNia.Data
         {
             if (IsDuplicate(title, url))
             {
-                MitalixLogger.Log(LoggingLevel.Warning,
+                MitalixLogger.Log(LoggingLevel.WARNING,
                     $"Master: Adding {FolderName}, {position}, {title}, {url} ... failed duplicate");
             }
             else

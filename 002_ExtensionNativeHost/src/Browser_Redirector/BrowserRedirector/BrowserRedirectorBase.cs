@@ -256,8 +256,8 @@ namespace VelreBex
             else if (browserExe.Equals(Resource.GoogleChromeExecutable) || browserExe.Equals(Resource.MozillaFirefoxExecutable))
             {
                 browserExists = 
-                    _regSystem.RegistryKeyExists(LorlaTro.RegistrySystem.MitalixRegistrySystem.RegistryHive.USER, string.Format(@"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\{0}", browserExe) ) ||
-                    _regSystem.RegistryKeyExists(LorlaTro.RegistrySystem.MitalixRegistrySystem.RegistryHive.MACHINE, string.Format(@"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\{0}", browserExe));
+                    _regSystem.RegistryKeyExists(LorlaTro.RegistrySystem.MitalixRegistrySystem.RegistryHive.CurrentUser, string.Format(@"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\{0}", browserExe) ) ||
+                    _regSystem.RegistryKeyExists(LorlaTro.RegistrySystem.MitalixRegistrySystem.RegistryHive.LocalMachine, string.Format(@"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\{0}", browserExe));
 
                 MitalixLogger.Log(LoggingLevel.INFO, string.Format("{0} {1} ", browserExe, 
                     browserExists ? "exists. Redirecting to browser." : "does not exist. Cannot redirect to browser."));

@@ -48,7 +48,7 @@ namespace VelreBex
                 {
 
                     String productName = mitalixRegSystem
-                        .GetRegistryKeyValue(LorlaTro.RegistrySystem.MitalixRegistrySystem.RegistryHive.USER, @"SOFTWARE\Microsoft\Windows NT\CurrentVersion", @"ProductName", String.Empty)
+                        .GetRegistryKeyValue(LorlaTro.RegistrySystem.MitalixRegistrySystem.RegistryHive.CurrentUser, @"SOFTWARE\Microsoft\Windows NT\CurrentVersion", @"ProductName", String.Empty)
                         .ToString();
 
                     bool isWindows10 = productName.ToLower().Contains("windows 10");
@@ -151,9 +151,9 @@ namespace VelreBex
         {
             MitalixLogger.Log(LoggingLevel.INFO, $"Installing UWP app to manage Edge Redirections");
 
-            LorlaTro.RegistrySystem.MitalixRegistrySystem.RegistryHive hive = mitalixRegSystem.RegistryValueExists(LorlaTro.RegistrySystem.MitalixRegistrySystem.RegistryHive.MACHINE, _browserRedirectorRegKey, _enabledUWPAppRegKey)
-                 ? LorlaTro.RegistrySystem.MitalixRegistrySystem.RegistryHive.MACHINE
-                 : LorlaTro.RegistrySystem.MitalixRegistrySystem.RegistryHive.USER;
+            LorlaTro.RegistrySystem.MitalixRegistrySystem.RegistryHive hive = mitalixRegSystem.RegistryValueExists(LorlaTro.RegistrySystem.MitalixRegistrySystem.RegistryHive.LocalMachine, _browserRedirectorRegKey, _enabledUWPAppRegKey)
+                 ? LorlaTro.RegistrySystem.MitalixRegistrySystem.RegistryHive.LocalMachine
+                 : LorlaTro.RegistrySystem.MitalixRegistrySystem.RegistryHive.CurrentUser;
 
             if ((int)mitalixRegSystem.GetRegistryKeyValue(hive, _browserRedirectorRegKey, _enabledUWPAppRegKey, 0) != (int) 0 )
             {

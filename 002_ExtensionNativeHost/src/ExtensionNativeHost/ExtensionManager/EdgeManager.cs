@@ -33,16 +33,16 @@ namespace VelreBex
         {
             Thread thr = new Thread(ProcessURLRequestAsync);
             thr.Start(); //Starting a thread
-            MitalixLogger.Log(LoggingLevel.Info, "Waiting for Edge to be processed.");
+            MitalixLogger.Log(LoggingLevel.INFO, "Waiting for Edge to be processed.");
 
             Application.Run();
 
-            MitalixLogger.Log(LoggingLevel.Info, "Edge processing complete.");
+            MitalixLogger.Log(LoggingLevel.INFO, "Edge processing complete.");
         }
 
         private static async void ProcessURLRequestAsync()
         {
-            MitalixLogger.Log(LoggingLevel.Info, "Starting Edge Extension Manager");
+            MitalixLogger.Log(LoggingLevel.INFO, "Starting Edge Extension Manager");
 
             _connection = new AppServiceConnection();
             _connection.AppServiceName = $"MitalixEdgeNativeMessaging";
@@ -50,26 +50,26 @@ namespace VelreBex
             _connection.RequestReceived += (sender, e) => Connection_RequestReceived(sender, e, _configuration, _validLicense);
             _connection.ServiceClosed += Connection_ServiceClosed;
 
-            MitalixLogger.Log(LoggingLevel.Info, "Waiting for Edge connection");
-            MitalixLogger.Log(LoggingLevel.Info, $"{Package.Current.Id.FamilyName}");
+            MitalixLogger.Log(LoggingLevel.INFO, "Waiting for Edge connection");
+            MitalixLogger.Log(LoggingLevel.INFO, $"{Package.Current.Id.FamilyName}");
             var status = await _connection.OpenAsync();
-            MitalixLogger.Log(LoggingLevel.Info, $"Status {status.ToString()}.");
+            MitalixLogger.Log(LoggingLevel.INFO, $"Status {status.ToString()}.");
             switch (status)
             {
                 case AppServiceConnectionStatus.Success:
-                    MitalixLogger.Log(LoggingLevel.Info, "Connection established - waiting for requests");
+                    MitalixLogger.Log(LoggingLevel.INFO, "Connection established - waiting for requests");
                     break;
                 case AppServiceConnectionStatus.AppNotInstalled:
-                    MitalixLogger.Log(LoggingLevel.Error, "The app AppServicesProvider is not installed.");
+                    MitalixLogger.Log(LoggingLevel.ERROR, "The app AppServicesProvider is not installed.");
                     break;
                 case AppServiceConnectionStatus.AppUnavailable:
-                    MitalixLogger.Log(LoggingLevel.Error, "The app AppServicesProvider is not available.");
+                    MitalixLogger.Log(LoggingLevel.ERROR, "The app AppServicesProvider is not available.");
                     break;
                 case AppServiceConnectionStatus.AppServiceUnavailable:
-                    MitalixLogger.Log(LoggingLevel.Error, $"The app AppServicesProvider is installed but it does not provide the app service {_connection.AppServiceName}.");
+                    MitalixLogger.Log(LoggingLevel.ERROR, $"The app AppServicesProvider is installed but it does not provide the app service {_connection.AppServiceName}.");
                     break;
                 case AppServiceConnectionStatus.Unknown:
-                    MitalixLogger.Log(LoggingLevel.Error, "An unkown error occurred while we were trying to open an AppServiceConnection.");
+                    MitalixLogger.Log(LoggingLevel.ERROR, "An unkown error occurred while we were trying to open an AppServiceConnection.");
                     break;
             }
         }
@@ -77,7 +77,7 @@ namespace VelreBex
 
         private static void Connection_ServiceClosed(AppServiceConnection sender, AppServiceClosedEventArgs args)
         {
-            MitalixLogger.Log(LoggingLevel.Info, "Edge has closed the connection. Exiting.");
+            MitalixLogger.Log(LoggingLevel.INFO, "Edge has closed the connection. Exiting.");
             _connection?.Dispose();
 
             Application.Exit();
@@ -89,7 +89,7 @@ namespace VelreBex
             string value = args.Request.Message.First().Value.ToString();
 
             var browserURL = JsonConvert.DeserializeObject<BrowserURL>(value.ToString());
-            MitalixLogger.Log(LoggingLevel.Info, $@"Received message '{request}' with value '{value}'");
+            MitalixLogger.Log(LoggingLevel.INFO, $@"Received message '{request}' with value '{value}'");
 
             ValueSet ret = new ValueSet();
             var manager = new EdgeManager(configuration, new MitalixRegistrySystem(), validLicense);
@@ -99,13 +99,13 @@ namespace VelreBex
             if (!broswerDetails.Allowed)
             {
                 processed = manager.CommunicateWithMainBrowserRedirectorProcess(broswerDetails);
-                MitalixLogger.Log(LoggingLevel.Info, $@"Successfully run alternative browser for URL: '{browserURL.URL}'.");
+                MitalixLogger.Log(LoggingLevel.INFO, $@"Successfully run alternative browser for URL: '{browserURL.URL}'.");
             }
 
 
             if (!processed)
             {
-                MitalixLogger.Log(LoggingLevel.Info, $@"Unable to process {browserURL.URL}. Allowing {browserURL.Browser} to continue.");
+                MitalixLogger.Log(LoggingLevel.INFO, $@"Unable to process {browserURL.URL}. Allowing {browserURL.Browser} to continue.");
                 broswerDetails.Allowed = true;
             }
 

@@ -22,24 +22,24 @@ namespace VelreBex
 
         public override void ProcessURLRequest()
         {
-            MitalixLogger.Log(LoggingLevel.Info, "Launching extension helper.");
+            MitalixLogger.Log(LoggingLevel.INFO, "Launching extension helper.");
 
             try
             {
-                MitalixLogger.Log(LoggingLevel.Info, "Reading from pipe.");
+                MitalixLogger.Log(LoggingLevel.INFO, "Reading from pipe.");
                 JObject result;
 
                 while ((result = Read()) != null)
                 {
-                    MitalixLogger.Log(LoggingLevel.Info, "Read data from pipe.");
+                    MitalixLogger.Log(LoggingLevel.INFO, "Read data from pipe.");
                     var browserURL = JsonConvert.DeserializeObject<BrowserURL>(result.ToString());
                     if (previousRequestId.Equals(browserURL.RequestId, StringComparison.CurrentCultureIgnoreCase))
                     {
-                        MitalixLogger.Log(LoggingLevel.Info, $@"Already processed Request Id {browserURL.RequestId}. Skipping.");
+                        MitalixLogger.Log(LoggingLevel.INFO, $@"Already processed Request Id {browserURL.RequestId}. Skipping.");
                         continue;
                     }
 
-                    MitalixLogger.Log(LoggingLevel.Info, $@"Processing Request Id {browserURL.RequestId}.");
+                    MitalixLogger.Log(LoggingLevel.INFO, $@"Processing Request Id {browserURL.RequestId}.");
 
                     previousRequestId = browserURL.RequestId;
 
@@ -49,13 +49,13 @@ namespace VelreBex
                     bool processed = true;
                     if (!response.Allowed)
                     { //We need to redirect
-                        MitalixLogger.Log(LoggingLevel.Info, $@"Communicating with Browser Redirector to handle redirect.");
+                        MitalixLogger.Log(LoggingLevel.INFO, $@"Communicating with Browser Redirector to handle redirect.");
                         processed = CommunicateWithMainBrowserRedirectorProcess(response);
                     }
 
                     if (!processed)
                     {
-                        MitalixLogger.Log(LoggingLevel.Info, $@"Unable to process {browserURL.URL}. Allowing {browserURL.Browser} to continue.");
+                        MitalixLogger.Log(LoggingLevel.INFO, $@"Unable to process {browserURL.URL}. Allowing {browserURL.Browser} to continue.");
                         response.Allowed = true;
                     }
 
@@ -64,7 +64,7 @@ namespace VelreBex
             }
             catch (Exception ex)
             {
-                MitalixLogger.Log(LoggingLevel.Error, ex, "Exception thrown.");
+                MitalixLogger.Log(LoggingLevel.ERROR, ex, "Exception thrown.");
             }
         }
 
@@ -77,7 +77,7 @@ namespace VelreBex
                 stdin.Read(buffer, 0, 4);
                 int inputLength = BitConverter.ToInt32(buffer, 0);
 
-                MitalixLogger.Log(LoggingLevel.Info, $@"Buffer length {inputLength.ToString()}");
+                MitalixLogger.Log(LoggingLevel.INFO, $@"Buffer length {inputLength.ToString()}");
 
                 // The first 4 bytes contain as integer the length of the following message
                 char[] inputMessage = new char[inputLength];
@@ -88,13 +88,13 @@ namespace VelreBex
 
                     if (msgSize != inputLength)
                     {
-                        MitalixLogger.Log(LoggingLevel.Warning, $@"Unexpected content in buffer {new string(inputMessage)}");
-                        MitalixLogger.Log(LoggingLevel.Warning, $@"Expected {inputLength} characters and got {msgSize} characters.");
+                        MitalixLogger.Log(LoggingLevel.WARNING, $@"Unexpected content in buffer {new string(inputMessage)}");
+                        MitalixLogger.Log(LoggingLevel.WARNING, $@"Expected {inputLength} characters and got {msgSize} characters.");
                         return JObject.FromObject(new BrowserURL { Browser = "UNKNOWN" });
                     }
                 }
 
-                MitalixLogger.Log(LoggingLevel.Info, $@"Buffer contents {new string(inputMessage)}");
+                MitalixLogger.Log(LoggingLevel.INFO, $@"Buffer contents {new string(inputMessage)}");
 
                 return JsonConvert.DeserializeObject<JObject>(new string(inputMessage));
             }
@@ -106,7 +106,7 @@ namespace VelreBex
             result["URL"] = data.URL;
             result["TabId"] = data.TabID;
             result["Allowed"] = data.Allowed;
-            MitalixLogger.Log(LoggingLevel.Info, $@"Responding '{data.URL}' from tab id '{data.TabID}' is allowed '{data.Allowed}'");
+            MitalixLogger.Log(LoggingLevel.INFO, $@"Responding '{data.URL}' from tab id '{data.TabID}' is allowed '{data.Allowed}'");
 
             var resultat = result.ToString(Formatting.None);
             var msgBuffer = Encoding.UTF8.GetBytes(resultat);
@@ -123,7 +123,7 @@ namespace VelreBex
 
                 stdout.Flush();
             }
-            MitalixLogger.Log(LoggingLevel.Info, "Response sent");
+            MitalixLogger.Log(LoggingLevel.INFO, "Response sent");
         }
     }
 }

@@ -29,10 +29,10 @@ namespace QuavoZo
             // if the total size is zero then return success
             if (totalSize == 0)
             {
-                MitalixLogger.Log(LoggingLevel.Main, $"Directory '{directory}' is empty. Nothing to cleanup.");
+                MitalixLogger.Log(LoggingLevel.INFO, $"Directory '{directory}' is empty. Nothing to cleanup.");
                 return true;
             }
-            MitalixLogger.Log(LoggingLevel.Main, $"Directory '{directory}' size is '{totalSize}'. Deleting.");
+            MitalixLogger.Log(LoggingLevel.INFO, $"Directory '{directory}' size is '{totalSize}'. Deleting.");
             return DeleteDirectory(directory, recursive);
         }
 
@@ -55,7 +55,7 @@ namespace QuavoZo
             // if the total size is zero then return success
             if (totalSize == 0)
             {
-                MitalixLogger.Log(LoggingLevel.Main, $"Directory '{directory}' contains no files matching search pattern '{searchPattern}'. Nothing to cleanup.");
+                MitalixLogger.Log(LoggingLevel.INFO, $"Directory '{directory}' contains no files matching search pattern '{searchPattern}'. Nothing to cleanup.");
                 return true;
             }
 

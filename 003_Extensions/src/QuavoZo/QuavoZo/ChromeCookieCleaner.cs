@@ -66,7 +66,7 @@ namespace QuavoZo
 
                 sbSearchString.Append(string.Format(" last_access_utc < {0} ",
                     ConvertToUTC(today.AddDays(-retentionCount))));
-                OutputReportInformation(sbSearchString.ToString(), null, null, DataEntryUpdateType.SiteRetentionCount);
+                OutputReportInformation(sbSearchString.ToString(), null, null, DataEntryUpdateType.Removed);
 
                 if (removeExpired)
                 {
@@ -81,9 +81,9 @@ namespace QuavoZo
                     {
                         sqlAttachQuery.CommandText = @"attach @historyLocation as historyDB;";
                         sqlAttachQuery.Parameters.AddWithValue("@historyLocation", GenerateDBLocation("history"));
-                        MitalixLogger.Log(LoggingLevel.Trace, $"SQL: Attach history DB:{sqlAttachQuery.CommandText}");
+                        MitalixLogger.Log(LoggingLevel.DEBUG, $"SQL: Attach history DB:{sqlAttachQuery.CommandText}");
                         sqlAttachQuery.ExecuteNonQuery();
-                        MitalixLogger.Log(LoggingLevel.Trace, $"Attached history DB");
+                        MitalixLogger.Log(LoggingLevel.DEBUG, $"Attached history DB");
                     }
                 }
 
@@ -120,7 +120,7 @@ namespace QuavoZo
                     sbSearchString.Append(" ) ");
                     sbSearchString.Append(") ");
 
-                    OutputReportInformation(sbSearchString.ToString(), null, null, DataEntryUpdateType.ThirdParty);
+                    OutputReportInformation(sbSearchString.ToString(), null, null, DataEntryUpdateType.Removed3rdParty);
                 }
 
                 if (removeThirdPartyType)
@@ -132,16 +132,16 @@ namespace QuavoZo
                         sbSearchString.Append(thirdPartyMatch);
                         sbSearchString.Append(" )) ");
 
-                        OutputReportInformation(sbSearchString.ToString(), null, null, DataEntryUpdateType.ThirdPartyCookieType);
+                        OutputReportInformation(sbSearchString.ToString(), null, null, DataEntryUpdateType.RemovedType);
                     }
                 }
-                OutputReportInformation("", null, null, DataEntryUpdateType.AuditOnly);
+                OutputReportInformation("", null, null, DataEntryUpdateType.Remaining);
 
                 result = true;
             }
             catch (Exception ex)
             {
-                MitalixLogger.Log(LoggingLevel.Error, ex, "Clearing Chrome Cookies");
+                MitalixLogger.Log(LoggingLevel.ERROR, ex, "Clearing Chrome Cookies");
                 result = false;
             }
 
@@ -194,7 +194,7 @@ namespace QuavoZo
             MitalixDataLogger dataLogger = null;
             if (dataCollectionRequired)
             {
-                dataLogger = new MitalixDataLogger(BrowserType.Chrome, DataCollectionType.FileOnly, 
+                dataLogger = new MitalixDataLogger(BrowserType.Chrome, DataCollectionType.Cookie, 
                     dataCollectionPath, "ChromeCookies", encrypted, logonTime, 1, 
                     dataCollectionAnon, sessionGuid, true);
             }
@@ -202,7 +202,7 @@ namespace QuavoZo
             MitalixDataLogger azureDataLogger = null;
             if (azureDataCollection)
             {
-                azureDataLogger = new MitalixDataLogger(BrowserType.Chrome, DataCollectionType.FileOnly,
+                azureDataLogger = new MitalixDataLogger(BrowserType.Chrome, DataCollectionType.Cookie,
                     MitalixConfigurationSettings.GetAzureExportFolder(), "ChromeCookies", encrypted, logonTime, 1,
                     false, sessionGuid, false);
             }
@@ -283,7 +283,7 @@ namespace QuavoZo
                     sbSearchString.Append(" AND ");
                     sbSearchString.Append(retentionCount0Query);
                 }
-                OutputReportInformation(sbSearchString.ToString(), dataLogger, azureDataLogger, DataEntryUpdateType.SiteRetentionCount);
+                OutputReportInformation(sbSearchString.ToString(), dataLogger, azureDataLogger, DataEntryUpdateType.Removed);
                 RemoveData(sbSearchString.ToString());
 
                 if (removeExpired)
@@ -297,7 +297,7 @@ namespace QuavoZo
                 string blackListQuery = ProcessBlackListSite(blackListList, "host_key");
                 if (!String.IsNullOrEmpty(blackListQuery))
                 {
-                    OutputReportInformation(blackListQuery, dataLogger, azureDataLogger, DataEntryUpdateType.SiteRetentionCount);
+                    OutputReportInformation(blackListQuery, dataLogger, azureDataLogger, DataEntryUpdateType.Removed);
                     RemoveData(blackListQuery);
                 }
 
@@ -307,9 +307,9 @@ namespace QuavoZo
                     {
                         sqlAttachQuery.CommandText = @"attach @historyLocation as historyDB;";
                         sqlAttachQuery.Parameters.AddWithValue("@historyLocation", GenerateDBLocation("history"));
-                        MitalixLogger.Log(LoggingLevel.Trace, $"SQL: Attach history DB:{sqlAttachQuery.CommandText}");
+                        MitalixLogger.Log(LoggingLevel.DEBUG, $"SQL: Attach history DB:{sqlAttachQuery.CommandText}");
                         sqlAttachQuery.ExecuteNonQuery();
-                        MitalixLogger.Log(LoggingLevel.Trace, $"Attached history DB");
+                        MitalixLogger.Log(LoggingLevel.DEBUG, $"Attached history DB");
                     }
                 }
 
@@ -347,7 +347,7 @@ namespace QuavoZo
                         sbSearchString.Append(" AND ");
                         sbSearchString.Append(retentionCount0Query);
                     }
-                    OutputReportInformation(sbSearchString.ToString(), dataLogger, azureDataLogger, DataEntryUpdateType.ThirdParty);
+                    OutputReportInformation(sbSearchString.ToString(), dataLogger, azureDataLogger, DataEntryUpdateType.Removed3rdParty);
                     RemoveData(sbSearchString.ToString());
                 }
 
@@ -365,17 +365,17 @@ namespace QuavoZo
                         }
                         sbSearchString.Append(" )) ");
 
-                        OutputReportInformation(sbSearchString.ToString(), dataLogger, azureDataLogger, DataEntryUpdateType.ThirdPartyCookieType);
+                        OutputReportInformation(sbSearchString.ToString(), dataLogger, azureDataLogger, DataEntryUpdateType.RemovedType);
                         RemoveData(sbSearchString.ToString());
                     }                    
                 }
-                OutputReportInformation("", dataLogger, azureDataLogger, DataEntryUpdateType.AuditOnly);
+                OutputReportInformation("", dataLogger, azureDataLogger, DataEntryUpdateType.Remaining);
 
                 result = true;
             }
             catch (Exception ex)
             {
-                MitalixLogger.Log(LoggingLevel.Error, ex, "Clearing Chrome Cookies");
+                MitalixLogger.Log(LoggingLevel.ERROR, ex, "Clearing Chrome Cookies");
                 result = false;
             }
 
@@ -406,7 +406,7 @@ namespace QuavoZo
                     sbCompleteSQLCommand.Append(searchString);
                 }
                 sqlCommand.CommandText = sbCompleteSQLCommand.ToString();
-                MitalixLogger.Log(LoggingLevel.Trace, $"Cookie report SQL: {sqlCommand.CommandText}");
+                MitalixLogger.Log(LoggingLevel.DEBUG, $"Cookie report SQL: {sqlCommand.CommandText}");
                 using (SQLiteDataReader sqlData = sqlCommand.ExecuteReader())
                 {
                     while (sqlData.Read())
@@ -444,9 +444,9 @@ namespace QuavoZo
                     }
                     sqlData.Close();
                 }
-                MitalixLogger.Log(LoggingLevel.Trace, $"Cookie report SQL completed");
+                MitalixLogger.Log(LoggingLevel.DEBUG, $"Cookie report SQL completed");
                 DataCounters.overallDataCounters.UpdateCounterTotals(
-                    DataEntry.ChromeCookies, dataType, count);
+                    DataEntry.Chrome_Cookies, dataType, count);
             }
         }
 
@@ -463,9 +463,9 @@ namespace QuavoZo
                 sbFullSQLCommand.Append(searchString);
 
                 sqlCommand.CommandText = sbFullSQLCommand.ToString();
-                MitalixLogger.Log(LoggingLevel.Trace, $"cookies:{sqlCommand.CommandText}");
+                MitalixLogger.Log(LoggingLevel.DEBUG, $"cookies:{sqlCommand.CommandText}");
                 int count = sqlCommand.ExecuteNonQuery();
-                MitalixLogger.Log(LoggingLevel.Debug, $"Removed {count} cookie entries");
+                MitalixLogger.Log(LoggingLevel.DEBUG, $"Removed {count} cookie entries");
             }
         }
         public override bool CompressDB(bool auditModeOnly)
@@ -485,9 +485,9 @@ namespace QuavoZo
                         sbFullSQLCommand.Append(" VACUUM;");
 
                         sqlAttachQuery.CommandText = sbFullSQLCommand.ToString();
-                        MitalixLogger.Log(LoggingLevel.Trace, $"compress cookie:{sbFullSQLCommand.ToString()}");
+                        MitalixLogger.Log(LoggingLevel.DEBUG, $"compress cookie:{sbFullSQLCommand.ToString()}");
                         int count = sqlAttachQuery.ExecuteNonQuery();
-                        MitalixLogger.Log(LoggingLevel.Debug, $"Compress cookie {count} entries");
+                        MitalixLogger.Log(LoggingLevel.DEBUG, $"Compress cookie {count} entries");
                         result = true;
                     }
                     if (_sqlDB != null)
@@ -496,11 +496,11 @@ namespace QuavoZo
                     }
                 }
                 long newFileSize = FileManager.GetFileSize(_dbLocation);
-                DataCounters.overallDataCounters.UpdateCompressionStats(DbType.ChromeCookies, originalSize, newFileSize);
+                DataCounters.overallDataCounters.UpdateCompressionStats(DbType.Chrome, originalSize, newFileSize);
             }
             catch (Exception ex)
             {
-                MitalixLogger.Log(LoggingLevel.Error, ex, "Compressing Chrome Cookies");
+                MitalixLogger.Log(LoggingLevel.ERROR, ex, "Compressing Chrome Cookies");
                 result = false;
             }
 

@@ -22,9 +22,9 @@ namespace QuavoZo
                 {
                     sqlAttachQuery.CommandText = @"attach @historyLocation as historyDB;";
                     sqlAttachQuery.Parameters.AddWithValue("@historyLocation", GenerateDBLocation("history"));
-                    MitalixLogger.Log(LoggingLevel.Trace, $"SQL: Attach history DB:{sqlAttachQuery.CommandText}");
+                    MitalixLogger.Log(LoggingLevel.DEBUG, $"SQL: Attach history DB:{sqlAttachQuery.CommandText}");
                     sqlAttachQuery.ExecuteNonQuery();
-                    MitalixLogger.Log(LoggingLevel.Trace, $"Attached history DB");
+                    MitalixLogger.Log(LoggingLevel.DEBUG, $"Attached history DB");
                 }
 
                 using (SQLiteCommand sqlCommand = this._sqlDB.CreateCommand())
@@ -40,9 +40,9 @@ namespace QuavoZo
                     sbFullSQLCommand.Append(") ");
 
                     sqlCommand.CommandText = sbFullSQLCommand.ToString();
-                    MitalixLogger.Log(LoggingLevel.Trace, $"SQL remove icon_mapping:{sqlCommand.CommandText}");
+                    MitalixLogger.Log(LoggingLevel.DEBUG, $"SQL remove icon_mapping:{sqlCommand.CommandText}");
                     int count = sqlCommand.ExecuteNonQuery();
-                    MitalixLogger.Log(LoggingLevel.Debug, $"Removed {count} favicons entries");
+                    MitalixLogger.Log(LoggingLevel.DEBUG, $"Removed {count} favicons entries");
                 }
 
                 using (SQLiteCommand sqlCommand = this._sqlDB.CreateCommand())
@@ -58,9 +58,9 @@ namespace QuavoZo
                     sbFullSQLCommand.Append(") ");
 
                     sqlCommand.CommandText = sbFullSQLCommand.ToString();
-                    MitalixLogger.Log(LoggingLevel.Trace, $"SQL remove favicons:{sqlCommand.CommandText}");
+                    MitalixLogger.Log(LoggingLevel.DEBUG, $"SQL remove favicons:{sqlCommand.CommandText}");
                     int count = sqlCommand.ExecuteNonQuery();
-                    MitalixLogger.Log(LoggingLevel.Debug, $"Removed {count} favicons entries");
+                    MitalixLogger.Log(LoggingLevel.DEBUG, $"Removed {count} favicons entries");
                 }
 
                 using (SQLiteCommand sqlCommand = this._sqlDB.CreateCommand())
@@ -76,16 +76,16 @@ namespace QuavoZo
                     sbFullSQLCommand.Append(") ");
 
                     sqlCommand.CommandText = sbFullSQLCommand.ToString();
-                    MitalixLogger.Log(LoggingLevel.Trace, $"SQL remove favicon_bitmaps:{sqlCommand.CommandText}");
+                    MitalixLogger.Log(LoggingLevel.DEBUG, $"SQL remove favicon_bitmaps:{sqlCommand.CommandText}");
                     int count = sqlCommand.ExecuteNonQuery();
-                    MitalixLogger.Log(LoggingLevel.Debug, $"Removed {count} favicon_bitmaps entries");
+                    MitalixLogger.Log(LoggingLevel.DEBUG, $"Removed {count} favicon_bitmaps entries");
                 }
 
                 result = true;
             }
             catch (Exception ex)
             {
-                MitalixLogger.Log(LoggingLevel.Error, ex, "Clearing Chrome favicons");
+                MitalixLogger.Log(LoggingLevel.ERROR, ex, "Clearing Chrome favicons");
                 result = false;
             }
             return result;
@@ -106,9 +106,9 @@ namespace QuavoZo
                         sbFullSQLCommand.Append(" VACUUM;");
 
                         sqlAttachQuery.CommandText = sbFullSQLCommand.ToString();
-                        MitalixLogger.Log(LoggingLevel.Trace, $"compress favicons:{sbFullSQLCommand.ToString()}");
+                        MitalixLogger.Log(LoggingLevel.DEBUG, $"compress favicons:{sbFullSQLCommand.ToString()}");
                         int count = sqlAttachQuery.ExecuteNonQuery();
-                        MitalixLogger.Log(LoggingLevel.Debug, $"Compress favicons {count} entries");
+                        MitalixLogger.Log(LoggingLevel.DEBUG, $"Compress favicons {count} entries");
                         result = true;
                     }
                     if (_sqlDB != null)
@@ -117,11 +117,11 @@ namespace QuavoZo
                     }
                 }
                 long newFileSize = FileManager.GetFileSize(_dbLocation);
-                DataCounters.overallDataCounters.UpdateCompressionStats(DbType.ChromeCookies, originalSize, newFileSize);
+                DataCounters.overallDataCounters.UpdateCompressionStats(DbType.Chrome, originalSize, newFileSize);
             }
             catch (Exception ex)
             {
-                MitalixLogger.Log(LoggingLevel.Error, ex, "Compressing Chrome favicons");
+                MitalixLogger.Log(LoggingLevel.ERROR, ex, "Compressing Chrome favicons");
                 result = false;
             }
 

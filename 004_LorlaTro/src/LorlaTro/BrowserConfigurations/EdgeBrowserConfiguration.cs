@@ -30,7 +30,7 @@ namespace LorlaTro.BrowserConfigurations
             _historyFolder = $@"{_edgeSecureLocation}\MicrosoftEdge\User\Default\DownloadHistory";
 
             // SpartanDB may or may not exist on system but will make sure any we do check for it is actually there
-            _spartanLocation = regSystem.GetRegistryKeyValue( MitalixRegistrySystem.RegistryHive.Local,
+            _spartanLocation = regSystem.GetRegistryKeyValue( MitalixRegistrySystem.RegistryHive.LocalMachine,
                 @"SOFTWARE\Mitalix", "WDC Installation Directory")?.ToString();
 
             // Only assume what the path is for spartan.edb when the _spartanLocation has been correctly set

@@ -31,7 +31,7 @@ namespace LorlaTro.BrowserConfigurations
             _mitalixFileSystem = new MitalixFileSystem(new FileSystem());
             foreach (var result in GetProfileFolders(FIREFOX_PRIMARY_FOLDER, FIREFOX_SECONDARY_FOLDER).Values)
             {
-                MitalixLogger.Log(LoggingLevel.Verbose, $"Firefox profile folder '{result[0]}' found");
+                MitalixLogger.Log(LoggingLevel.VERBOSE, $"Firefox profile folder '{result[0]}' found");
                 _dbLocations.Add(result[0]);
             }
         }
@@ -75,12 +75,12 @@ namespace LorlaTro.BrowserConfigurations
                     foreach (string section in installs.GetSections())
                     {
                         string resultName = installs.GetEntry(section, "Default", ".");
-                        MitalixLogger.Log(LoggingLevel.Verbose, $"Processing profile folder {section}");
+                        MitalixLogger.Log(LoggingLevel.VERBOSE, $"Processing profile folder {section}");
 
                         string primaryPath = $"{profileFolder}\\{resultName}".Replace("/", @"\");
                         profilesResult.Add(section, new string[] { primaryPath, primaryPath });
 
-                        MitalixLogger.Log(LoggingLevel.Verbose, $"Processing profile folder '{section}' ... Completed");
+                        MitalixLogger.Log(LoggingLevel.VERBOSE, $"Processing profile folder '{section}' ... Completed");
                     }
                 }
                 else
@@ -92,7 +92,7 @@ namespace LorlaTro.BrowserConfigurations
                         string profileName = ini.GetEntry(section, "Name", "Unknown");
                         string profilePath = ini.GetEntry(section, "Path", ".");
 
-                        MitalixLogger.Log(LoggingLevel.Verbose, $"Processing profile folder {profileName}");
+                        MitalixLogger.Log(LoggingLevel.VERBOSE, $"Processing profile folder {profileName}");
 
                         string primaryPath = profilePath;
                         string secondaryPath = profilePath;
@@ -103,7 +103,7 @@ namespace LorlaTro.BrowserConfigurations
                         }
                         profilesResult.Add(profileName, new string[] { primaryPath, secondaryPath });
 
-                        MitalixLogger.Log(LoggingLevel.Verbose, $"Processing profile folder '{profileName}' ... Completed");
+                        MitalixLogger.Log(LoggingLevel.VERBOSE, $"Processing profile folder '{profileName}' ... Completed");
                     }
                 }
 
@@ -145,7 +145,7 @@ namespace LorlaTro.BrowserConfigurations
 
             if( !_mitalixFileSystem.FileExists(ini))
             {
-                MitalixLogger.Log(LoggingLevel.Verbose, $"Firefox failed to find {ini}");
+                MitalixLogger.Log(LoggingLevel.VERBOSE, $"Firefox failed to find {ini}");
                 return false;
             }
 
@@ -196,7 +196,7 @@ namespace LorlaTro.BrowserConfigurations
             string executable = Environment.ExpandEnvironmentVariables($@"{location}\Firefox.exe");
             if (!_mitalixFileSystem.FileExists(executable))
             {
-                MitalixLogger.Log(LoggingLevel.Error, $"Cannot find the Firefox.exe under {location}");
+                MitalixLogger.Log(LoggingLevel.ERROR, $"Cannot find the Firefox.exe under {location}");
                 return false;
             }
 
@@ -209,17 +209,17 @@ namespace LorlaTro.BrowserConfigurations
                 profileSetUp.Start();
                 if (!profileSetUp.WaitForExit(60000))
                 {
-                    MitalixLogger.Log(LoggingLevel.Error, $"Firefox failed to create profile.");
+                    MitalixLogger.Log(LoggingLevel.ERROR, $"Firefox failed to create profile.");
                     return false;
                 }
                 else
                 {
                     // We have completed the creation of the Firefox profile but we need to check if this is a '> 66 release' that will need installs.ini created as well as profiles.ini
                     // firefox has been having a continual move of its location so if we are > 66 we use installs.ini otherwise we use profiles.ini
-                    MitalixLogger.Log(LoggingLevel.Debug, $"Firefox checking version string '{executable}'");
+                    MitalixLogger.Log(LoggingLevel.DEBUG, $"Firefox checking version string '{executable}'");
                     string fileVersion = FileVersionInfo.GetVersionInfo(executable).ProductVersion;
                     string[] versionParts = fileVersion.Split('.');
-                    MitalixLogger.Log(LoggingLevel.Debug, $"Firefox version string {fileVersion}");
+                    MitalixLogger.Log(LoggingLevel.DEBUG, $"Firefox version string {fileVersion}");
 
                     if (versionParts.Count() > 2 && int.Parse(versionParts[0]) > 66)
                     {
@@ -228,7 +228,7 @@ namespace LorlaTro.BrowserConfigurations
                 }
             }
 
-            MitalixLogger.Log(LoggingLevel.Verbose, $"Successfully created a new Firefox profile.");
+            MitalixLogger.Log(LoggingLevel.VERBOSE, $"Successfully created a new Firefox profile.");
 
             return true;
         }

@@ -18,13 +18,13 @@ namespace LorlaTro.Chrome
             string _keyLocation = @"SOFTWARE\POLICIES\GOOGLE\CHROME";
 
             // Check if local machine policy exists
-            if (_mitalixRegistrySystem.RegistryKeyExists(MitalixRegistrySystem.RegistryHive.Local,
+            if (_mitalixRegistrySystem.RegistryKeyExists(MitalixRegistrySystem.RegistryHive.LocalMachine,
                 _keyLocation) &&
-                _mitalixRegistrySystem.GetValueNames(MitalixRegistrySystem.RegistryHive.Local,
+                _mitalixRegistrySystem.GetValueNames(MitalixRegistrySystem.RegistryHive.LocalMachine,
                     _keyLocation).Contains(policyName))
             {
-                SolleNor.MitalixLogger.Log(SolleNor.LoggingLevel.Verbose, "Chrome group policy is set for local machine.");
-                cacheLocation = _mitalixRegistrySystem.GetRegistryKeyValue(MitalixRegistrySystem.RegistryHive.Local,
+                SolleNor.MitalixLogger.Log(SolleNor.LoggingLevel.VERBOSE, "Chrome group policy is set for local machine.");
+                cacheLocation = _mitalixRegistrySystem.GetRegistryKeyValue(MitalixRegistrySystem.RegistryHive.LocalMachine,
                    _keyLocation, policyName).ToString();
             }
             // Check if current user policy exists
@@ -33,7 +33,7 @@ namespace LorlaTro.Chrome
                 _mitalixRegistrySystem.GetValueNames(MitalixRegistrySystem.RegistryHive.CurrentUser,
                     _keyLocation).Contains(policyName))
             {
-                SolleNor.MitalixLogger.Log(SolleNor.LoggingLevel.Verbose, "Chrome group policy is set for current user.");
+                SolleNor.MitalixLogger.Log(SolleNor.LoggingLevel.VERBOSE, "Chrome group policy is set for current user.");
                 cacheLocation = _mitalixRegistrySystem.GetRegistryKeyValue(MitalixRegistrySystem.RegistryHive.CurrentUser,
                     _keyLocation, policyName).ToString();
             }
@@ -41,7 +41,7 @@ namespace LorlaTro.Chrome
             // Resolve chrome variables
             cacheLocation = ResolveChromeVariables(cacheLocation);
 
-            SolleNor.MitalixLogger.Log(SolleNor.LoggingLevel.Verbose, $"Setting the google chrome cache location to be {cacheLocation}");
+            SolleNor.MitalixLogger.Log(SolleNor.LoggingLevel.VERBOSE, $"Setting the google chrome cache location to be {cacheLocation}");
 
             return cacheLocation;
         }
@@ -53,7 +53,7 @@ namespace LorlaTro.Chrome
         /// <returns>The resolved string</returns>
         private string ResolveChromeVariables(string sourceString)
         {
-            SolleNor.MitalixLogger.Log(SolleNor.LoggingLevel.Verbose,$"Replacing any chrome variables in {sourceString} and expanding environment variables");
+            SolleNor.MitalixLogger.Log(SolleNor.LoggingLevel.VERBOSE,$"Replacing any chrome variables in {sourceString} and expanding environment variables");
 
             string result = sourceString.ToLower();
 
@@ -74,7 +74,7 @@ namespace LorlaTro.Chrome
             // Now expand any remaining Windows environment variables such as %homepath%, %homedrive%, %systemroot%
             result = System.Environment.ExpandEnvironmentVariables(result);
 
-            SolleNor.MitalixLogger.Log(SolleNor.LoggingLevel.Verbose, $"Replaced string {result}");
+            SolleNor.MitalixLogger.Log(SolleNor.LoggingLevel.VERBOSE, $"Replaced string {result}");
 
             // Lower case the results as we are all the same for now and we need as this has a habit of breaking settings
             return result.ToLower();

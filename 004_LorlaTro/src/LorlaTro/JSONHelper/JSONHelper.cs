@@ -122,7 +122,7 @@ namespace LorlaTro.JSONHelper
             catch (JsonReaderException ex)
             {
                 var exMsg = ex.Message;
-                SolleNor.MitalixLogger.Log(SolleNor.LoggingLevel.Error, $"Exception thrown parsing JSON file {jsonFile}, Exception: { exMsg }");
+                SolleNor.MitalixLogger.Log(SolleNor.LoggingLevel.ERROR, $"Exception thrown parsing JSON file {jsonFile}, Exception: { exMsg }");
                 return null;
             }
         }

@@ -109,5 +109,6 @@ namespace LorlaTro
         Favorites_IETabShutdownDelay,
         Stats_DataCollection,
         Favorites_ReadOnlyMode,
+        EvaluationMode,
     }
 }

@@ -80,13 +80,13 @@ namespace CynoTec
                 StringBuilder cookieSearch = new StringBuilder();
                 cookieSearch.Append(string.Format(" lastaccessed < {0}", ConvertToUTC(today.AddDays(-retentionCount))));
 
-                OutputReportInformation(cookieSearch.ToString(), null, null, DataEntryUpdateType.DailyCleanup);
+                OutputReportInformation(cookieSearch.ToString(), null, null, DataEntryUpdateType.Removed);
 
                 if (removeExpired == true)
                 {
                     String cookieSearchExpired = string.Format(" expiry < {0} ", ConvertToUTC(today)/1000/1000);
 
-                    OutputReportInformation(cookieSearchExpired, null, null, DataEntryUpdateType.ExpierdForcedCleanup);
+                    OutputReportInformation(cookieSearchExpired, null, null, DataEntryUpdateType.Expired);
                 }
 
 
@@ -96,9 +96,9 @@ namespace CynoTec
                     using (SQLiteCommand sqlCommand = _sqlDB.CreateCommand())
                     {
                         sqlCommand.CommandText = String.Format(@"attach '{0}' as historyDB;", GenerateDBLocation("places.sqlite").Replace("'", "''"));
-                        MitalixLogger.Log(LoggingLevel.Debug, String.Format("SQL: Attach history DB:{0}", sqlCommand.CommandText));
+                        MitalixLogger.Log(LoggingLevel.DEBUG, String.Format("SQL: Attach history DB:{0}", sqlCommand.CommandText));
                         sqlCommand.ExecuteNonQuery();
-                        MitalixLogger.Log(LoggingLevel.Debug, String.Format("Attached history DB"));
+                        MitalixLogger.Log(LoggingLevel.DEBUG, String.Format("Attached history DB"));
                     }
                 }
 
@@ -125,7 +125,7 @@ namespace CynoTec
                     cookieSearch.Append(" ) ");
                     cookieSearch.Append(") ");
 
-                    OutputReportInformation(cookieSearch.ToString(), null, null, DataEntryUpdateType.ThirdPartyCleanup);
+                    OutputReportInformation(cookieSearch.ToString(), null, null, DataEntryUpdateType.Removed3rdParty);
                 }
 
 
@@ -139,17 +139,17 @@ namespace CynoTec
                         cookieSearch.Append(cookieListThirdPartySearch);
                         cookieSearch.Append(" )) ");
 
-                        OutputReportInformation(cookieSearch.ToString(), null, null, DataEntryUpdateType.ThirdPartyTypeCleanup);
+                        OutputReportInformation(cookieSearch.ToString(), null, null, DataEntryUpdateType.RemovedType);
                     }
                 }
 
-                OutputReportInformation("", null, null, DataEntryUpdateType.HeadingOnly);
+                OutputReportInformation("", null, null, DataEntryUpdateType.Remaining);
 
                 summaryResult = true;
             }
             catch (Exception ex)
             {
-                MitalixLogger.Log(LoggingLevel.Warning, ex, "Clearing Firefox Cookies");
+                MitalixLogger.Log(LoggingLevel.WARNING, ex, "Clearing Firefox Cookies");
                 summaryResult = false;
             }
 
@@ -223,7 +223,7 @@ namespace CynoTec
             if (dataCollectionRequired)
             {
                 dataLogger = new MitalixDataLogger(BrowserType.Firefox,
-                                                    DataCollectionType.Audit,
+                                                    DataCollectionType.Cookie,
                                                     dataCollectionPath,
                                                     "FirefoxCookies",
                                                     encrypted,
@@ -239,7 +239,7 @@ namespace CynoTec
             if (azureDataCollection && MitalixConfigurationSettings.IsAzureOutputValid)
             {
                 azureDataLogger = new MitalixDataLogger(BrowserType.Firefox,
-                                                            DataCollectionType.Audit,
+                                                            DataCollectionType.Cookie,
                                                             MitalixConfigurationSettings.GetAzureExportFolder(),
                                                             "FirefoxCookies",
                                                             encrypted,
@@ -346,7 +346,7 @@ namespace CynoTec
                     cookieSearch.Append(cookieListSearch);
                 }
 
-                OutputReportInformation(cookieSearch.ToString(), dataLogger, azureDataLogger, DataEntryUpdateType.DailyCleanup);
+                OutputReportInformation(cookieSearch.ToString(), dataLogger, azureDataLogger, DataEntryUpdateType.Removed);
                 RemoveData(cookieSearch.ToString());
 
 
@@ -354,7 +354,7 @@ namespace CynoTec
                 {
                     String cookieSearchExpired = string.Format(" expiry < {0} ", ConvertToUTC(today)/1000 / 1000);
 
-                    OutputReportInformation(cookieSearchExpired, dataLogger, azureDataLogger, DataEntryUpdateType.ExpierdForcedCleanup);
+                    OutputReportInformation(cookieSearchExpired, dataLogger, azureDataLogger, DataEntryUpdateType.Expired);
                     RemoveData(cookieSearchExpired);
                 }
 
@@ -363,7 +363,7 @@ namespace CynoTec
 
                 if (!String.IsNullOrEmpty(cookieBlackListSearch))
                 {
-                    OutputReportInformation(cookieBlackListSearch, dataLogger, azureDataLogger, DataEntryUpdateType.DailyCleanup);
+                    OutputReportInformation(cookieBlackListSearch, dataLogger, azureDataLogger, DataEntryUpdateType.Removed);
                     RemoveData(cookieBlackListSearch);
                 }
 
@@ -374,9 +374,9 @@ namespace CynoTec
                     using (SQLiteCommand sqlCommand = _sqlDB.CreateCommand())
                     {
                         sqlCommand.CommandText = String.Format(@"attach '{0}' as historyDB;", GenerateDBLocation("places.sqlite").Replace("'", "''"));
-                        MitalixLogger.Log(LoggingLevel.Debug, String.Format("SQL: Attach history DB:{0}", sqlCommand.CommandText));
+                        MitalixLogger.Log(LoggingLevel.DEBUG, String.Format("SQL: Attach history DB:{0}", sqlCommand.CommandText));
                         sqlCommand.ExecuteNonQuery();
-                        MitalixLogger.Log(LoggingLevel.Debug, String.Format("Attached history DB"));
+                        MitalixLogger.Log(LoggingLevel.DEBUG, String.Format("Attached history DB"));
                     }
                 }
 
@@ -408,7 +408,7 @@ namespace CynoTec
                         cookieSearch.Append(cookieListSearch);
                     }
 
-                    OutputReportInformation(cookieSearch.ToString(), dataLogger, azureDataLogger, DataEntryUpdateType.ThirdPartyCleanup);
+                    OutputReportInformation(cookieSearch.ToString(), dataLogger, azureDataLogger, DataEntryUpdateType.Removed3rdParty);
                     RemoveData(cookieSearch.ToString());
                 }
 
@@ -428,20 +428,20 @@ namespace CynoTec
                         }
                         cookieSearch.Append(" )) ");
 
-                        OutputReportInformation(cookieSearch.ToString(), dataLogger, azureDataLogger, DataEntryUpdateType.ThirdPartyTypeCleanup);
+                        OutputReportInformation(cookieSearch.ToString(), dataLogger, azureDataLogger, DataEntryUpdateType.RemovedType);
                         RemoveData(cookieSearch.ToString());
                     }
                 }
 
 
 
-                OutputReportInformation("", dataLogger, azureDataLogger, DataEntryUpdateType.HeadingOnly);
+                OutputReportInformation("", dataLogger, azureDataLogger, DataEntryUpdateType.Remaining);
 
                 summaryResult = true;
             }
             catch (Exception ex)
             {
-                MitalixLogger.Log(LoggingLevel.Warning, ex, "Clearing Firefox Cookies");
+                MitalixLogger.Log(LoggingLevel.WARNING, ex, "Clearing Firefox Cookies");
                 summaryResult = false;
             }
 
@@ -473,7 +473,7 @@ namespace CynoTec
                 }
 
                 sqlCommand.CommandText = cookieSearch.ToString();
-                MitalixLogger.Log(LoggingLevel.Debug, String.Format("Cookie delete SQL: {0}", sqlCommand.CommandText));
+                MitalixLogger.Log(LoggingLevel.DEBUG, String.Format("Cookie delete SQL: {0}", sqlCommand.CommandText));
 
                 using (SQLiteDataReader sqlData = sqlCommand.ExecuteReader())
                 {
@@ -514,7 +514,7 @@ namespace CynoTec
                     sqlData.Close();
                 }
 
-                DataCounters.overallDataCounters.UpdateCounterTotals(DataEntry.Cookie, dataType, recordCount);
+                DataCounters.overallDataCounters.UpdateCounterTotals(DataEntry.Firefox_Cookies, dataType, recordCount);
             }
         }
 
@@ -531,9 +531,9 @@ namespace CynoTec
                 cookieSearch.Append(searchString);
 
                 sqlCommand.CommandText = cookieSearch.ToString();
-                MitalixLogger.Log(LoggingLevel.Debug, String.Format("cookies:{0}", sqlCommand.CommandText));
+                MitalixLogger.Log(LoggingLevel.DEBUG, String.Format("cookies:{0}", sqlCommand.CommandText));
                 int afftectedOnFields = sqlCommand.ExecuteNonQuery();
-                MitalixLogger.Log(LoggingLevel.Info, String.Format("Removed {0} cookie entries", afftectedOnFields));
+                MitalixLogger.Log(LoggingLevel.INFO, String.Format("Removed {0} cookie entries", afftectedOnFields));
             }
         }
         #endregion
@@ -556,9 +556,9 @@ namespace CynoTec
                         sbSql.Append(" VACUUM;");
 
                         sqlCommand.CommandText = sbSql.ToString();
-                        MitalixLogger.Log(LoggingLevel.Debug, String.Format("compress cookie:{0}", sbSql.ToString()));
+                        MitalixLogger.Log(LoggingLevel.DEBUG, String.Format("compress cookie:{0}", sbSql.ToString()));
                         int afftectedOnFields = sqlCommand.ExecuteNonQuery();
-                        MitalixLogger.Log(LoggingLevel.Info, String.Format("Compress cookie {0} entries", afftectedOnFields));
+                        MitalixLogger.Log(LoggingLevel.INFO, String.Format("Compress cookie {0} entries", afftectedOnFields));
 
                         summaryResult = true;
                     }
@@ -570,15 +570,15 @@ namespace CynoTec
                 }
 
                 long fileSizeAfter = FileManager.GetFileSize(_dbLocation);
-                MitalixLogger.Log(LoggingLevel.Debug, String.Format("Processing filesize {0} before {1} after {2}", _dbLocation, fileSizeBefore, fileSizeAfter));
+                MitalixLogger.Log(LoggingLevel.DEBUG, String.Format("Processing filesize {0} before {1} after {2}", _dbLocation, fileSizeBefore, fileSizeAfter));
 
-                DataCounters.overallDataCounters.UpdateCompressionStats(DbType.Cookies,
+                DataCounters.overallDataCounters.UpdateCompressionStats(DbType.Firefox,
                     fileSizeBefore,
                     fileSizeAfter);
             }
             catch (Exception ex)
             {
-                MitalixLogger.Log(LoggingLevel.Warning, ex, "Compressing Firefox Cookies");
+                MitalixLogger.Log(LoggingLevel.WARNING, ex, "Compressing Firefox Cookies");
                 summaryResult = false;
             }
 

@@ -29,9 +29,9 @@ namespace CynoTec
                 using (SQLiteCommand sqlCommand = _sqlDB.CreateCommand())
                 {
                     sqlCommand.CommandText = String.Format(@"attach '{0}' as historyDB;", GenerateDBLocation("places.sqlite").Replace("'", "''"));
-                    MitalixLogger.Log(LoggingLevel.Debug, String.Format("SQL: Attach history DB:{0}", sqlCommand.CommandText));
+                    MitalixLogger.Log(LoggingLevel.DEBUG, String.Format("SQL: Attach history DB:{0}", sqlCommand.CommandText));
                     sqlCommand.ExecuteNonQuery();
-                    MitalixLogger.Log(LoggingLevel.Debug, String.Format("Attached history DB"));
+                    MitalixLogger.Log(LoggingLevel.DEBUG, String.Format("Attached history DB"));
                 }
 
 
@@ -49,9 +49,9 @@ namespace CynoTec
 
 
                     sqlCommand.CommandText = sbSql.ToString();
-                    MitalixLogger.Log(LoggingLevel.Debug, String.Format("SQL remove icon_mapping:{0}", sqlCommand.CommandText));
+                    MitalixLogger.Log(LoggingLevel.DEBUG, String.Format("SQL remove icon_mapping:{0}", sqlCommand.CommandText));
                     int afftectedOnFields = sqlCommand.ExecuteNonQuery();
-                    MitalixLogger.Log(LoggingLevel.Info, String.Format("Removed {0} favicons entries", afftectedOnFields));
+                    MitalixLogger.Log(LoggingLevel.INFO, String.Format("Removed {0} favicons entries", afftectedOnFields));
                 }
 
                 using (SQLiteCommand sqlCommand = _sqlDB.CreateCommand())
@@ -67,9 +67,9 @@ namespace CynoTec
                     sbSql.Append(") ");
 
                     sqlCommand.CommandText = sbSql.ToString();
-                    MitalixLogger.Log(LoggingLevel.Debug, String.Format("SQL remove favicons page mapings:{0}", sqlCommand.CommandText));
+                    MitalixLogger.Log(LoggingLevel.DEBUG, String.Format("SQL remove favicons page mapings:{0}", sqlCommand.CommandText));
                     int afftectedOnFields = sqlCommand.ExecuteNonQuery();
-                    MitalixLogger.Log(LoggingLevel.Info, String.Format("Removed {0} favicons entries", afftectedOnFields));
+                    MitalixLogger.Log(LoggingLevel.INFO, String.Format("Removed {0} favicons entries", afftectedOnFields));
                 }
 
                 using (SQLiteCommand sqlCommand = _sqlDB.CreateCommand())
@@ -85,9 +85,9 @@ namespace CynoTec
                     sbSql.Append(") ");
 
                     sqlCommand.CommandText = sbSql.ToString();
-                    MitalixLogger.Log(LoggingLevel.Debug, String.Format("SQL remove favicon_bitmaps:{0}", sqlCommand.CommandText));
+                    MitalixLogger.Log(LoggingLevel.DEBUG, String.Format("SQL remove favicon_bitmaps:{0}", sqlCommand.CommandText));
                     int afftectedOnFields = sqlCommand.ExecuteNonQuery();
-                    MitalixLogger.Log(LoggingLevel.Info, String.Format("Removed {0} favicon icons", afftectedOnFields));
+                    MitalixLogger.Log(LoggingLevel.INFO, String.Format("Removed {0} favicon icons", afftectedOnFields));
                 }
 
                 using (SQLiteCommand sqlCommand = _sqlDB.CreateCommand())
@@ -103,16 +103,16 @@ namespace CynoTec
                     sbSql.Append(") ");
 
                     sqlCommand.CommandText = sbSql.ToString();
-                    MitalixLogger.Log(LoggingLevel.Debug, String.Format("SQL remove favicon_bitmaps2:{0}", sqlCommand.CommandText));
+                    MitalixLogger.Log(LoggingLevel.DEBUG, String.Format("SQL remove favicon_bitmaps2:{0}", sqlCommand.CommandText));
                     int afftectedOnFields = sqlCommand.ExecuteNonQuery();
-                    MitalixLogger.Log(LoggingLevel.Info, String.Format("Removed {0} favicon icons", afftectedOnFields));
+                    MitalixLogger.Log(LoggingLevel.INFO, String.Format("Removed {0} favicon icons", afftectedOnFields));
                 }
 
                 summaryResult = true;
             }
             catch (Exception ex)
             {
-                MitalixLogger.Log(LoggingLevel.Warning, ex, "Clearing Firefox favicons");
+                MitalixLogger.Log(LoggingLevel.WARNING, ex, "Clearing Firefox favicons");
                 summaryResult = false;
             }
 
@@ -167,9 +167,9 @@ namespace CynoTec
                         sbSql.Append(" VACUUM;");
 
                         sqlCommand.CommandText = sbSql.ToString();
-                        MitalixLogger.Log(LoggingLevel.Debug, String.Format("compress favicons:{0}", sbSql.ToString()));
+                        MitalixLogger.Log(LoggingLevel.DEBUG, String.Format("compress favicons:{0}", sbSql.ToString()));
                         int afftectedOnFields = sqlCommand.ExecuteNonQuery();
-                        MitalixLogger.Log(LoggingLevel.Info, String.Format("Compress favicons {0} entries", afftectedOnFields));
+                        MitalixLogger.Log(LoggingLevel.INFO, String.Format("Compress favicons {0} entries", afftectedOnFields));
 
                         summaryResult = true;
                     }
@@ -181,13 +181,13 @@ namespace CynoTec
                 }
                 long fileSizeAfter = FileManager.GetFileSize(_dbLocation);
 
-                DataCounters.overallDataCounters.UpdateCompressionStats(DbType.Cookies,
+                DataCounters.overallDataCounters.UpdateCompressionStats(DbType.Firefox,
                     fileSizeBefore,
                     fileSizeAfter);
             }
             catch (Exception ex)
             {
-                MitalixLogger.Log(LoggingLevel.Warning, ex, "Compressing Firefox favicons");
+                MitalixLogger.Log(LoggingLevel.WARNING, ex, "Compressing Firefox favicons");
                 summaryResult = false;
             }
 

@@ -233,6 +233,11 @@ namespace SolleNor
             }
         }
 
+        private void InternalLog(LoggingLevel level, string message)
+        {
+            OutputMessage(MitalixLogger.MitalixFormatOutput(DateTime.Now, System.Threading.Thread.CurrentThread.ManagedThreadId, level, message));
+        }
+
         protected int NullWriter(byte[] outString)
         {
             return 0;

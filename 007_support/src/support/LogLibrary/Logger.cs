@@ -221,7 +221,7 @@ namespace SolleNor
             return ((int)level >= (int)this.loggingLevel);
         }
 
-        protected static string MitalixFormatOutput(DateTime logTime, int threadId, LoggingLevel level, string message)
+        protected internal static string MitalixFormatOutput(DateTime logTime, int threadId, LoggingLevel level, string message)
         {
             string outputString = string.Empty;
             try

@@ -75,7 +75,10 @@ namespace SolleNor
         RemovedType,
         Expired,
         OrphanedOnDisk,
-        OrphanedInDB
+        OrphanedInDB,
+        OriginalSize,
+        RemovedSize,
+        DIRECT_SET
     }
 
     public enum DataCollectionType

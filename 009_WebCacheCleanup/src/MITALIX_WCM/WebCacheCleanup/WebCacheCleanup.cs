@@ -68,9 +68,9 @@ namespace WebCacheCleanup
                 {
                     ConfigureLogging();
                     configSettings.DebugEntries();
-                    MitalixLogger.Log(LoggingLevel.e_Detail, string.Join(" ", args));
+                    MitalixLogger.Log(LoggingLevel.VERBOSE, string.Join(" ", args));
 
-                    FileManager.SetDeletionLimit(configSettings.GetConfigEnumValueInt(ConfgItem.MaximumFilesToDelete, configSettings.GetConfigEnumValueInt(ConfgItem.MaximumFilesToDelete_TEMP, -1)), configSettings.GetConfigEnumValueString(ConfgItem.WebCachePath));
+                    FileManager.SetDeletionLimit(configSettings.GetConfigEnumValueInt(ConfgItem.LimitDeletions, configSettings.GetConfigEnumValueInt(ConfgItem.WebCleardownLimit, -1)), configSettings.GetConfigEnumValueString(ConfgItem.Filename));
 
                     if (configSettings.CheckLicence())
                     {
@@ -88,7 +88,7 @@ namespace WebCacheCleanup
 
                         if (processingDetails.ieAzureDataCollection || processingDetails.edgeAzureDataCollection || processingDetails.firefoxAzureDataCollection || processingDetails.chromeAzureDataCollection)
                         {
-                            using (var dataLogger = new MitalixDataLoggerBase(DbType.DB_WEBDATA, processingDetails.azurecollectionFolder, "WDC_Stats", false, configSettings.ActualLogonDateTime, 1, false, configSettings.SessionGuid, false))
+                            using (var dataLogger = new MitalixDataLoggerBase(DbType.WebCache, processingDetails.azurecollectionFolder, "WDC_Stats", false, configSettings.ActualLogonDateTime, 1, false, configSettings.SessionGuid, false))
                             {
                                 dataLogger.LogData(new[]
                                 {
@@ -102,17 +102,17 @@ namespace WebCacheCleanup
                             // Log actual counters for IE/Edge so that we don't need "count"
                             if (processingDetails.ieAzureDataCollection || processingDetails.edgeAzureDataCollection)
                             {
-                                MitalixDataLoggerBase.LogDBCounters(DbType.DB_WEBDATA, processingDetails.azurecollectionFolder, configSettings.ActualLogonDateTime, configSettings.SessionGuid);
+                                MitalixDataLoggerBase.LogDBCounters(DbType.WebCache, processingDetails.azurecollectionFolder, configSettings.ActualLogonDateTime, configSettings.SessionGuid);
                             }
 
                             if (processingDetails.ieAzureDataCollection)
                             {
-                                MitalixDataLoggerBase.LogBrowserCounters(BrowserType.browserIE, DataEntry.IE_CacheRemovedEntries, DataEntry.IE_CookieRemovedEntries, DataEntry.IE_HistoryRemovedEntries, processingDetails.UserProfileSize, processingDetails.azurecollectionFolder, configSettings.ActualLogonDateTime, configSettings.SessionGuid);
+                                MitalixDataLoggerBase.LogBrowserCounters(BrowserType.IE, DataEntry.IE_History, DataEntry.IE_Cookies, DataEntry.IE_ProfileSize, processingDetails.UserProfileSize, processingDetails.azurecollectionFolder, configSettings.ActualLogonDateTime, configSettings.SessionGuid);
                             }
 
                             if (processingDetails.edgeAzureDataCollection)
                             {
-                                MitalixDataLoggerBase.LogBrowserCounters(BrowserType.browserEdge, DataEntry.Edge_CacheRemovedEntries, DataEntry.Edge_CookieRemovedEntries, DataEntry.Edge_HistoryRemovedEntries, processingDetails.UserProfileSize, processingDetails.azurecollectionFolder, configSettings.ActualLogonDateTime, configSettings.SessionGuid);
+                                MitalixDataLoggerBase.LogBrowserCounters(BrowserType.Edge, DataEntry.Edge_History, DataEntry.Edge_Cookies, DataEntry.Edge_ProfileSize, processingDetails.UserProfileSize, processingDetails.azurecollectionFolder, configSettings.ActualLogonDateTime, configSettings.SessionGuid);
                             }
                         }
 
@@ -126,17 +126,17 @@ namespace WebCacheCleanup
             }
             catch(InvalidCredentialException e)
             {
-                MitalixLogger.Log(LoggingLevel.e_GeneralError, e, "Credential failure");
-                MitalixLogger.Log(LoggingLevel.e_Information, e, "Licencing problem");
+                MitalixLogger.Log(LoggingLevel.ERROR, e, "Credential failure");
+                MitalixLogger.Log(LoggingLevel.DEBUG, e, "Licencing problem");
             }
             catch(Exception e)
             { 
-                MitalixLogger.Log(LoggingLevel.e_GeneralError, e, "General failure");
-                MitalixLogger.Log(LoggingLevel.e_GeneralError, e.ToString());
+                MitalixLogger.Log(LoggingLevel.ERROR, e, "General failure");
+                MitalixLogger.Log(LoggingLevel.ERROR, e.ToString());
             }
             finally
             {
-                MitalixLogger.Log(LoggingLevel.e_Brief, string.Format("Started:{0}, Finished {1}, Execution time {2}", _startTime, endTime, endTime.Subtract(_startTime)));
+                MitalixLogger.Log(LoggingLevel.INFO, string.Format("Started:{0}, Finished {1}, Execution time {2}", _startTime, endTime, endTime.Subtract(_startTime)));
             }
 
             return retVal;
@@ -146,23 +146,23 @@ namespace WebCacheCleanup
         {
             // First we enable ESENT logging if specified, then we deal with file logging
             // This is done because we want to be able to discount debug file logging
-            if (configSettings.GetConfigEnumValueInt(ConfgItem.EsentLogging) == 1)
+            if (configSettings.GetConfigEnumValueInt(ConfgItem.VerboseLogging) == 1)
             {
-                MitalixLogger.SetLoggingLevel(LoggingLevel.e_Detail);
+                MitalixLogger.SetLoggingLevel(LoggingLevel.VERBOSE);
                 WebCacheDB.esentEventLogging = true;
 
                 if (configSettings.GetConfigEnumValueInt(ConfgItem.DebugLogging) == 1)
                 {
-                    MitalixLogger.SetLoggingLevel(LoggingLevel.e_Information);
+                    MitalixLogger.SetLoggingLevel(LoggingLevel.DEBUG);
                     MitalixLogger.SetEncryptLogging(true);
                 }
 
-                var strPath = configSettings.GetConfigEnumValueString(ConfgItem.LogFilename);
+                var strPath = configSettings.GetConfigEnumValueString(ConfgItem.LoggingFileName);
                 if (strPath != null)
-                    MitalixLogger.AddFileLogger(strPath, LogType.e_Detail);
+                    MitalixLogger.AddFileLogger(strPath, LogType.WebCache);
             }
             else
-                MitalixLogger.SetLoggingLevel(LoggingLevel.e_Unknown);
+                MitalixLogger.SetLoggingLevel(LoggingLevel.INFO);
         }
 
         #endregion
@@ -173,7 +173,7 @@ namespace WebCacheCleanup
         /// <remarks>Its static because of threading issues</remarks>
         public static void ProcessFirefox(object processingInfo)
         {
-            MitalixLogger.Log(LoggingLevel.e_Brief, "Processing Firefox");
+            MitalixLogger.Log(LoggingLevel.INFO, "Processing Firefox");
             try
             {
                 FirefoxHandler firefoxer = new FirefoxHandler(new System.IO.Abstractions.FileSystem());
@@ -186,22 +186,22 @@ namespace WebCacheCleanup
                     DateTime endTime = DateTime.Now;
                     new MitalixWebDataEventLogger().PostEventStats(processingOptions.EventDataCollectionRequired, _startTime, endTime, false, false, false, false, retVal, false, 0);
 
-                    MitalixLogger.Log(LoggingLevel.e_Brief, string.Format("Firefox Started:{0}, Finished {1}, Execution time {2}", _startTime, endTime, endTime.Subtract(_startTime)));
+                    MitalixLogger.Log(LoggingLevel.INFO, string.Format("Firefox Started:{0}, Finished {1}, Execution time {2}", _startTime, endTime, endTime.Subtract(_startTime)));
 
                     if (processingOptions.firefoxAzureDataCollection)
                     {
-                        MitalixDataLoggerBase.LogDBCounters(DbType.DB_FIREFOX, processingOptions.azurecollectionFolder, configSettings.ActualLogonDateTime, configSettings.SessionGuid);
-                        MitalixDataLoggerBase.LogBrowserCounters(BrowserType.browserFIREFOX, Firefox_DataEntry.FIREFOX_CacheRemovedEntries, Firefox_DataEntry.FIREFOX_CookieRemovedEntries, Firefox_DataEntry.FIREFOX_HistoryRemovedEntries, processingOptions.UserProfileSize, processingOptions.azurecollectionFolder, configSettings.ActualLogonDateTime, configSettings.SessionGuid);
+                        MitalixDataLoggerBase.LogDBCounters(DbType.Firefox, processingOptions.azurecollectionFolder, configSettings.ActualLogonDateTime, configSettings.SessionGuid);
+                        MitalixDataLoggerBase.LogBrowserCounters(BrowserType.Firefox, DataEntry.Firefox_History, DataEntry.Firefox_Cookies, DataEntry.Firefox_ProfileSize, processingOptions.UserProfileSize, processingOptions.azurecollectionFolder, configSettings.ActualLogonDateTime, configSettings.SessionGuid);
                     }
                 }
 
             }
             catch (Exception e)
             {
-                MitalixLogger.Log(LoggingLevel.e_GeneralError, e, "Processing Firefox failed");
+                MitalixLogger.Log(LoggingLevel.ERROR, e, "Processing Firefox failed");
             }
 
-            MitalixLogger.Log(LoggingLevel.e_Brief, "Processing Firefox ... completed");
+            MitalixLogger.Log(LoggingLevel.INFO, "Processing Firefox ... completed");
             _firefoxThread = null;
         }
 
@@ -210,7 +210,7 @@ namespace WebCacheCleanup
         /// <remarks>Its static because of threading issues</remarks>
         public static void ProcessChrome(object processingInfo)
         {
-            MitalixLogger.Log(LoggingLevel.e_Brief, "Processing Chrome");
+            MitalixLogger.Log(LoggingLevel.INFO, "Processing Chrome");
             try
             {
                 MitalixProcessingOptions processingOptions = (MitalixProcessingOptions)processingInfo;
@@ -221,20 +221,20 @@ namespace WebCacheCleanup
                     DateTime endTime = DateTime.Now;
                     new MitalixWebDataEventLogger().PostEventStats(processingOptions.EventDataCollectionRequired, _startTime, endTime, false, false, false, false, false, retVal, 0);
 
-                    MitalixLogger.Log(LoggingLevel.e_Brief, string.Format("Chrome Started:{0}, Finished {1}, Execution time {2}", _startTime, endTime, endTime.Subtract(_startTime)));
+                    MitalixLogger.Log(LoggingLevel.INFO, string.Format("Chrome Started:{0}, Finished {1}, Execution time {2}", _startTime, endTime, endTime.Subtract(_startTime)));
 
                     if (processingOptions.chromeAzureDataCollection)
                     {
-                        MitalixDataLoggerBase.LogDBCounters(DbType.DB_CHROME, processingOptions.azurecollectionFolder, configSettings.ActualLogonDateTime, configSettings.SessionGuid);
-                        MitalixDataLoggerBase.LogBrowserCounters(BrowserType.browserCHROME, Chrome_DataEntry.CHROME_CacheRemovedEntries, Chrome_DataEntry.CHROME_CookieRemovedEntries, Chrome_DataEntry.CHROME_HistoryRemovedEntries, processingOptions.UserProfileSize, processingOptions.azurecollectionFolder, configSettings.ActualLogonDateTime, configSettings.SessionGuid);
+                        MitalixDataLoggerBase.LogDBCounters(DbType.Chrome, processingOptions.azurecollectionFolder, configSettings.ActualLogonDateTime, configSettings.SessionGuid);
+                        MitalixDataLoggerBase.LogBrowserCounters(BrowserType.Chrome, DataEntry.Chrome_History, DataEntry.Chrome_Cookies, DataEntry.Chrome_ProfileSize, processingOptions.UserProfileSize, processingOptions.azurecollectionFolder, configSettings.ActualLogonDateTime, configSettings.SessionGuid);
                     }
                 }
             }
             catch (Exception e)
             {
-                MitalixLogger.Log(LoggingLevel.e_GeneralError, e, "Processing Chrome failed");
+                MitalixLogger.Log(LoggingLevel.ERROR, e, "Processing Chrome failed");
             }
-            MitalixLogger.Log(LoggingLevel.e_Brief, "Processing Chrome ... completed");
+            MitalixLogger.Log(LoggingLevel.INFO, "Processing Chrome ... completed");
             _chromeThread = null;
         }
         
@@ -258,22 +258,22 @@ namespace WebCacheCleanup
                 if (IsWebDataControlInEvaluationMode())
                 {
                     MitalixFileSystem fileSystem = new MitalixFileSystem(new System.IO.Abstractions.FileSystem());
-                    MitalixLogger.Log(LoggingLevel.e_Brief, string.Format("Getting the profile size for user: {0}", System.Environment.ExpandEnvironmentVariables("%username%")));
+                    MitalixLogger.Log(LoggingLevel.INFO, string.Format("Getting the profile size for user: {0}", System.Environment.ExpandEnvironmentVariables("%username%")));
                     processingDetails.UserProfileSize = fileSystem.GetDirectorySize("%userprofile%");
-                    MitalixLogger.Log(LoggingLevel.e_Brief, string.Format("User profile size detected as: {0}", processingDetails.UserProfileSize));
+                    MitalixLogger.Log(LoggingLevel.INFO, string.Format("User profile size detected as: {0}", processingDetails.UserProfileSize));
                 }
 
 
                 if (processingDetails.chromePolicySet || ((processingDetails.blackListSiteList?.Length ?? 0) > 0))
                 {
-                    MitalixLogger.Log(LoggingLevel.e_Brief, "Processing Chrome");
+                    MitalixLogger.Log(LoggingLevel.INFO, "Processing Chrome");
                     _chromeThread = new Thread(new ParameterizedThreadStart(ProcessChrome));
                     _chromeThread.Start(processingDetails);
                 }
 
                 if (processingDetails.firefoxPolicySet || ((processingDetails.blackListSiteList?.Length ?? 0) > 0))
                 {
-                    MitalixLogger.Log(LoggingLevel.e_Brief, string.Format("Processing Firefox. {0}, {1}", processingDetails.firefoxPolicySet.ToString(), processingDetails.blackListSiteList?.Length ?? 0));
+                    MitalixLogger.Log(LoggingLevel.INFO, string.Format("Processing Firefox. {0}, {1}", processingDetails.firefoxPolicySet.ToString(), processingDetails.blackListSiteList?.Length ?? 0));
                     _firefoxThread = new Thread(new ParameterizedThreadStart(ProcessFirefox));
                     _firefoxThread.Start(processingDetails);
                 }
@@ -284,20 +284,20 @@ namespace WebCacheCleanup
                     CacheTask cacheTask = new CacheTask();
                     cacheTask.StopCacheTaskForUser();
 
-                    MitalixLogger.Log(LoggingLevel.e_Brief, "Processing IE/Edge/UniversalApps");
-                    var fileName = configSettings.GetConfigEnumValueString(ConfgItem.WebCachePath);
+                    MitalixLogger.Log(LoggingLevel.INFO, "Processing IE/Edge/UniversalApps");
+                    var fileName = configSettings.GetConfigEnumValueString(ConfgItem.Filename);
                     if (File.Exists(fileName))
                     {
                         FileInfo f = new FileInfo(fileName);
                         if (f.Length > 0)
                         {
-                            fileName = configSettings.GetConfigEnumValueString(ConfgItem.WebCachePath);
-                            MitalixLogger.Log(LoggingLevel.e_Information, "Processing " + "IE/Edge/UniversalApps" + " DB");
+                            fileName = configSettings.GetConfigEnumValueString(ConfgItem.Filename);
+                            MitalixLogger.Log(LoggingLevel.DEBUG, "Processing " + "IE/Edge/UniversalApps" + " DB");
 
                             //If recovering fails, it means the DB is already recovered or something else is locking it so we can't/shouldn't process it.
                             if (RecoverTransactionLogs())
                             {
-                                var outputPath = configSettings.GetConfigEnumValueString(ConfgItem.DatabasePath); ;
+                                var outputPath = configSettings.GetConfigEnumValueString(ConfgItem.FolderName); ;
                                 var tempPath = Path.Combine(outputPath, "Temp");
 
                                 // Rather than check for existing content, just remove it anyway
@@ -319,14 +319,14 @@ namespace WebCacheCleanup
                                             // for successful file creation
                                             foreach (var fileMoveSource in Directory.EnumerateFiles(outputPath))
                                             {
-                                                MitalixLogger.Log(LoggingLevel.e_Information, String.Format("Compress: removing '{0}'", fileMoveSource));
+                                                MitalixLogger.Log(LoggingLevel.DEBUG, String.Format("Compress: removing '{0}'", fileMoveSource));
                                                 File.Delete(fileMoveSource);
                                             }
 
                                             foreach (var fileMoveSource in Directory.EnumerateFiles(tempPath))
                                             {
                                                 var fileMoveDest = Path.Combine(outputPath, Path.GetFileName(fileMoveSource));
-                                                MitalixLogger.Log(LoggingLevel.e_Information, String.Format("Compress: Moving '{0}' to '{1}'", fileMoveSource, fileMoveDest));
+                                                MitalixLogger.Log(LoggingLevel.DEBUG, String.Format("Compress: Moving '{0}' to '{1}'", fileMoveSource, fileMoveDest));
                                                 File.Move(fileMoveSource, fileMoveDest);
                                             }
 
@@ -334,7 +334,7 @@ namespace WebCacheCleanup
                                         }
                                         catch (Exception ex)
                                         {
-                                            MitalixLogger.Log(LoggingLevel.e_Error, ex, "Failed to replace compressed file");
+                                            MitalixLogger.Log(LoggingLevel.ERROR, ex, "Failed to replace compressed file");
                                         }
                                     }
 
@@ -354,25 +354,25 @@ namespace WebCacheCleanup
                         }
                         else
                         {
-                            MitalixLogger.Log(LoggingLevel.e_Error, "Webcache file is zero bytes, there is an external issue.");
+                            MitalixLogger.Log(LoggingLevel.ERROR, "Webcache file is zero bytes, there is an external issue.");
                         }
                     }
                     else
                     {
-                        MitalixLogger.Log(LoggingLevel.e_Brief, "There is no Web data file to operate on");
+                        MitalixLogger.Log(LoggingLevel.INFO, "There is no Web data file to operate on");
                     }
                 }
             }
             catch (WebCacheException e)
             {
-                MitalixLogger.Log(LoggingLevel.e_GeneralError, e, "General exception");
-                MitalixLogger.Log(LoggingLevel.e_Information, e, "Details...");
+                MitalixLogger.Log(LoggingLevel.ERROR, e, "General exception");
+                MitalixLogger.Log(LoggingLevel.DEBUG, e, "Details...");
                 retVal = -11;
             }
             catch (Exception e)
             {
-                MitalixLogger.Log(LoggingLevel.e_GeneralError, e.Message);
-                MitalixLogger.Log(LoggingLevel.e_Information, e, "Details...");
+                MitalixLogger.Log(LoggingLevel.ERROR, e.Message);
+                MitalixLogger.Log(LoggingLevel.DEBUG, e, "Details...");
                 retVal = -12;
             }
 
@@ -381,11 +381,11 @@ namespace WebCacheCleanup
             {
                 try
                 {
-                    MitalixLogger.Log(LoggingLevel.e_Brief, "Waiting for Chrome processing");
+                    MitalixLogger.Log(LoggingLevel.INFO, "Waiting for Chrome processing");
                     _chromeThread.Join();
                 }
                 catch { }
-                MitalixLogger.Log(LoggingLevel.e_Brief, "Waiting for Chrome processing ... completed");
+                MitalixLogger.Log(LoggingLevel.INFO, "Waiting for Chrome processing ... completed");
             }
 
 
@@ -393,11 +393,11 @@ namespace WebCacheCleanup
             {
                 try
                 {
-                    MitalixLogger.Log(LoggingLevel.e_Brief, "Waiting for Firefox processing");
+                    MitalixLogger.Log(LoggingLevel.INFO, "Waiting for Firefox processing");
                     _firefoxThread.Join();
                 }
                 catch { }
-                MitalixLogger.Log(LoggingLevel.e_Brief, "Waiting for Firefox processing ... completed");
+                MitalixLogger.Log(LoggingLevel.INFO, "Waiting for Firefox processing ... completed");
             }
 
             return retVal;
@@ -406,7 +406,7 @@ namespace WebCacheCleanup
         private static bool RecoverTransactionLogs()
         {
             EsentUtl recoverUtil = new EsentUtl();
-            return recoverUtil.RecoverDB(configSettings.GetConfigEnumValueString(ConfgItem.WebCachePath));
+            return recoverUtil.RecoverDB(configSettings.GetConfigEnumValueString(ConfgItem.Filename));
         }
 
         #endregion

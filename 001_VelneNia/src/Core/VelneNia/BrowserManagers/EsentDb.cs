@@ -36,7 +36,7 @@ namespace VelneNia.BrowserManagers
 
         private void OpenDb()
         {
-            MitalixLogger.Log(LoggingLevel.Debug, string.Format("Esent: Opening DB '{0}'", _dbFileSpec));
+            MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Esent: Opening DB '{0}'", _dbFileSpec));
 
             try
             {
@@ -44,7 +44,7 @@ namespace VelneNia.BrowserManagers
 
                 if (ret != JET_wrn.Success)
                 {
-                    MitalixLogger.Log(LoggingLevel.Warning, string.Format("Esent: Failed to attach to database {0}. Error: {1}.", _dbFileSpec, ret));
+                    MitalixLogger.Log(LoggingLevel.WARNING, string.Format("Esent: Failed to attach to database {0}. Error: {1}.", _dbFileSpec, ret));
                     return;
                 }
 
@@ -52,24 +52,24 @@ namespace VelneNia.BrowserManagers
 
                 if (ret != JET_wrn.Success)
                 {
-                    MitalixLogger.Log(LoggingLevel.Warning, string.Format("Esent: Failed to open database {0}. Error: {1}.", _dbFileSpec, ret));
+                    MitalixLogger.Log(LoggingLevel.WARNING, string.Format("Esent: Failed to open database {0}. Error: {1}.", _dbFileSpec, ret));
                     CloseDb();
                 }
 
-                MitalixLogger.Log(LoggingLevel.Debug, string.Format("Esent: Successfully opened database {0}.", _dbFileSpec));
+                MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Esent: Successfully opened database {0}.", _dbFileSpec));
             }
             catch (Exception e)
             {
-                MitalixLogger.Log(LoggingLevel.Warning, e, string.Format("Esent: Failed to open DB '{0}'", _dbFileSpec));
+                MitalixLogger.Log(LoggingLevel.WARNING, e, string.Format("Esent: Failed to open DB '{0}'", _dbFileSpec));
                 CloseDb();
             }
 
-            MitalixLogger.Log(LoggingLevel.Debug, string.Format("Esent: Opening DB '{0}' ... completed", _dbFileSpec));
+            MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Esent: Opening DB '{0}' ... completed", _dbFileSpec));
         }
 
         private void CloseDb()
         {
-            MitalixLogger.Log(LoggingLevel.Debug, string.Format("Esent: Closing DB '{0}'", _dbFileSpec));
+            MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Esent: Closing DB '{0}'", _dbFileSpec));
 
             try
             {
@@ -83,10 +83,10 @@ namespace VelneNia.BrowserManagers
             }
             catch (Exception e)
             {
-                MitalixLogger.Log(LoggingLevel.Error, e, "Esent: Closing DB Failed");
+                MitalixLogger.Log(LoggingLevel.ERROR, e, "Esent: Closing DB Failed");
             }
 
-            MitalixLogger.Log(LoggingLevel.Debug, string.Format("Esent: Closing DB '{0}' ... completed", _dbFileSpec));
+            MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Esent: Closing DB '{0}' ... completed", _dbFileSpec));
         }
 
         public void Dispose()
@@ -118,19 +118,19 @@ namespace VelneNia.BrowserManagers
 
                 if (commit)
                 {
-                    MitalixLogger.Log(LoggingLevel.Debug, "Esent: Commiting changes to ESENT database.");
+                    MitalixLogger.Log(LoggingLevel.DEBUG, "Esent: Commiting changes to ESENT database.");
                     Api.JetCommitTransaction(_session.Session(), CommitTransactionGrbit.None);
-                    MitalixLogger.Log(LoggingLevel.Debug, "Esent: Successfully committed changes to ESENT database.");
+                    MitalixLogger.Log(LoggingLevel.DEBUG, "Esent: Successfully committed changes to ESENT database.");
                     return true;
                 }
 
-                MitalixLogger.Log(LoggingLevel.Warning, "Esent: Rolling back changes to esent database because of earlier error.");
+                MitalixLogger.Log(LoggingLevel.WARNING, "Esent: Rolling back changes to esent database because of earlier error.");
                 Api.JetRollback(_session.Session(), RollbackTransactionGrbit.RollbackAll);
                 return false;
             }
             catch (Exception e)
             {
-                MitalixLogger.Log(LoggingLevel.Warning, e, "Esent: Exception throw commiting to ESENT database. Rolling back.");
+                MitalixLogger.Log(LoggingLevel.WARNING, e, "Esent: Exception throw commiting to ESENT database. Rolling back.");
                 Api.JetRollback(_session.Session(), RollbackTransactionGrbit.RollbackAll);
                 return false;
             }

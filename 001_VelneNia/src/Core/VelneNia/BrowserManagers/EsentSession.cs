@@ -32,7 +32,7 @@ namespace VelneNia.BrowserManagers
             }
             catch (Exception ex)
             {
-                MitalixLogger.Log(LoggingLevel.Warning, ex, "Api.Init failed critically.");
+                MitalixLogger.Log(LoggingLevel.WARNING, ex, "Api.Init failed critically.");
             }
         }
 
@@ -44,7 +44,7 @@ namespace VelneNia.BrowserManagers
             }
             catch (Exception ex)
             {
-                MitalixLogger.Log(LoggingLevel.Info, ex, "Api.Init failed but this is not an issue but we do need the info.");
+                MitalixLogger.Log(LoggingLevel.INFO, ex, "Api.Init failed but this is not an issue but we do need the info.");
                 return false;
             }
 
@@ -112,7 +112,7 @@ namespace VelneNia.BrowserManagers
         {
             if (retVal != JET_wrn.Success)
             {
-                MitalixLogger.Log(LoggingLevel.Warning, string.Format("Api.JetSetSystemParameter(JET_INSTANCE.Nil, JET_SESID.Nil, {0}, 0, {1})", paramid, intvalue));
+                MitalixLogger.Log(LoggingLevel.WARNING, string.Format("Api.JetSetSystemParameter(JET_INSTANCE.Nil, JET_SESID.Nil, {0}, 0, {1})", paramid, intvalue));
             }
         }
 

@@ -27,12 +27,12 @@ namespace VelneNia.BrowserManagers
         {
             if (!Api.TryOpenTable(_session, _databaseId, _tableName, _options, out _tableId))
             {
-                MitalixLogger.Log(LoggingLevel.Error, string.Format("Esent: Failed to open table {0}.", _tableName));
+                MitalixLogger.Log(LoggingLevel.ERROR, string.Format("Esent: Failed to open table {0}.", _tableName));
                 _tableId = JET_TABLEID.Nil;
                 return false;
             }
 
-            MitalixLogger.Log(LoggingLevel.Debug, string.Format("Esent: Successfully opened {0}.", _tableName));
+            MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Esent: Successfully opened {0}.", _tableName));
             MoveBeforeFirstRow();
             return true;
         }
@@ -41,7 +41,7 @@ namespace VelneNia.BrowserManagers
         {
             if (_tableId != JET_TABLEID.Nil)
             {
-                MitalixLogger.Log(LoggingLevel.Info, string.Format("Esent: Closing table id {0}.", _tableId));
+                MitalixLogger.Log(LoggingLevel.INFO, string.Format("Esent: Closing table id {0}.", _tableId));
                 Api.JetCloseTable(_session, _tableId);
                 _tableId = JET_TABLEID.Nil;
             }
@@ -49,13 +49,13 @@ namespace VelneNia.BrowserManagers
 
         private void MoveBeforeFirstRow()
         {
-            MitalixLogger.Log(LoggingLevel.Debug, string.Format("Esent: Moving to before the first row of table: {0}.", _tableName));
+            MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Esent: Moving to before the first row of table: {0}.", _tableName));
             Api.MoveBeforeFirst(_session, _tableId);
         }
 
         public bool MoveNextRow()
         {
-            MitalixLogger.Log(LoggingLevel.Debug, string.Format("Esent: Moving to next row of table: {0}.", _tableName));
+            MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Esent: Moving to next row of table: {0}.", _tableName));
             return Api.TryMoveNext(_session, _tableId);
         }
 
@@ -63,12 +63,12 @@ namespace VelneNia.BrowserManagers
         {
             if (_tableId == JET_TABLEID.Nil)
             {
-                MitalixLogger.Log(LoggingLevel.Error, string.Format("Esent: Failed to get string column data for table {0}", _tableName));
+                MitalixLogger.Log(LoggingLevel.ERROR, string.Format("Esent: Failed to get string column data for table {0}", _tableName));
                 return string.Empty;
             }
 
             var s = Api.RetrieveColumnAsString(_session, _tableId, columnId) ?? string.Empty;
-            MitalixLogger.Log(LoggingLevel.Debug, string.Format("Esent: Read string value {0}", s));
+            MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Esent: Read string value {0}", s));
             return s;
         }
 
@@ -76,12 +76,12 @@ namespace VelneNia.BrowserManagers
         {
             if (_tableId == JET_TABLEID.Nil)
             {
-                MitalixLogger.Log(LoggingLevel.Error, string.Format("Esent: Failed to get boolean column data for table {0}", _tableName));
+                MitalixLogger.Log(LoggingLevel.ERROR, string.Format("Esent: Failed to get boolean column data for table {0}", _tableName));
                 return false;
             }
 
             var s = Api.RetrieveColumnAsBoolean(_session, _tableId, columnId) ?? false;
-            MitalixLogger.Log(LoggingLevel.Debug, string.Format("Esent: Read boolean value {0}", s.ToString()));
+            MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Esent: Read boolean value {0}", s.ToString()));
             return s;
         }
 
@@ -89,12 +89,12 @@ namespace VelneNia.BrowserManagers
         {
             if (_tableId == JET_TABLEID.Nil)
             {
-                MitalixLogger.Log(LoggingLevel.Error, string.Format("Esent: Failed to get Int32 column data for table {0}", _tableName));
+                MitalixLogger.Log(LoggingLevel.ERROR, string.Format("Esent: Failed to get Int32 column data for table {0}", _tableName));
                 return 0;
             }
 
             int s = Api.RetrieveColumnAsInt32(_session, _tableId, columnId) ?? 0;
-            MitalixLogger.Log(LoggingLevel.Debug, string.Format("Esent: Read Int32 value {0}", s.ToString()));
+            MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Esent: Read Int32 value {0}", s.ToString()));
             return s;
         }
 
@@ -102,12 +102,12 @@ namespace VelneNia.BrowserManagers
         {
             if (_tableId == JET_TABLEID.Nil)
             {
-                MitalixLogger.Log(LoggingLevel.Error, string.Format("Esent: Failed to get Int64 column data for table {0}", _tableName));
+                MitalixLogger.Log(LoggingLevel.ERROR, string.Format("Esent: Failed to get Int64 column data for table {0}", _tableName));
                 return 0;
             }
 
             long s = Api.RetrieveColumnAsInt64(_session, _tableId, columnId) ?? 0;
-            MitalixLogger.Log(LoggingLevel.Debug, string.Format("Esent: Read Int64 value {0}", s.ToString()));
+            MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Esent: Read Int64 value {0}", s.ToString()));
             return s;
         }
 
@@ -115,44 +115,44 @@ namespace VelneNia.BrowserManagers
         {
             if (_tableId == JET_TABLEID.Nil)
             {
-                MitalixLogger.Log(LoggingLevel.Error, string.Format("Esent: Failed to get Guid column data for table {0}", _tableName));
+                MitalixLogger.Log(LoggingLevel.ERROR, string.Format("Esent: Failed to get Guid column data for table {0}", _tableName));
                 return new Guid();
             }
 
             Guid s = Api.RetrieveColumnAsGuid(_session, _tableId, columnId) ?? new Guid();
-            MitalixLogger.Log(LoggingLevel.Debug, string.Format("Esent: Read Guid value {0}", s.ToString()));
+            MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Esent: Read Guid value {0}", s.ToString()));
             return s;
         }
 
         private bool GetColumnNames()
         {
-            MitalixLogger.Log(LoggingLevel.Info, string.Format("Esent: Getting column names for table {0}", _tableName));
+            MitalixLogger.Log(LoggingLevel.INFO, string.Format("Esent: Getting column names for table {0}", _tableName));
 
             if (_columnNames != null)
             {
-                MitalixLogger.Log(LoggingLevel.Debug, "Esent: Already loaded column names. Skipping.");
+                MitalixLogger.Log(LoggingLevel.DEBUG, "Esent: Already loaded column names. Skipping.");
                 return true;
             }
 
             if (_tableId == JET_TABLEID.Nil)
             {
-                MitalixLogger.Log(LoggingLevel.Error, string.Format("Esent: Failed to get column names for table {0}", _tableName));
+                MitalixLogger.Log(LoggingLevel.ERROR, string.Format("Esent: Failed to get column names for table {0}", _tableName));
                 return false;
             }
 
             _columnNames = Api.GetColumnDictionary(_session, _tableId);
-            MitalixLogger.Log(LoggingLevel.Debug, string.Format("Esent: Successfully read columns names for table: {0}", _tableName));
+            MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Esent: Successfully read columns names for table: {0}", _tableName));
             return true;
         }
 
         public JET_COLUMNID GetColumnId(string columnName)
         {
-            MitalixLogger.Log(LoggingLevel.Debug,
+            MitalixLogger.Log(LoggingLevel.DEBUG,
                 string.Format("Esent: Getting column id for column {0} in table {1}", columnName, _tableName));
 
             if (!GetColumnNames())
             {
-                MitalixLogger.Log(LoggingLevel.Warning, string.Format("Esent: Unable to get column id for column {0}. Unable to read column names.", columnName));
+                MitalixLogger.Log(LoggingLevel.WARNING, string.Format("Esent: Unable to get column id for column {0}. Unable to read column names.", columnName));
                 return JET_COLUMNID.Nil;
             }
 
@@ -160,18 +160,18 @@ namespace VelneNia.BrowserManagers
 
             if (colId == JET_COLUMNID.Nil)
             {
-                MitalixLogger.Log(LoggingLevel.Warning, string.Format("Esent: Failed to get column id for column {0}", columnName));
+                MitalixLogger.Log(LoggingLevel.WARNING, string.Format("Esent: Failed to get column id for column {0}", columnName));
                 return colId;
             }
 
-            MitalixLogger.Log(LoggingLevel.Debug,
+            MitalixLogger.Log(LoggingLevel.DEBUG,
                 string.Format("Esent: Successfully read column id for column {0}. Column id: {1}", columnName, colId.ToString()));
             return colId;
         }
 
         public bool InsertRow(Dictionary<JET_COLUMNID, object> data)
         {
-            MitalixLogger.Log(LoggingLevel.Info, string.Format("Esent: Inserting row into table {0}", _tableId));
+            MitalixLogger.Log(LoggingLevel.INFO, string.Format("Esent: Inserting row into table {0}", _tableId));
 
             Api.JetPrepareUpdate(_session, _tableId, JET_prep.Insert);
 
@@ -181,43 +181,43 @@ namespace VelneNia.BrowserManagers
                 {
                     if (!SetColumnValue(item.Key, item.Value))
                     {
-                        MitalixLogger.Log(LoggingLevel.Warning, string.Format("Esent: Unknown object type. Couldn't insert data {0}: {1}. Rolling back changes.", item.Key, item.Value.ToString()));
+                        MitalixLogger.Log(LoggingLevel.WARNING, string.Format("Esent: Unknown object type. Couldn't insert data {0}: {1}. Rolling back changes.", item.Key, item.Value.ToString()));
                         return false;
                     }
                 }
 
-                MitalixLogger.Log(LoggingLevel.Debug, "Inserting.");
+                MitalixLogger.Log(LoggingLevel.DEBUG, "Inserting.");
                 Api.JetUpdate(_session, _tableId);
             }
             catch (Exception e)
             {
-                MitalixLogger.Log(LoggingLevel.Warning, e, "Esent: Exception thrown inserting data. Rolling back changes.");
+                MitalixLogger.Log(LoggingLevel.WARNING, e, "Esent: Exception thrown inserting data. Rolling back changes.");
                 return false;
             }
 
-            MitalixLogger.Log(LoggingLevel.Info, string.Format("Successfully added new row in esent database {0}.", _tableId));
+            MitalixLogger.Log(LoggingLevel.INFO, string.Format("Successfully added new row in esent database {0}.", _tableId));
             return true;
         }
 
         public bool FindRow(JET_COLUMNID colId, object value)
         {
-            MitalixLogger.Log(LoggingLevel.Debug, string.Format("Esent: Finding row in table {0}", _tableId));
+            MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Esent: Finding row in table {0}", _tableId));
             while (Api.TryMoveNext(_session, _tableId))
             {
                 var res = GetColumnValue(colId, value.GetType());
                 if (value.ToString().Equals(res.ToString(), StringComparison.CurrentCultureIgnoreCase))
                 {
-                    MitalixLogger.Log(LoggingLevel.Debug, string.Format("Column value {0} matches {1}. Row found.", res, value));
+                    MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Column value {0} matches {1}. Row found.", res, value));
                     return true;
                 }
             }
-            MitalixLogger.Log(LoggingLevel.Info, "Unable to find row.");
+            MitalixLogger.Log(LoggingLevel.INFO, "Unable to find row.");
             return false;
         }
 
         public bool UpdateRow(JET_COLUMNID colId, object value)
         {
-            MitalixLogger.Log(LoggingLevel.Info, string.Format("Esent: Updating row in table {0}", _tableId));
+            MitalixLogger.Log(LoggingLevel.INFO, string.Format("Esent: Updating row in table {0}", _tableId));
 
             Api.JetPrepareUpdate(_session, _tableId, JET_prep.Replace);
 
@@ -225,17 +225,17 @@ namespace VelneNia.BrowserManagers
             {
                 if (!SetColumnValue(colId, value))
                 {
-                    MitalixLogger.Log(LoggingLevel.Error, "Esent: Failed to update row. Rolling back changes.");
+                    MitalixLogger.Log(LoggingLevel.ERROR, "Esent: Failed to update row. Rolling back changes.");
                     return false;
                 }
 
-                MitalixLogger.Log(LoggingLevel.Debug, "Updating.");
+                MitalixLogger.Log(LoggingLevel.DEBUG, "Updating.");
                 Api.JetUpdate(_session, _tableId);
-                MitalixLogger.Log(LoggingLevel.Info, string.Format("Successfully updated row in esent database {0}.", _tableId));
+                MitalixLogger.Log(LoggingLevel.INFO, string.Format("Successfully updated row in esent database {0}.", _tableId));
             }
             catch (Exception e)
             {
-                MitalixLogger.Log(LoggingLevel.Warning, e, "Esent: Exception thrown udpating data. Rolling back changes.");
+                MitalixLogger.Log(LoggingLevel.WARNING, e, "Esent: Exception thrown udpating data. Rolling back changes.");
                 return false;
             }
             return true;
@@ -245,33 +245,33 @@ namespace VelneNia.BrowserManagers
         {
             if (type == typeof(String))
             {
-                MitalixLogger.Log(LoggingLevel.Debug, string.Format("Esent: Getting String Value in Column {0}.", colId));
+                MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Esent: Getting String Value in Column {0}.", colId));
                 return Api.RetrieveColumnAsString(_session, _tableId, colId);
             }
 
             if (type == typeof(Guid))
             {
-                MitalixLogger.Log(LoggingLevel.Debug, string.Format("Esent: Setting Guid Value in Column {0}.", colId));
+                MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Esent: Setting Guid Value in Column {0}.", colId));
                 return Api.RetrieveColumnAsGuid(_session, _tableId, colId);
             }
 
             if (type == typeof(Boolean))
             {
-                MitalixLogger.Log(LoggingLevel.Debug, string.Format("Esent: Setting Boolean Value in Column {0}.", colId));
+                MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Esent: Setting Boolean Value in Column {0}.", colId));
                 return Api.RetrieveColumnAsBoolean(_session, _tableId, colId);
             }
             else if (type == typeof(Int64))
             {
-                MitalixLogger.Log(LoggingLevel.Debug, string.Format("Esent: Setting Long Value in Column {0}.", colId));
+                MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Esent: Setting Long Value in Column {0}.", colId));
                 return Api.RetrieveColumnAsInt64(_session, _tableId, colId);
             }
             else if (type == typeof(Int32))
             {
-                MitalixLogger.Log(LoggingLevel.Debug, string.Format("Esent: Setting Int Value in Column {0}.", colId));
+                MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Esent: Setting Int Value in Column {0}.", colId));
                 return Api.RetrieveColumnAsInt32(_session, _tableId, colId);
             }
 
-            MitalixLogger.Log(LoggingLevel.Warning, string.Format("Esent: Unknown object type. Couldn't find column {0}'s type.", colId));
+            MitalixLogger.Log(LoggingLevel.WARNING, string.Format("Esent: Unknown object type. Couldn't find column {0}'s type.", colId));
             return null;
         }
 
@@ -280,32 +280,32 @@ namespace VelneNia.BrowserManagers
             var type = data.GetType();
             if (type == typeof(String))
             {
-                MitalixLogger.Log(LoggingLevel.Debug, string.Format("Esent: Setting String Value in Column {0}. Data: {1}.", colId, data));
+                MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Esent: Setting String Value in Column {0}. Data: {1}.", colId, data));
                 Api.SetColumn(_session, _tableId, colId, (String)data, System.Text.Encoding.Unicode);
             }
             else if (type == typeof(Guid))
             {
-                MitalixLogger.Log(LoggingLevel.Debug, string.Format("Esent: Setting Guid Value in Column {0}. Data: {1}.", colId, data.ToString()));
+                MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Esent: Setting Guid Value in Column {0}. Data: {1}.", colId, data.ToString()));
                 Api.SetColumn(_session, _tableId, colId, (Guid)data);
             }
             else if (type == typeof(Boolean))
             {
-                MitalixLogger.Log(LoggingLevel.Debug, string.Format("Esent: Setting Boolean Value in Column {0}. Data: {1}.", colId, data));
+                MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Esent: Setting Boolean Value in Column {0}. Data: {1}.", colId, data));
                 Api.SetColumn(_session, _tableId, colId, (Boolean)data);
             }
             else if ((type == typeof(Int64) || type == typeof(long)) && long.TryParse(data.ToString(), out long longvalue))
             {
-                MitalixLogger.Log(LoggingLevel.Debug, string.Format("Esent: Setting Long Value in Column {0}. Data: {1}.", colId, data));
+                MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Esent: Setting Long Value in Column {0}. Data: {1}.", colId, data));
                 Api.SetColumn(_session, _tableId, colId, longvalue);
             }
             else if ((type == typeof(Int32) || type == typeof(int)) && int.TryParse(data.ToString(), out int intvalue))
             {
-                MitalixLogger.Log(LoggingLevel.Debug, string.Format("Esent: Setting Int Value in Column {0}. Data: {1}.", colId, data));
+                MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Esent: Setting Int Value in Column {0}. Data: {1}.", colId, data));
                 Api.SetColumn(_session, _tableId, colId, intvalue);
             }
             else
             {
-                MitalixLogger.Log(LoggingLevel.Warning, string.Format("Esent: Unknown object type. Couldn't set column {0}'s value.", colId));
+                MitalixLogger.Log(LoggingLevel.WARNING, string.Format("Esent: Unknown object type. Couldn't set column {0}'s value.", colId));
                 return false;
             }
             return true;
@@ -313,7 +313,7 @@ namespace VelneNia.BrowserManagers
 
         public bool DeleteCurrentRow()
         {
-            MitalixLogger.Log(LoggingLevel.Info, string.Format("Esent: Deleting current row in table {0}", _tableId));
+            MitalixLogger.Log(LoggingLevel.INFO, string.Format("Esent: Deleting current row in table {0}", _tableId));
 
             try
             {
@@ -321,11 +321,11 @@ namespace VelneNia.BrowserManagers
             }
             catch (Exception e)
             {
-                MitalixLogger.Log(LoggingLevel.Warning, e, "Esent: Exception thrown deleting row. Rolling back changes.");
+                MitalixLogger.Log(LoggingLevel.WARNING, e, "Esent: Exception thrown deleting row. Rolling back changes.");
                 return false;
             }
 
-            MitalixLogger.Log(LoggingLevel.Info, string.Format("Esent: Successfully deleted current row in table {0}", _tableId));
+            MitalixLogger.Log(LoggingLevel.INFO, string.Format("Esent: Successfully deleted current row in table {0}", _tableId));
             return true;
         }
 

@@ -65,13 +65,13 @@ namespace VelneNia.BrowserManagers
         {
             if (!_mitalixFileSystem.DirectoryExists(_dbLocation))
             {
-                MitalixLogger.Log(LoggingLevel.Info, string.Format("Firefox: failed to find Db location '{0}'", _dbLocation));
+                MitalixLogger.Log(LoggingLevel.INFO, string.Format("Firefox: failed to find Db location '{0}'", _dbLocation));
                 return false;
             }
 
             if (!_mitalixFileSystem.FileExists(_dbFileSpec))
             {
-                MitalixLogger.Log(LoggingLevel.Info, string.Format("Firefox: failed to find favorites Db '{0}'", _dbFileSpec));
+                MitalixLogger.Log(LoggingLevel.INFO, string.Format("Firefox: failed to find favorites Db '{0}'", _dbFileSpec));
                 return false;
             }
             return true;
@@ -87,7 +87,7 @@ namespace VelneNia.BrowserManagers
             {
                 if (loopItem.Isfolder()) // process folders recursively!!!
                 {
-                    MitalixLogger.Log(LoggingLevel.Verbose, string.Format("Firefox: Adding folder item '{0}'", loopItem.dataTitle()));
+                    MitalixLogger.Log(LoggingLevel.VERBOSE, string.Format("Firefox: Adding folder item '{0}'", loopItem.dataTitle()));
                     loopItem.SetInternalId(AddFolderDetails((long)newItem.dataInternalId(), loopItem));
 
                     if (!ProcessAddFolderChildren(loopItem))
@@ -97,7 +97,7 @@ namespace VelneNia.BrowserManagers
                 }
                 else  // process entries
                 {
-                    MitalixLogger.Log(LoggingLevel.Verbose, string.Format("Firefox: Adding item '{0}' to parent '{1}' ({2})",
+                    MitalixLogger.Log(LoggingLevel.VERBOSE, string.Format("Firefox: Adding item '{0}' to parent '{1}' ({2})",
                             loopItem.dataTitle(), newItem.dataTitle(), newItem.dataInternalId()));
 
                     if ((string.IsNullOrEmpty(loopItem.BrowserSpecificFavourite)) ||            // browser specific favourite check
@@ -106,7 +106,7 @@ namespace VelneNia.BrowserManagers
                         long urlID = FindURLId(loopItem.dataTitle(), loopItem.dataURL(), true);
                         if (urlID == 0)
                         {
-                            MitalixLogger.Log(LoggingLevel.Verbose, string.Format("Firefox: Adding item '{0}' to parent '{1}' ({2})",
+                            MitalixLogger.Log(LoggingLevel.VERBOSE, string.Format("Firefox: Adding item '{0}' to parent '{1}' ({2})",
                                     loopItem.dataTitle(), newItem.dataTitle(), newItem.dataInternalId()));
                             return false;
                         }
@@ -124,20 +124,20 @@ namespace VelneNia.BrowserManagers
         {
             var newItem = newItemSource.CreateCopy();   // we need to action on a copy!
 
-            MitalixLogger.Log(LoggingLevel.Verbose, string.Format("Firefox: Adding entry '{0}' at folder '{1}'", newItem.dataTitle(), folder));
+            MitalixLogger.Log(LoggingLevel.VERBOSE, string.Format("Firefox: Adding entry '{0}' at folder '{1}'", newItem.dataTitle(), folder));
 
             string menu = GetShortcutMenu(shortcutType);
             var menuInMemory = _currentEntry.FindFolderEntry(menu); // menu
             if (menuInMemory == null)
             {
-                MitalixLogger.Log(LoggingLevel.Critical, string.Format("Firefox: Adding entry '{0}'. {1} does not exist", newItem.dataTitle(), menu));
+                MitalixLogger.Log(LoggingLevel.CRITICAL, string.Format("Firefox: Adding entry '{0}'. {1} does not exist", newItem.dataTitle(), menu));
                 return false;
             }
 
             var folderInMemory = menuInMemory.FindFolderEntry(folder); // folder
             if (folderInMemory == null) // folder missing so we create it
             {
-                MitalixLogger.Log(LoggingLevel.Verbose, string.Format("Firefox: Adding missing folder '{0}'", folder));
+                MitalixLogger.Log(LoggingLevel.VERBOSE, string.Format("Firefox: Adding missing folder '{0}'", folder));
                 long internalId = AddFolder(menuInMemory, folder, -1);
                 folderInMemory = menuInMemory.AddFolderEntry(folder);
                 folderInMemory.SetInternalId(internalId);
@@ -148,7 +148,7 @@ namespace VelneNia.BrowserManagers
             {
                 if (folderInMemory.FindFolderEntry(newItem.dataTitle()) == null)
                 {
-                    MitalixLogger.Log(LoggingLevel.Verbose, string.Format("Firefox: Adding folder item '{0}'", newItem.dataTitle()));
+                    MitalixLogger.Log(LoggingLevel.VERBOSE, string.Format("Firefox: Adding folder item '{0}'", newItem.dataTitle()));
                     newItem.SetInternalId(AddFolderDetails((long)folderInMemory.dataInternalId(), newItem));
                     folderInMemory.UseContainerEntry(true);
                     folderInMemory.AddChildItem(newItem);
@@ -157,7 +157,7 @@ namespace VelneNia.BrowserManagers
 
                 // recurse through all the folders children and add them
                 if (!ProcessAddFolderChildren(newItem)) {
-                    MitalixLogger.Log(LoggingLevel.Critical, string.Format("Failed to add item {0}.'", newItem.dataURL()));
+                    MitalixLogger.Log(LoggingLevel.CRITICAL, string.Format("Failed to add item {0}.'", newItem.dataURL()));
                     return false;
                 }
             }
@@ -168,7 +168,7 @@ namespace VelneNia.BrowserManagers
                {
                    try
                    {                    
-                       MitalixLogger.Log(LoggingLevel.Verbose, string.Format("Firefox: Adding item '{0}' to parent '{1}' ({2})",
+                       MitalixLogger.Log(LoggingLevel.VERBOSE, string.Format("Firefox: Adding item '{0}' to parent '{1}' ({2})",
                             newItem.dataTitle(), folderInMemory.dataTitle(), newItem.dataInternalId()));
 
                        newItem.SetInternalId(AddEntryDetails((long)folderInMemory.dataInternalId(), urlID, newItem));    // add the entry details
@@ -178,11 +178,11 @@ namespace VelneNia.BrowserManagers
                    }
                    catch (Exception e)
                    {
-                       MitalixLogger.Log(LoggingLevel.Critical, e, string.Format("Failed to add item into '{0}' for entry '{1}'", folderInMemory.dataTitle(), folderInMemory.dataInternalId()));
+                       MitalixLogger.Log(LoggingLevel.CRITICAL, e, string.Format("Failed to add item into '{0}' for entry '{1}'", folderInMemory.dataTitle(), folderInMemory.dataInternalId()));
                    }
                }
             }
-            MitalixLogger.Log(LoggingLevel.Verbose, string.Format("Firefox: Adding entry '{0}' ... completed", newItem.dataTitle()));
+            MitalixLogger.Log(LoggingLevel.VERBOSE, string.Format("Firefox: Adding entry '{0}' ... completed", newItem.dataTitle()));
             return true;
         }
 
@@ -196,14 +196,14 @@ namespace VelneNia.BrowserManagers
 
             using (var db = new DatabaseReader(databaseAccess, _dbConnectionCreate))
             {
-                MitalixLogger.Log(LoggingLevel.Verbose, "Firefox: Attempting to create places.sqlite");
+                MitalixLogger.Log(LoggingLevel.VERBOSE, "Firefox: Attempting to create places.sqlite");
 
                 // create directory if needed
                 if (!_mitalixFileSystem.DirectoryExists(_dbLocation))
                 {
                     if (!_mitalixFileSystem.CreateDirectory(_dbLocation))
                     {
-                        MitalixLogger.Log(LoggingLevel.Verbose, string.Format("Firefox: Failed to create directory: '{0}'", _dbLocation));
+                        MitalixLogger.Log(LoggingLevel.VERBOSE, string.Format("Firefox: Failed to create directory: '{0}'", _dbLocation));
                         return false;
                     }
                 }
@@ -211,7 +211,7 @@ namespace VelneNia.BrowserManagers
                 //create places file if needed
                 if (!_mitalixFileSystem.FileExists(_dbFileSpec))
                 {
-                    MitalixLogger.Log(LoggingLevel.Verbose, string.Format("Firefox: Creating places.sqlite database:  '{0}'", _dbFileSpec));
+                    MitalixLogger.Log(LoggingLevel.VERBOSE, string.Format("Firefox: Creating places.sqlite database:  '{0}'", _dbFileSpec));
                     // create database
                     databaseAccess.CreateDatabase(_dbFileSpec);
                 }
@@ -219,7 +219,7 @@ namespace VelneNia.BrowserManagers
                 // create base firefox places structure
                 if (!db.ExecuteNonQuery(Resource.PragmaSetPageSize, CommandType.Text, new List<IDbDataParameter>()))
                 {
-                    MitalixLogger.Log(LoggingLevel.Error, "Firefox: Failed to set pragma for page size.");
+                    MitalixLogger.Log(LoggingLevel.ERROR, "Firefox: Failed to set pragma for page size.");
                     return false;
                 }
 
@@ -231,7 +231,7 @@ namespace VelneNia.BrowserManagers
                     !db.ExecuteNonQuery(Resource.CreateIndexPlacesLastVisitDate, CommandType.Text, new List<IDbDataParameter>()) ||
                     !db.ExecuteNonQuery(Resource.CreateIndexPlacesGuidUnique, CommandType.Text, new List<IDbDataParameter>()))
                 {
-                    MitalixLogger.Log(LoggingLevel.Error, "Firefox: Failed to create places table.");
+                    MitalixLogger.Log(LoggingLevel.ERROR, "Firefox: Failed to create places table.");
                     return false;
                 }
 
@@ -240,13 +240,13 @@ namespace VelneNia.BrowserManagers
                     !db.ExecuteNonQuery(Resource.CreateIndexHistroyVisitsDate, CommandType.Text, new List<IDbDataParameter>()) ||
                     !db.ExecuteNonQuery(Resource.CreateIndexHistroyVisitsFrom, CommandType.Text, new List<IDbDataParameter>()))
                 {
-                    MitalixLogger.Log(LoggingLevel.Error, "Firefox: Failed to create history visited table.");
+                    MitalixLogger.Log(LoggingLevel.ERROR, "Firefox: Failed to create history visited table.");
                     return false;
                 }
 
                 if (!db.ExecuteNonQuery(Resource.CreateTableInputHistory, CommandType.Text, new List<IDbDataParameter>()))
                 {
-                    MitalixLogger.Log(LoggingLevel.Error, "Firefox: Failed to create input history table.");
+                    MitalixLogger.Log(LoggingLevel.ERROR, "Firefox: Failed to create input history table.");
                     return false;
                 }
 
@@ -258,58 +258,58 @@ namespace VelneNia.BrowserManagers
                     !db.ExecuteNonQuery(Resource.CreateIndexBookmarkDateAdded, CommandType.Text, new List<IDbDataParameter>()) ||
                     !db.ExecuteNonQuery(Resource.CreateIndexBookmarkGuidUnique, CommandType.Text, new List<IDbDataParameter>()))
                 {
-                    MitalixLogger.Log(LoggingLevel.Error, "Firefox: Failed to create bookmarks table.");
+                    MitalixLogger.Log(LoggingLevel.ERROR, "Firefox: Failed to create bookmarks table.");
                     return false;
                 }
 
                 if (!db.ExecuteNonQuery(Resource.CreateBookmarkBaseFolders, CommandType.Text, new List<IDbDataParameter>()))
                 {
-                    MitalixLogger.Log(LoggingLevel.Error, "Firefox: Failed to set base table data.");
+                    MitalixLogger.Log(LoggingLevel.ERROR, "Firefox: Failed to set base table data.");
                     return false;
                 }
 
                 if (!db.ExecuteNonQuery(Resource.CreateTableKeywords, CommandType.Text, new List<IDbDataParameter>()) ||
                     !db.ExecuteNonQuery(Resource.CreateIndexKeywordsPlacesPostData, CommandType.Text, new List<IDbDataParameter>()))
                 {
-                    MitalixLogger.Log(LoggingLevel.Error, "Firefox: Failed to create keywords table.");
+                    MitalixLogger.Log(LoggingLevel.ERROR, "Firefox: Failed to create keywords table.");
                     return false;
                 }
 
                 if (!db.ExecuteNonQuery(Resource.CreateTableAnnoAttributes, CommandType.Text, new List<IDbDataParameter>()) ||
                     !db.ExecuteNonQuery(Resource.CreateAnonAttributesBaseData, CommandType.Text, new List<IDbDataParameter>()))
                 {
-                    MitalixLogger.Log(LoggingLevel.Error, "Firefox: Failed to create anno attribute table and data.");
+                    MitalixLogger.Log(LoggingLevel.ERROR, "Firefox: Failed to create anno attribute table and data.");
                     return false;
                 }
 
                 if (!db.ExecuteNonQuery(Resource.CreateTableAnnos, CommandType.Text, new List<IDbDataParameter>()) ||
                     !db.ExecuteNonQuery(Resource.CreateIndexAnnosPlaceAttribute, CommandType.Text, new List<IDbDataParameter>()))
                 {
-                    MitalixLogger.Log(LoggingLevel.Error, "Firefox: Failed to create annos table.");
+                    MitalixLogger.Log(LoggingLevel.ERROR, "Firefox: Failed to create annos table.");
                     return false;
                 }
 
                 if (!db.ExecuteNonQuery(Resource.CreateTableItemsAnnos, CommandType.Text, new List<IDbDataParameter>()) ||
                     !db.ExecuteNonQuery(Resource.CreateIndexItemsAnnosItemAttribute, CommandType.Text, new List<IDbDataParameter>()))
                 {
-                    MitalixLogger.Log(LoggingLevel.Error, "Firefox: Failed to create items annos table.");
+                    MitalixLogger.Log(LoggingLevel.ERROR, "Firefox: Failed to create items annos table.");
                     return false;
                 }
 
                 // hosts
                 if (!db.ExecuteNonQuery(Resource.CreateTableHosts, CommandType.Text, new List<IDbDataParameter>()))
                 {
-                    MitalixLogger.Log(LoggingLevel.Error, "Firefox: Failed to create hosts table.");
+                    MitalixLogger.Log(LoggingLevel.ERROR, "Firefox: Failed to create hosts table.");
                     return false;
                 }
 
                 if (!db.ExecuteNonQuery(Resource.FireFoxSchemaVersion52, CommandType.Text, new List<IDbDataParameter>()))
                 {
-                    MitalixLogger.Log(LoggingLevel.Error, "Firefox: Failed to set schema version.");
+                    MitalixLogger.Log(LoggingLevel.ERROR, "Firefox: Failed to set schema version.");
                     return false;
                 }
             }
-            MitalixLogger.Log(LoggingLevel.Verbose, "Firefox: Successfully created places.sqlite");
+            MitalixLogger.Log(LoggingLevel.VERBOSE, "Firefox: Successfully created places.sqlite");
             return CheckFireFoxFavoritesDatabaseExists();
         }
 
@@ -358,17 +358,17 @@ namespace VelneNia.BrowserManagers
             var menuInMemory = _currentEntry.FindFolderEntry(menu);            // find menu
             if (menuInMemory == null)
             {
-                MitalixLogger.Log(LoggingLevel.Critical, string.Format("Firefox: Adding entry failed. {0} does not exist", menu));
+                MitalixLogger.Log(LoggingLevel.CRITICAL, string.Format("Firefox: Adding entry failed. {0} does not exist", menu));
                 return null;
             }
 
             var folderInMemory = menuInMemory.FindFolderEntry(folder);             // find folder
             if (folderInMemory == null)
             {
-                MitalixLogger.Log(LoggingLevel.Critical, string.Format("Firefox: Adding entry failed. {0} does not exist", folder));
+                MitalixLogger.Log(LoggingLevel.CRITICAL, string.Format("Firefox: Adding entry failed. {0} does not exist", folder));
                 return null;
             }
-            MitalixLogger.Log(LoggingLevel.Verbose, string.Format("Firefox: Found item {0}", folder));
+            MitalixLogger.Log(LoggingLevel.VERBOSE, string.Format("Firefox: Found item {0}", folder));
             return folderInMemory;
         }
 
@@ -389,7 +389,7 @@ namespace VelneNia.BrowserManagers
             var item = folderInMemory.FindChildEntry(title, url);       // find child
             if (item == null)
             {
-                MitalixLogger.Log(LoggingLevel.Critical, string.Format("Firefox: Adding entry '{0}' failed. {1} does not exist", title, title));
+                MitalixLogger.Log(LoggingLevel.CRITICAL, string.Format("Firefox: Adding entry '{0}' failed. {1} does not exist", title, title));
                 return false;
             }
 
@@ -399,7 +399,7 @@ namespace VelneNia.BrowserManagers
               {
                 if (!RemoveEntryDetails(childId))
                 {
-                    MitalixLogger.Log(LoggingLevel.Critical, string.Format("Firefox: Failed to remove entry '{0}'.", title));
+                    MitalixLogger.Log(LoggingLevel.CRITICAL, string.Format("Firefox: Failed to remove entry '{0}'.", title));
                     return false;
                 }
               }
@@ -408,18 +408,18 @@ namespace VelneNia.BrowserManagers
             // remove the entry from Db
             if (!RemoveEntryDetails((long)item.dataInternalId()))
             {
-                MitalixLogger.Log(LoggingLevel.Critical, string.Format("Firefox: Failed to remove entry '{0}'.", item.dataURL()));
+                MitalixLogger.Log(LoggingLevel.CRITICAL, string.Format("Firefox: Failed to remove entry '{0}'.", item.dataURL()));
                 returnValue = false;
             }
 
             // now remove from the in memory copy next.
             if (!folderInMemory.RemoveChildItem(title, url))
             { 
-                MitalixLogger.Log(LoggingLevel.Critical, string.Format("Firefox: Failed to remove child entry '{0}'.", title));
+                MitalixLogger.Log(LoggingLevel.CRITICAL, string.Format("Firefox: Failed to remove child entry '{0}'.", title));
                 returnValue = false;
             }
 
-            MitalixLogger.Log(LoggingLevel.Verbose, string.Format("Firefox: Removing entry '{0}' ... completed", title));
+            MitalixLogger.Log(LoggingLevel.VERBOSE, string.Format("Firefox: Removing entry '{0}' ... completed", title));
             return returnValue;
         }
 
@@ -481,11 +481,11 @@ namespace VelneNia.BrowserManagers
             }
             catch (Exception e)
             {
-                MitalixLogger.Log(LoggingLevel.Critical, e, string.Format("Firefox: Failed to find the URL {0}", url));
+                MitalixLogger.Log(LoggingLevel.CRITICAL, e, string.Format("Firefox: Failed to find the URL {0}", url));
                 returnValue.Clear();
             }
 
-            MitalixLogger.Log(LoggingLevel.Verbose, string.Format("Firefox: Found url '{0}' at {1}", url, returnValue.FirstOrDefault()));
+            MitalixLogger.Log(LoggingLevel.VERBOSE, string.Format("Firefox: Found url '{0}' at {1}", url, returnValue.FirstOrDefault()));
             return returnValue.FirstOrDefault();
         }
 
@@ -511,7 +511,7 @@ namespace VelneNia.BrowserManagers
                                         lastVisitDateTime);
             
             bool queryResults = _databaseReader.ExecuteNonQuery(sqlCmd, CommandType.Text, new List<IDbDataParameter>());
-            MitalixLogger.Log(LoggingLevel.Info, string.Format("Return {0}, for '{1}'", queryResults, sqlCmd));
+            MitalixLogger.Log(LoggingLevel.INFO, string.Format("Return {0}, for '{1}'", queryResults, sqlCmd));
             
             sqlCmd = string.Format(@"
                                         SELECT 
@@ -532,7 +532,7 @@ namespace VelneNia.BrowserManagers
                 returnValue = returnValueArray.Last().id;
             }
             
-            MitalixLogger.Log(LoggingLevel.Verbose, string.Format("Firefox: Added url '{0}' at {1}", url, returnValue));
+            MitalixLogger.Log(LoggingLevel.VERBOSE, string.Format("Firefox: Added url '{0}' at {1}", url, returnValue));
             return returnValue;
         }
 
@@ -541,7 +541,7 @@ namespace VelneNia.BrowserManagers
         /// </summary>
         protected string GetNextMitalixUniqueValue()
         {
-            MitalixLogger.Log(LoggingLevel.Verbose, "Getting next unique value");
+            MitalixLogger.Log(LoggingLevel.VERBOSE, "Getting next unique value");
             string returnValue = "Pelvivio_00000000";
 
             // Read the largest Pelvivio_ found, from that we calculate the next value.
@@ -549,16 +549,16 @@ namespace VelneNia.BrowserManagers
             var idList = _databaseReader.ExecuteCommand<FireFoxBookmarks>(sqlCmd, CommandType.Text, new List<IDbDataParameter>()).ToList();
             if ((idList != null) && (idList.Count > 0)) // gotcha, pick up latest guid!
             {
-                MitalixLogger.Log(LoggingLevel.Verbose, "Successfully selected GUID from Firefox table.");
+                MitalixLogger.Log(LoggingLevel.VERBOSE, "Successfully selected GUID from Firefox table.");
                 returnValue = idList.First().guid.ToString();
             }
 
-            MitalixLogger.Log(LoggingLevel.Verbose, "Calculating next unique value.");
+            MitalixLogger.Log(LoggingLevel.VERBOSE, "Calculating next unique value.");
             int intValueIndex = int.Parse(returnValue.Substring(4));
             intValueIndex++;
 
             string newId = string.Format("Pelvivio_{0,8:D8}", intValueIndex);
-            MitalixLogger.Log(LoggingLevel.Info, string.Format("Firefox: unique value {0}, from '{1}' index {2}", newId, returnValue, intValueIndex));
+            MitalixLogger.Log(LoggingLevel.INFO, string.Format("Firefox: unique value {0}, from '{1}' index {2}", newId, returnValue, intValueIndex));
             return newId;
         }
 
@@ -584,12 +584,12 @@ namespace VelneNia.BrowserManagers
                                     moz_bookmarks.guid='{0}'
                                 ORDER BY moz_bookmarks.type desc, moz_bookmarks.id", guidToFind.Replace("'", "''"));
             
-            MitalixLogger.Log(LoggingLevel.Debug, string.Format("Firefox: SQL Read id for GUID {0}", guidToFind));
+            MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Firefox: SQL Read id for GUID {0}", guidToFind));
 
             foreach (var x in _databaseReader.ExecuteCommand<FireFoxBookmarkFullList>(sqlCmd, CommandType.Text, new List<IDbDataParameter>()))
             {
                 addedId = x.id;
-                MitalixLogger.Log(LoggingLevel.Debug, string.Format("Firefox: \t\t{0}", addedId));
+                MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Firefox: \t\t{0}", addedId));
             }
             return addedId;
         }
@@ -616,7 +616,7 @@ namespace VelneNia.BrowserManagers
                                         dateValue,
                                         pageGuid);
             bool queryResults = _databaseReader.ExecuteNonQuery(sqlCmd, CommandType.Text, new List<IDbDataParameter>());
-            MitalixLogger.Log(LoggingLevel.Info, string.Format("Firefox: Returned {0}, for '{1}'", queryResults, sqlCmd));
+            MitalixLogger.Log(LoggingLevel.INFO, string.Format("Firefox: Returned {0}, for '{1}'", queryResults, sqlCmd));
             return GetGuidId(pageGuid); // return the inserted record links to our guid. This gets the id we use later on.
         }
 
@@ -641,7 +641,7 @@ namespace VelneNia.BrowserManagers
                                         dateValue,
                                         pageGuid);
             bool queryResults = _databaseReader.ExecuteNonQuery(sqlCmd, CommandType.Text, new List<IDbDataParameter>());
-            MitalixLogger.Log(LoggingLevel.Info, string.Format("Firefox: Returned {0}, for '{1}'", queryResults, sqlCmd));
+            MitalixLogger.Log(LoggingLevel.INFO, string.Format("Firefox: Returned {0}, for '{1}'", queryResults, sqlCmd));
             return GetGuidId(pageGuid); // return the inserted record links to our guid. This gets the id we use later on.
         }
 
@@ -656,7 +656,7 @@ namespace VelneNia.BrowserManagers
                                             id={0}
                                          ", recordId);
             bool returnValue = _databaseReader.ExecuteNonQuery(sqlCmd, CommandType.Text, new List<IDbDataParameter>());
-            MitalixLogger.Log(LoggingLevel.Info, string.Format("Firefox: Return {0}, for '{1}'", returnValue, sqlCmd));
+            MitalixLogger.Log(LoggingLevel.INFO, string.Format("Firefox: Return {0}, for '{1}'", returnValue, sqlCmd));
             return returnValue;
         }
 
@@ -679,7 +679,7 @@ namespace VelneNia.BrowserManagers
                                 AND
                                     moz_bookmarks.fk IS NULL";
             
-            MitalixLogger.Log(LoggingLevel.Debug, string.Format("Firefox: SQL Read Folders {0}", sqlCmd));
+            MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Firefox: SQL Read Folders {0}", sqlCmd));
             menuFolderID = _databaseReader.ExecuteCommand<FireFoxBookmarks>(sqlCmd, CommandType.Text, new List<IDbDataParameter>()).
                 ToList().LastOrDefault().id;
 
@@ -697,7 +697,7 @@ namespace VelneNia.BrowserManagers
                                 moz_bookmarks.fk IS NULL", menuFolderID);
 
             
-            MitalixLogger.Log(LoggingLevel.Debug, string.Format("Firefox: SQL get Folder count (2) {0}", sqlCmd));
+            MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Firefox: SQL get Folder count (2) {0}", sqlCmd));
             if (_databaseReader.ExecuteCommand<FireFoxBookmarks>(sqlCmd, CommandType.Text, new List<IDbDataParameter>()).
                 ToList().Exists(x => x.id.Equals(folderID)))
             {
@@ -715,10 +715,10 @@ namespace VelneNia.BrowserManagers
                                 WHERE
                                     moz_bookmarks.parent = {0}", folderID);
 
-                 MitalixLogger.Log(LoggingLevel.Debug, string.Format("Firefox: SQL get Folder count(3) {0}", sqlCmd));
+                 MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Firefox: SQL get Folder count(3) {0}", sqlCmd));
                  childCount = _databaseReader.ExecuteCommand<FireFoxBookmarks>(sqlCmd, CommandType.Text, new List<IDbDataParameter>()).ToList().Count;
             }
-            MitalixLogger.Log(LoggingLevel.Info, string.Format("Firefox: Child folder count is {0}, for folder id {1}", childCount, folderID));
+            MitalixLogger.Log(LoggingLevel.INFO, string.Format("Firefox: Child folder count is {0}, for folder id {1}", childCount, folderID));
             return childCount;
         }
 
@@ -748,7 +748,7 @@ namespace VelneNia.BrowserManagers
                 if (!CreatePlacesSqliteDatabase())     // database file
                 {
                     //  critical error, log and drop out of here as we cannot do much if we do not have the database
-                    MitalixLogger.Log(LoggingLevel.Critical, "Firefox: Failed to locate/create firefox place.sqlite database.");
+                    MitalixLogger.Log(LoggingLevel.CRITICAL, "Firefox: Failed to locate/create firefox place.sqlite database.");
                     _mitalixFileSystem.DeleteFile(_dbFileSpec);   // lets try and stop this issue, this means next time we press it will be retried
                 }
             }
@@ -792,7 +792,7 @@ namespace VelneNia.BrowserManagers
                                 ORDER BY moz_bookmarks.position";
             #endregion
 
-            MitalixLogger.Log(LoggingLevel.Debug, string.Format("Firefox: SQL Read bookmark data {0}", selectStatement));
+            MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Firefox: SQL Read bookmark data {0}", selectStatement));
             var results = _databaseReader.ExecuteCommand<FireFoxBookmarkFullList>(selectStatement, CommandType.Text,
                                                                                   new List<IDbDataParameter>());
             var keylist = new Dictionary<long, IMitalixOrderedDataItem>();
@@ -802,7 +802,7 @@ namespace VelneNia.BrowserManagers
             //
             foreach (var x in results)
             {
-                MitalixLogger.Log(LoggingLevel.Debug, string.Format("Firefox: Found Entry '{0}', Guid:{1}, Type:{2}, ID:{3}, Parent:{4}",x.title,x.guid,x.type,x.id, x.parent));
+                MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Firefox: Found Entry '{0}', Guid:{1}, Type:{2}, ID:{3}, Parent:{4}",x.title,x.guid,x.type,x.id, x.parent));
 
                 // position the three majors under a root item
                 switch (x.guid)
@@ -899,7 +899,7 @@ namespace VelneNia.BrowserManagers
         protected bool UpdateLocalEntry(SHORTCUT_TYPE shortcutType, string folder, string title, string url, int positon)
         {
 
-            MitalixLogger.Log(LoggingLevel.Debug, string.Format("Firefox: Updating local entry '{0}'.", title));
+            MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Firefox: Updating local entry '{0}'.", title));
 
             string menu = GetShortcutMenu(shortcutType);
             var folderInMemory = FindFolder(menu, folder);   // find folder
@@ -909,18 +909,18 @@ namespace VelneNia.BrowserManagers
                 return false;
             }
 
-            MitalixLogger.Log(LoggingLevel.Debug, "Firefox: Finding Child Entry");
+            MitalixLogger.Log(LoggingLevel.DEBUG, "Firefox: Finding Child Entry");
 
             var item = folderInMemory.FindChildEntry(title, url);       // find child
             if (item == null)
             {
-                MitalixLogger.Log(LoggingLevel.Critical, string.Format("Firefox: Adding entry '{0}' failed. {1} does not exist", title, title));
+                MitalixLogger.Log(LoggingLevel.CRITICAL, string.Format("Firefox: Adding entry '{0}' failed. {1} does not exist", title, title));
                 return false;
             }
 
             if (item.dataInternalId() == null)
             {
-                MitalixLogger.Log(LoggingLevel.Critical, "Firefox: Data Internal id is null. How odd.");
+                MitalixLogger.Log(LoggingLevel.CRITICAL, "Firefox: Data Internal id is null. How odd.");
                 return false;
             }
 
@@ -932,7 +932,7 @@ namespace VelneNia.BrowserManagers
                                         ", positon, (long)item.dataInternalId());
 
             bool queryResults = _databaseReader.ExecuteNonQuery(sqlCmd, CommandType.Text, new List<IDbDataParameter>());
-            MitalixLogger.Log(LoggingLevel.Verbose, string.Format("Firefox: Removing entry '{0}' ... completed", title));
+            MitalixLogger.Log(LoggingLevel.VERBOSE, string.Format("Firefox: Removing entry '{0}' ... completed", title));
             return queryResults;
         }
 
@@ -973,7 +973,7 @@ namespace VelneNia.BrowserManagers
             {
                 if (!_databaseReader.StopTransaction(commit))
                 {
-                    MitalixLogger.Log(LoggingLevel.Error, "Failed to commit firefox transactions");
+                    MitalixLogger.Log(LoggingLevel.ERROR, "Failed to commit firefox transactions");
                 }
                 _databaseReader.Dispose();
                 _databaseReader = null;

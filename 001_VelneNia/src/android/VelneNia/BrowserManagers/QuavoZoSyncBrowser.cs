@@ -27,7 +27,7 @@ namespace VelneNia.BrowserManagers
 
         public IMitalixOrderedDataItem GetShortcutDetailsIncFolders()
         {
-            MitalixLogger.Log(LoggingLevel.Verbose, "Chrome: Getting shortcut list");
+            MitalixLogger.Log(LoggingLevel.VERBOSE, "Chrome: Getting shortcut list");
             IMitalixOrderedDataItem ret = new MitalixShortCutManager().Copy();
 
             if (_mitalixFileSystem.DirectoryExists(_sourceFolder))
@@ -80,7 +80,7 @@ namespace VelneNia.BrowserManagers
                     ret.UpdatesComplete();
                 }
             }
-            MitalixLogger.Log(LoggingLevel.Verbose, "Chrome: Getting shortcut list with ... completed");
+            MitalixLogger.Log(LoggingLevel.VERBOSE, "Chrome: Getting shortcut list with ... completed");
             return ret;
         }
         public BrowserName GetBrowserName()
@@ -90,12 +90,12 @@ namespace VelneNia.BrowserManagers
 
         protected bool WriteBookmarkFile(IMitalixOrderedDataItem fullList)
         {
-            MitalixLogger.Log(LoggingLevel.Verbose, "Chrome: Writing bookmark file");
+            MitalixLogger.Log(LoggingLevel.VERBOSE, "Chrome: Writing bookmark file");
             if (!_mitalixFileSystem.DirectoryExists(_sourceFolder))
             {
                 if (!_mitalixFileSystem.CreateDirectory(_sourceFolder))
                 {
-                    MitalixLogger.Log(LoggingLevel.Important, string.Format("Chrome: Failed to create source folder {0}.", _sourceFolder));
+                    MitalixLogger.Log(LoggingLevel.CRITICAL, string.Format("Chrome: Failed to create source folder {0}.", _sourceFolder));
                     return false;
                 }
             }
@@ -161,7 +161,7 @@ namespace VelneNia.BrowserManagers
             }
             catch (Exception ex)
             {
-                MitalixLogger.Log(LoggingLevel.Critical, ex, string.Format("Chrome: Exception thrown writing bookmark file."));
+                MitalixLogger.Log(LoggingLevel.CRITICAL, ex, string.Format("Chrome: Exception thrown writing bookmark file."));
                 return false;
             }
 
@@ -170,7 +170,7 @@ namespace VelneNia.BrowserManagers
 				_mitalixFileSystem.DeleteFile (fileName + ".bak");
             }
 
-            MitalixLogger.Log(LoggingLevel.Verbose, "Chrome: Writing bookmark file ... completed");
+            MitalixLogger.Log(LoggingLevel.VERBOSE, "Chrome: Writing bookmark file ... completed");
             return true;
         }
 
@@ -184,11 +184,11 @@ namespace VelneNia.BrowserManagers
                     {
                         if (!chi.BrowserSpecificFavourite.Equals(GetBrowserName().ToString(), StringComparison.CurrentCultureIgnoreCase))
                         {
-                            MitalixLogger.Log(LoggingLevel.Verbose, String.Format("Chrome: Favourite {0} not being added as it is not for Chrome", chi.dataURL()));
+                            MitalixLogger.Log(LoggingLevel.VERBOSE, String.Format("Chrome: Favourite {0} not being added as it is not for Chrome", chi.dataURL()));
                             continue;
                         }
                     }
-                    MitalixLogger.Log(LoggingLevel.Verbose, String.Format("Chrome: Adding Favourite {0} {1}", chi.dataURL(), chi.BrowserSpecificFavourite));
+                    MitalixLogger.Log(LoggingLevel.VERBOSE, String.Format("Chrome: Adding Favourite {0} {1}", chi.dataURL(), chi.BrowserSpecificFavourite));
 
                     writer.WriteStartObject();
                     if (chi.Isfolder())

@@ -167,13 +167,13 @@ namespace VelneNia.Data
 		protected bool IsDuplicate(string title, string url, IMitalixOrderedDataItem currentFolderList)
 		{
 			bool retValue = false;
-			MitalixLogger.Log(LoggingLevel.Diagnostic,$"Master: Duplicate check. '{title}','{url}'");
+			MitalixLogger.Log(LoggingLevel.DEBUG,$"Master: Duplicate check. '{title}','{url}'");
 			if (currentFolderList != null)
 			{
-				MitalixLogger.Log(LoggingLevel.Diagnostic, $"Master: \tFolder entries Count '{currentFolderList?.GetContainerItems().Count ??0}'");
+				MitalixLogger.Log(LoggingLevel.DEBUG, $"Master: \tFolder entries Count '{currentFolderList?.GetContainerItems().Count ??0}'");
 				foreach (var item in currentFolderList?.GetContainerItems())
 				{
-					MitalixLogger.Log(LoggingLevel.Diagnostic, $"Master: \t\t. '{item.dataURL()}','{item.dataTitle()}'");
+					MitalixLogger.Log(LoggingLevel.DEBUG, $"Master: \t\t. '{item.dataURL()}','{item.dataTitle()}'");
 					if ( item.dataURL().Equals(url, StringComparison.CurrentCultureIgnoreCase) && item.dataTitle().Equals(title, StringComparison.CurrentCultureIgnoreCase))
 					{
 						retValue = true;
@@ -181,7 +181,7 @@ namespace VelneNia.Data
 					}
 				}
 			}
-			MitalixLogger.Log(LoggingLevel.Diagnostic, $"Master: Duplicate check...complete {retValue}");
+			MitalixLogger.Log(LoggingLevel.DEBUG, $"Master: Duplicate check...complete {retValue}");
 			return retValue;
 		}
 
@@ -200,10 +200,10 @@ namespace VelneNia.Data
 		/// <returns>True if the shortcut added successfully (or already exists when <paramref name="checkduplicate"/> is set), false if the shortcut cannot be added to the specified folder (<paramref name="folder"/>)</returns>
 		public bool AddShortCut(SHORTCUT_TYPE type, string folder, int position, string title, string url, bool checkduplicate = false, string browserSpecificURL = "")
 		{
-			MitalixLogger.Log(LoggingLevel.Info,$"ShortcutMgr: Adding {type}, {folder}, {position}, '{title}', {url}");
+			MitalixLogger.Log(LoggingLevel.INFO,$"ShortcutMgr: Adding {type}, {folder}, {position}, '{title}', {url}");
 			var specifiedDetails = CreateCleanTitleDetails(title);
 			var specifiedFolder = CreateCleanFolderDetails(folder);
-			MitalixLogger.Log(LoggingLevel.Info,$"ShortcutMgr: Adding cleaned {type}, {specifiedFolder}, {position}, '{specifiedDetails}', {url}");
+			MitalixLogger.Log(LoggingLevel.INFO,$"ShortcutMgr: Adding cleaned {type}, {specifiedFolder}, {position}, '{specifiedDetails}', {url}");
 			var listType = GetList(type);
 			var currentFolderList = listType.FindFolderEntry(specifiedFolder);
 			if (currentFolderList == null)
@@ -212,12 +212,12 @@ namespace VelneNia.Data
 			}
 			if (currentFolderList == null)
 			{
-				MitalixLogger.Log(LoggingLevel.Warning, $"ShortcutMgr: Failed to add {type}, {specifiedFolder}, {position}, '{specifiedDetails}', {url}. Parent folder does not exist.");
+				MitalixLogger.Log(LoggingLevel.WARNING, $"ShortcutMgr: Failed to add {type}, {specifiedFolder}, {position}, '{specifiedDetails}', {url}. Parent folder does not exist.");
 				return false;
 			}
 			if (checkduplicate && IsDuplicate(specifiedDetails, url, currentFolderList))
 			{
-				MitalixLogger.Log(LoggingLevel.Info, $"ShortcutMgr: Duplicate entry {type}, {specifiedFolder}, {position}, '{specifiedDetails}', {url}. not added.");
+				MitalixLogger.Log(LoggingLevel.INFO, $"ShortcutMgr: Duplicate entry {type}, {specifiedFolder}, {position}, '{specifiedDetails}', {url}. not added.");
 				return true;
 			}
 			currentFolderList.UseContainerEntry(true);
@@ -242,11 +242,11 @@ namespace VelneNia.Data
 		public bool UpdateShortCut(SHORTCUT_TYPE type, string folder, int position, string title, string url)
 		{
 			bool retValue = false;
-			MitalixLogger.Log(LoggingLevel.Info,$"ShortcutMgr: Updating {type}, {folder}, {position}, '{title}', {url}");
+			MitalixLogger.Log(LoggingLevel.INFO,$"ShortcutMgr: Updating {type}, {folder}, {position}, '{title}', {url}");
 			title = CreateCleanTitleDetails(title);
 			folder = CreateCleanFolderDetails(folder);
 
-			MitalixLogger.Log(LoggingLevel.Info,$"ShortcutMgr: Updating cleaned {type}, {folder}, {position}, '{title}', {url}");
+			MitalixLogger.Log(LoggingLevel.INFO,$"ShortcutMgr: Updating cleaned {type}, {folder}, {position}, '{title}', {url}");
 			var allShortcutSets = GetList(type);
 			var currentFolderList = allShortcutSets.FindFolderEntry(folder);
 			if (currentFolderList == null)
@@ -269,7 +269,7 @@ namespace VelneNia.Data
 					retValue = true;
 				}
 			}
-			MitalixLogger.Log(LoggingLevel.Info,$"ShortcutMgr: Updating {type}, {folder}, {position}, {title}, {url}: Result: {retValue.ToString()}");
+			MitalixLogger.Log(LoggingLevel.INFO,$"ShortcutMgr: Updating {type}, {folder}, {position}, {title}, {url}: Result: {retValue.ToString()}");
 			return retValue;
 		}
 		/// <summary>
@@ -283,11 +283,11 @@ namespace VelneNia.Data
 		public bool DoesShortCutExist(SHORTCUT_TYPE type, string folder, string title, string url)
 		{
 			var returnValue = false;
-			MitalixLogger.Log(LoggingLevel.Info, $"ShortcutMgr: Finding {type}, {folder}, '{title}', {url}");
+			MitalixLogger.Log(LoggingLevel.INFO, $"ShortcutMgr: Finding {type}, {folder}, '{title}', {url}");
 			title = CreateCleanTitleDetails(title);
 			folder = CreateCleanFolderDetails(folder);
 
-			MitalixLogger.Log(LoggingLevel.Info, $"ShortcutMgr: Finding cleaned {type}, {folder}, '{title}', {url}");
+			MitalixLogger.Log(LoggingLevel.INFO, $"ShortcutMgr: Finding cleaned {type}, {folder}, '{title}', {url}");
 			var typeList = GetList(type);
 			var folderList = typeList.FindFolderEntry(folder);
 			if (folderList != null)
@@ -323,7 +323,7 @@ namespace VelneNia.Data
 					RemoveFavouritesFromGlobalList(dataSet);
 				}
 			}
-			MitalixLogger.Log(LoggingLevel.Info, $"ShortcutMgr: Removing {type}, {folder}, {position}, {title}, {url}: Result: {retValue.ToString()}");
+			MitalixLogger.Log(LoggingLevel.INFO, $"ShortcutMgr: Removing {type}, {folder}, {position}, {title}, {url}: Result: {retValue.ToString()}");
 			return retValue;
 		}
 
@@ -376,7 +376,7 @@ namespace VelneNia.Data
 		/// <param name="parentFolder"></param>
 		protected void OutputContainerToJSON(IMitalixOrderedDataItem entryContainer, Newtonsoft.Json.JsonTextWriter writer, string parentFolder)
 		{
-			MitalixLogger.Log(LoggingLevel.Info, $"Position {entryContainer.dataPosition()}, Title {entryContainer.dataTitle()}");
+			MitalixLogger.Log(LoggingLevel.INFO, $"Position {entryContainer.dataPosition()}, Title {entryContainer.dataTitle()}");
 			writer.WriteStartObject();
 			writer.WritePropertyName("Folder");
 			writer.WriteValue(parentFolder.Trim(new char[] { '\\' }));

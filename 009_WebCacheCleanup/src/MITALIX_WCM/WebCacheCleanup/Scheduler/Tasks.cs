@@ -26,7 +26,7 @@ namespace WebCacheCleanup.SchTasks
                 totalTime += waitAmount;
             }
 
-            MitalixLogger.Log(LoggingLevel.e_Information, string.Format("Waited for {0} for database availability to be {1}", totalTime, available));
+            MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Waited for {0} for database availability to be {1}", totalTime, available));
 
             MitalixLogger.FunctionExit();
             return FindRunningTask() == null == available;
@@ -40,31 +40,31 @@ namespace WebCacheCleanup.SchTasks
             MitalixLogger.FunctionEnter();
             try
             {
-                MitalixLogger.Log(LoggingLevel.e_Detail, "Validating if user task requires stopping");        
+                MitalixLogger.Log(LoggingLevel.VERBOSE, "Validating if user task requires stopping");        
                 var runningTask = FindRunningTask();
                 if (runningTask != null)
                 {
                     try
                     {
-                        MitalixLogger.Log(LoggingLevel.e_Detail, "Stopping Cache task for user");
+                        MitalixLogger.Log(LoggingLevel.VERBOSE, "Stopping Cache task for user");
                         runningTask.Stop();
                     }
                     catch (Exception e)
                     {
-                        MitalixLogger.Log(LoggingLevel.e_GeneralError, e, "Failed to stop the task");
+                        MitalixLogger.Log(LoggingLevel.ERROR, e, "Failed to stop the task");
                     }
 
                     bool databaseAvailable = WaitForDatabaseAvailable(true, 10);
-                    MitalixLogger.Log(LoggingLevel.e_Information, string.Format("database is available = {0}", databaseAvailable));
-                    MitalixLogger.Log(LoggingLevel.e_Detail, string.Format("Stopping task completed and DB available"));
+                    MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("database is available = {0}", databaseAvailable));
+                    MitalixLogger.Log(LoggingLevel.VERBOSE, string.Format("Stopping task completed and DB available"));
                 }
 
                 CheckforDLLhostEntries();
             }  
             catch (Exception e)
             {
-                MitalixLogger.Log(LoggingLevel.e_Detail, string.Format("Unable to stop CacheTask because {0}", e.Message));
-                MitalixLogger.Log(LoggingLevel.e_Information, e, "Details...");
+                MitalixLogger.Log(LoggingLevel.VERBOSE, string.Format("Unable to stop CacheTask because {0}", e.Message));
+                MitalixLogger.Log(LoggingLevel.DEBUG, e, "Details...");
                 throw;
             }
             MitalixLogger.FunctionExit();
@@ -72,7 +72,7 @@ namespace WebCacheCleanup.SchTasks
 
         private TaskScheduler.IRunningTask FindRunningTask()
         {
-            MitalixLogger.Log(LoggingLevel.e_Detail, "Checking Task Entries");
+            MitalixLogger.Log(LoggingLevel.VERBOSE, "Checking Task Entries");
             TaskScheduler.IRunningTask foundTask = null;
             try
             {
@@ -80,21 +80,21 @@ namespace WebCacheCleanup.SchTasks
                 service.Connect(null, null, null, null);
                 var runningTask = service.GetFolder(@"\Microsoft\Windows\Wininet").GetTask("CacheTask");
                 TaskScheduler.IRunningTaskCollection tasks = runningTask.GetInstances(0);
-                MitalixLogger.Log(LoggingLevel.e_Detail, string.Format("Found tasks instance count {0}", tasks.Count));
+                MitalixLogger.Log(LoggingLevel.VERBOSE, string.Format("Found tasks instance count {0}", tasks.Count));
                 for (int loop = 0; loop < tasks.Count; loop++)
                 {
                     try
                     {
                         TaskScheduler.IRunningTask task = tasks[1 + loop];
                         uint taskId = task.EnginePID;
-                        MitalixLogger.Log(LoggingLevel.e_Detail, string.Format("Found task on process {0}", taskId));
+                        MitalixLogger.Log(LoggingLevel.VERBOSE, string.Format("Found task on process {0}", taskId));
                         Process proc = Process.GetProcessById((int)taskId);
                         if (proc != null)
                         {
                             if (proc.SessionId == Process.GetCurrentProcess().SessionId)
                             {
                                 foundTask = task;
-                                MitalixLogger.Log(LoggingLevel.e_Detail, string.Format("Stopping task on process {0}", taskId));
+                                MitalixLogger.Log(LoggingLevel.VERBOSE, string.Format("Stopping task on process {0}", taskId));
                             }
                         }
                     }
@@ -102,7 +102,7 @@ namespace WebCacheCleanup.SchTasks
                 }
             }
             catch { }
-            MitalixLogger.Log(LoggingLevel.e_Detail, string.Format("Checking Task Entries ... completed {0}", (foundTask != null).ToString()));
+            MitalixLogger.Log(LoggingLevel.VERBOSE, string.Format("Checking Task Entries ... completed {0}", (foundTask != null).ToString()));
             return foundTask;
         }
 
@@ -113,7 +113,7 @@ namespace WebCacheCleanup.SchTasks
         private bool CheckforDLLhostEntries()
         {
             bool retVal = false;
-            MitalixLogger.Log(LoggingLevel.e_Detail, "Checking DLL Entries");
+            MitalixLogger.Log(LoggingLevel.VERBOSE, "Checking DLL Entries");
             try
             {
                 int sessionId = Process.GetCurrentProcess().SessionId;
@@ -122,7 +122,7 @@ namespace WebCacheCleanup.SchTasks
                     // Only dllhost processes running on the current session
                     if ((sessionId == p.SessionId) && (p.ProcessName.ToLower().StartsWith("dllhost")))
                     {
-                        MitalixLogger.Log(LoggingLevel.e_Detail, string.Format("Stopping dllhost {0}", p.Id));
+                        MitalixLogger.Log(LoggingLevel.VERBOSE, string.Format("Stopping dllhost {0}", p.Id));
                         p.Kill();
                     }
                 }
@@ -130,9 +130,9 @@ namespace WebCacheCleanup.SchTasks
             }
             catch (Exception e)
             {
-                MitalixLogger.Log(LoggingLevel.e_Error, string.Format("Failed to find DLLHosts {0}", e.Message));
+                MitalixLogger.Log(LoggingLevel.ERROR, string.Format("Failed to find DLLHosts {0}", e.Message));
             }
-            MitalixLogger.Log(LoggingLevel.e_Detail, string.Format("Checking DLL Entries ... completed {0}", retVal.ToString()));
+            MitalixLogger.Log(LoggingLevel.VERBOSE, string.Format("Checking DLL Entries ... completed {0}", retVal.ToString()));
 
             return retVal;
 

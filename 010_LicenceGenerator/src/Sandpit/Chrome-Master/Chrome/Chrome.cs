@@ -31,8 +31,8 @@ namespace Chrome
                     ConfigureLogging();
                     configSettings.DebugEntries();
 
-                    MitalixLogger.Log(LoggingLevel.Debug, string.Join(" ", args));
-                    FileManager.SetDeletionLimit(configSettings.GetConfigEnumValueInt(ConfgItem.MaxVersionsToKeep, configSettings.GetConfigEnumValueInt(ConfgItem.BackupVolumeLimit, -1)), configSettings.GetConfigEnumValueString(ConfgItem.restoreDir));
+                    MitalixLogger.Log(LoggingLevel.DEBUG, string.Join(" ", args));
+                    FileManager.SetDeletionLimit(configSettings.GetConfigEnumValueInt(ConfgItem.LimitDeletions, configSettings.GetConfigEnumValueInt(ConfgItem.WebCleardownLimit, -1)), configSettings.GetConfigEnumValueString(ConfgItem.Filename));
 
                     if (configSettings.CheckLicence())
                     {
@@ -48,14 +48,14 @@ namespace Chrome
                         {
                             try
                             {
-                                MitalixLogger.Log(LoggingLevel.Info, "Waiting for Chrome processing");
+                                MitalixLogger.Log(LoggingLevel.INFO, "Waiting for Chrome processing");
                                 _chromeThread.Join();
                             }
                             catch
                             {
                             }
 
-                            MitalixLogger.Log(LoggingLevel.Info, "Waiting for Chrome processing ... completed");
+                            MitalixLogger.Log(LoggingLevel.INFO, "Waiting for Chrome processing ... completed");
                         }
 
                         if (_processedChrome)
@@ -65,15 +65,15 @@ namespace Chrome
 
                             analyticsLogger.PostEventStats(processingOptions.EventDataCollectionRequired, logonDate, LogoffTime, false, false, false, false, false, _processedChrome, 0);
 
-                            MitalixLogger.Log(LoggingLevel.Info,
+                            MitalixLogger.Log(LoggingLevel.INFO,
                                               $"Chrome Started:{logonDate}, Finished {LogoffTime}, Execution time {LogoffTime.Subtract(logonDate)}");
 
                             if (processingOptions.chromeAzureDataCollection)
                             {
                                 MitalixDataLoggerBase.LogDBCounters(DbType.Chrome, processingOptions.azurecollectionFolder, configSettings.ActualLogonDateTime, configSettings.SessionGuid);
-                                MitalixDataLoggerBase.LogBrowserCounters(BrowserType.Chrome, DataEntry.TotalEventUserDataSizeDeletedChrome,
-                                                                         DataEntry.TotalEventUserDataSizeRemovedChrome,
-                                                                         DataEntry.TotalEventUserDataSizeAddedChrome,
+                                MitalixDataLoggerBase.LogBrowserCounters(BrowserType.Chrome, DataEntry.Chrome_History,
+                                                                         DataEntry.Chrome_Cookies,
+                                                                         DataEntry.Chrome_ProfileSize,
                                                                          processingOptions.UserProfileSize,
                                                                          processingOptions.azurecollectionFolder, configSettings.ActualLogonDateTime, configSettings.SessionGuid);
                             }
@@ -83,7 +83,7 @@ namespace Chrome
             }
             catch (Exception ex)
             {
-                MitalixLogger.Log(LoggingLevel.Error, ex, "Overall exception caught");
+                MitalixLogger.Log(LoggingLevel.ERROR, ex, "Overall exception caught");
             }
             MitalixLogger.StopLogging();
             return returnValue;
@@ -99,30 +99,30 @@ namespace Chrome
             }
             catch (Exception ex)
             {
-                MitalixLogger.Log(LoggingLevel.Error, ex, "Overall exception caught on thread");
+                MitalixLogger.Log(LoggingLevel.ERROR, ex, "Overall exception caught on thread");
             }
             _chromeThread = null;
         }
 
         private static void ConfigureLogging()
         {
-            if (configSettings.GetConfigEnumValueInt(ConfgItem.LoggingTypeEnabled) == 1)
+            if (configSettings.GetConfigEnumValueInt(ConfgItem.VerboseLogging) == 1)
             {
-                MitalixLogger.SetLoggingLevel(LoggingLevel.Debug);
+                MitalixLogger.SetLoggingLevel(LoggingLevel.VERBOSE);
 
-                if (configSettings.GetConfigEnumValueInt(ConfgItem.LoggingTypeEncrypted) == 1)
+                if (configSettings.GetConfigEnumValueInt(ConfgItem.DebugLogging) == 1)
                 {
-                    MitalixLogger.SetLoggingLevel(LoggingLevel.Required);
+                    MitalixLogger.SetLoggingLevel(LoggingLevel.DEBUG);
                     MitalixLogger.SetEncryptLogging(true);
                 }
 
-                string logfile = configSettings.GetConfigEnumValueString(ConfgItem.LogFolder);
+                string logfile = configSettings.GetConfigEnumValueString(ConfgItem.LoggingFileName);
 
                 if (logfile != null)
-                    MitalixLogger.AddFileLogger(logfile, LogType.Diagnostic);
+                    MitalixLogger.AddFileLogger(logfile, LogType.Chrome);
             }
             else
-                MitalixLogger.SetLoggingLevel(LoggingLevel.Silent);
+                MitalixLogger.SetLoggingLevel(LoggingLevel.INFO);
         }
     }
 }

@@ -133,38 +133,38 @@ namespace VelneNia.BrowserManagers
                     System.Text.Encoding unicode = System.Text.Encoding.Unicode;
 
                     int itemPosition = 20;
-                    MitalixLogger.Log(LoggingLevel.ALL, string.Format("==== Processing IE order {0} = {1}", totalItemsLength, orderBytes.Length));
+                    MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("==== Processing IE order {0} = {1}", totalItemsLength, orderBytes.Length));
                     if (orderBytes.Length == totalItemsLength + 8)
                     {
                         for (int i = 0; i < itemsCount; i++)
                         {
 
-                            MitalixLogger.Log(LoggingLevel.ALL, string.Format("Processsing entry {0}", i));
+                            MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Processsing entry {0}", i));
                             bool good = false;
                             if (itemPosition + 8 < orderBytes.Length)
                             {
                                 int entryLength = BitConverter.ToInt32(orderBytes, itemPosition);
                                 int entryPosition = BitConverter.ToInt32(orderBytes, itemPosition + 4);
-                                MitalixLogger.Log(LoggingLevel.ALL, string.Format("\t\tEntry Header: Entry length: {0}, Entry position: {1}", entryLength, entryPosition));
+                                MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("\t\tEntry Header: Entry length: {0}, Entry position: {1}", entryLength, entryPosition));
                                 if (entryLength + itemPosition <= orderBytes.Length)
                                 {
                                     short entryRecordLength = BitConverter.ToInt16(orderBytes, itemPosition + 8);
-                                    MitalixLogger.Log(LoggingLevel.ALL, string.Format("\t\tEntry Outer: External Record length: {0}, Entry Length: {1}", entryRecordLength, entryLength - 14));
+                                    MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("\t\tEntry Outer: External Record length: {0}, Entry Length: {1}", entryRecordLength, entryLength - 14));
                                     if (entryRecordLength + 14 == entryLength)
                                     {
                                         string entryText = string.Empty;
                                         int internalEntryRecordPosition = itemPosition + entryRecordLength + 8 - 2;
                                         short internalEntryRecordOffset = BitConverter.ToInt16(orderBytes, internalEntryRecordPosition);
                                         short IndernalEntryRecordLength = BitConverter.ToInt16(orderBytes, itemPosition + internalEntryRecordOffset + 8);
-                                        MitalixLogger.Log(LoggingLevel.ALL, string.Format("\t\tEntry Inner: Internal Record length Position: {0} Internal Record Offset: {1}, Internal Record Length: {2}, External Record length: {3}", internalEntryRecordPosition, internalEntryRecordOffset, IndernalEntryRecordLength, entryRecordLength));
+                                        MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("\t\tEntry Inner: Internal Record length Position: {0} Internal Record Offset: {1}, Internal Record Length: {2}, External Record length: {3}", internalEntryRecordPosition, internalEntryRecordOffset, IndernalEntryRecordLength, entryRecordLength));
 
                                         if (itemPosition + 8 + internalEntryRecordOffset + IndernalEntryRecordLength < orderBytes.Length)
                                         {
-                                            MitalixLogger.Log(LoggingLevel.ALL, "\t\tChecking signature good");
+                                            MitalixLogger.Log(LoggingLevel.DEBUG, "\t\tChecking signature good");
                                             if (orderBytes[itemPosition + 8 + internalEntryRecordOffset + 4] == 0x04 && orderBytes[itemPosition + 8 + internalEntryRecordOffset + 5] == 0x00 && orderBytes[itemPosition + 8 + internalEntryRecordOffset + 6] == 0xEF && orderBytes[itemPosition + 8 + internalEntryRecordOffset + 7] == 0xBE)
                                             {
                                                 int textOffset = BitConverter.ToInt16(orderBytes, itemPosition + 8 + internalEntryRecordOffset + 16);
-                                                MitalixLogger.Log(LoggingLevel.ALL, string.Format("\t\tText offset: {0}", textOffset));
+                                                MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("\t\tText offset: {0}", textOffset));
                                                 if (textOffset < IndernalEntryRecordLength)
                                                 {
                                                     entryText = unicode.GetString(orderBytes, itemPosition + 8 + internalEntryRecordOffset + textOffset, IndernalEntryRecordLength - textOffset);
@@ -201,7 +201,7 @@ namespace VelneNia.BrowserManagers
 
                             if (!good)
                             {
-                                MitalixLogger.Log(LoggingLevel.WARN, "IE: FAILED to parse the IE registry key for the order. This can be due to the key being inccorect, so don't assume there is a code issue.");
+                                MitalixLogger.Log(LoggingLevel.WARNING, "IE: FAILED to parse the IE registry key for the order. This can be due to the key being inccorect, so don't assume there is a code issue.");
                                 break;
                             }
                         }
@@ -210,7 +210,7 @@ namespace VelneNia.BrowserManagers
             }
             catch (Exception ex)
             {
-                MitalixLogger.Log(LoggingLevel.FATAL, ex, "IE: failed read order entries");
+                MitalixLogger.Log(LoggingLevel.CRITICAL, ex, "IE: failed read order entries");
             }
             return newCollector;
         }
@@ -233,7 +233,7 @@ namespace VelneNia.BrowserManagers
                 }
                 else
                 {
-                    MitalixLogger.Log(LoggingLevel.FATAL, string.Format("IE: failed to open registry for {0}", regKeyName));
+                    MitalixLogger.Log(LoggingLevel.CRITICAL, string.Format("IE: failed to open registry for {0}", regKeyName));
                 }
             }
         }
