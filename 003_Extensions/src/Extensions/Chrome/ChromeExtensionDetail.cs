@@ -163,7 +163,7 @@ namespace QuavoZo.Extensions
             foreach (var extensionVersionPath in _fileSystem.Directory.GetDirectories(chromeExtensionIdPath))
             {
 
-                var extensionVersion = extensionVersionPath.Substring(extensionVersionPath.LastIndexOf(@"\") + 1);
+                var extensionVersion = System.IO.Path.GetFileName(extensionVersionPath);
 
                 MitalixLogger.Log(LoggingLevel.DEBUG, $"Detected version: {extensionVersion} for chrome extension id: {extensionId}");
 
@@ -187,7 +187,7 @@ namespace QuavoZo.Extensions
                 if (!_fileSystem.Directory.Exists(extensionLocalePath)) continue;
 
                 _fileSystem.Directory.GetDirectories(extensionLocalePath).ToList().ForEach(x => 
-                    locales.Add(x.Substring(x.LastIndexOf(@"\") + 1)));
+                    locales.Add(System.IO.Path.GetFileName(x)));
 
                 MitalixLogger.Log(LoggingLevel.DEBUG, $"Detected {locales.Count} locales, for chrome extension id: {extensionId}");
             }

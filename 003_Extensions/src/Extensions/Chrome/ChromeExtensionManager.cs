@@ -44,7 +44,7 @@ namespace QuavoZo.Extensions
             var chromeExtension = new ChromeExtension();
 
             chromeExtension.ExtensionId = 
-                extensionRootPath.Substring(extensionRootPath.LastIndexOf(@"\") + 1);
+                System.IO.Path.GetFileName(extensionRootPath);
 
             chromeExtension.ExtensionName = 
                 _extensionDetail.GetInstalledExtensionName(chromeExtension.ExtensionId);

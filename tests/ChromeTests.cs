@@ -1,0 +1,105 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Abstractions;
+using System.Linq;
+using LorlaTro;
+using LorlaTro.RegistrySystem;
+using Newtonsoft.Json.Linq;
+using QuavoZo;
+using SolleNor;
+using Xunit;
+using Hive = LorlaTro.RegistrySystem.MitalixRegistrySystem.RegistryHive;
+
+namespace Mitalix.Tests
+{
+    public class ChromeTests
+    {
+        private const string Policy = @"Software\Policies\Mitalix\PelvivioWDC";
+
+        private static MitalixProcessingOptions OptionsFromPolicy(Action<TestPolicyRegistry> setPolicy)
+        {
+            using (var registry = new TestPolicyRegistry())
+            {
+                setPolicy(registry);
+                var settings = new MitalixConfigurationSettings(false, registry);
+                settings.LoadSettings(null);
+                return settings.GenerateProcessingOptions();
+            }
+        }
+
+        private static bool ProcessChrome(MitalixProcessingOptions options)
+        {
+            return new ChromeHandler(new FileSystem(), new MitalixRegistrySystem()).ProcessChrome(options);
+        }
+
+        [Fact]
+        public void ProcessChromeCleansWhatThePolicySaysAndKeepsTheRest()
+        {
+            using (var profile = new ChromeProfile())
+            {
+                DateTime now = DateTime.Now;
+                profile.AddCookie(".old.example", "a", now.AddDays(-30), now.AddDays(30));
+                profile.AddCookie(".keep.example", "b", now.AddDays(-30), now.AddDays(30));
+                profile.AddCookie(".fresh.example", "c", now.AddDays(-1), now.AddDays(30));
+                profile.AddCookie(".expired.example", "d", now.AddDays(-1), now.AddDays(-1));
+                profile.AddCookie(".blacklisted.example", "e", now.AddDays(-1), now.AddDays(30));
+                profile.AddVisit(1, "https://old.example/", now.AddDays(-30));
+                profile.AddVisit(2, "https://fresh.example/", now.AddDays(-1));
+                profile.AddVisit(3, "https://blacklisted.example/page", now.AddDays(-1));
+                profile.Execute("top sites", "CREATE TABLE top_sites (url TEXT, url_rank INTEGER, title TEXT);" +
+                    "INSERT INTO top_sites VALUES ('https://old.example/', 1, 'o'), ('https://fresh.example/', 2, 'f');");
+                profile.Execute("favicons", "CREATE TABLE favicons (id INTEGER PRIMARY KEY, url TEXT); CREATE TABLE icon_mapping (id INTEGER PRIMARY KEY, page_url TEXT, icon_id INTEGER);" +
+                    "CREATE TABLE favicon_bitmaps (id INTEGER PRIMARY KEY, icon_id INTEGER);" +
+                    "INSERT INTO favicons VALUES (1, 'o.ico'), (2, 'f.ico'); INSERT INTO icon_mapping VALUES (1, 'https://old.example/', 1), (2, 'https://fresh.example/', 2);" +
+                    "INSERT INTO favicon_bitmaps VALUES (1, 1), (2, 2);");
+                profile.AddExtension("aaaaaaaa", "Bad Extension");
+                profile.AddExtension("bbbbbbbb", "Good Extension");
+                File.WriteAllText(Path.Combine(profile.Profile, "Preferences"), "{ \"extensions\": { \"settings\": { \"aaaaaaaa\": {}, \"bbbbbbbb\": {} } } }");
+                Directory.CreateDirectory(Path.Combine(profile.Databases, "Cache"));
+                File.WriteAllText(Path.Combine(profile.Databases, "Cache", "data_1"), "cached");
+                File.WriteAllText(Path.Combine(profile.UserData, "crash.dmp"), "dump");
+                string collection = Path.Combine(profile.Root, "collection");
+
+                MitalixProcessingOptions options = OptionsFromPolicy(registry =>
+                {
+                    foreach (var value in new Dictionary<string, object> { ["CookieCleanDownType"] = 1, ["CookieHistoryDays"] = 10, ["CookieExpired"] = 1,
+                        ["HistoryCleanDownType"] = 1, ["HistoryToRetain"] = 10, ["TempFileClearDown"] = 1, ["Extension"] = 1, ["ExtensionType"] = 0,
+                        ["ExtensionNameList"] = new[] { "Bad Extension" }, ["DataCollection"] = 1, ["DataCollectionPath"] = collection })
+                    {
+                        registry.SetPolicy(Hive.LocalMachine, Policy + @"\Chrome", value.Key, value.Value);
+                    }
+
+                    registry.SetPolicy(Hive.LocalMachine, Policy, "BlackListCookies", 1);
+                    registry.SetPolicy(Hive.LocalMachine, Policy, "BlackListHistory", 1);
+                    registry.SetPolicy(Hive.LocalMachine, Policy, "BlackListList", new[] { "blacklisted.example" });
+                    registry.SetPolicy(Hive.LocalMachine, Policy, "KeySiteRetentionCookies", 1);
+                    registry.SetPolicy(Hive.LocalMachine, Policy, "KeySiteRetentionList", new[] { "keep.example" });
+                });
+                int removedBefore = DataCounters.overallDataCounters.CounterInformation[DataEntry.Chrome_Cookies].removedEntries;
+
+                Assert.True(ProcessChrome(options));
+
+                Assert.Equal(2, profile.Count("cookies", "SELECT count(*) FROM cookies WHERE host_key IN ('.keep.example', '.fresh.example')"));
+                Assert.Equal(2, profile.Count("cookies", "SELECT count(*) FROM cookies"));
+                Assert.Equal(1, profile.Count("history", "SELECT count(*) FROM urls"));
+                Assert.Equal(1, profile.Count("history", "SELECT count(*) FROM visits"));
+                Assert.Equal(1, profile.Count("top sites", "SELECT count(*) FROM top_sites WHERE url = 'https://fresh.example/'"));
+                Assert.Equal(1, profile.Count("top sites", "SELECT count(*) FROM top_sites"));
+                Assert.Equal(1, profile.Count("favicons", "SELECT count(*) FROM favicons"));
+                Assert.Equal(1, profile.Count("favicons", "SELECT count(*) FROM favicon_bitmaps"));
+                Assert.False(Directory.Exists(Path.Combine(profile.Profile, "Extensions", "aaaaaaaa")));
+                Assert.True(Directory.Exists(Path.Combine(profile.Profile, "Extensions", "bbbbbbbb")));
+                JObject settings = (JObject)JObject.Parse(File.ReadAllText(Path.Combine(profile.Profile, "Preferences"))).SelectToken("extensions.settings");
+                Assert.Equal(new[] { "bbbbbbbb" }, settings.Properties().Select(property => property.Name));
+                Assert.False(Directory.Exists(Path.Combine(profile.Databases, "Cache")));
+                Assert.False(File.Exists(Path.Combine(profile.UserData, "crash.dmp")));
+                Assert.True(DataCounters.overallDataCounters.CounterInformation[DataEntry.Chrome_Cookies].removedEntries >= removedBefore + 2);
+                string cookieReport = File.ReadAllText(Path.Combine(collection, "N_ChromeCookies_" + options.sessionGuid + ".txt"));
+                Assert.Contains("|Removed|.old.example|.old.example|a|", cookieReport);
+                Assert.Contains("|Expired|.expired.example|", cookieReport);
+                Assert.True(File.Exists(Path.Combine(collection, "N_ChromeHistory_" + options.sessionGuid + ".txt")));
+            }
+        }
+    }
+}
