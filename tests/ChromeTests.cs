@@ -70,6 +70,7 @@ namespace Mitalix.Tests
                         registry.SetPolicy(Hive.LocalMachine, Policy + @"\Chrome", value.Key, value.Value);
                     }
 
+                    registry.SetPolicy(Hive.LocalMachine, Policy, "Compaction", 1);
                     registry.SetPolicy(Hive.LocalMachine, Policy, "BlackListCookies", 1);
                     registry.SetPolicy(Hive.LocalMachine, Policy, "BlackListHistory", 1);
                     registry.SetPolicy(Hive.LocalMachine, Policy, "BlackListList", new[] { "blacklisted.example" });
@@ -77,6 +78,7 @@ namespace Mitalix.Tests
                     registry.SetPolicy(Hive.LocalMachine, Policy, "KeySiteRetentionList", new[] { "keep.example" });
                 });
                 int removedBefore = DataCounters.overallDataCounters.CounterInformation[DataEntry.Chrome_Cookies].removedEntries;
+                long compressedBefore = DataCounters.overallDataCounters.compressionInfo[DbType.Chrome].before;
 
                 Assert.True(ProcessChrome(options));
 
@@ -95,10 +97,89 @@ namespace Mitalix.Tests
                 Assert.False(Directory.Exists(Path.Combine(profile.Databases, "Cache")));
                 Assert.False(File.Exists(Path.Combine(profile.UserData, "crash.dmp")));
                 Assert.True(DataCounters.overallDataCounters.CounterInformation[DataEntry.Chrome_Cookies].removedEntries >= removedBefore + 2);
+                Assert.True(DataCounters.overallDataCounters.compressionInfo[DbType.Chrome].before > compressedBefore);
                 string cookieReport = File.ReadAllText(Path.Combine(collection, "N_ChromeCookies_" + options.sessionGuid + ".txt"));
                 Assert.Contains("|Removed|.old.example|.old.example|a|", cookieReport);
                 Assert.Contains("|Expired|.expired.example|", cookieReport);
                 Assert.True(File.Exists(Path.Combine(collection, "N_ChromeHistory_" + options.sessionGuid + ".txt")));
+            }
+        }
+
+        private static MitalixProcessingOptions Options()
+        {
+            return new MitalixProcessingOptions { todayDate = DateTime.Now, logonTime = "", sessionGuid = Guid.NewGuid().ToString() };
+        }
+
+        [Fact]
+        public void BrowsingDaysRetentionKeepsTheDaysWithVisits()
+        {
+            using (var profile = new ChromeProfile())
+            {
+                DateTime today = DateTime.Today.AddHours(12);
+                profile.AddVisit(1, "https://a.example/", today.AddDays(-1));
+                profile.AddVisit(2, "https://b.example/", today.AddDays(-6));
+                profile.AddVisit(3, "https://c.example/", today.AddDays(-20));
+                MitalixProcessingOptions options = Options();
+                options.chromeHistory = true;
+                options.chromeHistoryCount = 2;
+                options.chromeHistoryCountActiveDays = true;
+
+                Assert.True(ProcessChrome(options));
+
+                Assert.Equal(2, profile.Count("history", "SELECT count(*) FROM urls WHERE url IN ('https://a.example/', 'https://b.example/')"));
+                Assert.Equal(2, profile.Count("history", "SELECT count(*) FROM urls"));
+            }
+        }
+
+        [Fact]
+        public void CookieRulesFindThirdPartiesAndNamedCookiesAndQuoteKeySites()
+        {
+            using (var profile = new ChromeProfile())
+            {
+                DateTime now = DateTime.Now;
+                profile.AddVisit(1, "https://www.visited.example/page", now);
+                profile.AddCookie(".visited.example", "session", now, now.AddDays(30));
+                profile.AddCookie(".tracker.example", "id", now, now.AddDays(30));
+                profile.AddCookie(".o''brien.example", "id", now, now.AddDays(30));
+                profile.AddCookie(".visited.example", "_ga", now, now.AddDays(30));
+                profile.AddCookie(".visited.example", "_gat_1", now, now.AddDays(30));
+                MitalixProcessingOptions options = Options();
+                options.chromeCookies = true;
+                options.chromeCookiesCount = 1000;
+                options.chromeCookiesThirdParty = true;
+                options.chromeCookiesThirdPartyType = true;
+                options.chromeCookieThirdPartyNames = new List<string> { "_ga*" };
+                options.keySiteRetentionCookies = true;
+                options.keySiteRetentionList = new[] { "o'brien.example" };
+
+                Assert.True(ProcessChrome(options));
+
+                Assert.Equal(new long[] { 1, 1, 0 }, new[] { "session", "id", "_ga%" }.Select(name =>
+                    profile.Count("cookies", $"SELECT count(*) FROM cookies WHERE name LIKE '{name}'")));
+                Assert.Equal(1, profile.Count("cookies", "SELECT count(*) FROM cookies WHERE host_key = '.o''brien.example'"));
+            }
+        }
+
+        [Fact]
+        public void DomDataAndExtensionLocalesAreRemovedAsConfigured()
+        {
+            using (var profile = new ChromeProfile())
+            {
+                profile.AddExtension("cccccccc", "Translated", "en", "de", "fr");
+                string localStorage = Path.Combine(profile.Databases, "Local Storage");
+                Directory.CreateDirectory(localStorage);
+                File.WriteAllText(Path.Combine(localStorage, "chrome - extension_cccccccc_0.localstorage"), "x");
+                File.WriteAllText(Path.Combine(localStorage, "https_site.example_0.localstorage"), "x");
+                MitalixProcessingOptions options = Options();
+                options.chromeRemoveDOMData = true;
+                options.chromeRemoveExtensionLocales = true;
+                options.chromeExtensionLocales = new List<string> { "de" };
+
+                ProcessChrome(options);
+
+                Assert.Equal(new[] { "https_site.example_0.localstorage" }, Directory.GetFiles(localStorage).Select(Path.GetFileName));
+                string locales = Path.Combine(profile.Profile, "Extensions", "cccccccc", "1.0_0", "_locales");
+                Assert.Equal(new[] { "de", "en" }, Directory.GetDirectories(locales).Select(Path.GetFileName).OrderBy(name => name));
             }
         }
     }
