@@ -1,62 +1,22 @@
 using System;
-using System.Data.SQLite;
 using System.IO;
 
 namespace Mitalix.Tests
 {
     /// <summary>
-    /// A Chrome profile under a test home (USERPROFILE and LOCALAPPDATA, in both cases as the code writes them, point at it while it lives):
-    /// the code lower-cases the user-data path, so the folders up to "user data" are lower case.
+    /// A Chrome profile in a test home: databases under the lower-cased "default", extensions and preferences under "Default".
     /// </summary>
-    public sealed class ChromeProfile : IDisposable
+    public sealed class ChromeProfile : TestHome
     {
         private static readonly DateTime ChromeEpoch = new DateTime(1601, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-        private static readonly string[] Variables = { "USERPROFILE", "userprofile", "LOCALAPPDATA", "localappdata" };
-        private readonly string[] _oldValues = Array.ConvertAll(Variables, Environment.GetEnvironmentVariable);
 
-        public string Root { get; } = Path.Combine(Path.GetTempPath(), "mitalixchrome" + Guid.NewGuid().ToString("N"));
-        public string UserData => Path.Combine(Root, "appdata", "local", "google", "chrome", "user data");
+        public string UserData => Path.Combine(LocalAppData, "google", "chrome", "user data");
         public string Databases => Path.Combine(UserData, "default");
         public string Profile => Path.Combine(UserData, "Default");
 
-        public ChromeProfile()
-        {
-            Directory.CreateDirectory(Databases);
-            Directory.CreateDirectory(Profile);
-            string[] values = { Root, Root, Path.Combine(Root, "appdata", "local"), Path.Combine(Root, "appdata", "local") };
-            for (int i = 0; i < Variables.Length; i++)
-            {
-                Environment.SetEnvironmentVariable(Variables[i], values[i]);
-            }
-        }
+        protected override string DatabaseFolder => Databases;
 
         public static long Time(DateTime when) => (when.ToUniversalTime() - ChromeEpoch).Ticks / 10;
-
-        public void Execute(string database, string sql)
-        {
-            using (var connection = new SQLiteConnection("Data Source=" + Path.Combine(Databases, database)))
-            {
-                connection.Open();
-                using (var command = connection.CreateCommand())
-                {
-                    command.CommandText = sql;
-                    command.ExecuteNonQuery();
-                }
-            }
-        }
-
-        public long Count(string database, string sql)
-        {
-            using (var connection = new SQLiteConnection("Data Source=" + Path.Combine(Databases, database)))
-            {
-                connection.Open();
-                using (var command = connection.CreateCommand())
-                {
-                    command.CommandText = sql;
-                    return (long)command.ExecuteScalar();
-                }
-            }
-        }
 
         public void AddCookie(string host, string name, DateTime lastAccess, DateTime expires)
         {
@@ -80,16 +40,6 @@ namespace Mitalix.Tests
             {
                 Directory.CreateDirectory(Path.Combine(version, "_locales", locale));
             }
-        }
-
-        public void Dispose()
-        {
-            for (int i = 0; i < Variables.Length; i++)
-            {
-                Environment.SetEnvironmentVariable(Variables[i], _oldValues[i]);
-            }
-            SQLiteConnection.ClearAllPools();
-            Directory.Delete(Root, true);
         }
     }
 }

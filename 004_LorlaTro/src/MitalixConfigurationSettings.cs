@@ -175,10 +175,21 @@ namespace LorlaTro
                 chromeDataCollectionRequired = GetConfigEnumValueBool(ConfgItem.Chrome_DataCollection),
                 chromeDataCollectionPath = GetConfigEnumValueString(ConfgItem.Chrome_DataCollectionPath),
                 chromeDataCollectionAnon = GetConfigEnumValueBool(ConfgItem.Chrome_DataCollectionAnon),
+
+                firefoxCookiesExpired = GetConfigEnumValueBool(ConfgItem.Firefox_CookieExpired),
+                firefoxCookiesThirdParty = GetConfigEnumValueBool(ConfgItem.Firefox_CookieThirdParty),
+                firefoxCookiesThirdPartyType = GetConfigEnumValueBool(ConfgItem.Firefox_CookieThirdPartyType),
+                firefoxCookieThirdPartyNames = GetConfigEnumValueList(ConfgItem.Firefox_CookieThirdPartyTypeList).ToList(),
+                firefoxRemoveTempData = GetConfigEnumValueBool(ConfgItem.Firefox_TempFileClearDown),
+                firefoxRemoveDOMData = GetConfigEnumValueBool(ConfgItem.Firefox_DOMDataClearDown),
+                firefoxDataCollectionRequired = GetConfigEnumValueBool(ConfgItem.Firefox_DataCollection),
+                firefoxDataCollectionPath = GetConfigEnumValueString(ConfgItem.Firefox_DataCollectionPath),
+                firefoxDataCollectionAnon = GetConfigEnumValueBool(ConfgItem.Firefox_DataCollectionAnon),
             };
 
             ReadRetention(ConfgItem.Chrome_HistoryCleanDownType, ConfgItem.Chrome_HistoryToRetain, out options.chromeHistory, out options.chromeHistoryCount, out options.chromeHistoryCountActiveDays);
             ReadRetention(ConfgItem.Chrome_CookieCleanDownType, ConfgItem.Chrome_CookieHistoryDays, out options.chromeCookies, out options.chromeCookiesCount, out options.chromeCookieCountActiveDays);
+            ReadRetention(ConfgItem.Firefox_CookieCleanDownType, ConfgItem.Firefox_CookieHistoryDays, out options.firefoxCookies, out options.firefoxCookiesCount, out options.firefoxCookieCountActiveDays);
 
             // the counters of a processed browser go to the statistics export folder when there is one
             options.ieAzureDataCollection = options.iePolicySet && IsAzureOutputValid;

@@ -56,5 +56,18 @@ namespace LorlaTro
         public bool chromeDataCollectionRequired;
         public string chromeDataCollectionPath;
         public bool chromeDataCollectionAnon;
+
+        public bool firefoxCookies;
+        public int firefoxCookiesCount;
+        public bool firefoxCookieCountActiveDays;
+        public bool firefoxCookiesExpired;
+        public bool firefoxCookiesThirdParty;
+        public bool firefoxCookiesThirdPartyType;
+        public List<string> firefoxCookieThirdPartyNames = new List<string>();
+        public bool firefoxRemoveTempData;
+        public bool firefoxRemoveDOMData;
+        public bool firefoxDataCollectionRequired;
+        public string firefoxDataCollectionPath;
+        public bool firefoxDataCollectionAnon;
     }
 }

@@ -1,0 +1,117 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Abstractions;
+using CynoTec;
+using LorlaTro;
+using SolleNor;
+using Xunit;
+
+namespace Mitalix.Tests
+{
+    public class FirefoxTests
+    {
+        /// <summary>
+        /// A Firefox profile in a test home: profiles.ini is read from the lower-cased path, the profile from the path as written.
+        /// </summary>
+        private sealed class FirefoxProfile : TestHome
+        {
+            public string Profile => Path.Combine(AppData, "Mozilla", "Firefox", "Profiles", "test.default");
+            public string LocalProfile => Path.Combine(LocalAppData, "Mozilla", "Firefox", "Profiles", "test.default");
+
+            protected override string DatabaseFolder => Profile;
+
+            public FirefoxProfile()
+            {
+                Directory.CreateDirectory(Path.Combine(AppData, "mozilla", "firefox"));
+                File.WriteAllText(Path.Combine(AppData, "mozilla", "firefox", "profiles.ini"), "[Profile0]\nName=default\nIsRelative=1\nPath=Profiles/test.default\n");
+            }
+
+            public static long Time(DateTime when) => (when.ToUniversalTime() - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).Ticks / 10;
+
+            public void AddCookie(string baseDomain, string host, string name, DateTime lastAccess, DateTime expires)
+            {
+                Execute("cookies.sqlite", "CREATE TABLE IF NOT EXISTS moz_cookies (id INTEGER PRIMARY KEY, baseDomain TEXT, name TEXT, value TEXT, host TEXT, expiry INTEGER, lastAccessed INTEGER, creationTime INTEGER);" +
+                    $"INSERT INTO moz_cookies (baseDomain, name, value, host, expiry, lastAccessed, creationTime) VALUES ('{baseDomain}', '{name}', 'v', '{host}', {Time(expires) / 1000000}, {Time(lastAccess)}, {Time(lastAccess)});");
+            }
+        }
+
+        private static MitalixProcessingOptions Options()
+        {
+            return new MitalixProcessingOptions { todayDate = DateTime.Now, logonTime = "", sessionGuid = Guid.NewGuid().ToString() };
+        }
+
+        [Fact]
+        public void ProcessFireFoxCleansCookiesFavIconsAndTempFolders()
+        {
+            using (var profile = new FirefoxProfile())
+            {
+                DateTime now = DateTime.Now;
+                profile.AddCookie("old.example", ".old.example", "a", now.AddDays(-30), now.AddDays(30));
+                profile.AddCookie("keep.example", ".keep.example", "b", now.AddDays(-30), now.AddDays(30));
+                profile.AddCookie("fresh.example", ".fresh.example", "c", now.AddDays(-1), now.AddDays(30));
+                profile.AddCookie("expired.example", ".expired.example", "d", now.AddDays(-1), now.AddDays(-1));
+                profile.Execute("places.sqlite", "CREATE TABLE moz_places (id INTEGER PRIMARY KEY, url TEXT); INSERT INTO moz_places (url) VALUES ('https://fresh.example/');");
+                profile.Execute("favicons.sqlite", "CREATE TABLE moz_pages_w_icons (id INTEGER PRIMARY KEY, page_url TEXT); CREATE TABLE moz_icons_to_pages (page_id INTEGER, icon_id INTEGER);" +
+                    "CREATE TABLE moz_icons (id INTEGER PRIMARY KEY, icon_url TEXT, root INTEGER);" +
+                    "INSERT INTO moz_pages_w_icons VALUES (1, 'https://fresh.example/'), (2, 'https://gone.example/'); INSERT INTO moz_icons_to_pages VALUES (1, 1), (2, 2);" +
+                    "INSERT INTO moz_icons VALUES (1, 'https://fresh.example/icon.png', 0), (2, 'https://gone.example/icon.png', 0);");
+                Directory.CreateDirectory(Path.Combine(profile.LocalProfile, "cache2", "entries"));
+                File.WriteAllText(Path.Combine(profile.LocalProfile, "cache2", "entries", "1"), "cached");
+                string collection = Path.Combine(profile.Root, "collection");
+                MitalixProcessingOptions options = Options();
+                options.firefoxCookies = true;
+                options.firefoxCookiesCount = 10;
+                options.firefoxCookiesExpired = true;
+                options.firefoxRemoveTempData = true;
+                options.keySiteRetentionCookies = true;
+                options.keySiteRetentionList = new[] { "keep.example" };
+                options.firefoxDataCollectionRequired = true;
+                options.firefoxDataCollectionPath = collection;
+                int remainingBefore = DataCounters.overallDataCounters.CounterInformation[DataEntry.Firefox_Cookies].remainingEntries;
+
+                Assert.True(new FirefoxHandler(new FileSystem()).ProcessFireFox(options));
+
+                Assert.Equal(2, profile.Count("cookies.sqlite", "SELECT count(*) FROM moz_cookies WHERE host IN ('.keep.example', '.fresh.example')"));
+                Assert.Equal(2, profile.Count("cookies.sqlite", "SELECT count(*) FROM moz_cookies"));
+                Assert.Equal(1, profile.Count("favicons.sqlite", "SELECT count(*) FROM moz_pages_w_icons"));
+                Assert.Equal(1, profile.Count("favicons.sqlite", "SELECT count(*) FROM moz_icons"));
+                Assert.False(Directory.Exists(Path.Combine(profile.LocalProfile, "cache2")));
+                Assert.Equal(remainingBefore + 2, DataCounters.overallDataCounters.CounterInformation[DataEntry.Firefox_Cookies].remainingEntries);
+                string report = File.ReadAllText(Path.Combine(collection, "N_FirefoxCookies_" + options.sessionGuid + ".txt"));
+                Assert.Contains("|Removed|.old.example|.old.example|a|", report);
+                Assert.Contains("|Expired|.expired.example|", report);
+            }
+        }
+
+        [Fact]
+        public void ThirdPartyCookiesAreThoseOfSitesNotInPlaces()
+        {
+            using (var profile = new FirefoxProfile())
+            {
+                DateTime now = DateTime.Now;
+                profile.AddCookie("visited.example", ".visited.example", "a", now, now.AddDays(30));
+                profile.AddCookie("tracker.example", ".tracker.example", "b", now, now.AddDays(30));
+                profile.Execute("places.sqlite", "CREATE TABLE moz_places (id INTEGER PRIMARY KEY, url TEXT); INSERT INTO moz_places (url) VALUES ('https://www.visited.example/page');");
+                MitalixProcessingOptions options = Options();
+                options.firefoxCookies = true;
+                options.firefoxCookiesCount = 1000;
+                options.firefoxCookiesThirdParty = true;
+
+                Assert.True(new FirefoxHandler(new FileSystem()).ProcessFireFox(options));
+
+                Assert.Equal(1, profile.Count("cookies.sqlite", "SELECT count(*) FROM moz_cookies WHERE host = '.visited.example'"));
+                Assert.Equal(1, profile.Count("cookies.sqlite", "SELECT count(*) FROM moz_cookies"));
+            }
+        }
+
+        [Fact]
+        public void WithoutAProfileNothingIsProcessed()
+        {
+            using (var home = new ChromeProfile())
+            {
+                Assert.False(new FirefoxHandler(new FileSystem()).ProcessFireFox(Options()));
+            }
+        }
+    }
+}
