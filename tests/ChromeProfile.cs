@@ -16,6 +16,10 @@ namespace Mitalix.Tests
 
         protected override string DatabaseFolder => Databases;
 
+        public ChromeProfile(string root = null) : base(root)
+        {
+        }
+
         public static long Time(DateTime when) => (when.ToUniversalTime() - ChromeEpoch).Ticks / 10;
 
         public void AddCookie(string host, string name, DateTime lastAccess, DateTime expires)

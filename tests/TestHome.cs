@@ -13,14 +13,16 @@ namespace Mitalix.Tests
         private static readonly string[] Variables = { "USERPROFILE", "APPDATA", "LOCALAPPDATA" };
         private readonly string[] _oldValues = Array.ConvertAll(Variables, Environment.GetEnvironmentVariable);
 
-        public string Root { get; } = Path.Combine(Path.GetTempPath(), "mitalixhome" + Guid.NewGuid().ToString("N"));
+        public string Root { get; }
         public string AppData => Path.Combine(Root, "appdata", "roaming");
         public string LocalAppData => Path.Combine(Root, "appdata", "local");
 
         protected abstract string DatabaseFolder { get; }
 
-        protected TestHome()
+        /// <param name="root">the home of another profile to share, or null for a new one</param>
+        protected TestHome(string root)
         {
+            Root = root ?? Path.Combine(Path.GetTempPath(), "mitalixhome" + Guid.NewGuid().ToString("N"));
             string[] values = { Root, AppData, LocalAppData };
             for (int i = 0; i < Variables.Length; i++)
             {
@@ -66,7 +68,10 @@ namespace Mitalix.Tests
             }
 
             SQLiteConnection.ClearAllPools();
-            Directory.Delete(Root, true);
+            if (Directory.Exists(Root))
+            {
+                Directory.Delete(Root, true);
+            }
         }
     }
 }

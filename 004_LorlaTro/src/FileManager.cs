@@ -1,5 +1,6 @@
 using System;
 using System.IO.Abstractions;
+using SolleNor;
 
 namespace LorlaTro
 {
@@ -10,6 +11,7 @@ namespace LorlaTro
     {
         private static int deletionLimit = -1;
         private static string deletionLimitPath;
+        private static int filesDeleted;
 
         private readonly MitalixFileSystem _fileSystem = new MitalixFileSystem(new FileSystem());
 
@@ -18,8 +20,34 @@ namespace LorlaTro
         /// </summary>
         public static void SetDeletionLimit(int limit, string path)
         {
-            deletionLimit = limit;
-            deletionLimitPath = path;
+            lock (typeof(FileManager))
+            {
+                deletionLimit = limit;
+                deletionLimitPath = path;
+                filesDeleted = 0;
+            }
+        }
+
+        /// <summary>
+        /// Deletes a file unless the run has deleted as many files as its limit allows.
+        /// </summary>
+        public static bool DeleteFileWithinLimit(string file)
+        {
+            lock (typeof(FileManager))
+            {
+                if (deletionLimit >= 0 && filesDeleted >= deletionLimit)
+                {
+                    MitalixLogger.Log(LoggingLevel.VERBOSE, string.Format("File deletion limit {0} reached ({1}): {2} kept", deletionLimit, deletionLimitPath, file));
+                    return false;
+                }
+
+                filesDeleted++;
+            }
+
+            using (var fileManager = new FileManager())
+            {
+                return fileManager._fileSystem.DeleteFile(file);
+            }
         }
 
         public static long GetFileSize(string file)

@@ -185,6 +185,15 @@ namespace LorlaTro
                 firefoxDataCollectionRequired = GetConfigEnumValueBool(ConfgItem.Firefox_DataCollection),
                 firefoxDataCollectionPath = GetConfigEnumValueString(ConfgItem.Firefox_DataCollectionPath),
                 firefoxDataCollectionAnon = GetConfigEnumValueBool(ConfgItem.Firefox_DataCollectionAnon),
+
+                ieOptions = GetWebCacheBrowserOptions("IE"),
+                edgeOptions = GetWebCacheBrowserOptions("Edge"),
+                keySiteRetentionContent = GetConfigEnumValueBool(ConfgItem.KeySiteRetentionContent),
+                keySiteRetentionDOMStore = GetConfigEnumValueBool(ConfgItem.KeySiteRetentionDOMStore),
+                blackListContent = GetConfigEnumValueBool(ConfgItem.BlackListContent),
+                blackListDOMStore = GetConfigEnumValueBool(ConfgItem.BlackListDOMStore),
+                winAppCleardown = GetConfigEnumValueBool(ConfgItem.WinAppCleardown),
+                winAppExclusions = GetConfigEnumValueList(ConfgItem.WinApp_Exclusions),
             };
 
             ReadRetention(ConfgItem.Chrome_HistoryCleanDownType, ConfgItem.Chrome_HistoryToRetain, out options.chromeHistory, out options.chromeHistoryCount, out options.chromeHistoryCountActiveDays);
@@ -197,6 +206,32 @@ namespace LorlaTro
             options.chromeAzureDataCollection = options.chromePolicySet && IsAzureOutputValid;
             options.firefoxAzureDataCollection = options.firefoxPolicySet && IsAzureOutputValid;
 
+            return options;
+        }
+
+        private WebCacheBrowserOptions GetWebCacheBrowserOptions(string browser)
+        {
+            Func<string, ConfgItem> item = name => (ConfgItem)Enum.Parse(typeof(ConfgItem), browser + "_" + name);
+            var options = new WebCacheBrowserOptions
+            {
+                cookiesExpired = GetConfigEnumValueBool(item("CookieExpired")),
+                cookiesThirdParty = GetConfigEnumValueBool(item("CookieThirdParty")),
+                cookiesThirdPartyType = GetConfigEnumValueBool(item("CookieThirdPartyType")),
+                cookieThirdPartyNames = GetConfigEnumValueList(item("CookieThirdPartyTypeList")).ToList(),
+                cookiesOrphaned = GetConfigEnumValueBool(item("CookiesOrphaned")),
+                cookieFiles = GetConfigEnumValueInt(item("CookieTempClearDown")),
+                contentTable = GetConfigEnumValueBool(item("TempTableClearDown")),
+                contentFiles = GetConfigEnumValueInt(item("TempFileClearDown")),
+                domTable = GetConfigEnumValueBool(item("TempDOMTableClearDown")),
+                domFiles = GetConfigEnumValueInt(item("TempDOMFileClearDown")),
+                removeCompatibilityEntries = GetConfigEnumValueBool(item("RemoveCompatibilityEntries")),
+                removeEnterpriseEntries = GetConfigEnumValueBool(item("RemoveEnterpriseEntries")),
+                dataCollectionRequired = GetConfigEnumValueBool(item("DataCollection")),
+                dataCollectionPath = GetConfigEnumValueString(item("DataCollectionPath")),
+                dataCollectionAnon = GetConfigEnumValueBool(item("DataCollectionAnon")),
+            };
+            ReadRetention(item("CookieCleanDownType"), item("CookieHistoryDays"), out options.cookies, out options.cookiesCount, out options.cookieCountActiveDays);
+            ReadRetention(item("HistoryCleanDownType"), item("HistoryToRetain"), out options.history, out options.historyCount, out options.historyCountActiveDays);
             return options;
         }
 

@@ -69,5 +69,43 @@ namespace LorlaTro
         public bool firefoxDataCollectionRequired;
         public string firefoxDataCollectionPath;
         public bool firefoxDataCollectionAnon;
+
+        public WebCacheBrowserOptions ieOptions = new WebCacheBrowserOptions();
+        public WebCacheBrowserOptions edgeOptions = new WebCacheBrowserOptions();
+        public bool keySiteRetentionContent;
+        public bool keySiteRetentionDOMStore;
+        public bool blackListContent;
+        public bool blackListDOMStore;
+        public bool winAppCleardown;
+        public string[] winAppExclusions = new string[0];
+    }
+
+    /// <summary>
+    /// What the WebCache clean-up does for Internet Explorer or for Edge (policy items IE_* and Edge_*).
+    /// File options: 0 keeps the files, 1 deletes the files of removed entries, 2 deletes all files.
+    /// </summary>
+    public class WebCacheBrowserOptions
+    {
+        public bool cookies;
+        public int cookiesCount;
+        public bool cookieCountActiveDays;
+        public bool cookiesExpired;
+        public bool cookiesThirdParty;
+        public bool cookiesThirdPartyType;
+        public List<string> cookieThirdPartyNames = new List<string>();
+        public bool cookiesOrphaned;
+        public int cookieFiles;
+        public bool history;
+        public int historyCount;
+        public bool historyCountActiveDays;
+        public bool contentTable;
+        public int contentFiles;
+        public bool domTable;
+        public int domFiles;
+        public bool removeCompatibilityEntries;
+        public bool removeEnterpriseEntries;
+        public bool dataCollectionRequired;
+        public string dataCollectionPath;
+        public bool dataCollectionAnon;
     }
 }

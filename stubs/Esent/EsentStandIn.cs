@@ -93,6 +93,17 @@ namespace Microsoft.Isam.Esent.Interop
         None = 0,
     }
 
+    public enum CompactGrbit
+    {
+        None = 0,
+    }
+
+    public delegate JET_wrn JET_PFNSTATUS(JET_SESID sesid, int snp, int snt, object data);
+
+    public class JET_CONVERT
+    {
+    }
+
     /// <summary>A handle: a number, 0 for Nil.</summary>
     public abstract class JET_HANDLE<T> : IEquatable<T> where T : JET_HANDLE<T>
     {
@@ -247,6 +258,12 @@ namespace Microsoft.Isam.Esent.Interop
         public static void JetDetachDatabase(JET_SESID sesid, string database)
         {
             Sessions[sesid].Databases.Remove(database);
+        }
+
+        /// <summary>Writes the committed state of the source database to the destination file, compactly.</summary>
+        public static void JetCompact(JET_SESID sesid, string sourceDatabase, string destinationDatabase, JET_PFNSTATUS statusCallback, JET_CONVERT ignored, CompactGrbit grbit)
+        {
+            File.WriteAllText(destinationDatabase, JObject.Parse(File.ReadAllText(sourceDatabase)).ToString(Formatting.None));
         }
 
         public static void JetBeginTransaction(JET_SESID sesid)

@@ -63,6 +63,7 @@ namespace SolleNor
                 {
                     case DataEntryUpdateType.OriginalSize: counter.DiskSpaceTotal += size; break;
                     case DataEntryUpdateType.Remaining: counter.DiskSpaceRemaining += size; break;
+                    case DataEntryUpdateType.DIRECT_SET: counter.DiskSpaceRemaining = size; break;
                     case DataEntryUpdateType.Removed:
                     case DataEntryUpdateType.RemovedSize: counter.DiskSpaceRemoved += size; break;
                     case DataEntryUpdateType.Removed3rdParty: counter.DiskSpaceThirdParty += size; break;
