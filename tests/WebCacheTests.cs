@@ -109,5 +109,138 @@ namespace Mitalix.Tests
                 Assert.Equal(0, firefox.Count("cookies.sqlite", "SELECT count(*) FROM moz_cookies"));
             }
         }
+
+        [Fact]
+        public void ContentDomCompatibilityEnterpriseAndStoreAppEntriesGoAsConfigured()
+        {
+            string root = Path.Combine(Path.GetTempPath(), "mitalixwebcache" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                string content = Path.Combine(root, "content");
+                string database = WriteWebCache(Path.Combine(root, "webcache"),
+                    (1, "Content", content, new[] { Entry(1, "https://a.example/x.js", "x.js", Now), Entry(2, "https://keep.example/y.js", "y.js", Now) }),
+                    (2, "DOMStore", Path.Combine(root, "dom"), new[] { Entry(1, "https://a.example/", "a.xml", Now) }),
+                    (3, "iecompat", Path.Combine(root, "compat"), new[] { Entry(1, "https://a.example/", null, Now) }),
+                    (4, "EmieSiteList", Path.Combine(root, "emie"), new[] { Entry(1, "https://a.example/", null, Now) }),
+                    (5, "Cookies", root + @"\Packages\Contoso.App_1234\AC\INetCookies", new[] { Entry(1, "Cookie:user@a.example/", "app.cookie", Now) }),
+                    (6, "Cookies", root + @"\Packages\Excluded.App_1234\AC\INetCookies", new[] { Entry(1, "Cookie:user@a.example/", "app.cookie", Now) }));
+                File.WriteAllText(Path.Combine(content, "orphan.js"), "data");
+                MitalixProcessingOptions options = Options(o =>
+                {
+                    o.ieOptions.contentTable = true;
+                    o.ieOptions.contentFiles = 2;
+                    o.ieOptions.removeCompatibilityEntries = true;
+                    o.keySiteRetentionContent = true;
+                    o.keySiteRetentionList = new[] { "keep.example" };
+                    o.winAppCleardown = true;
+                    o.winAppExclusions = new[] { "Excluded.App" };
+                });
+                FileManager.SetDeletionLimit(-1, database);
+
+                using (var processing = new WebCacheProcessing())
+                {
+                    Assert.Equal(0, processing.ProcessWCMOptions(database, "user", Path.Combine(root, "webcache", "Temp"), options, Path.Combine(root, "webcache")));
+                }
+
+                Assert.Equal(new long[] { 2 }, Rows(database, 1).Select(row => (long)row["EntryId"]));
+                Assert.Empty(Directory.GetFiles(content));
+                Assert.Single(Rows(database, 2));
+                Assert.Empty(Rows(database, 3));
+                Assert.Single(Rows(database, 4));
+                Assert.Empty(Rows(database, 5));
+                Assert.Single(Rows(database, 6));
+            }
+            finally
+            {
+                Directory.Delete(root, true);
+            }
+        }
+
+        [Fact]
+        public void AuditModeCountsButChangesNothing()
+        {
+            string root = Path.Combine(Path.GetTempPath(), "mitalixwebcache" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                string database = WriteWebCache(Path.Combine(root, "webcache"),
+                    (1, "Cookies", Path.Combine(root, "cookies"), new[] { Entry(1, "Cookie:user@old.example/", "old.cookie", Now.AddDays(-30)) }));
+                string before = File.ReadAllText(database);
+                MitalixProcessingOptions options = Options(o =>
+                {
+                    o.IsAuditOnlyMode = true;
+                    o.compressData = true;
+                    o.ieOptions.cookies = true;
+                    o.ieOptions.cookiesCount = 10;
+                    o.ieOptions.cookieFiles = 2;
+                });
+                int removedBefore = DataCounters.overallDataCounters.CounterInformation[DataEntry.IE_Cookies].removedEntries;
+
+                using (var processing = new WebCacheProcessing())
+                {
+                    Assert.Equal(0, processing.ProcessWCMOptions(database, "user", Path.Combine(root, "webcache", "Temp"), options, Path.Combine(root, "webcache")));
+                }
+
+                Assert.Equal(before, File.ReadAllText(database));
+                Assert.True(File.Exists(Path.Combine(root, "cookies", "old.cookie")));
+                Assert.False(Directory.Exists(Path.Combine(root, "webcache", "Temp")));
+                Assert.Equal(removedBefore + 1, DataCounters.overallDataCounters.CounterInformation[DataEntry.IE_Cookies].removedEntries);
+            }
+            finally
+            {
+                Directory.Delete(root, true);
+            }
+        }
+
+        [Fact]
+        public void OrphanedCookieEntriesAndFilesGoWithinTheDeletionLimit()
+        {
+            string root = Path.Combine(Path.GetTempPath(), "mitalixwebcache" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                string cookies = Path.Combine(root, "cookies");
+                string database = WriteWebCache(Path.Combine(root, "webcache"),
+                    (1, "Cookies", cookies, new[] { Entry(1, "Cookie:user@a.example/", "a.cookie", Now), Entry(2, "Cookie:user@b.example/", "b.cookie", Now) }));
+                File.Delete(Path.Combine(cookies, "b.cookie"));
+                File.WriteAllText(Path.Combine(cookies, "orphan1.cookie"), "data");
+                File.WriteAllText(Path.Combine(cookies, "orphan2.cookie"), "data");
+                MitalixProcessingOptions options = Options(o => o.ieOptions.cookiesOrphaned = true);
+                FileManager.SetDeletionLimit(1, database);
+                try
+                {
+                    using (var processing = new WebCacheProcessing())
+                    {
+                        Assert.Equal(0, processing.ProcessWCMOptions(database, "user", Path.Combine(root, "webcache", "Temp"), options, Path.Combine(root, "webcache")));
+                    }
+                }
+                finally
+                {
+                    FileManager.SetDeletionLimit(-1, null);
+                }
+
+                Assert.Equal(new long[] { 1 }, Rows(database, 1).Select(row => (long)row["EntryId"]));
+                Assert.Equal(2, Directory.GetFiles(cookies).Length);
+                Assert.Contains(Path.Combine(cookies, "a.cookie"), Directory.GetFiles(cookies));
+            }
+            finally
+            {
+                Directory.Delete(root, true);
+            }
+        }
+
+        [Fact]
+        public void FileTimesHostsAndBrowsingDaysFollowTheWebCacheRules()
+        {
+            DateTime when = new DateTime(2026, 3, 1, 12, 30, 0, DateTimeKind.Utc);
+            Assert.Equal(when, WebCacheDB.FromFileTime(when.ToFileTimeUtc()));
+            Assert.Equal(DateTime.MinValue, WebCacheDB.FromFileTime(0));
+            Assert.Equal("example.com", WebCacheProcessing.GetHost("Cookie:user@www.example.com/path"));
+            Assert.Equal("example.com", WebCacheProcessing.GetHost("Visited: user@https://example.com/page?a=b@c"));
+
+            DateTime today = DateTime.Today;
+            var visits = new[] { today.AddHours(-2), today.AddDays(-3).AddHours(1), today.AddDays(-3).AddHours(2), today.AddDays(-9), today.AddDays(-20) }.Select(time => time.ToUniversalTime());
+            Assert.Equal(today.AddDays(-9).ToUniversalTime(), WebCacheProcessing.GetCutOff(visits, 3, true, today));
+            Assert.Equal(today.AddDays(-3).ToUniversalTime(), WebCacheProcessing.GetCutOff(visits, 3, false, today));
+            Assert.Equal(today.AddDays(1).ToUniversalTime(), WebCacheProcessing.GetCutOff(visits, -1, false, today));
+        }
     }
 }
