@@ -67,15 +67,15 @@ namespace Mitalix.Tests
                         ["HistoryCleanDownType"] = 1, ["HistoryToRetain"] = 10, ["TempFileClearDown"] = 1, ["Extension"] = 1, ["ExtensionType"] = 0,
                         ["ExtensionNameList"] = new[] { "Bad Extension" }, ["DataCollection"] = 1, ["DataCollectionPath"] = collection })
                     {
-                        registry.SetPolicy(Hive.LocalMachine, Policy + @"\Chrome", value.Key, value.Value);
+                        registry.SetValue(Hive.LocalMachine, Policy + @"\Chrome", value.Key, value.Value);
                     }
 
-                    registry.SetPolicy(Hive.LocalMachine, Policy, "Compaction", 1);
-                    registry.SetPolicy(Hive.LocalMachine, Policy, "BlackListCookies", 1);
-                    registry.SetPolicy(Hive.LocalMachine, Policy, "BlackListHistory", 1);
-                    registry.SetPolicy(Hive.LocalMachine, Policy, "BlackListList", new[] { "blacklisted.example" });
-                    registry.SetPolicy(Hive.LocalMachine, Policy, "KeySiteRetentionCookies", 1);
-                    registry.SetPolicy(Hive.LocalMachine, Policy, "KeySiteRetentionList", new[] { "keep.example" });
+                    registry.SetValue(Hive.LocalMachine, Policy, "Compaction", 1);
+                    registry.SetValue(Hive.LocalMachine, Policy, "BlackListCookies", 1);
+                    registry.SetValue(Hive.LocalMachine, Policy, "BlackListHistory", 1);
+                    registry.SetValue(Hive.LocalMachine, Policy, "BlackListList", new[] { "blacklisted.example" });
+                    registry.SetValue(Hive.LocalMachine, Policy, "KeySiteRetentionCookies", 1);
+                    registry.SetValue(Hive.LocalMachine, Policy, "KeySiteRetentionList", new[] { "keep.example" });
                 });
                 int removedBefore = DataCounters.overallDataCounters.CounterInformation[DataEntry.Chrome_Cookies].removedEntries;
                 long compressedBefore = DataCounters.overallDataCounters.compressionInfo[DbType.Chrome].before;

@@ -16,9 +16,9 @@ namespace Mitalix.Tests
         {
             using (var registry = new TestPolicyRegistry())
             {
-                registry.SetPolicy(Hive.CurrentUser, Policy, "LimitDeletions", 5);
-                registry.SetPolicy(Hive.LocalMachine, Policy, "LimitDeletions", 50);
-                registry.SetPolicy(Hive.CurrentUser, Policy, "LoggingFileName", "user.log");
+                registry.SetValue(Hive.CurrentUser, Policy, "LimitDeletions", 5);
+                registry.SetValue(Hive.LocalMachine, Policy, "LimitDeletions", 50);
+                registry.SetValue(Hive.CurrentUser, Policy, "LoggingFileName", "user.log");
 
                 var settings = new MitalixConfigurationSettings(false, registry);
                 settings.LoadSettings(null);
@@ -37,11 +37,11 @@ namespace Mitalix.Tests
         {
             using (var registry = new TestPolicyRegistry())
             {
-                registry.SetPolicy(Hive.LocalMachine, Policy + @"\Chrome", "CookieCleanDownType", 1);
-                registry.SetPolicy(Hive.LocalMachine, Policy + @"\Chrome", "CookieHistoryDays", 10);
-                registry.SetPolicy(Hive.LocalMachine, Policy + @"\Chrome", "HistoryCleanDownType", 2);
-                registry.SetPolicy(Hive.LocalMachine, Policy + @"\Chrome", "ThirdPartyCookieNames", new[] { "_ga", "_gid" });
-                registry.SetPolicy(Hive.LocalMachine, Policy, "BlackListList", new[] { "bad.example" });
+                registry.SetValue(Hive.LocalMachine, Policy + @"\Chrome", "CookieCleanDownType", 1);
+                registry.SetValue(Hive.LocalMachine, Policy + @"\Chrome", "CookieHistoryDays", 10);
+                registry.SetValue(Hive.LocalMachine, Policy + @"\Chrome", "HistoryCleanDownType", 2);
+                registry.SetValue(Hive.LocalMachine, Policy + @"\Chrome", "ThirdPartyCookieNames", new[] { "_ga", "_gid" });
+                registry.SetValue(Hive.LocalMachine, Policy, "BlackListList", new[] { "bad.example" });
 
                 var settings = new MitalixConfigurationSettings(false, registry);
                 settings.LoadSettings(null);
@@ -70,7 +70,7 @@ namespace Mitalix.Tests
             {
                 using (var registry = new TestPolicyRegistry())
                 {
-                    registry.SetPolicy(Hive.LocalMachine, Policy + @"\Chrome", "CookieHistoryDays", 3);
+                    registry.SetValue(Hive.LocalMachine, Policy + @"\Chrome", "CookieHistoryDays", 3);
 
                     var settings = new MitalixConfigurationSettings(false, registry);
                     settings.LoadSettings(null);
@@ -94,7 +94,7 @@ namespace Mitalix.Tests
         {
             using (var registry = new TestPolicyRegistry())
             {
-                registry.SetPolicy(Hive.LocalMachine, Policy, "Licences", new[] { Convert.ToBase64String(new byte[32]) });
+                registry.SetValue(Hive.LocalMachine, Policy, "Licences", new[] { Convert.ToBase64String(new byte[32]) });
                 var settings = new MitalixConfigurationSettings(false, registry);
                 settings.LoadSettings(null);
 

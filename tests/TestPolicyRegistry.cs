@@ -6,15 +6,14 @@ using Microsoft.Win32;
 namespace Mitalix.Tests
 {
     /// <summary>
-    /// The real registry system with the policy keys moved under a test key of their own, removed on Dispose.
+    /// The real registry system with every key moved under a test key of its own, removed on Dispose.
     /// </summary>
     public sealed class TestPolicyRegistry : IMitalixRegistrySystem, IDisposable
     {
-        private const string PolicyRoot = @"Software\Policies\Mitalix";
         private readonly MitalixRegistrySystem _registry = new MitalixRegistrySystem();
         private readonly string _root = @"Software\MitalixTests\" + Guid.NewGuid().ToString("N");
 
-        public void SetPolicy(MitalixRegistrySystem.RegistryHive hive, string key, string valueName, object value)
+        public void SetValue(MitalixRegistrySystem.RegistryHive hive, string key, string valueName, object value)
         {
             using (RegistryKey regKey = BaseKey(hive).CreateSubKey(Map(key)))
             {
@@ -29,7 +28,7 @@ namespace Mitalix.Tests
 
         private string Map(string key)
         {
-            return key.StartsWith(PolicyRoot, StringComparison.OrdinalIgnoreCase) ? _root + key.Substring(PolicyRoot.Length) : key;
+            return _root + "\\" + key;
         }
 
         public List<string> GetSubKeyNames(MitalixRegistrySystem.RegistryHive reg, string key) => _registry.GetSubKeyNames(reg, Map(key));

@@ -85,7 +85,7 @@ namespace Mitalix.Tests
                     [@"\FolderName"] = webCache, [@"\Compaction"] = 1, [@"\KeySiteRetentionCookies"] = 1, [@"\KeySiteRetentionList"] = new[] { "keep.example" } })
                 {
                     int split = value.Key.LastIndexOf('\\');
-                    registry.SetPolicy(Hive.LocalMachine, Policy + value.Key.Substring(0, split), value.Key.Substring(split + 1), value.Value);
+                    registry.SetValue(Hive.LocalMachine, Policy + value.Key.Substring(0, split), value.Key.Substring(split + 1), value.Value);
                 }
 
                 var settings = new MitalixConfigurationSettings(false, registry);

@@ -281,7 +281,7 @@ namespace VelreBex
             CommunicateWithMainBrowserRedirectorProcess(new URLAllowedResponse() { URL = "Exit" });
 
             MitalixLogger.Log(LoggingLevel.INFO, "Closing the BHO process.");
-            using (NamedPipeClientStream clientStream = new NamedPipeClientStream(".", string.Format("Mitalix/BrowserRedirector_Session{0}",
+            using (NamedPipeClientStream clientStream = new NamedPipeClientStream(".", string.Format("Mitalix_BrowserRedirector_Session{0}",
                 System.Diagnostics.Process.GetCurrentProcess().SessionId), PipeDirection.InOut, PipeOptions.None))
             {
                 clientStream.Connect();
@@ -305,7 +305,7 @@ namespace VelreBex
         public bool CommunicateWithMainBrowserRedirectorProcess(URLAllowedResponse urlDetails)
         {
             MitalixLogger.Log(LoggingLevel.INFO, "Communicating with Browser Redirector to handle redirect.");
-            using (NamedPipeClientStream clientStream = new NamedPipeClientStream(".", string.Format("Mitalix/BrowserRedirectorExtensionHandler_Session{0}",
+            using (NamedPipeClientStream clientStream = new NamedPipeClientStream(".", string.Format("Mitalix_BrowserRedirectorExtensionHandler_Session{0}",
                 System.Diagnostics.Process.GetCurrentProcess().SessionId), PipeDirection.InOut, PipeOptions.None))
             {
                 try

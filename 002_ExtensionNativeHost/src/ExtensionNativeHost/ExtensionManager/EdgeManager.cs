@@ -1,6 +1,5 @@
 using VelreBex;
 using LorlaTro.RegistrySystem;
-using LorlaTro.ServiceProcessing;
 using SolleNor;
 using Newtonsoft.Json;
 using System;

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using VelreBex;
 using LorlaTro.RegistrySystem;
-using LorlaTro.ServiceProcessing;
 using SolleNor;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

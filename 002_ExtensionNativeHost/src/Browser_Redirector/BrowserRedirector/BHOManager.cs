@@ -1,0 +1,58 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Pipes;
+using LorlaTro.RegistrySystem;
+using SolleNor;
+
+namespace VelreBex
+{
+    /// <summary>
+    /// The main process: serves the Internet Explorer add-on's pipe, one URL per line, until "Exit".
+    /// </summary>
+    public class BHOManager : BrowserRedirectorBase
+    {
+        public BHOManager(BrowserRedirectorConfigurationSettings configuration, IMitalixRegistrySystem regSystem, bool validLicense)
+            : base(configuration, regSystem, validLicense)
+        {
+        }
+
+        public override void ProcessURLRequest()
+        {
+            string pipeName = string.Format("Mitalix_BrowserRedirector_Session{0}", Process.GetCurrentProcess().SessionId);
+            while (true)
+            {
+                using (var server = new NamedPipeServerStream(pipeName, PipeDirection.InOut, 1))
+                {
+                    MitalixLogger.Log(LoggingLevel.INFO, string.Format("Waiting for Internet Explorer on pipe {0}.", pipeName));
+                    server.WaitForConnection();
+                    using (var reader = new StreamReader(server))
+                    {
+                        string url;
+                        while ((url = reader.ReadLine()) != null)
+                        {
+                            if (url == "Exit")
+                            {
+                                MitalixLogger.Log(LoggingLevel.INFO, "Exit received: stopping the BHO handler.");
+                                return;
+                            }
+
+                            URLAllowedResponse response = ValidateWhetherURLIsAllowedOnBrowser(new BrowserURL { Browser = Resource.InternetExplorerExecutable, URL = url });
+                            try
+                            {
+                                if (!response.Allowed)
+                                {
+                                    LaunchAlternativeBrowser(response, false);
+                                }
+                            }
+                            catch (Exception ex)
+                            {
+                                MitalixLogger.Log(LoggingLevel.WARNING, ex, string.Format("Launching {0} for {1}", response.AlternativeBrowser, url));
+                            }
+                        }
+                    }
+                }
+            }
+        }
+    }
+}
