@@ -67,7 +67,7 @@ namespace VelneNia
                 var logStr = configSettings.GetConfigEnumValueString(ConfgItem.LoggingFileName);
                 if (logStr != null)
                 {
-                    MitalixLogger.AddFileLogger(logStr);
+                    MitalixLogger.AddFileLogger(logStr, LogType.Fav);
                 }
             }
             else

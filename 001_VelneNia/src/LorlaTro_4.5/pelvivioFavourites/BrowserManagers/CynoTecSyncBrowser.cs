@@ -43,7 +43,7 @@ namespace VelneNia.BrowserManagers
         public CynoTecSyncBrowser(IFirefoxConfiguration firefoxConfiguration,IMitalixFileSystem mitalixFileSystem)
         {
             _dbLocation = Environment.ExpandEnvironmentVariables(firefoxConfiguration.GetPlacesLocations()[0]);
-            _dbFileSpec = Path.Combine(_dbLocation, firefoxConfiguration.GetPlacesFilename());
+            _dbFileSpec = Path.Combine(_dbLocation, firefoxConfiguration.GetPlacesFilename()).Replace('\\', Path.DirectorySeparatorChar);
             _dbConnection = string.Format("Data Source={0};Version=3;New=False;Compress=True;", _dbFileSpec);
             _dbConnectionCreate = string.Format("{0}PRAGMA page_size=32768;", _dbConnection);
             _mitalixFileSystem = mitalixFileSystem;
@@ -101,7 +101,7 @@ namespace VelneNia.BrowserManagers
                             loopItem.dataTitle(), newItem.dataTitle(), newItem.dataInternalId()));
 
                     if ((string.IsNullOrEmpty(loopItem.BrowserSpecificFavourite)) ||            // browser specific favourite check
-                        (loopItem.BrowserSpecificFavourite.Equals(GetBrowserName())))
+                        (loopItem.BrowserSpecificFavourite.Equals(GetBrowserName().ToString())))
                     {
                         long urlID = FindURLId(loopItem.dataTitle(), loopItem.dataURL(), true);
                         if (urlID == 0)
@@ -542,10 +542,10 @@ namespace VelneNia.BrowserManagers
         protected string GetNextMitalixUniqueValue()
         {
             MitalixLogger.Log(LoggingLevel.VERBOSE, "Getting next unique value");
-            string returnValue = "Pelvivio_00000000";
+            string returnValue = "Pelv00000000";
 
             // Read the largest Pelvivio_ found, from that we calculate the next value.
-            string sqlCmd = "SELECT guid FROM moz_bookmarks WHERE guid LIKE 'Pelvivio%' ORDER BY guid DESC";
+            string sqlCmd = "SELECT guid FROM moz_bookmarks WHERE guid LIKE 'Pelv%' ORDER BY guid DESC";
             var idList = _databaseReader.ExecuteCommand<FireFoxBookmarks>(sqlCmd, CommandType.Text, new List<IDbDataParameter>()).ToList();
             if ((idList != null) && (idList.Count > 0)) // gotcha, pick up latest guid!
             {
@@ -557,7 +557,7 @@ namespace VelneNia.BrowserManagers
             int intValueIndex = int.Parse(returnValue.Substring(4));
             intValueIndex++;
 
-            string newId = string.Format("Pelvivio_{0,8:D8}", intValueIndex);
+            string newId = string.Format("Pelv{0,8:D8}", intValueIndex);
             MitalixLogger.Log(LoggingLevel.INFO, string.Format("Firefox: unique value {0}, from '{1}' index {2}", newId, returnValue, intValueIndex));
             return newId;
         }

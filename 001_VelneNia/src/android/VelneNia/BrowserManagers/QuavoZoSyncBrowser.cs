@@ -242,6 +242,24 @@ namespace VelneNia.BrowserManagers
             return completeFileList == null || this.WriteBookmarkFile(completeFileList);
         }
 
+        /// <summary>
+        /// Chrome is synced through its whole Bookmarks file (UseCompleteFile): single entries are not changed.
+        /// </summary>
+        public bool AddEntry(SHORTCUT_TYPE shortcutType, string folder, IMitalixOrderedDataItem newItem)
+        {
+            return false;
+        }
+
+        public bool RemoveEntry(SHORTCUT_TYPE shortcutType, string folder, string title, string url)
+        {
+            return false;
+        }
+
+        public bool UpdateEntryPosition(SHORTCUT_TYPE shortcutType, string folder, string title, string url, int position)
+        {
+            return false;
+        }
+
         public void StartTransaction()
         {
         }

@@ -1,4 +1,3 @@
-using BrideRo.DBCore;
 using LorlaTro;
 using LorlaTro.JSONHelper;
 using SolleNor;
@@ -497,6 +496,31 @@ namespace VelneNia.Data
 				returnValue = retval;
 			}
 			return returnValue;
+		}
+		/// <summary>
+		/// Load one list as <see cref="OutputListToJSON"/> wrote it: entries with a URL become shortcuts (position and
+		/// browser-specific flag kept), the others folders in their parent folder; no list loads nothing.
+		/// </summary>
+		/// <param name="type"></param>
+		/// <param name="barName">The folder holding the list</param>
+		/// <param name="items"></param>
+		protected void LoadObjectsFromJSON(SHORTCUT_TYPE type, string barName, Newtonsoft.Json.Linq.JArray items)
+		{
+			foreach (var item in items ?? new Newtonsoft.Json.Linq.JArray())
+			{
+				string folder = (string)item["Folder"] ?? string.Empty;
+				string title = (string)item["Title"] ?? string.Empty;
+				int position = (int?)item["Position"] ?? -1;
+				string url = (string)item["Url"];
+				if (url != null)
+				{
+					AddShortCut(type, folder, position, title, url, false, (string)item["BrowserSpecificFavourite"] ?? string.Empty);
+				}
+				else
+				{
+					_mitalixOrderedData.FindFolderEntry(barName).AddFolderEntry(CreateCleanFolderDetails(folder.Length == 0 ? title : folder + "\\" + title))?.SetDataPosition(position);
+				}
+			}
 		}
 		/// <summary>
 		/// Input from the json string pointed to by 'jsonfilespec'

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using VelneNia.Data;
 using VelneNia.Interfaces;
+using VelneNia.OrderedData;
 using LorlaTro;
 using LorlaTro.Interfaces;
 using LorlaTro.RegistrySystem;
@@ -12,7 +13,7 @@ using Microsoft.Win32;
 
 namespace VelneNia.BrowserManagers
 {
-    public class MitalixIE : IMitalixBrowser
+    public class MitalixIESyncBrowser : IMitalixBrowser
     {
         private string _sourceFolder = string.Empty;
         private string _linkSourceFolder = string.Empty;
@@ -24,7 +25,7 @@ namespace VelneNia.BrowserManagers
 
         private MitalixShortCutManager _localCopy = null;
 
-        public MitalixIE(IIEConfiguration ieConfig, IMitalixFileSystem mitalixFileSystem, IMitalixRegistrySystem mitalixRegistrySystem)
+        public MitalixIESyncBrowser(IIEConfiguration ieConfig, IMitalixFileSystem mitalixFileSystem, IMitalixRegistrySystem mitalixRegistrySystem)
         {
             _sourceFolder = ieConfig.GetLocation();
             _linkSourceFolder = ieConfig.GetLinkLocation();
@@ -362,7 +363,7 @@ namespace VelneNia.BrowserManagers
 
         public void SetbaseLine(MitalixShortCutManager baseline)
         {
-            _localCopy = baseline.Copy();
+            _localCopy = baseline;
         }
 
         public MitalixShortCutManager GetbaseLine()
@@ -378,6 +379,101 @@ namespace VelneNia.BrowserManagers
         public bool SupportsMenuItems()
         {
             return false;
+        }
+
+        private IMitalixOrderedDataItem _baseline = null;
+
+        public bool ReadonlyMode { get; set; }
+
+        public IMitalixOrderedDataItem GetFolderBaseLine()
+        {
+            return _baseline;
+        }
+
+        public void SetFolderBaseLine(IMitalixOrderedDataItem baseline)
+        {
+            _baseline = baseline;
+        }
+
+        /// <summary>
+        /// The favourites as the master list holds them: the links folder is the bar, the rest "other".
+        /// </summary>
+        public IMitalixOrderedDataItem GetShortcutDetailsIncFolders()
+        {
+            var favourites = new MitalixShortCutManager();
+            foreach (MitalixShortCutDetails item in GetShortcutDetails())
+            {
+                favourites.AddShortCut(item.IsShortcutBar ? SHORTCUT_TYPE.Bar : SHORTCUT_TYPE.Other, item.FolderName, item.position, item.ShortcutTitle, item.URL);
+            }
+
+            favourites.UpdatesComplete();
+            return favourites.Copy();
+        }
+
+        /// <summary>
+        /// Internet Explorer is synced entry by entry, not as one file.
+        /// </summary>
+        public bool UseCompleteFile(IMitalixOrderedDataItem completeFileList)
+        {
+            return false;
+        }
+
+        public bool AddEntry(SHORTCUT_TYPE shortcutType, string folder, IMitalixOrderedDataItem newItem)
+        {
+            MitalixShortCutDetails details = ToDetails(shortcutType, folder, newItem.dataTitle(), newItem.dataURL(), newItem.dataPosition());
+            if (newItem.Isfolder())
+            {
+                return _mitalixFileSystem.CreateDirectory(Path.Combine(FolderOf(details), newItem.dataTitle()));
+            }
+
+            List<MitalixShortCutDetails> fullList = GetShortcutDetails();
+            fullList.RemoveAll(x => x.FolderName == details.FolderName && x.IsShortcutBar == details.IsShortcutBar && x.ShortcutTitle == details.ShortcutTitle);
+            fullList.Where(x => x.FolderName == details.FolderName && x.IsShortcutBar == details.IsShortcutBar && x.position >= details.position).ToList().ForEach(x => x.position++);
+            fullList.Add(details);
+            AddEntry(fullList, details);
+            return true;
+        }
+
+        public bool RemoveEntry(SHORTCUT_TYPE shortcutType, string folder, string title, string url)
+        {
+            return DeleteShortCutFile(ToDetails(shortcutType, folder, title, url, 0));
+        }
+
+        public bool UpdateEntryPosition(SHORTCUT_TYPE shortcutType, string folder, string title, string url, int position)
+        {
+            MitalixShortCutDetails details = ToDetails(shortcutType, folder, title, url, position);
+            List<MitalixShortCutDetails> folderList = GetShortcutDetails().Where(x => x.FolderName == details.FolderName && x.IsShortcutBar == details.IsShortcutBar).ToList();
+            MitalixShortCutDetails entry = folderList.FirstOrDefault(x => x.ShortcutTitle == title);
+            if (entry == null)
+            {
+                return false;
+            }
+
+            entry.position = position;
+            string targetRootFolder = FolderOf(details);
+            string targetRegKeyName = details.IsShortcutBar
+                ? string.Format("{0}\\links{1}", _registryLocation, targetRootFolder.Substring(_linkSourceFolder.Length))
+                : string.Format("{0}{1}", _registryLocation, targetRootFolder.Substring(_sourceFolder.Length));
+            WritePositionList(targetRootFolder, targetRegKeyName, folderList.OrderBy(x => x.position).ToList());
+            return true;
+        }
+
+        public void StartTransaction()
+        {
+        }
+
+        public void StopTransaction(bool commit)
+        {
+        }
+
+        private static MitalixShortCutDetails ToDetails(SHORTCUT_TYPE shortcutType, string folder, string title, string url, int position)
+        {
+            return new MitalixShortCutDetails { FolderName = folder ?? string.Empty, ShortcutTitle = title, URL = url, IsShortcutBar = shortcutType == SHORTCUT_TYPE.Bar, position = position };
+        }
+
+        private string FolderOf(MitalixShortCutDetails details)
+        {
+            return Path.Combine(details.IsShortcutBar ? _linkSourceFolder : _sourceFolder, details.FolderName);
         }
     }
 }
