@@ -72,5 +72,101 @@ namespace Mitalix.Tests
                 Assert.Contains("https://firefox.example/", File.ReadAllText(Path.Combine(chrome.Root, "master", MasterFile)));
             }
         }
+
+        [Fact]
+        public void MasterListFileReadsBackAsItWasWritten()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "mitalixmaster" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            try
+            {
+                var written = new MitalixShortCutManager();
+                written.AddShortCut(SHORTCUT_TYPE.Bar, "", 0, "Top", "https://top.example/");
+                written.AddShortCut(SHORTCUT_TYPE.Bar, "Work\\Team", 1, "Team", "https://team.example/", false, "Chrome");
+                written.AddShortCut(SHORTCUT_TYPE.Other, "", 0, "Other", "https://other.example/");
+                written.LoadedBrowser(BrowserName.Chrome);
+                written.UpdatesComplete();
+                written.OutputToJSON(Path.Combine(folder, "first.json"));
+
+                var read = new MitalixShortCutManager();
+                Assert.True(read.InputFromJSON(Path.Combine(folder, "first.json")));
+                read.OutputToJSON(Path.Combine(folder, "second.json"));
+
+                Assert.Equal(File.ReadAllText(Path.Combine(folder, "first.json")), File.ReadAllText(Path.Combine(folder, "second.json")));
+                Assert.Contains("\"BrowserSpecificFavourite\": \"Chrome\"", File.ReadAllText(Path.Combine(folder, "second.json")));
+                Assert.True(read.IsLoadedBrowser(BrowserName.Chrome));
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
+        public void DefaultAndBrowserSpecificFavouritesStayWithTheirBrowser()
+        {
+            using (var chrome = new ChromeProfile())
+            using (var firefox = new FirefoxProfile(chrome.Root))
+            using (var registry = new TestPolicyRegistry())
+            {
+                WriteBookmarks(chrome, ("Default", "https://www.default.example/"), ("Chrome only", "https://intranet.example/app"), ("Shared", "https://shared.example/"));
+                firefox.CreatePlaces();
+                var defaults = new List<DefaultBrowserFavorites> { new DefaultBrowserFavorites { BrowserName = "Chrome", DefaultFavorites = new Dictionary<string, string> { ["Default"] = "http://default.example/" } } };
+                MasterListManager master = Master(chrome, registry, defaults, new List<string> { "intranet.example" });
+
+                Assert.True(master.SyncBrowserListFromMaster(BrowserName.Firefox));
+
+                string masterFile = File.ReadAllText(Path.Combine(chrome.Root, "master", MasterFile));
+                Assert.DoesNotContain("default.example", masterFile);
+                Assert.Contains("\"BrowserSpecificFavourite\": \"Chrome\"", masterFile);
+                Assert.Equal(1, firefox.Count("places.sqlite", "SELECT count(*) FROM moz_places WHERE url = 'https://shared.example/'"));
+                Assert.Equal(0, firefox.Count("places.sqlite", "SELECT count(*) FROM moz_places WHERE url LIKE '%intranet.example%'"));
+                Assert.Equal("intranet.example/app/", MitalixWebHelper.FormatURL("HTTPS://WWW.Intranet.Example/App/"));
+            }
+        }
+
+        [Fact]
+        public void ProcessStartAndExitNoticesSyncTheBrowser()
+        {
+            using (var chrome = new ChromeProfile())
+            using (var firefox = new FirefoxProfile(chrome.Root))
+            using (var registry = new TestPolicyRegistry())
+            {
+                WriteBookmarks(chrome, ("Chrome site", "https://chrome.example/"));
+                firefox.CreatePlaces();
+                firefox.Execute("places.sqlite", "INSERT INTO moz_places (id, url, title, guid) VALUES (100, 'https://firefox.example/', 'Firefox site', 'placeguid100');" +
+                    "INSERT INTO moz_bookmarks (type, fk, parent, position, title, guid) VALUES (1, 100, 3, 0, 'Firefox site', 'bookmark0100')");
+                MasterListManager master = Master(chrome, registry, new List<DefaultBrowserFavorites>(), new List<string>());
+                int session = System.Diagnostics.Process.GetCurrentProcess().SessionId;
+                using (new System.Threading.EventWaitHandle(false, System.Threading.EventResetMode.ManualReset, "Global\\Mitalix_Session_Pipe_" + session))
+                using (var browser = System.Diagnostics.Process.Start("sleep", "2"))
+                {
+                    var monitor = new MitalixProcessMonitor();
+                    monitor.StartMonitoringProcesses(new MitalixProcessMonitorData(master), false);
+                    var message = new byte[276];
+                    BitConverter.GetBytes(browser.Id).CopyTo(message, 0);
+                    BitConverter.GetBytes(1).CopyTo(message, 12);
+                    System.Text.Encoding.UTF8.GetBytes("chrome.exe").CopyTo(message, 16);
+                    using (var pipe = new System.IO.Pipes.NamedPipeClientStream(".", "MitalixProcessNotification_" + session, System.IO.Pipes.PipeDirection.InOut))
+                    {
+                        pipe.Connect(10000);
+                        pipe.Write(message, 0, message.Length);
+                        pipe.Read(new byte[4], 0, 4);
+                    }
+
+                    Assert.Contains("https://firefox.example/", File.ReadAllText(Path.Combine(chrome.Profile, "Bookmarks")));
+                    WriteBookmarks(chrome, ("Chrome site", "https://chrome.example/"), ("Firefox site", "https://firefox.example/"), ("Added", "https://added.example/"));
+                    browser.WaitForExit();
+                    string masterFile = Path.Combine(chrome.Root, "master", MasterFile);
+                    for (int i = 0; i < 50 && !File.ReadAllText(masterFile).Contains("added.example"); i++)
+                    {
+                        System.Threading.Thread.Sleep(200);
+                    }
+
+                    Assert.Contains("https://added.example/", File.ReadAllText(masterFile));
+                    monitor.StopMonitoringProcesses();
+                }
+            }
+        }
     }
 }
