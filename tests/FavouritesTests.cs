@@ -5,11 +5,14 @@ using System.IO.Abstractions;
 using LorlaTro;
 using LorlaTro.BrowserConfigurations;
 using LorlaTro.Chrome;
+using LorlaTro.Interfaces;
+using LorlaTro.RegistrySystem;
 using Newtonsoft.Json.Linq;
 using VelneNia;
 using VelneNia.BrowserManagers;
 using VelneNia.Data;
 using VelneNia.Interfaces;
+using VelneNia.OrderedData;
 using Xunit;
 
 namespace Mitalix.Tests
@@ -165,6 +168,99 @@ namespace Mitalix.Tests
 
                     Assert.Contains("https://added.example/", File.ReadAllText(masterFile));
                     monitor.StopMonitoringProcesses();
+                }
+            }
+        }
+
+        private static string SpartanDb(TestHome home)
+        {
+            return Path.Combine(home.LocalAppData, "Packages", "Microsoft.MicrosoftEdge_8wekyb3d8bbwe", "AC", "MicrosoftEdge", "User", "Default", "DataStore", "Data", "nouser1", "120712-0049", "DBStore", "spartan.edb");
+        }
+
+        private static JObject Favourite(int row, string title, string url, bool deleted = false)
+        {
+            return new JObject { ["RowId"] = row, ["ItemId"] = Guid.NewGuid(), ["ParentId"] = MitalixEdgeSyncBrowser.BASE_FAVORITES_GUID_STRING, ["IsFolder"] = false,
+                ["IsDeleted"] = deleted, ["OrderNumber"] = row, ["Title"] = title, ["URL"] = url };
+        }
+
+        [Fact]
+        public void EdgeFavouritesGoThroughTheMasterListBothWays()
+        {
+            using (var chrome = new ChromeProfile())
+            using (var registry = new TestPolicyRegistry())
+            {
+                WriteBookmarks(chrome, ("Chrome site", "https://chrome.example/"));
+                string spartan = SpartanDb(chrome);
+                Directory.CreateDirectory(Path.GetDirectoryName(spartan));
+                JObject database = JObject.Parse(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "spartan.template")));
+                ((JArray)database.SelectToken("Tables.Favorites.Rows")).Add(Favourite(60, "Edge site", "https://edge.example/"));
+                ((JArray)database.SelectToken("Tables.Favorites.Rows")).Add(Favourite(61, "Deleted site", "https://deleted.example/", true));
+                File.WriteAllText(spartan, database.ToString());
+                var fileSystem = new MitalixFileSystem(new FileSystem());
+                var master = new MasterListManager(fileSystem);
+                master.AddBrowserToHandle(new QuavoZoSyncBrowser(new ChromeBrowserConfiguration(new QuavoZoHelper(registry)), fileSystem));
+                master.AddBrowserToHandle(new MitalixEdgeSyncBrowser(new EdgeBrowserConfiguration(registry), fileSystem, 1809));
+                master.LoadMasterList(Path.Combine(chrome.Root, "master"), MasterFile, new List<DefaultBrowserFavorites>(), new List<string>());
+
+                Assert.True(master.SyncBrowserListFromMaster(BrowserName.MicrosoftEdge));
+                JArray rows = (JArray)JObject.Parse(File.ReadAllText(spartan)).SelectToken("Tables.Favorites.Rows");
+                Assert.Contains(rows, row => (string)row["URL"] == "https://chrome.example/" && (bool?)row["IsDeleted"] != true);
+
+                rows.Add(Favourite(99, "Added in Edge", "https://added-edge.example/"));
+                database = JObject.Parse(File.ReadAllText(spartan));
+                database["Tables"]["Favorites"]["Rows"] = rows;
+                File.WriteAllText(spartan, database.ToString());
+                master.SyncMasterList(BrowserName.MicrosoftEdge);
+
+                string masterFile = File.ReadAllText(Path.Combine(chrome.Root, "master", MasterFile));
+                Assert.Contains("https://added-edge.example/", masterFile);
+                Assert.Contains("https://edge.example/", masterFile);
+                Assert.DoesNotContain("https://deleted.example/", masterFile);
+            }
+        }
+
+        /// <summary>Internet Explorer's Favorites folder and MenuOrder key of a test.</summary>
+        private sealed class TestIEConfiguration : IIEConfiguration
+        {
+            public string Favourites;
+            public string Registry;
+
+            public string GetLocation() => Favourites;
+            public string GetLinkLocation() => Path.Combine(Favourites, "links").ToLower();
+            public string GetRegistryLocation() => Registry;
+        }
+
+        [Fact]
+        public void InternetExplorerFavouritesAndTheirOrderGoThroughTheMasterListBothWays()
+        {
+            using (var chrome = new ChromeProfile())
+            using (var registry = new TestPolicyRegistry())
+            {
+                WriteBookmarks(chrome, ("Chrome site", "https://chrome.example/"));
+                var ie = new TestIEConfiguration { Favourites = Path.Combine(chrome.Root, "favorites"), Registry = @"Software\MitalixTests\" + Guid.NewGuid().ToString("N") + @"\Favorites" };
+                Directory.CreateDirectory(Path.Combine(ie.Favourites, "links"));
+                File.WriteAllText(Path.Combine(ie.Favourites, "links", "IE site.url"), "[InternetShortcut]\r\nURL=https://ie.example/\r\n");
+                try
+                {
+                    var fileSystem = new MitalixFileSystem(new FileSystem());
+                    var master = new MasterListManager(fileSystem);
+                    master.AddBrowserToHandle(new QuavoZoSyncBrowser(new ChromeBrowserConfiguration(new QuavoZoHelper(registry)), fileSystem));
+                    master.AddBrowserToHandle(new MitalixIESyncBrowser(ie, fileSystem, new MitalixRegistrySystem()));
+                    master.LoadMasterList(Path.Combine(chrome.Root, "master"), MasterFile, new List<DefaultBrowserFavorites>(), new List<string>());
+
+                    Assert.True(master.SyncBrowserListFromMaster(BrowserName.IE));
+                    Assert.Contains("URL=https://chrome.example/", File.ReadAllText(Path.Combine(ie.Favourites, "links", "Chrome site.url")));
+                    IMitalixOrderedDataItem bar = new MitalixIESyncBrowser(ie, fileSystem, new MitalixRegistrySystem()).GetShortcutDetailsIncFolders().FindFolderEntry(MitalixShortCutManager.BAR_SHORTCUT);
+                    Assert.Equal(new[] { "Chrome site", "IE site" }, bar.GetContainerItems().ConvertAll(item => item.dataTitle()));
+
+                    File.WriteAllText(Path.Combine(ie.Favourites, "Added in IE.url"), "[InternetShortcut]\r\nURL=https://added-ie.example/\r\n");
+                    master.SyncMasterList(BrowserName.IE);
+
+                    Assert.Contains("https://added-ie.example/", File.ReadAllText(Path.Combine(chrome.Root, "master", MasterFile)));
+                }
+                finally
+                {
+                    Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(ie.Registry.Substring(0, ie.Registry.LastIndexOf('\\')), false);
                 }
             }
         }
