@@ -155,8 +155,8 @@ namespace Mitalix.Tests
 
                 new BrowserRedirector(string.Empty, new BrowserRedirectorConfigurationSettings(), redirection.Registry, true).StopBrowserRedirectorProcesses();
 
-                Assert.True(bhoThread.Join(10000));
-                Assert.True(mainWindow.Join(10000));
+                Assert.Equal("bho True", "bho " + bhoThread.Join(10000));
+                Assert.Equal("window True", "window " + mainWindow.Join(10000));
             }
         }
 

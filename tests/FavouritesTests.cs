@@ -252,6 +252,8 @@ namespace Mitalix.Tests
                     Assert.Contains("URL=https://chrome.example/", File.ReadAllText(Path.Combine(ie.Favourites, "links", "Chrome site.url")));
                     IMitalixOrderedDataItem bar = new MitalixIESyncBrowser(ie, fileSystem, new MitalixRegistrySystem()).GetShortcutDetailsIncFolders().FindFolderEntry(MitalixShortCutManager.BAR_SHORTCUT);
                     Assert.Equal(new[] { "Chrome site", "IE site" }, bar.GetContainerItems().ConvertAll(item => item.dataTitle()));
+                    byte[] order = (byte[])new MitalixRegistrySystem().GetRegistryKeyValue(MitalixRegistrySystem.RegistryHive.CurrentUser, ie.Registry + @"\links", "Order");
+                    Assert.Contains(BitConverter.ToString(System.Text.Encoding.Unicode.GetBytes("Chrome site.url")), BitConverter.ToString(order));
 
                     File.WriteAllText(Path.Combine(ie.Favourites, "Added in IE.url"), "[InternetShortcut]\r\nURL=https://added-ie.example/\r\n");
                     master.SyncMasterList(BrowserName.IE);

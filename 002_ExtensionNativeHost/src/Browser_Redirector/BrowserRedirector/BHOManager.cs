@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
+using System.Text;
 using LorlaTro.RegistrySystem;
 using SolleNor;
 
@@ -20,37 +21,37 @@ namespace VelreBex
         public override void ProcessURLRequest()
         {
             string pipeName = string.Format("Mitalix_BrowserRedirector_Session{0}", Process.GetCurrentProcess().SessionId);
-            while (true)
+            using (var server = new NamedPipeServerStream(pipeName, PipeDirection.InOut, 1))
             {
-                using (var server = new NamedPipeServerStream(pipeName, PipeDirection.InOut, 1))
+                while (true)
                 {
                     MitalixLogger.Log(LoggingLevel.INFO, string.Format("Waiting for Internet Explorer on pipe {0}.", pipeName));
                     server.WaitForConnection();
-                    using (var reader = new StreamReader(server))
+                    var reader = new StreamReader(server, Encoding.UTF8, false, 1024, true);
+                    string url;
+                    while ((url = reader.ReadLine()) != null)
                     {
-                        string url;
-                        while ((url = reader.ReadLine()) != null)
+                        if (url == "Exit")
                         {
-                            if (url == "Exit")
-                            {
-                                MitalixLogger.Log(LoggingLevel.INFO, "Exit received: stopping the BHO handler.");
-                                return;
-                            }
+                            MitalixLogger.Log(LoggingLevel.INFO, "Exit received: stopping the BHO handler.");
+                            return;
+                        }
 
-                            URLAllowedResponse response = ValidateWhetherURLIsAllowedOnBrowser(new BrowserURL { Browser = Resource.InternetExplorerExecutable, URL = url });
-                            try
+                        URLAllowedResponse response = ValidateWhetherURLIsAllowedOnBrowser(new BrowserURL { Browser = Resource.InternetExplorerExecutable, URL = url });
+                        try
+                        {
+                            if (!response.Allowed)
                             {
-                                if (!response.Allowed)
-                                {
-                                    LaunchAlternativeBrowser(response, false);
-                                }
-                            }
-                            catch (Exception ex)
-                            {
-                                MitalixLogger.Log(LoggingLevel.WARNING, ex, string.Format("Launching {0} for {1}", response.AlternativeBrowser, url));
+                                LaunchAlternativeBrowser(response, false);
                             }
                         }
+                        catch (Exception ex)
+                        {
+                            MitalixLogger.Log(LoggingLevel.WARNING, ex, string.Format("Launching {0} for {1}", response.AlternativeBrowser, url));
+                        }
                     }
+
+                    server.Disconnect();
                 }
             }
         }

@@ -44,12 +44,13 @@ namespace VelreBex
         private void ServeExtensionHandlers()
         {
             string pipeName = string.Format("Mitalix_BrowserRedirectorExtensionHandler_Session{0}", Process.GetCurrentProcess().SessionId);
-            while (true)
+            using (var server = new NamedPipeServerStream(pipeName, PipeDirection.InOut, 1))
             {
-                using (var server = new NamedPipeServerStream(pipeName, PipeDirection.InOut, 1))
+                while (true)
                 {
                     server.WaitForConnection();
                     var response = (URLAllowedResponse)new BinaryFormatter().Deserialize(server);
+                    server.Disconnect();
                     if (response.URL == "Exit")
                     {
                         MitalixLogger.Log(LoggingLevel.INFO, "Exit received: closing the extension handler.");

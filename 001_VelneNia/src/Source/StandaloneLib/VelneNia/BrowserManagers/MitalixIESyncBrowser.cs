@@ -426,11 +426,11 @@ namespace VelneNia.BrowserManagers
                 return _mitalixFileSystem.CreateDirectory(Path.Combine(FolderOf(details), newItem.dataTitle()));
             }
 
-            List<MitalixShortCutDetails> fullList = GetShortcutDetails();
-            fullList.RemoveAll(x => x.FolderName == details.FolderName && x.IsShortcutBar == details.IsShortcutBar && x.ShortcutTitle == details.ShortcutTitle);
-            fullList.Where(x => x.FolderName == details.FolderName && x.IsShortcutBar == details.IsShortcutBar && x.position >= details.position).ToList().ForEach(x => x.position++);
-            fullList.Add(details);
-            AddEntry(fullList, details);
+            List<MitalixShortCutDetails> folderList = GetFolderEntries(details);
+            folderList.RemoveAll(x => x.ShortcutTitle == details.ShortcutTitle);
+            folderList.Where(x => x.position >= details.position).ToList().ForEach(x => x.position++);
+            folderList.Add(details);
+            AddEntry(folderList, details);
             return true;
         }
 
@@ -442,7 +442,7 @@ namespace VelneNia.BrowserManagers
         public bool UpdateEntryPosition(SHORTCUT_TYPE shortcutType, string folder, string title, string url, int position)
         {
             MitalixShortCutDetails details = ToDetails(shortcutType, folder, title, url, position);
-            List<MitalixShortCutDetails> folderList = GetShortcutDetails().Where(x => x.FolderName == details.FolderName && x.IsShortcutBar == details.IsShortcutBar).ToList();
+            List<MitalixShortCutDetails> folderList = GetFolderEntries(details);
             MitalixShortCutDetails entry = folderList.FirstOrDefault(x => x.ShortcutTitle == title);
             if (entry == null)
             {
@@ -464,6 +464,16 @@ namespace VelneNia.BrowserManagers
 
         public void StopTransaction(bool commit)
         {
+        }
+
+        /// <summary>
+        /// The entries of the details' folder, their folder names in the master list's form.
+        /// </summary>
+        private List<MitalixShortCutDetails> GetFolderEntries(MitalixShortCutDetails details)
+        {
+            List<MitalixShortCutDetails> entries = GetShortcutDetails();
+            entries.ForEach(x => x.FolderName = MitalixShortCutManager.CreateCleanFolderDetails(x.FolderName).Trim('\\'));
+            return entries.Where(x => x.FolderName == details.FolderName && x.IsShortcutBar == details.IsShortcutBar).ToList();
         }
 
         private static MitalixShortCutDetails ToDetails(SHORTCUT_TYPE shortcutType, string folder, string title, string url, int position)
