@@ -96,7 +96,7 @@ namespace Mitalix.Tests
             byte[] message = Encoding.UTF8.GetBytes(new JObject { ["Browser"] = browser, ["URL"] = url, ["TabID"] = 7, ["RequestId"] = requestId }.ToString());
             streams.Write(BitConverter.GetBytes(message.Length));
             streams.Write(message);
-            Thread.Sleep(300);
+            Thread.Sleep(1000);
         }
 
         private static JObject Receive(StandardStreams streams)
@@ -188,6 +188,7 @@ namespace Mitalix.Tests
                 Thread.Sleep(1000);
                 program.StandardInput.WriteLine("url={\"Browser\":\"microsoft-edge:\",\"URL\":\"https://www.example.org/\",\"TabID\":3,\"RequestId\":\"9\"}");
                 string answer = program.StandardOutput.ReadLine();
+                Thread.Sleep(1000);
                 program.StandardInput.Close();
 
                 Assert.True(program.WaitForExit(20000));

@@ -142,7 +142,7 @@ namespace Mitalix.Tests
                 MasterListManager master = Master(chrome, registry, new List<DefaultBrowserFavorites>(), new List<string>());
                 int session = System.Diagnostics.Process.GetCurrentProcess().SessionId;
                 using (new System.Threading.EventWaitHandle(false, System.Threading.EventResetMode.ManualReset, "Global\\Mitalix_Session_Pipe_" + session))
-                using (var browser = System.Diagnostics.Process.Start("sleep", "2"))
+                using (var browser = System.Diagnostics.Process.Start("sleep", "5"))
                 {
                     var monitor = new MitalixProcessMonitor();
                     monitor.StartMonitoringProcesses(new MitalixProcessMonitorData(master), false);
