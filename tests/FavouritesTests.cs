@@ -42,12 +42,13 @@ namespace Mitalix.Tests
             }.ToString());
         }
 
-        private static MasterListManager Master(ChromeProfile chrome, TestPolicyRegistry registry, List<DefaultBrowserFavorites> defaults, List<string> browserSpecific)
+        /// <summary>The master list of Chrome and a second browser (Firefox unless given).</summary>
+        private static MasterListManager Master(ChromeProfile chrome, TestPolicyRegistry registry, List<DefaultBrowserFavorites> defaults, List<string> browserSpecific, Func<MitalixFileSystem, IMitalixBrowser> secondBrowser = null)
         {
             var fileSystem = new MitalixFileSystem(new FileSystem());
             var master = new MasterListManager(fileSystem);
             master.AddBrowserToHandle(new QuavoZoSyncBrowser(new ChromeBrowserConfiguration(new QuavoZoHelper(registry)), fileSystem));
-            master.AddBrowserToHandle(new CynoTecSyncBrowser(new FirefoxBrowserConfiguration(), fileSystem));
+            master.AddBrowserToHandle(secondBrowser?.Invoke(fileSystem) ?? new CynoTecSyncBrowser(new FirefoxBrowserConfiguration(), fileSystem));
             master.LoadMasterList(Path.Combine(chrome.Root, "master"), MasterFile, defaults, browserSpecific);
             return master;
         }
@@ -196,11 +197,8 @@ namespace Mitalix.Tests
                 ((JArray)database.SelectToken("Tables.Favorites.Rows")).Add(Favourite(60, "Edge site", "https://edge.example/"));
                 ((JArray)database.SelectToken("Tables.Favorites.Rows")).Add(Favourite(61, "Deleted site", "https://deleted.example/", true));
                 File.WriteAllText(spartan, database.ToString());
-                var fileSystem = new MitalixFileSystem(new FileSystem());
-                var master = new MasterListManager(fileSystem);
-                master.AddBrowserToHandle(new QuavoZoSyncBrowser(new ChromeBrowserConfiguration(new QuavoZoHelper(registry)), fileSystem));
-                master.AddBrowserToHandle(new MitalixEdgeSyncBrowser(new EdgeBrowserConfiguration(registry), fileSystem, 1809));
-                master.LoadMasterList(Path.Combine(chrome.Root, "master"), MasterFile, new List<DefaultBrowserFavorites>(), new List<string>());
+                MasterListManager master = Master(chrome, registry, new List<DefaultBrowserFavorites>(), new List<string>(),
+                    fileSystem => new MitalixEdgeSyncBrowser(new EdgeBrowserConfiguration(registry), fileSystem, 1809));
 
                 Assert.True(master.SyncBrowserListFromMaster(BrowserName.MicrosoftEdge));
                 JArray rows = (JArray)JObject.Parse(File.ReadAllText(spartan)).SelectToken("Tables.Favorites.Rows");
@@ -242,15 +240,12 @@ namespace Mitalix.Tests
                 File.WriteAllText(Path.Combine(ie.Favourites, "links", "IE site.url"), "[InternetShortcut]\r\nURL=https://ie.example/\r\n");
                 try
                 {
-                    var fileSystem = new MitalixFileSystem(new FileSystem());
-                    var master = new MasterListManager(fileSystem);
-                    master.AddBrowserToHandle(new QuavoZoSyncBrowser(new ChromeBrowserConfiguration(new QuavoZoHelper(registry)), fileSystem));
-                    master.AddBrowserToHandle(new MitalixIESyncBrowser(ie, fileSystem, new MitalixRegistrySystem()));
-                    master.LoadMasterList(Path.Combine(chrome.Root, "master"), MasterFile, new List<DefaultBrowserFavorites>(), new List<string>());
+                    MasterListManager master = Master(chrome, registry, new List<DefaultBrowserFavorites>(), new List<string>(),
+                        fileSystem => new MitalixIESyncBrowser(ie, fileSystem, new MitalixRegistrySystem()));
 
                     Assert.True(master.SyncBrowserListFromMaster(BrowserName.IE));
                     Assert.Contains("URL=https://chrome.example/", File.ReadAllText(Path.Combine(ie.Favourites, "links", "Chrome site.url")));
-                    IMitalixOrderedDataItem bar = new MitalixIESyncBrowser(ie, fileSystem, new MitalixRegistrySystem()).GetShortcutDetailsIncFolders().FindFolderEntry(MitalixShortCutManager.BAR_SHORTCUT);
+                    IMitalixOrderedDataItem bar = new MitalixIESyncBrowser(ie, new MitalixFileSystem(new FileSystem()), new MitalixRegistrySystem()).GetShortcutDetailsIncFolders().FindFolderEntry(MitalixShortCutManager.BAR_SHORTCUT);
                     Assert.Equal(new[] { "Chrome site", "IE site" }, bar.GetContainerItems().ConvertAll(item => item.dataTitle()));
                     byte[] order = (byte[])new MitalixRegistrySystem().GetRegistryKeyValue(MitalixRegistrySystem.RegistryHive.CurrentUser, ie.Registry + @"\links", "Order");
                     Assert.Contains(BitConverter.ToString(System.Text.Encoding.Unicode.GetBytes("Chrome site.url")), BitConverter.ToString(order));

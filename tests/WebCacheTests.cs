@@ -61,6 +61,14 @@ namespace Mitalix.Tests
             return options;
         }
 
+        private static int Process(string database, string root, MitalixProcessingOptions options)
+        {
+            using (var processing = new WebCacheProcessing())
+            {
+                return processing.ProcessWCMOptions(database, "user", Path.Combine(root, "webcache", "Temp"), options, Path.Combine(root, "webcache"));
+            }
+        }
+
         [Fact]
         public void WebCacheCleanupCoreCleansIEAndEdgeAndRunsChromeAndFirefox()
         {
@@ -137,10 +145,7 @@ namespace Mitalix.Tests
                 });
                 FileManager.SetDeletionLimit(-1, database);
 
-                using (var processing = new WebCacheProcessing())
-                {
-                    Assert.Equal(0, processing.ProcessWCMOptions(database, "user", Path.Combine(root, "webcache", "Temp"), options, Path.Combine(root, "webcache")));
-                }
+                Assert.Equal(0, Process(database, root, options));
 
                 Assert.Equal(new long[] { 2 }, Rows(database, 1).Select(row => (long)row["EntryId"]));
                 Assert.Empty(Directory.GetFiles(content));
@@ -175,10 +180,7 @@ namespace Mitalix.Tests
                 });
                 int removedBefore = DataCounters.overallDataCounters.CounterInformation[DataEntry.IE_Cookies].removedEntries;
 
-                using (var processing = new WebCacheProcessing())
-                {
-                    Assert.Equal(0, processing.ProcessWCMOptions(database, "user", Path.Combine(root, "webcache", "Temp"), options, Path.Combine(root, "webcache")));
-                }
+                Assert.Equal(0, Process(database, root, options));
 
                 Assert.Equal(before, File.ReadAllText(database));
                 Assert.True(File.Exists(Path.Combine(root, "cookies", "old.cookie")));
@@ -207,10 +209,7 @@ namespace Mitalix.Tests
                 FileManager.SetDeletionLimit(1, database);
                 try
                 {
-                    using (var processing = new WebCacheProcessing())
-                    {
-                        Assert.Equal(0, processing.ProcessWCMOptions(database, "user", Path.Combine(root, "webcache", "Temp"), options, Path.Combine(root, "webcache")));
-                    }
+                    Assert.Equal(0, Process(database, root, options));
                 }
                 finally
                 {

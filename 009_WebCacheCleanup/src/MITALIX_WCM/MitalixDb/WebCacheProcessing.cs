@@ -112,6 +112,7 @@ namespace MitalixDb
             }
 
             var counts = new Dictionary<DataEntryUpdateType, int>();
+            Action<DataEntryUpdateType> count = updateType => counts[updateType] = (counts.TryGetValue(updateType, out int counted) ? counted : 0) + 1;
             var removed = new List<long>();
             DataEntry profile = container.Partition == WebCachePartition.Edge ? DataEntry.Edge_ProfileSize : DataEntry.IE_ProfileSize;
             foreach (WebCacheEntry entry in entries)
@@ -126,7 +127,7 @@ namespace MitalixDb
                     result = DataEntryUpdateType.Remaining;
                 }
 
-                counts[result] = (counts.TryGetValue(result, out int count) ? count : 0) + 1;
+                count(result);
                 LogData(container, kind, entry, result);
                 if (result == DataEntryUpdateType.Remaining)
                 {
@@ -150,14 +151,14 @@ namespace MitalixDb
                 var referenced = new HashSet<string>(entries.Select(entry => entry.FileName ?? string.Empty), StringComparer.OrdinalIgnoreCase);
                 foreach (string file in _fileSystem.GetFiles(container.Directory, "*", false).Where(file => !referenced.Contains(System.IO.Path.GetFileName(file))))
                 {
-                    counts[DataEntryUpdateType.OrphanedOnDisk] = (counts.TryGetValue(DataEntryUpdateType.OrphanedOnDisk, out int count) ? count : 0) + 1;
+                    count(DataEntryUpdateType.OrphanedOnDisk);
                     RemoveFile(file, kind.Counter, profile);
                 }
             }
 
-            foreach (KeyValuePair<DataEntryUpdateType, int> count in counts)
+            foreach (KeyValuePair<DataEntryUpdateType, int> total in counts)
             {
-                DataCounters.overallDataCounters.UpdateCounterTotals(kind.Counter, count.Key, count.Value);
+                DataCounters.overallDataCounters.UpdateCounterTotals(kind.Counter, total.Key, total.Value);
             }
 
             MitalixLogger.Log(LoggingLevel.VERBOSE, string.Format("Container {0} '{1}' ({2}): {3} of {4} entries to remove", container.ContainerId, container.Name, container.Partition, removed.Count, entries.Count));
