@@ -113,7 +113,7 @@ namespace Mitalix.Tests
                 }
 
                 Assert.Contains("Licence refused: the program holds no public key", console.ToString());
-                Assert.Contains("Licence refused: the licence string cannot be decrypted", console.ToString());
+                Assert.DoesNotContain("licence string", console.ToString());
             }
         }
     }
