@@ -17,7 +17,6 @@ namespace Microsoft.Isam.Esent.Interop
     public enum JET_wrn
     {
         Success = 0,
-        ObjectNotFound = -1305,
         DatabaseNotFound = -1203,
         FileNotFound = -1811,
     }
@@ -85,12 +84,6 @@ namespace Microsoft.Isam.Esent.Interop
     {
         None = 0,
         Complete = 1,
-    }
-
-    [Flags]
-    public enum SetColumnGrbit
-    {
-        None = 0,
     }
 
     public enum CompactGrbit
@@ -321,13 +314,6 @@ namespace Microsoft.Isam.Esent.Interop
         public static void MoveBeforeFirst(JET_SESID sesid, JET_TABLEID tableid)
         {
             cursors[tableid].Position = -1;
-        }
-
-        public static bool TryMoveFirst(JET_SESID sesid, JET_TABLEID tableid)
-        {
-            Cursor cursor = cursors[tableid];
-            cursor.Position = 0;
-            return cursor.Rows.Count > 0;
         }
 
         public static bool TryMoveNext(JET_SESID sesid, JET_TABLEID tableid)

@@ -147,7 +147,7 @@ namespace VelneNia.BrowserManagers
 
             if (!_edgeInitialiser.IsEdgeInitialsed())
             {
-                MitalixLogger.Log(LoggingLevel.DEBUG, $"Edge: Master DB '{_dbFileSpec}' not yet initialised.");
+                MitalixLogger.Log(LoggingLevel.TRACE, $"Edge: Master DB '{_dbFileSpec}' not yet initialised.");
             }
             else
             {
@@ -166,7 +166,7 @@ namespace VelneNia.BrowserManagers
                 }
                 catch (Exception eX)
                 {
-                    MitalixLogger.Log(LoggingLevel.CRITICAL, eX, $"Edge: Failed to open Master DB '{_dbFileSpec}'");
+                    MitalixLogger.Log(LoggingLevel.CRITICAL_ERROR, eX, $"Edge: Failed to open Master DB '{_dbFileSpec}'");
                 }
 
                 if (retVal == false)
@@ -236,7 +236,7 @@ namespace VelneNia.BrowserManagers
         {
             if (retVal != JET_wrn.Success)
             {
-                MitalixLogger.Log(LoggingLevel.CRITICAL, $@"Edge: Api.JetSetSystemParameter(JET_INSTANCE.Nil, JET_SESID.Nil, {paramid}, 0, {intvalue})");
+                MitalixLogger.Log(LoggingLevel.CRITICAL_ERROR, $@"Edge: Api.JetSetSystemParameter(JET_INSTANCE.Nil, JET_SESID.Nil, {paramid}, 0, {intvalue})");
             }
 
             return (retVal == JET_wrn.Success);
@@ -250,7 +250,7 @@ namespace VelneNia.BrowserManagers
         {
             if (retVal != JET_wrn.Success)
             {
-                MitalixLogger.Log(LoggingLevel.CRITICAL, $@"Edge: API error {retVal}, {title}");
+                MitalixLogger.Log(LoggingLevel.CRITICAL_ERROR, $@"Edge: API error {retVal}, {title}");
             }
 
             return (retVal == JET_wrn.Success);
@@ -292,7 +292,7 @@ namespace VelneNia.BrowserManagers
             byte[] bytes = Api.RetrieveColumn(sessionId, table, columnId);
             if (bytes != null)
             {
-                MitalixLogger.Log(LoggingLevel.DEBUG, $@"Edge: Getting bool value {bytes[0].ToString()}");
+                MitalixLogger.Log(LoggingLevel.TRACE, $@"Edge: Getting bool value {bytes[0].ToString()}");
                 retVal = BitConverter.ToBoolean(bytes, 0);
             }
 
@@ -306,7 +306,7 @@ namespace VelneNia.BrowserManagers
         {
             List<MitalixShortCutDetails> results = new List<MitalixShortCutDetails>();
 
-            MitalixLogger.Log(LoggingLevel.DEBUG, "Edge: Getting favorites list");
+            MitalixLogger.Log(LoggingLevel.TRACE, "Edge: Getting favorites list");
 
             using (Session sessionCheck = new Session(_instance))
             {
@@ -314,7 +314,7 @@ namespace VelneNia.BrowserManagers
                 {
                     if (dbAccess.GetDbId() == JET_DBID.Nil)
                     {
-                        MitalixLogger.Log(LoggingLevel.DEBUG, "Edge: Getting favorites list failed to open DB");
+                        MitalixLogger.Log(LoggingLevel.TRACE, "Edge: Getting favorites list failed to open DB");
                         return null;
                     }
                     JET_TABLEID table = JET_TABLEID.Nil;
@@ -385,12 +385,12 @@ namespace VelneNia.BrowserManagers
                                             scpDetails.ShortcutTitle = title;
                                             scpDetails.URL = GetTextStringColumn(table, sessionCheck, columnURL);
 
-                                            MitalixLogger.Log(LoggingLevel.DEBUG, $@"Edge: Loading , {scpDetails.FolderName}, {scpDetails.position}, {scpDetails.ShortcutTitle}, {scpDetails.URL}");
+                                            MitalixLogger.Log(LoggingLevel.TRACE, $@"Edge: Loading , {scpDetails.FolderName}, {scpDetails.position}, {scpDetails.ShortcutTitle}, {scpDetails.URL}");
                                         }
                                     }
                                 }
 
-                                MitalixLogger.Log(LoggingLevel.DEBUG, $@"Edge: Found details count {folderList.Count}");
+                                MitalixLogger.Log(LoggingLevel.TRACE, $@"Edge: Found details count {folderList.Count}");
 
                                 // first we need to built up the folder structure id to names
                                 Dictionary<Guid, string> fullNames = new Dictionary<Guid, string>();
@@ -410,7 +410,7 @@ namespace VelneNia.BrowserManagers
                                     fullNames.Add(folderAssocationList[folder], folderFullName.Trim(new char[] { '\\' }));
                                 }
 
-                                MitalixLogger.Log(LoggingLevel.DEBUG, $@"Edge: Found folder list count {fullNames.Count}");
+                                MitalixLogger.Log(LoggingLevel.TRACE, $@"Edge: Found folder list count {fullNames.Count}");
 
                                 foreach (Guid shortcut in folderList.Keys)
                                 {
@@ -452,11 +452,11 @@ namespace VelneNia.BrowserManagers
 
             if (results != null)
             {
-                MitalixLogger.Log(LoggingLevel.DEBUG, $@"Edge: Getting favorites list ... completed returning {results.Count()} items");
+                MitalixLogger.Log(LoggingLevel.TRACE, $@"Edge: Getting favorites list ... completed returning {results.Count()} items");
             }
             else
             {
-                MitalixLogger.Log(LoggingLevel.DEBUG, $@"Edge: Getting favorites list ... completed returning -1 items");
+                MitalixLogger.Log(LoggingLevel.TRACE, $@"Edge: Getting favorites list ... completed returning -1 items");
             }
 
             return results;
@@ -467,7 +467,7 @@ namespace VelneNia.BrowserManagers
         /// </summary>
         protected void AddLocalEntry(MitalixShortCutDetails shortcutDetails)
         {
-            MitalixLogger.Log(LoggingLevel.DEBUG, $@"Edge: Adding {shortcutDetails.ShortcutTitle}");
+            MitalixLogger.Log(LoggingLevel.TRACE, $@"Edge: Adding {shortcutDetails.ShortcutTitle}");
 
             using (Session sessionCheck = new Session(_instance))
             {
@@ -475,7 +475,7 @@ namespace VelneNia.BrowserManagers
                 {
                     if (dbAccess.GetDbId() == JET_DBID.Nil)
                     {
-                        MitalixLogger.Log(LoggingLevel.DEBUG, "Edge: Adding failed to open DB");
+                        MitalixLogger.Log(LoggingLevel.TRACE, "Edge: Adding failed to open DB");
                     }
                     else
                     {
@@ -521,7 +521,7 @@ namespace VelneNia.BrowserManagers
         /// </summary>
         protected void RemoveLocalEntry(MitalixShortCutDetails shortcutDetails)
         {
-            MitalixLogger.Log(LoggingLevel.DEBUG, $@"Edge: Removing {shortcutDetails.ShortcutTitle}");
+            MitalixLogger.Log(LoggingLevel.TRACE, $@"Edge: Removing {shortcutDetails.ShortcutTitle}");
 
             using (Session sessionCheck = new Session(_instance))
             {
@@ -529,7 +529,7 @@ namespace VelneNia.BrowserManagers
                 {
                     if (dbAccess.GetDbId() == JET_DBID.Nil)
                     {
-                        MitalixLogger.Log(LoggingLevel.DEBUG, "Edge: Adding failed to open DB");
+                        MitalixLogger.Log(LoggingLevel.TRACE, "Edge: Adding failed to open DB");
                     }
                     else
                     {
@@ -918,7 +918,7 @@ namespace VelneNia.BrowserManagers
                 }
                 catch (Exception eX)
                 {
-                    MitalixLogger.Log(LoggingLevel.CRITICAL, eX, "InitialiseBrowser thread failed for Edge");
+                    MitalixLogger.Log(LoggingLevel.CRITICAL_ERROR, eX, "InitialiseBrowser thread failed for Edge");
                 }
             });
         }

@@ -28,10 +28,10 @@ namespace VelneNia.BrowserManagers
         {
             List<MitalixShortCutDetails> newList = this.GetShortcutDetails();
 
-            MitalixLogger.Log(LoggingLevel.INFO,
+            MitalixLogger.Log(LoggingLevel.Simple,
                 $"Chrome: Adding {shortcutDetails.ShortcutTitle} to {newList.Count()} entries");
             this.WriteBookmarkFile(fullList);
-            MitalixLogger.Log(LoggingLevel.VERBOSE,
+            MitalixLogger.Log(LoggingLevel.Medium,
                 $"Chrome: Adding {shortcutDetails.ShortcutTitle} ... completed");
         }
 
@@ -39,17 +39,17 @@ namespace VelneNia.BrowserManagers
         {
             List<MitalixShortCutDetails> newList = this.GetShortcutDetails();
 
-            MitalixLogger.Log(LoggingLevel.INFO,
+            MitalixLogger.Log(LoggingLevel.Simple,
                 $"Chrome: Removing {shortcutDetails.ShortcutTitle} from {newList.Count()} entries");
             this.WriteBookmarkFile(fullList);
-            MitalixLogger.Log(LoggingLevel.VERBOSE,
+            MitalixLogger.Log(LoggingLevel.Medium,
                 $"Chrome: Removing {shortcutDetails.ShortcutTitle} ... completed");
         }
 
         public List<MitalixShortCutDetails> GetShortcutDetails()
         {
             List<MitalixShortCutDetails> returnValue = new List<MitalixShortCutDetails>();
-            MitalixLogger.Log(LoggingLevel.INFO, "Chrome: Getting shortcut list");
+            MitalixLogger.Log(LoggingLevel.Simple, "Chrome: Getting shortcut list");
 
             if (_mitalixFileSystem.DirectoryExists(_sourceFolder))
             {
@@ -119,7 +119,7 @@ namespace VelneNia.BrowserManagers
                             }
                         }
                     }
-                    MitalixLogger.Log(LoggingLevel.DEBUG, $"Chrome: Built folder list {folderList.Keys.Count}");
+                    MitalixLogger.Log(LoggingLevel.Full, $"Chrome: Built folder list {folderList.Keys.Count}");
 
                     Dictionary<string, string> expandedfolder = new Dictionary<string, string>();
                     foreach (string key in folderList.Keys)
@@ -138,10 +138,10 @@ namespace VelneNia.BrowserManagers
 
                         expandedfolder.Add($"{key}.children", baseFolderName);
                     }
-                    MitalixLogger.Log(LoggingLevel.DEBUG, $"Chrome: Built expanded list {expandedfolder.Keys.Count}");
+                    MitalixLogger.Log(LoggingLevel.Full, $"Chrome: Built expanded list {expandedfolder.Keys.Count}");
                     foreach (string key in expandedfolder.Keys)
                     {
-                        MitalixLogger.Log(LoggingLevel.DEBUG, $"Chrome:\t\t{key}");
+                        MitalixLogger.Log(LoggingLevel.Full, $"Chrome:\t\t{key}");
                     }
 
                     foreach (string key in folderFound.Keys)
@@ -167,15 +167,15 @@ namespace VelneNia.BrowserManagers
                         }
                     }
 
-                    MitalixLogger.Log(LoggingLevel.DEBUG, $"Chrome: Built shortcut list {returnValue.Count}");
+                    MitalixLogger.Log(LoggingLevel.Full, $"Chrome: Built shortcut list {returnValue.Count}");
                     foreach (MitalixShortCutDetails shortcut in returnValue)
                     {
-                        MitalixLogger.Log(LoggingLevel.DEBUG, $"Chrome:\t\t {shortcut.ShortcutTitle} in folder {shortcut.FolderName}");
+                        MitalixLogger.Log(LoggingLevel.Full, $"Chrome:\t\t {shortcut.ShortcutTitle} in folder {shortcut.FolderName}");
                     }
                 }
             }
 
-            MitalixLogger.Log(LoggingLevel.INFO,
+            MitalixLogger.Log(LoggingLevel.Simple,
                 $"Chrome: Getting shortcut list with {returnValue.Count()} entries ... completed");
             return returnValue;
         }
@@ -187,7 +187,7 @@ namespace VelneNia.BrowserManagers
 
         protected void WriteBookmarkFile(List<MitalixShortCutDetails> newList)
         {
-            MitalixLogger.Log(LoggingLevel.INFO, "Chrome: Writing bookmark file");
+            MitalixLogger.Log(LoggingLevel.Simple, "Chrome: Writing bookmark file");
             Dictionary<string, List<MitalixShortCutDetails>> barFavouritesTree =
                 new Dictionary<string, List<MitalixShortCutDetails>>();
             Dictionary<string, List<MitalixShortCutDetails>> otherFavouritesTree =
@@ -259,7 +259,7 @@ namespace VelneNia.BrowserManagers
             {
                 if (!_mitalixFileSystem.CreateDirectory(_sourceFolder))
                 {
-                    MitalixLogger.Log(LoggingLevel.CRITICAL, $"Chrome: Failed to create source folder {_sourceFolder}.");
+                    MitalixLogger.Log(LoggingLevel.Emergency, $"Chrome: Failed to create source folder {_sourceFolder}.");
                     return;
                 }
             }
@@ -338,12 +338,12 @@ namespace VelneNia.BrowserManagers
             {
                 _mitalixFileSystem.DeleteFile(fileName + ".bak");
             }
-            MitalixLogger.Log(LoggingLevel.INFO, "Chrome: Writing bookmark file ... completed");
+            MitalixLogger.Log(LoggingLevel.Simple, "Chrome: Writing bookmark file ... completed");
         }
 
         protected void AddShortcuts(JsonTextWriter writer, string fullfolder, bool barItemsOnly, Dictionary<string, List<MitalixShortCutDetails>> folderList)
         {
-            MitalixLogger.Log(LoggingLevel.DEBUG, $"Chrome: Add Shortcuts for folder {fullfolder}");
+            MitalixLogger.Log(LoggingLevel.Full, $"Chrome: Add Shortcuts for folder {fullfolder}");
             foreach (string key in folderList.Keys.Where(i => i == fullfolder))
             {
                 SortedDictionary<int, MitalixShortCutDetails> positionList = new SortedDictionary<int, MitalixShortCutDetails>();
@@ -351,7 +351,7 @@ namespace VelneNia.BrowserManagers
                 {
                     int newPostion = shortCutDetails.position;
                     while (positionList.ContainsKey(newPostion)) newPostion++;
-                    MitalixLogger.Log(LoggingLevel.DEBUG, $"\tAdd Shortcut {shortCutDetails.position} {shortCutDetails.ShortcutTitle}");
+                    MitalixLogger.Log(LoggingLevel.Full, $"\tAdd Shortcut {shortCutDetails.position} {shortCutDetails.ShortcutTitle}");
                     positionList.Add(newPostion, shortCutDetails);
                 }
 

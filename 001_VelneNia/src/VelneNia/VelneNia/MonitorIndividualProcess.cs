@@ -40,7 +40,7 @@ namespace VelneNia
 
 		public void StartMonitor()
 		{
-			MitalixLogger.Log(LoggingLevel.INFO, string.Format("{0} Monitoring registry {1}", ExeName, RegistryKeyName));
+			MitalixLogger.Log(LoggingLevel.Info, string.Format("{0} Monitoring registry {1}", ExeName, RegistryKeyName));
 
 			_monitor = new RegistryChangeMonitor(this);
 			if (Process.GetProcessesByName(ExeName).Where(x => x.SessionId == _sessionId).Count() == 0)
@@ -55,10 +55,10 @@ namespace VelneNia
 
 		protected void Monitor_Changed(object sender)
 		{
-			MitalixLogger.Log(LoggingLevel.INFO, string.Format("Registry fired on '{0}'", RegistryKeyName));
+			MitalixLogger.Log(LoggingLevel.Info, string.Format("Registry fired on '{0}'", RegistryKeyName));
 			if (!_monitor.DoesKeyExist(RegistryKeyName, RegistryValueName))
 			{
-				MitalixLogger.Log(LoggingLevel.INFO, string.Format("Registry fired on '{0}' being cleared, so ignored", RegistryKeyName));
+				MitalixLogger.Log(LoggingLevel.Info, string.Format("Registry fired on '{0}' being cleared, so ignored", RegistryKeyName));
 			}
 			else
 			{
@@ -67,7 +67,7 @@ namespace VelneNia
 					Process process = null;
 					int count = 5;
 
-					MitalixLogger.Log(LoggingLevel.INFO, string.Format("Registry Getting process '{0}'", ExeName));
+					MitalixLogger.Log(LoggingLevel.Info, string.Format("Registry Getting process '{0}'", ExeName));
 					while (process == null && count > 0)
 					{
 						count--;
@@ -75,43 +75,43 @@ namespace VelneNia
 						if (explorer.Count() > 0)
 						{
 							process = explorer.First();
-							MitalixLogger.Log(LoggingLevel.INFO, string.Format("Registry Getting process '{0}'", process.Id));
+							MitalixLogger.Log(LoggingLevel.Info, string.Format("Registry Getting process '{0}'", process.Id));
 							break;
 						}
 						else
 						{
 							if (count > 0)
 							{
-								MitalixLogger.Log(LoggingLevel.INFO, string.Format("Registry Getting process waiting '{0}'", count));
+								MitalixLogger.Log(LoggingLevel.Info, string.Format("Registry Getting process waiting '{0}'", count));
 								Thread.Sleep(1000);
 							}
 						}
 					}
 
-					MitalixLogger.Log(LoggingLevel.INFO, string.Format("Registry Getting process '{0}' ... completed", RegistryKeyName));
+					MitalixLogger.Log(LoggingLevel.Info, string.Format("Registry Getting process '{0}' ... completed", RegistryKeyName));
 
 					if (process != null)
 					{
-						MitalixLogger.Log(LoggingLevel.INFO, string.Format("{0} Monitoring processId {1}", ExeName, process.Id));
+						MitalixLogger.Log(LoggingLevel.Info, string.Format("{0} Monitoring processId {1}", ExeName, process.Id));
 						process.WaitForExit();
 						_monitor.RemoveMonitorKeyValue(RegistryKeyName, RegistryValueName);
 
 						PostSessionMessage(process.Id, _sessionId, 0);
 
-						MitalixLogger.Log(LoggingLevel.INFO, string.Format("{0} Monitoring processId {1} ... completed", ExeName, process.Id));
+						MitalixLogger.Log(LoggingLevel.Info, string.Format("{0} Monitoring processId {1} ... completed", ExeName, process.Id));
 					}
 					else
 					{
-						MitalixLogger.Log(LoggingLevel.WARNING, string.Format("{0} process not found to monitor for session {1}", ExeName, _sessionId));
+						MitalixLogger.Log(LoggingLevel.Warn, string.Format("{0} process not found to monitor for session {1}", ExeName, _sessionId));
 					}
 				}
 				catch (Exception ex)
 				{
-					MitalixLogger.Log(LoggingLevel.CRITICAL, ex, string.Format("{0} process failed for {1}", ExeName, _sessionId));
+					MitalixLogger.Log(LoggingLevel.Fatal, ex, string.Format("{0} process failed for {1}", ExeName, _sessionId));
 				}
 			}
 
-			MitalixLogger.Log(LoggingLevel.INFO, string.Format("Registry fired on '{0}' ... completed", RegistryKeyName));
+			MitalixLogger.Log(LoggingLevel.Info, string.Format("Registry fired on '{0}' ... completed", RegistryKeyName));
 		}
 
 		protected void PostSessionMessage(int processId, int sessionId, int attached)
@@ -129,7 +129,7 @@ namespace VelneNia
 				output.Add(0);
 			}
 
-			MitalixLogger.Log(LoggingLevel.INFO, string.Format("{0} Session process {1} for session {2}: Attached {3}: length {4}", ExeName, processId, sessionId, attached, output.Count()));
+			MitalixLogger.Log(LoggingLevel.Info, string.Format("{0} Session process {1} for session {2}: Attached {3}: length {4}", ExeName, processId, sessionId, attached, output.Count()));
 			var data = output.ToArray();
 
 			using (var me = Process.GetCurrentProcess())
@@ -138,25 +138,25 @@ namespace VelneNia
 				{
 					using (NamedPipeClientStream pipeEvent = new NamedPipeClientStream(".", string.Format("MitalixProcessNotification_{0}", me.SessionId), PipeDirection.InOut))
 					{
-						MitalixLogger.Log(LoggingLevel.INFO, string.Format("{0} Waiting for session connection", ExeName));
+						MitalixLogger.Log(LoggingLevel.Info, string.Format("{0} Waiting for session connection", ExeName));
 						pipeEvent.Connect();
-						MitalixLogger.Log(LoggingLevel.INFO, string.Format("{0} session connected", ExeName));
+						MitalixLogger.Log(LoggingLevel.Info, string.Format("{0} session connected", ExeName));
 
 						pipeEvent.Write(data, 0, output.Count());
 						pipeEvent.Flush();
 
-						MitalixLogger.Log(LoggingLevel.INFO, string.Format("{0} Session message sent", ExeName));
+						MitalixLogger.Log(LoggingLevel.Info, string.Format("{0} Session message sent", ExeName));
 
 						int replyPid = 0;
 						pipeEvent.Read(data, 0, 4);
 						replyPid = BitConverter.ToInt32(data, 0);
 
-						MitalixLogger.Log(LoggingLevel.INFO, string.Format("{0} Session reply received {1} compares to {2}", ExeName, replyPid, processId));
+						MitalixLogger.Log(LoggingLevel.Info, string.Format("{0} Session reply received {1} compares to {2}", ExeName, replyPid, processId));
 					}
 				}
 				catch (Exception ex)
 				{
-					MitalixLogger.Log(LoggingLevel.CRITICAL, ex, string.Format("{0} Pipe Exception", ExeName));
+					MitalixLogger.Log(LoggingLevel.Fatal, ex, string.Format("{0} Pipe Exception", ExeName));
 				}
 			}
 		}

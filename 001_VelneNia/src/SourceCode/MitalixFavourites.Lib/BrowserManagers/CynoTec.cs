@@ -81,13 +81,13 @@ namespace VelneNia.BrowserManagers
         {
             if (!_mitalixFileSystem.DirectoryExists(_dbLocation))
             {
-                MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Firefox: failed to find Db location '{0}'", _dbLocation));
+                MitalixLogger.Log(LoggingLevel.Diagnostic, string.Format("Firefox: failed to find Db location '{0}'", _dbLocation));
                 return false;
             }
 
             if (!_mitalixFileSystem.FileExists(_dbFileSpec))
             {
-                MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Firefox: failed to find favorites Db '{0}'", _dbFileSpec));
+                MitalixLogger.Log(LoggingLevel.Diagnostic, string.Format("Firefox: failed to find favorites Db '{0}'", _dbFileSpec));
                 return false;
             }
 
@@ -98,7 +98,7 @@ namespace VelneNia.BrowserManagers
         {
             if (TOOLBAR_HEADER.Length == 0)
             {
-                MitalixLogger.Log(LoggingLevel.VERBOSE, "Firefox: Populate headers");
+                MitalixLogger.Log(LoggingLevel.Verbose, "Firefox: Populate headers");
 
                 try
                 {
@@ -125,28 +125,28 @@ namespace VelneNia.BrowserManagers
                         if (r.guid == TOOLBAR_HEADER_GUID)
                         {
                             TOOLBAR_HEADER = r.title;
-                            MitalixLogger.Log(LoggingLevel.VERBOSE, String.Format("Firefox: Populated header 'TOOLBAR_HEADER' {0}", TOOLBAR_HEADER));
+                            MitalixLogger.Log(LoggingLevel.Verbose, String.Format("Firefox: Populated header 'TOOLBAR_HEADER' {0}", TOOLBAR_HEADER));
                         }
 
                         if (r.guid == MENU_HEADER_GUID)
                         {
                             MENU_HEADER = r.title;
-                            MitalixLogger.Log(LoggingLevel.VERBOSE, String.Format("Firefox: Populated header 'MENU_HEADER' {0}", MENU_HEADER));
+                            MitalixLogger.Log(LoggingLevel.Verbose, String.Format("Firefox: Populated header 'MENU_HEADER' {0}", MENU_HEADER));
                         }
 
                         if (r.guid == OTHER_HEADER_GUID)
                         {
                             OTHER_HEADER = r.title;
-                            MitalixLogger.Log(LoggingLevel.VERBOSE, String.Format("Firefox: Populated header 'OTHER_HEADER' {0}", OTHER_HEADER));
+                            MitalixLogger.Log(LoggingLevel.Verbose, String.Format("Firefox: Populated header 'OTHER_HEADER' {0}", OTHER_HEADER));
                         }
                     }
                 }
                 catch (Exception e)
                 {
-                    MitalixLogger.Log(LoggingLevel.ERROR, e, "Firefox: Failed to process the master headers");
+                    MitalixLogger.Log(LoggingLevel.Oops, e, "Firefox: Failed to process the master headers");
                 }
 
-                MitalixLogger.Log(LoggingLevel.VERBOSE, "Firefox: Populate headers...completed");
+                MitalixLogger.Log(LoggingLevel.Verbose, "Firefox: Populate headers...completed");
 
             }
         }
@@ -176,7 +176,7 @@ namespace VelneNia.BrowserManagers
             {
                 if (! CreatePlacesSqliteDatabase())
                 {
-                    MitalixLogger.Log(LoggingLevel.ERROR, "Firefox: Failed to locate/create firefox place.sqlite database.");
+                    MitalixLogger.Log(LoggingLevel.Error, "Firefox: Failed to locate/create firefox place.sqlite database.");
                     _mitalixFileSystem.DeleteFile(_dbFileSpec);
                     return;
                 }
@@ -187,7 +187,7 @@ namespace VelneNia.BrowserManagers
             fullFolderName += shortcutDetails.FolderName;
             fullFolderName = fullFolderName.TrimEnd('\\');
             
-            MitalixLogger.Log(LoggingLevel.VERBOSE, String.Format("Firefox: Adding entry '{0}' '{1}'", shortcutDetails.ShortcutTitle, fullFolderName));
+            MitalixLogger.Log(LoggingLevel.Verbose, String.Format("Firefox: Adding entry '{0}' '{1}'", shortcutDetails.ShortcutTitle, fullFolderName));
 
             long folderId = FindFolderId(fullFolderName, true);
             if (folderId > 0)
@@ -199,31 +199,31 @@ namespace VelneNia.BrowserManagers
                 }
             }
             
-            MitalixLogger.Log(LoggingLevel.INFO, String.Format("Firefox: Adding entry '{0}' '{1}' ... completed", shortcutDetails.ShortcutTitle, fullFolderName));
+            MitalixLogger.Log(LoggingLevel.Information, String.Format("Firefox: Adding entry '{0}' '{1}' ... completed", shortcutDetails.ShortcutTitle, fullFolderName));
         }
 
         private bool CreatePlacesSqliteDatabase()
         {
-            MitalixLogger.Log(LoggingLevel.INFO, "Firefox: Attempting to create places.sqlite");
+            MitalixLogger.Log(LoggingLevel.Information, "Firefox: Attempting to create places.sqlite");
 
             if (! _mitalixFileSystem.DirectoryExists(_dbLocation))
             {
                 if (! _mitalixFileSystem.CreateDirectory(_dbLocation))
                 {
-                    MitalixLogger.Log(LoggingLevel.INFO, String.Format("Firefox: Failed to create directory: '{0}'", _dbLocation));
+                    MitalixLogger.Log(LoggingLevel.Information, String.Format("Firefox: Failed to create directory: '{0}'", _dbLocation));
                     return false;
                 }
             }
 
             var dbAccess = new BrideRo.SQLiteDatabaseAccess();
-            MitalixLogger.Log(LoggingLevel.INFO, string.Format("Firefox: Creating places.sqlite database:  '{0}'", _dbFileSpec));
+            MitalixLogger.Log(LoggingLevel.Information, string.Format("Firefox: Creating places.sqlite database:  '{0}'", _dbFileSpec));
             dbAccess.CreateDatabase(_dbFileSpec);
             DatabaseReader databaseReader = new DatabaseReader(dbAccess, this._dbConnectionCreate);
 
 
             if (!databaseReader.ExecuteNonQuery(Resource.PragmaSetPageSize, System.Data.CommandType.Text, new List<System.Data.IDbDataParameter>()))
             {
-                MitalixLogger.Log(LoggingLevel.ERROR, "Firefox: Failed to set pragma for page size.");
+                MitalixLogger.Log(LoggingLevel.Error, "Firefox: Failed to set pragma for page size.");
                 return false;
             }
 
@@ -238,7 +238,7 @@ namespace VelneNia.BrowserManagers
                 !databaseReader.ExecuteNonQuery(Resource.CreateIndexPlacesGuidUnique, System.Data.CommandType.Text, new List<System.Data.IDbDataParameter>())
             )
             {
-                MitalixLogger.Log(LoggingLevel.ERROR, "Firefox: Failed to create places table.");
+                MitalixLogger.Log(LoggingLevel.Error, "Firefox: Failed to create places table.");
                 return false;
             }
 
@@ -250,7 +250,7 @@ namespace VelneNia.BrowserManagers
                 !databaseReader.ExecuteNonQuery(Resource.CreateIndexHistroyVisitsFrom, System.Data.CommandType.Text, new List<System.Data.IDbDataParameter>())
             )
             {
-                MitalixLogger.Log(LoggingLevel.ERROR, "Firefox: Failed to create history visited table.");
+                MitalixLogger.Log(LoggingLevel.Error, "Firefox: Failed to create history visited table.");
                 return false;
             }
 
@@ -259,7 +259,7 @@ namespace VelneNia.BrowserManagers
                 !databaseReader.ExecuteNonQuery(Resource.CreateTableInputHistory, System.Data.CommandType.Text, new List<System.Data.IDbDataParameter>()) 
             )
             {
-                MitalixLogger.Log(LoggingLevel.ERROR, "Firefox: Failed to create input history table.");
+                MitalixLogger.Log(LoggingLevel.Error, "Firefox: Failed to create input history table.");
                 return false;
             }
 
@@ -274,13 +274,13 @@ namespace VelneNia.BrowserManagers
                 !databaseReader.ExecuteNonQuery(Resource.CreateIndexBookmarkGuidUnique, System.Data.CommandType.Text, new List<System.Data.IDbDataParameter>())
             )
             {
-                MitalixLogger.Log(LoggingLevel.ERROR, "Firefox: Failed to create bookmarks table.");
+                MitalixLogger.Log(LoggingLevel.Error, "Firefox: Failed to create bookmarks table.");
                 return false;
             }
 
             if (!databaseReader.ExecuteNonQuery(Resource.CreateBookmarkBaseFolders, System.Data.CommandType.Text, new List<System.Data.IDbDataParameter>()))
             {
-                MitalixLogger.Log(LoggingLevel.ERROR, "Firefox: Failed to set base table data.");
+                MitalixLogger.Log(LoggingLevel.Error, "Firefox: Failed to set base table data.");
                 return false;
             }
 
@@ -290,7 +290,7 @@ namespace VelneNia.BrowserManagers
                 !databaseReader.ExecuteNonQuery(Resource.CreateIndexKeywordsPlacesPostData, System.Data.CommandType.Text, new List<System.Data.IDbDataParameter>())
             )
             {
-                MitalixLogger.Log(LoggingLevel.ERROR, "Firefox: Failed to create keywords table.");
+                MitalixLogger.Log(LoggingLevel.Error, "Firefox: Failed to create keywords table.");
                 return false;
             }
 
@@ -300,7 +300,7 @@ namespace VelneNia.BrowserManagers
                 !databaseReader.ExecuteNonQuery(Resource.CreateAnonAttributesBaseData, System.Data.CommandType.Text, new List<System.Data.IDbDataParameter>())
             )
             {
-                MitalixLogger.Log(LoggingLevel.ERROR, "Firefox: Failed to create anno attribute table and data.");
+                MitalixLogger.Log(LoggingLevel.Error, "Firefox: Failed to create anno attribute table and data.");
                 return false;
             }
 
@@ -310,7 +310,7 @@ namespace VelneNia.BrowserManagers
                 !databaseReader.ExecuteNonQuery(Resource.CreateIndexAnnosPlaceAttribute, System.Data.CommandType.Text, new List<System.Data.IDbDataParameter>())
             )
             {
-                MitalixLogger.Log(LoggingLevel.ERROR, "Firefox: Failed to create annos table.");
+                MitalixLogger.Log(LoggingLevel.Error, "Firefox: Failed to create annos table.");
                 return false;
             }
 
@@ -320,25 +320,25 @@ namespace VelneNia.BrowserManagers
                 !databaseReader.ExecuteNonQuery(Resource.CreateIndexItemsAnnosItemAttribute, System.Data.CommandType.Text, new List<System.Data.IDbDataParameter>())
             )
             {
-                MitalixLogger.Log(LoggingLevel.ERROR, "Firefox: Failed to create items annos table.");
+                MitalixLogger.Log(LoggingLevel.Error, "Firefox: Failed to create items annos table.");
                 return false;
             }
 
             // create hosts table
             if (!databaseReader.ExecuteNonQuery(Resource.CreateTableHosts, System.Data.CommandType.Text, new List<System.Data.IDbDataParameter>()))
             {
-                MitalixLogger.Log(LoggingLevel.ERROR, "Firefox: Failed to create hosts table.");
+                MitalixLogger.Log(LoggingLevel.Error, "Firefox: Failed to create hosts table.");
                 return false;
             }
 
             // set setting version.
             if ( !databaseReader.ExecuteNonQuery(Resource.FireFoxSchemaVersion52, System.Data.CommandType.Text, new List<System.Data.IDbDataParameter>()))
             {
-                MitalixLogger.Log(LoggingLevel.ERROR, "Firefox: Failed to set schema version.");
+                MitalixLogger.Log(LoggingLevel.Error, "Firefox: Failed to set schema version.");
                 return false;
             }
 
-            MitalixLogger.Log(LoggingLevel.INFO, "Firefox: Successfully created places.sqlite");
+            MitalixLogger.Log(LoggingLevel.Information, "Firefox: Successfully created places.sqlite");
 
             return CheckFireFoxFavoritesDatabaseExists();
         }
@@ -354,7 +354,7 @@ namespace VelneNia.BrowserManagers
             fullFolderName += shortcutDetails.FolderName;
             fullFolderName = fullFolderName.TrimEnd('\\');
 
-            MitalixLogger.Log(LoggingLevel.VERBOSE, String.Format("Firefox: Removing entry '{0}' '{1}'", shortcutDetails.ShortcutTitle, fullFolderName));
+            MitalixLogger.Log(LoggingLevel.Verbose, String.Format("Firefox: Removing entry '{0}' '{1}'", shortcutDetails.ShortcutTitle, fullFolderName));
 
             long folderId = FindFolderId(fullFolderName, false);
             if (folderId > 0)
@@ -366,7 +366,7 @@ namespace VelneNia.BrowserManagers
                 }
             }
             
-            MitalixLogger.Log(LoggingLevel.INFO, String.Format("Firefox: Removing entry '{0}' '{1}' ... completed", shortcutDetails.ShortcutTitle, fullFolderName));
+            MitalixLogger.Log(LoggingLevel.Information, String.Format("Firefox: Removing entry '{0}' '{1}' ... completed", shortcutDetails.ShortcutTitle, fullFolderName));
         }
 
         protected long FindFolderId(string fullFolderName, bool addIfNotPresent)
@@ -409,7 +409,7 @@ namespace VelneNia.BrowserManagers
             }
             catch (Exception e)
             {
-                MitalixLogger.Log(LoggingLevel.ERROR, e, "Firefox: Failed to process finding the folder if folder names");
+                MitalixLogger.Log(LoggingLevel.Oops, e, "Firefox: Failed to process finding the folder if folder names");
                 postFolderTitleList.Clear();
             }
             
@@ -460,7 +460,7 @@ namespace VelneNia.BrowserManagers
                     }
                 }
             }
-            MitalixLogger.Log(LoggingLevel.INFO, string.Format("Firefox: Found folder '{0}' at {1}", fullFolderName, returnId));
+            MitalixLogger.Log(LoggingLevel.Information, string.Format("Firefox: Found folder '{0}' at {1}", fullFolderName, returnId));
 
             return returnId;
         }
@@ -488,9 +488,9 @@ namespace VelneNia.BrowserManagers
                                         dateValue,
                                         guidValue); // guid
 
-                MitalixLogger.Log(LoggingLevel.VERBOSE, String.Format("Firefox: SQL Add folder (1) {0}", cmd));
+                MitalixLogger.Log(LoggingLevel.Verbose, String.Format("Firefox: SQL Add folder (1) {0}", cmd));
                 bool Returnvalue = databaseReader.ExecuteNonQuery(cmd, System.Data.CommandType.Text, new List<System.Data.IDbDataParameter>());
-                MitalixLogger.Log(LoggingLevel.DEBUG, String.Format("Firefox: Return {0}, for '{1}'", Returnvalue, cmd));
+                MitalixLogger.Log(LoggingLevel.Diagnostic, String.Format("Firefox: Return {0}, for '{1}'", Returnvalue, cmd));
 
                 // get its ID
                 cmd = string.Format(@"
@@ -517,11 +517,11 @@ namespace VelneNia.BrowserManagers
             }
             catch (Exception e)
             {
-                MitalixLogger.Log(LoggingLevel.ERROR, e, String.Format("Firefox: Failed to add the folder {0}", folderName));
+                MitalixLogger.Log(LoggingLevel.Oops, e, String.Format("Firefox: Failed to add the folder {0}", folderName));
                 returnId = 0;
             }
 
-            MitalixLogger.Log(LoggingLevel.VERBOSE, string.Format("Firefox: Added folder {0}, at '{1}'", folderName, returnId));
+            MitalixLogger.Log(LoggingLevel.Verbose, string.Format("Firefox: Added folder {0}, at '{1}'", folderName, returnId));
 
             return returnId;
         }
@@ -556,11 +556,11 @@ namespace VelneNia.BrowserManagers
             }
             catch (Exception e)
             {
-                MitalixLogger.Log(LoggingLevel.ERROR, e, String.Format("Firefox: Failed to find the URL {0}", url));
+                MitalixLogger.Log(LoggingLevel.Oops, e, String.Format("Firefox: Failed to find the URL {0}", url));
                 returnValue.Clear();
             }
 
-            MitalixLogger.Log(LoggingLevel.INFO, string.Format("Firefox: Found url '{0}' at {1}", url, returnValue.FirstOrDefault()));
+            MitalixLogger.Log(LoggingLevel.Information, string.Format("Firefox: Found url '{0}' at {1}", url, returnValue.FirstOrDefault()));
             return returnValue.ToArray();
         }
 
@@ -585,7 +585,7 @@ namespace VelneNia.BrowserManagers
                                         dateValue);
 
             bool Returnvalue = databaseReader.ExecuteNonQuery(cmd, System.Data.CommandType.Text, new List<System.Data.IDbDataParameter>());
-            MitalixLogger.Log(LoggingLevel.DEBUG, String.Format("Return {0}, for '{1}'", Returnvalue, cmd));
+            MitalixLogger.Log(LoggingLevel.Diagnostic, String.Format("Return {0}, for '{1}'", Returnvalue, cmd));
 
             cmd = string.Format(@"
                                         SELECT 
@@ -609,13 +609,13 @@ namespace VelneNia.BrowserManagers
                 addedId = returnValues.Last<FireFoxPlaces>().id;
             }
             
-            MitalixLogger.Log(LoggingLevel.INFO, String.Format("Firefox: Added url '{0}' at {1}", url, addedId));
+            MitalixLogger.Log(LoggingLevel.Information, String.Format("Firefox: Added url '{0}' at {1}", url, addedId));
             return addedId;
         }
 
         protected string GetNextMitalixUniqueValue()
         {
-            MitalixLogger.Log(LoggingLevel.INFO, "Getting next unique value");
+            MitalixLogger.Log(LoggingLevel.Information, "Getting next unique value");
 
             string GuidPelvivioIndex = "Pelvivio_00000000";
             DatabaseReader databaseReader = new DatabaseReader(new SQLiteDatabaseAccess(), _dbConnection);
@@ -627,16 +627,16 @@ namespace VelneNia.BrowserManagers
 
             if (returnValues != null && returnValues.Count > 0)
             {
-                MitalixLogger.Log(LoggingLevel.INFO, "Successfully selected GUID from Firefox table.");
+                MitalixLogger.Log(LoggingLevel.Information, "Successfully selected GUID from Firefox table.");
                 GuidPelvivioIndex = returnValues.First<FireFoxBookmarks>().guid.ToString();
             }
 
-            MitalixLogger.Log(LoggingLevel.INFO, "Calculating next unique value.");
+            MitalixLogger.Log(LoggingLevel.Information, "Calculating next unique value.");
             int iPelvivioIndex = Int32.Parse(GuidPelvivioIndex.Substring(4));
 
             iPelvivioIndex++;
             string addValue = string.Format("Pelvivio_{0,8:D8}", iPelvivioIndex);
-            MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Firefox: unique value {0}, from '{1}' index {2}", addValue, GuidPelvivioIndex, iPelvivioIndex));
+            MitalixLogger.Log(LoggingLevel.Diagnostic, string.Format("Firefox: unique value {0}, from '{1}' index {2}", addValue, GuidPelvivioIndex, iPelvivioIndex));
 
             return addValue;
         }
@@ -663,7 +663,7 @@ namespace VelneNia.BrowserManagers
                                         guidPelvivioIndex);
 
             bool Returnvalue = databaseReader.ExecuteNonQuery(cmd, System.Data.CommandType.Text, new List<System.Data.IDbDataParameter>());
-            MitalixLogger.Log(LoggingLevel.DEBUG, String.Format("Firefox: Returned {0}, for '{1}'", Returnvalue, cmd));
+            MitalixLogger.Log(LoggingLevel.Diagnostic, String.Format("Firefox: Returned {0}, for '{1}'", Returnvalue, cmd));
         }
 
         protected void RemoveEntryDetails(long folderId, long urlId, VelneNia.Data.MitalixShortCutDetails shortcutItem)
@@ -684,7 +684,7 @@ namespace VelneNia.BrowserManagers
                                         shortcutItem.ShortcutTitle.Replace("'", "''"));
 
             bool Returnvalue = databaseReader.ExecuteNonQuery(cmd, System.Data.CommandType.Text, new List<System.Data.IDbDataParameter>());
-            MitalixLogger.Log(LoggingLevel.DEBUG, String.Format("Firefox: Return {0}, for '{1}'", Returnvalue, cmd));
+            MitalixLogger.Log(LoggingLevel.Diagnostic, String.Format("Firefox: Return {0}, for '{1}'", Returnvalue, cmd));
 
             // we delete empty folders, not sure if this is correct.
             if (GetFolderChildCount(folderId) == 0)
@@ -697,9 +697,9 @@ namespace VelneNia.BrowserManagers
                                             id = '{0}'",
                                         folderId);
 
-                MitalixLogger.Log(LoggingLevel.VERBOSE, String.Format("Firefox: SQL Delete entry (2) {0}", cmd));
+                MitalixLogger.Log(LoggingLevel.Verbose, String.Format("Firefox: SQL Delete entry (2) {0}", cmd));
                 Returnvalue = databaseReader.ExecuteNonQuery(cmd, System.Data.CommandType.Text, new List<System.Data.IDbDataParameter>());
-                MitalixLogger.Log(LoggingLevel.DEBUG, String.Format("Firefox: Return {0}, for '{1}'", Returnvalue, cmd));
+                MitalixLogger.Log(LoggingLevel.Diagnostic, String.Format("Firefox: Return {0}, for '{1}'", Returnvalue, cmd));
             }
         }
 
@@ -718,7 +718,7 @@ namespace VelneNia.BrowserManagers
                                     type=2   
                                 ORDER BY parent");
 
-            MitalixLogger.Log(LoggingLevel.VERBOSE, String.Format("Firefox: SQL Read Folders {0}", cmd));
+            MitalixLogger.Log(LoggingLevel.Verbose, String.Format("Firefox: SQL Read Folders {0}", cmd));
 
             List<FireFoxBookmarks> returnValues = databaseReader
                     .ExecuteCommand<FireFoxBookmarks>(cmd, System.Data.CommandType.Text, new List<System.Data.IDbDataParameter>())
@@ -770,7 +770,7 @@ namespace VelneNia.BrowserManagers
                                 type=1
                             ORDER BY parent");
 
-            MitalixLogger.Log(LoggingLevel.VERBOSE, String.Format("Firefox: SQL Read bookmarks {0}", cmd));
+            MitalixLogger.Log(LoggingLevel.Verbose, String.Format("Firefox: SQL Read bookmarks {0}", cmd));
 
             List<FireFoxBookmarksDetails> returnValues = databaseReader
                     .ExecuteCommand<FireFoxBookmarksDetails>(cmd, System.Data.CommandType.Text, new List<System.Data.IDbDataParameter>())
@@ -791,7 +791,7 @@ namespace VelneNia.BrowserManagers
                     }
                     else
                     {
-                        MitalixLogger.Log(LoggingLevel.VERBOSE, string.Format("Firefox: Failed to find parent {0}", bookmarkParentId));
+                        MitalixLogger.Log(LoggingLevel.Verbose, string.Format("Firefox: Failed to find parent {0}", bookmarkParentId));
                         fullFolderName = "UNKNOWN\\" + fullFolderName;
                         break;
                     }
@@ -858,7 +858,7 @@ namespace VelneNia.BrowserManagers
                                 AND
                                     moz_bookmarks.fk IS NULL");
 
-            MitalixLogger.Log(LoggingLevel.VERBOSE, String.Format("Firefox: SQL Read Folders {0}", cmd));
+            MitalixLogger.Log(LoggingLevel.Verbose, String.Format("Firefox: SQL Read Folders {0}", cmd));
 
             List<FireFoxBookmarks> returnValues = databaseReader
                     .ExecuteCommand<FireFoxBookmarks>(cmd, System.Data.CommandType.Text, new List<System.Data.IDbDataParameter>())
@@ -879,7 +879,7 @@ namespace VelneNia.BrowserManagers
                             AND
                                 moz_bookmarks.fk IS NULL", favoritesBaseLineGUID);
 
-            MitalixLogger.Log(LoggingLevel.VERBOSE, String.Format("Firefox: SQL get Folder count (2) {0}", cmd));
+            MitalixLogger.Log(LoggingLevel.Verbose, String.Format("Firefox: SQL get Folder count (2) {0}", cmd));
             returnValues = returnValues = databaseReader
                     .ExecuteCommand<FireFoxBookmarks>(cmd, System.Data.CommandType.Text, new List<System.Data.IDbDataParameter>())
                     .ToList();
@@ -900,14 +900,14 @@ namespace VelneNia.BrowserManagers
                                 WHERE
                                     moz_bookmarks.parent = {0}", folderID);
 
-                MitalixLogger.Log(LoggingLevel.VERBOSE, String.Format("Firefox: SQL get Folder count(3) {0}", cmd));
+                MitalixLogger.Log(LoggingLevel.Verbose, String.Format("Firefox: SQL get Folder count(3) {0}", cmd));
                 returnValue = databaseReader
                     .ExecuteCommand<FireFoxBookmarks>(cmd, System.Data.CommandType.Text, new List<System.Data.IDbDataParameter>())
                     .ToList()
                     .Count<FireFoxBookmarks>();
             }
 
-            MitalixLogger.Log(LoggingLevel.DEBUG, String.Format("Firefox: Child folder count is {0}, for folder id {1}", returnValue, folderID));
+            MitalixLogger.Log(LoggingLevel.Diagnostic, String.Format("Firefox: Child folder count is {0}, for folder id {1}", returnValue, folderID));
 
             return returnValue;
         }

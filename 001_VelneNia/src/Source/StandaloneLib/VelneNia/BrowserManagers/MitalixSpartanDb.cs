@@ -25,13 +25,13 @@ namespace VelneNia.BrowserManagers
                 JET_wrn ret = Api.JetOpenDatabase(_masterSession, _dbFileSpec, null, out _dbId, OpenDatabaseGrbit.None);
                 if (ret != JET_wrn.Success)
                 {
-                    SolleNor.MitalixLogger.Log(SolleNor.LoggingLevel.CRITICAL, string.Format("Edge: API error {0}, Open DB", ret));
+                    SolleNor.MitalixLogger.Log(SolleNor.LoggingLevel.FATAL, string.Format("Edge: API error {0}, Open DB", ret));
                     CloseDb();
                 }
             }
             catch (Exception ex)
             {
-                SolleNor.MitalixLogger.Log(SolleNor.LoggingLevel.CRITICAL, ex, string.Format("Edge: Failed to open DB '{0}'", _dbFileSpec));
+                SolleNor.MitalixLogger.Log(SolleNor.LoggingLevel.FATAL, ex, string.Format("Edge: Failed to open DB '{0}'", _dbFileSpec));
                 CloseDb();
             }
             SolleNor.MitalixLogger.Log(SolleNor.LoggingLevel.DEBUG, string.Format("Edge: Opening DB '{0}' ... completed", _dbFileSpec));
@@ -50,7 +50,7 @@ namespace VelneNia.BrowserManagers
             }
             catch (Exception ex)
             {
-                SolleNor.MitalixLogger.Log(SolleNor.LoggingLevel.WARNING, ex, "Edge: Closing DB Failed");
+                SolleNor.MitalixLogger.Log(SolleNor.LoggingLevel.WARN, ex, "Edge: Closing DB Failed");
             }
             SolleNor.MitalixLogger.Log(SolleNor.LoggingLevel.DEBUG, string.Format("Edge: Closing DB '{0}' ... completed", _dbFileSpec));
         }
