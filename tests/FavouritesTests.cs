@@ -129,8 +129,9 @@ namespace Mitalix.Tests
             }
         }
 
+        /// <summary>PelvivioSync as Program.Main starts it behind the licence check (the monitor's stop flag is static: one start a process).</summary>
         [Fact]
-        public void ProcessStartAndExitNoticesSyncTheBrowser()
+        public void PelvivioSyncSyncsABrowserOnItsProcessNoticesAndStops()
         {
             using (var chrome = new ChromeProfile())
             using (var firefox = new FirefoxProfile(chrome.Root))
@@ -140,13 +141,20 @@ namespace Mitalix.Tests
                 firefox.CreatePlaces();
                 firefox.Execute("places.sqlite", "INSERT INTO moz_places (id, url, title, guid) VALUES (100, 'https://firefox.example/', 'Firefox site', 'placeguid100');" +
                     "INSERT INTO moz_bookmarks (type, fk, parent, position, title, guid) VALUES (1, 100, 3, 0, 'Firefox site', 'bookmark0100')");
-                MasterListManager master = Master(chrome, registry, new List<DefaultBrowserFavorites>(), new List<string>());
+                var fileSystem = new MitalixFileSystem(new FileSystem());
+                var configuration = new PelvivioFavoritesConfiguration(registry, fileSystem);
+                configuration.LoadConfiguration(chrome.Root);
+                configuration.ProcessChrome = configuration.ProcessFirefox = true;
                 int session = System.Diagnostics.Process.GetCurrentProcess().SessionId;
-                using (new System.Threading.EventWaitHandle(false, System.Threading.EventResetMode.ManualReset, "Global\\Mitalix_Session_Pipe_" + session))
+                Type processingType = Type.GetType("PelvivioFav.PelvivioFavoritesProcessing, PelvivioSync", true);
+                using (new System.Threading.EventWaitHandle(false, System.Threading.EventResetMode.ManualReset, "Global\\Mitalix_Session_" + session))
+                using (var pipeReady = new System.Threading.EventWaitHandle(false, System.Threading.EventResetMode.ManualReset, "Global\\Mitalix_Session_Pipe_" + session))
+                using (var processing = (IDisposable)Activator.CreateInstance(processingType, configuration, registry, fileSystem))
                 using (var browser = System.Diagnostics.Process.Start("sleep", "5"))
                 {
-                    var monitor = new MitalixProcessMonitor();
-                    monitor.StartMonitoringProcesses(new MitalixProcessMonitorData(master), false);
+                    var thread = new System.Threading.Thread(() => processingType.GetMethod("ProcessFavorites").Invoke(processing, null));
+                    thread.Start();
+                    Assert.True(pipeReady.WaitOne(10000));
                     var message = new byte[276];
                     BitConverter.GetBytes(browser.Id).CopyTo(message, 0);
                     BitConverter.GetBytes(1).CopyTo(message, 12);
@@ -161,14 +169,15 @@ namespace Mitalix.Tests
                     Assert.Contains("https://firefox.example/", File.ReadAllText(Path.Combine(chrome.Profile, "Bookmarks")));
                     WriteBookmarks(chrome, ("Chrome site", "https://chrome.example/"), ("Firefox site", "https://firefox.example/"), ("Added", "https://added.example/"));
                     browser.WaitForExit();
-                    string masterFile = Path.Combine(chrome.Root, "master", MasterFile);
+                    string masterFile = Path.Combine(chrome.Root, "Mitalix", "BrowserFavorites", MasterFile);
                     for (int i = 0; i < 50 && !File.ReadAllText(masterFile).Contains("added.example"); i++)
                     {
                         System.Threading.Thread.Sleep(200);
                     }
 
+                    processingType.GetMethod("StopProcessFavorites").Invoke(processing, new object[] { true });
+                    Assert.True(thread.Join(10000));
                     Assert.Contains("https://added.example/", File.ReadAllText(masterFile));
-                    monitor.StopMonitoringProcesses();
                 }
             }
         }

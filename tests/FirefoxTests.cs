@@ -50,6 +50,7 @@ namespace Mitalix.Tests
                 options.firefoxDataCollectionRequired = true;
                 options.firefoxDataCollectionPath = collection;
                 int remainingBefore = DataCounters.overallDataCounters.CounterInformation[DataEntry.Firefox_Cookies].remainingEntries;
+                long compressedBefore = DataCounters.overallDataCounters.compressionInfo[DbType.Firefox].before;
 
                 Assert.True(new FirefoxHandler(new FileSystem()).ProcessFireFox(options));
 
@@ -60,7 +61,7 @@ namespace Mitalix.Tests
                 Assert.False(Directory.Exists(Path.Combine(profile.LocalProfile, "cache2")));
                 Assert.False(File.Exists(Path.Combine(profile.Profile, "webappsstore.sqlite")));
                 Assert.Equal(new[] { "moz-extension+++1234" }, Directory.GetDirectories(Path.Combine(profile.Profile, "storage", "default")).Select(Path.GetFileName));
-                Assert.True(DataCounters.overallDataCounters.compressionInfo[DbType.Firefox].before > 0);
+                Assert.True(DataCounters.overallDataCounters.compressionInfo[DbType.Firefox].before > compressedBefore);
                 Assert.Equal(remainingBefore + 2, DataCounters.overallDataCounters.CounterInformation[DataEntry.Firefox_Cookies].remainingEntries);
                 string report = File.ReadAllText(Path.Combine(collection, "N_FirefoxCookies_" + options.sessionGuid + ".txt"));
                 Assert.Contains("|Removed|.old.example|.old.example|a|", report);

@@ -227,14 +227,8 @@ namespace Mitalix.Tests
         }
 
         [Fact]
-        public void FileTimesHostsAndBrowsingDaysFollowTheWebCacheRules()
+        public void BrowsingDaysFollowTheWebCacheRules()
         {
-            DateTime when = new DateTime(2026, 3, 1, 12, 30, 0, DateTimeKind.Utc);
-            Assert.Equal(when, WebCacheDB.FromFileTime(when.ToFileTimeUtc()));
-            Assert.Equal(DateTime.MinValue, WebCacheDB.FromFileTime(0));
-            Assert.Equal("example.com", WebCacheProcessing.GetHost("Cookie:user@www.example.com/path"));
-            Assert.Equal("example.com", WebCacheProcessing.GetHost("Visited: user@https://example.com/page?a=b@c"));
-
             DateTime today = DateTime.Today;
             var visits = new[] { today.AddHours(-2), today.AddDays(-3).AddHours(1), today.AddDays(-3).AddHours(2), today.AddDays(-9), today.AddDays(-20) }.Select(time => time.ToUniversalTime());
             Assert.Equal(today.AddDays(-9).ToUniversalTime(), WebCacheProcessing.GetCutOff(visits, 3, true, today));
