@@ -101,6 +101,7 @@ namespace Mitalix.Tests
                 typeof(WebCacheCleanupMain).GetField("configSettings", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, settings);
                 MitalixProcessingOptions options = settings.GenerateProcessingOptions();
                 int removedBefore = DataCounters.overallDataCounters.CounterInformation[DataEntry.IE_Cookies].removedEntries;
+                long compactedBefore = DataCounters.overallDataCounters.compressionInfo[DbType.WebCache].before;
 
                 object result = typeof(WebCacheCleanupMain).GetMethod("ProcessCoreFunctionality", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { options, false });
 
@@ -112,6 +113,7 @@ namespace Mitalix.Tests
                 Assert.Equal(2, Rows(database, 2).Count);
                 Assert.Empty(Rows(database, 3));
                 Assert.Equal(removedBefore + 1, DataCounters.overallDataCounters.CounterInformation[DataEntry.IE_Cookies].removedEntries);
+                Assert.True(DataCounters.overallDataCounters.compressionInfo[DbType.WebCache].before > compactedBefore);
                 Assert.Contains("|Removed|old.example|old.example|", File.ReadAllText(Path.Combine(collection, "N_IECookies_" + options.sessionGuid + ".txt")));
                 Assert.Equal(0, chrome.Count("cookies", "SELECT count(*) FROM cookies"));
                 Assert.Equal(0, firefox.Count("cookies.sqlite", "SELECT count(*) FROM moz_cookies"));
@@ -207,6 +209,7 @@ namespace Mitalix.Tests
                 File.WriteAllText(Path.Combine(cookies, "orphan2.cookie"), "data");
                 MitalixProcessingOptions options = Options(o => o.ieOptions.cookiesOrphaned = true);
                 FileManager.SetDeletionLimit(1, database);
+                long removedBytesBefore = DataCounters.overallDataCounters.CounterInformation[DataEntry.IE_Cookies].DiskSpaceRemoved;
                 try
                 {
                     Assert.Equal(0, Process(database, root, options));
@@ -218,7 +221,52 @@ namespace Mitalix.Tests
 
                 Assert.Equal(new long[] { 1 }, Rows(database, 1).Select(row => (long)row["EntryId"]));
                 Assert.Equal(2, Directory.GetFiles(cookies).Length);
+                Assert.Equal(removedBytesBefore + "data".Length, DataCounters.overallDataCounters.CounterInformation[DataEntry.IE_Cookies].DiskSpaceRemoved);
                 Assert.Contains(Path.Combine(cookies, "a.cookie"), Directory.GetFiles(cookies));
+            }
+            finally
+            {
+                Directory.Delete(root, true);
+            }
+        }
+
+        [Fact]
+        public void AFailedCompactionIsNotASuccess()
+        {
+            string root = Path.Combine(Path.GetTempPath(), "mitalixwebcache" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                string database = WriteWebCache(Path.Combine(root, "webcache"), (1, "Content", Path.Combine(root, "content"), new[] { Entry(1, "https://a.example/x.js", "x.js", Now) }));
+                File.WriteAllText(Path.Combine(root, "webcache", "Temp"), "not a folder");
+
+                Assert.NotEqual(0, Process(database, root, Options(o => o.compressData = true)));
+            }
+            finally
+            {
+                Directory.Delete(root, true);
+            }
+        }
+
+        [Fact]
+        public void ThirdPartyCookiesAreJudgedByTheHistoryBeforeItIsCleaned()
+        {
+            string root = Path.Combine(Path.GetTempPath(), "mitalixwebcache" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                string database = WriteWebCache(Path.Combine(root, "webcache"),
+                    (1, "History", Path.Combine(root, "history"), new[] { Entry(1, "Visited: user@https://visited.example/", null, Now) }),
+                    (2, "Cookies", Path.Combine(root, "cookies"), new[] { Entry(1, "Cookie:user@visited.example/", "v.cookie", Now), Entry(2, "Cookie:user@other.example/", "o.cookie", Now) }));
+                MitalixProcessingOptions options = Options(o =>
+                {
+                    o.ieOptions.history = true;
+                    o.ieOptions.historyCount = -1;
+                    o.ieOptions.cookiesThirdParty = true;
+                });
+
+                Assert.Equal(0, Process(database, root, options));
+
+                Assert.Empty(Rows(database, 1));
+                Assert.Equal(new long[] { 1 }, Rows(database, 2).Select(row => (long)row["EntryId"]));
             }
             finally
             {

@@ -160,7 +160,9 @@ namespace MitalixDb
             try
             {
                 System.IO.Directory.CreateDirectory(folder);
-                Api.JetCompact(_db.GetSession(), _webCacheFile, Path.Combine(folder, Path.GetFileName(_webCacheFile)), null, null, CompactGrbit.None);
+                string compacted = Path.Combine(folder, Path.GetFileName(_webCacheFile));
+                Api.JetCompact(_db.GetSession(), _webCacheFile, compacted, null, null, CompactGrbit.None);
+                DataCounters.overallDataCounters.UpdateCompressionStats(DbType.WebCache, FileManager.GetFileSize(_webCacheFile), FileManager.GetFileSize(compacted));
                 return true;
             }
             catch (Exception e)

@@ -15,8 +15,9 @@ namespace MitalixDb
     {
         private readonly MitalixFileSystem _fileSystem = new MitalixFileSystem(new FileSystem());
         private readonly Dictionary<string, MitalixDataLogger> _dataLoggers = new Dictionary<string, MitalixDataLogger>();
-        private readonly List<string> _filesToDelete = new List<string>();
+        private readonly Dictionary<string, DataEntry[]> _filesToDelete = new Dictionary<string, DataEntry[]>();
         private List<WebCacheContainer> _containers = new List<WebCacheContainer>();
+        private ILookup<WebCachePartition, string> _visitedHosts;
         private WebCacheDB _webCacheDB;
         private MitalixProcessingOptions _options;
 
@@ -35,7 +36,8 @@ namespace MitalixDb
         }
 
         /// <summary>
-        /// 0 on success, 1 when the database cannot be opened, 2 when processing it failed (nothing is kept then).
+        /// 0 on success, 1 when the database cannot be opened, 2 when processing it failed (nothing is kept then),
+        /// 3 when compacting it failed (the cleaned database stays where it is).
         /// </summary>
         public int ProcessWCMOptions(string webCacheFile, string userName, string tempPath, MitalixProcessingOptions options, string outputPath)
         {
@@ -51,6 +53,7 @@ namespace MitalixDb
                 }
 
                 _containers = _webCacheDB.GetContainers();
+                _visitedHosts = GetVisitedHosts();
                 if (!options.IsAuditOnlyMode)
                 {
                     _webCacheDB.BeginTransaction();
@@ -72,13 +75,16 @@ namespace MitalixDb
                     return 2;
                 }
 
-                _filesToDelete.ForEach(file => FileManager.DeleteFileWithinLimit(file));
-                if (options.compressData)
+                foreach (KeyValuePair<string, DataEntry[]> file in _filesToDelete)
                 {
-                    _webCacheDB.Compact(tempPath);
+                    long size = _fileSystem.GetFileSize(file.Key);
+                    if (FileManager.DeleteFileWithinLimit(file.Key))
+                    {
+                        BookRemovedSize(size, file.Value);
+                    }
                 }
 
-                return 0;
+                return options.compressData && !_webCacheDB.Compact(tempPath) ? 3 : 0;
             }
             catch (Exception e)
             {
@@ -186,7 +192,7 @@ namespace MitalixDb
             if (name.Equals("Cookies", StringComparison.OrdinalIgnoreCase))
             {
                 DateTime cutOff = GetCutOff(entries.Select(entry => entry.AccessedTime), browser.cookiesCount, browser.cookieCountActiveDays, today);
-                HashSet<string> visited = browser.cookiesThirdParty ? GetVisitedHosts(container.Partition) : null;
+                HashSet<string> visited = browser.cookiesThirdParty ? new HashSet<string>(_visitedHosts[container.Partition]) : null;
                 return new ContainerKind
                 {
                     Name = "Cookies", Counter = edge ? DataEntry.Edge_Cookies : DataEntry.IE_Cookies, KeySites = _options.keySiteRetentionCookies,
@@ -304,10 +310,14 @@ namespace MitalixDb
             return host.StartsWith("www.") ? host.Substring(4) : host;
         }
 
-        private HashSet<string> GetVisitedHosts(WebCachePartition partition)
+        /// <summary>
+        /// The sites of the History containers of each browser that removes third-party cookies, taken before any container is cleaned.
+        /// </summary>
+        private ILookup<WebCachePartition, string> GetVisitedHosts()
         {
-            return new HashSet<string>(_containers.Where(container => container.Partition == partition && IsHistory(container))
-                .SelectMany(container => _webCacheDB.GetEntries(container)).Select(entry => GetHost(entry.Url)));
+            return _containers.Where(container => IsHistory(container) && Browser(container).cookiesThirdParty)
+                .SelectMany(container => _webCacheDB.GetEntries(container).Select(entry => new { container.Partition, Host = GetHost(entry.Url) }))
+                .ToLookup(visit => visit.Partition, visit => visit.Host);
         }
 
         private static bool IsListed(string url, string[] sites)
@@ -320,14 +330,26 @@ namespace MitalixDb
             return container.Directory.TrimEnd('\\', '/') + "\\" + entry.FileName;
         }
 
+        /// <summary>
+        /// Picks a file to delete after the entries; its bytes are booked when it is deleted (in audit mode, at once).
+        /// </summary>
         private void RemoveFile(string file, DataEntry counter, DataEntry profile)
         {
-            long size = _fileSystem.GetFileSize(file);
-            DataCounters.overallDataCounters.UpdateDiskTotals(counter, DataEntryUpdateType.RemovedSize, size);
-            DataCounters.overallDataCounters.UpdateDiskTotals(profile, DataEntryUpdateType.RemovedSize, size);
-            if (!_options.IsAuditOnlyMode && !_filesToDelete.Contains(file))
+            if (_options.IsAuditOnlyMode)
             {
-                _filesToDelete.Add(file);
+                BookRemovedSize(_fileSystem.GetFileSize(file), counter, profile);
+            }
+            else if (!_filesToDelete.ContainsKey(file))
+            {
+                _filesToDelete.Add(file, new[] { counter, profile });
+            }
+        }
+
+        private static void BookRemovedSize(long size, params DataEntry[] counters)
+        {
+            foreach (DataEntry counter in counters)
+            {
+                DataCounters.overallDataCounters.UpdateDiskTotals(counter, DataEntryUpdateType.RemovedSize, size);
             }
         }
 
