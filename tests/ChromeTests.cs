@@ -111,6 +111,34 @@ namespace Mitalix.Tests
         }
 
         [Fact]
+        public void AuditOnlyCountsButChangesNothing()
+        {
+            using (var profile = new ChromeProfile())
+            {
+                DateTime now = DateTime.Now;
+                profile.AddCookie(".old.example", "a", now.AddDays(-30), now.AddDays(30));
+                profile.AddVisit(1, "https://old.example/", now.AddDays(-30));
+                profile.AddExtension("aaaaaaaa", "Any Extension");
+                Directory.CreateDirectory(Path.Combine(profile.Databases, "Cache"));
+                File.WriteAllText(Path.Combine(profile.Databases, "Cache", "data_1"), "cached");
+                MitalixProcessingOptions options = Options();
+                options.IsAuditOnlyMode = true;
+                options.chromeCookies = options.chromeHistory = options.chromeRemoveTempData = options.chromeRemoveExtensions = true;
+                options.chromeCookiesCount = options.chromeHistoryCount = 10;
+                options.chromeRemoveExtensionType = 2;
+                int removedBefore = DataCounters.overallDataCounters.CounterInformation[DataEntry.Chrome_Cookies].removedEntries;
+
+                Assert.True(ProcessChrome(options));
+
+                Assert.Equal(1, profile.Count("cookies", "SELECT count(*) FROM cookies"));
+                Assert.Equal(1, profile.Count("history", "SELECT count(*) FROM urls"));
+                Assert.True(Directory.Exists(Path.Combine(profile.Profile, "Extensions", "aaaaaaaa")));
+                Assert.True(File.Exists(Path.Combine(profile.Databases, "Cache", "data_1")));
+                Assert.Equal(removedBefore + 1, DataCounters.overallDataCounters.CounterInformation[DataEntry.Chrome_Cookies].removedEntries);
+            }
+        }
+
+        [Fact]
         public void BrowsingDaysRetentionKeepsTheDaysWithVisits()
         {
             using (var profile = new ChromeProfile())

@@ -70,6 +70,64 @@ namespace Mitalix.Tests
         }
 
         [Fact]
+        public void AuditOnlyCountsButChangesNothing()
+        {
+            using (var profile = new FirefoxProfile())
+            {
+                DateTime now = DateTime.Now;
+                profile.AddCookie("old.example", ".old.example", "a", now.AddDays(-30), now.AddDays(30));
+                Directory.CreateDirectory(Path.Combine(profile.LocalProfile, "cache2"));
+                File.WriteAllText(Path.Combine(profile.Profile, "webappsstore.sqlite"), "dom");
+                Directory.CreateDirectory(Path.Combine(profile.Profile, "storage", "default", "https+++site.example"));
+                MitalixProcessingOptions options = Options();
+                options.IsAuditOnlyMode = options.firefoxCookies = options.firefoxRemoveTempData = options.firefoxRemoveDOMData = true;
+                options.firefoxCookiesCount = 10;
+                int removedBefore = DataCounters.overallDataCounters.CounterInformation[DataEntry.Firefox_Cookies].removedEntries;
+
+                Assert.True(new FirefoxHandler(new FileSystem()).ProcessFireFox(options));
+
+                Assert.Equal(1, profile.Count("cookies.sqlite", "SELECT count(*) FROM moz_cookies"));
+                Assert.True(Directory.Exists(Path.Combine(profile.LocalProfile, "cache2")));
+                Assert.True(File.Exists(Path.Combine(profile.Profile, "webappsstore.sqlite")));
+                Assert.True(Directory.Exists(Path.Combine(profile.Profile, "storage", "default", "https+++site.example")));
+                Assert.Equal(removedBefore + 1, DataCounters.overallDataCounters.CounterInformation[DataEntry.Firefox_Cookies].removedEntries);
+            }
+        }
+
+        [Fact]
+        public void InstallsIniProfilesLoseTheirLocalCachesAndReportAllTheirCookies()
+        {
+            using (var profile = new FirefoxProfile())
+            {
+                DateTime now = DateTime.Now;
+                profile.AddCookie("old.example", ".old.example", "a", now.AddDays(-30), now.AddDays(30));
+                string second = Path.Combine(Path.GetDirectoryName(profile.Profile), "second.default");
+                string secondLocal = Path.Combine(Path.GetDirectoryName(profile.LocalProfile), "second.default");
+                Directory.CreateDirectory(second);
+                File.Copy(Path.Combine(profile.Profile, "cookies.sqlite"), Path.Combine(second, "cookies.sqlite"));
+                File.WriteAllText(Path.Combine(profile.AppData, "mozilla", "firefox", "installs.ini"), "[308046B0AF4A39CB]\nDefault=Profiles/test.default\n[Second]\nDefault=Profiles/second.default\n");
+                foreach (string local in new[] { profile.LocalProfile, secondLocal })
+                {
+                    Directory.CreateDirectory(Path.Combine(local, "cache2"));
+                    File.WriteAllText(Path.Combine(local, "cache2", "entry"), "cached");
+                }
+
+                string collection = Path.Combine(profile.Root, "collection");
+                MitalixProcessingOptions options = Options();
+                options.firefoxCookies = options.firefoxRemoveTempData = options.firefoxDataCollectionRequired = true;
+                options.firefoxCookiesCount = 10;
+                options.firefoxDataCollectionPath = collection;
+
+                Assert.True(new FirefoxHandler(new FileSystem()).ProcessFireFox(options));
+
+                Assert.False(Directory.Exists(Path.Combine(profile.LocalProfile, "cache2")));
+                Assert.False(Directory.Exists(Path.Combine(secondLocal, "cache2")));
+                string report = File.ReadAllText(Path.Combine(collection, "N_FirefoxCookies_" + options.sessionGuid + ".txt"));
+                Assert.Equal(2, report.Split(new[] { "|Removed|.old.example|" }, StringSplitOptions.None).Length - 1);
+            }
+        }
+
+        [Fact]
         public void ThirdPartyCookiesAreThoseOfSitesNotInPlaces()
         {
             using (var profile = new FirefoxProfile())

@@ -50,6 +50,11 @@ namespace QuavoZo
         public bool ProcessChrome(MitalixProcessingOptions processingInfo)
         {
             string[] chromeEntries = ResolveChromeEntries();
+            if (processingInfo.IsAuditOnlyMode)
+            {
+                return AnalyseChrome(chromeEntries[0], chromeEntries[0], chromeEntries[1], processingInfo);
+            }
+
             string profile = Environment.ExpandEnvironmentVariables(chromeEntries[0] + @"\default");
             string userdata = Environment.ExpandEnvironmentVariables(chromeEntries[0]);
             string defaultProfile = Environment.ExpandEnvironmentVariables(chromeEntries[1] + @"\default");

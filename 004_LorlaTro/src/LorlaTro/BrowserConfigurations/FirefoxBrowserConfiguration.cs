@@ -78,7 +78,7 @@ namespace LorlaTro.BrowserConfigurations
                         MitalixLogger.Log(LoggingLevel.VERBOSE, $"Processing profile folder {section}");
 
                         string primaryPath = $"{profileFolder}\\{resultName}".Replace("/", @"\");
-                        profilesResult.Add(section, new string[] { primaryPath, primaryPath });
+                        profilesResult.Add(section, new string[] { primaryPath, $"{secondaryFolder}\\{resultName}".Replace("/", @"\") });
 
                         MitalixLogger.Log(LoggingLevel.VERBOSE, $"Processing profile folder '{section}' ... Completed");
                     }

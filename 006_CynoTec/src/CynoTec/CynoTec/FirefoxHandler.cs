@@ -66,7 +66,7 @@ namespace CynoTec
                 {
                     foreach (string folder in new[] { "cache2", "startupCache", "thumbnails", "OfflineCache", "jumpListCache" })
                     {
-                        DeleteFolder($@"{localProfileFolder}\{folder}", DataEntry.Firefox_TempFiles);
+                        DeleteFolder($@"{localProfileFolder}\{folder}", DataEntry.Firefox_TempFiles, processingDetails.IsAuditOnlyMode);
                     }
                 }
 
@@ -74,7 +74,10 @@ namespace CynoTec
                 {
                     string webAppsStore = $@"{profileFolder}\webappsstore.sqlite";
                     DataCounters.overallDataCounters.UpdateDiskTotals(DataEntry.Firefox_DomEntries, DataEntryUpdateType.RemovedSize, _mitalixFileSystem.GetFileSize(webAppsStore));
-                    _mitalixFileSystem.DeleteFile(webAppsStore);
+                    if (!processingDetails.IsAuditOnlyMode)
+                    {
+                        _mitalixFileSystem.DeleteFile(webAppsStore);
+                    }
 
                     // site storage goes, extension storage (moz-extension+++…) stays
                     string siteStorage = $@"{profileFolder}\storage\default";
@@ -82,7 +85,7 @@ namespace CynoTec
                     {
                         foreach (string folder in System.IO.Directory.GetDirectories(Environment.ExpandEnvironmentVariables(siteStorage)).Where(x => !System.IO.Path.GetFileName(x).StartsWith("moz-extension")))
                         {
-                            DeleteFolder(folder, DataEntry.Firefox_DomEntries);
+                            DeleteFolder(folder, DataEntry.Firefox_DomEntries, processingDetails.IsAuditOnlyMode);
                         }
                     }
                 }
@@ -118,18 +121,30 @@ namespace CynoTec
                 if (cookieCleaner.IsDBAccessible())
                 {
                     MitalixLogger.Log(LoggingLevel.DEBUG, "Processing Firefox cookies DB");
-                    cookieCleaner.ClearCookies(blackListOnly ? 99999 : processingDetails.firefoxCookiesCount,
-                                               !blackListOnly && processingDetails.firefoxCookieCountActiveDays,
-                                               !blackListOnly && processingDetails.firefoxCookiesExpired,
-                                               processingDetails.firefoxCookiesThirdParty,
-                                               processingDetails.firefoxCookiesThirdPartyType, activePoint,
-                                               !blackListOnly && processingDetails.keySiteRetentionCookies ? processingDetails.keySiteRetentionList : null,
-                                               processingDetails.blackListCookies ? processingDetails.blackListSiteList : null,
-                                               processingDetails.firefoxCookieThirdPartyNames,
-                                               processingDetails.firefoxDataCollectionRequired, false,
-                                               processingDetails.firefoxDataCollectionPath,
-                                               processingDetails.firefoxDataCollectionAnon, processingDetails.firefoxAzureDataCollection,
-                                               processingDetails.logonTime, processingDetails.sessionGuid);
+                    if (processingDetails.IsAuditOnlyMode)
+                    {
+                        cookieCleaner.AnalyseDetails(activePoint, blackListOnly ? 99999 : processingDetails.firefoxCookiesCount,
+                                                     !blackListOnly && processingDetails.firefoxCookiesExpired,
+                                                     processingDetails.firefoxCookiesThirdParty,
+                                                     processingDetails.firefoxCookiesThirdPartyType,
+                                                     processingDetails.firefoxCookieThirdPartyNames);
+                    }
+                    else
+                    {
+                        cookieCleaner.ClearCookies(blackListOnly ? 99999 : processingDetails.firefoxCookiesCount,
+                                                   !blackListOnly && processingDetails.firefoxCookieCountActiveDays,
+                                                   !blackListOnly && processingDetails.firefoxCookiesExpired,
+                                                   processingDetails.firefoxCookiesThirdParty,
+                                                   processingDetails.firefoxCookiesThirdPartyType, activePoint,
+                                                   !blackListOnly && processingDetails.keySiteRetentionCookies ? processingDetails.keySiteRetentionList : null,
+                                                   processingDetails.blackListCookies ? processingDetails.blackListSiteList : null,
+                                                   processingDetails.firefoxCookieThirdPartyNames,
+                                                   processingDetails.firefoxDataCollectionRequired, false,
+                                                   processingDetails.firefoxDataCollectionPath,
+                                                   processingDetails.firefoxDataCollectionAnon, processingDetails.firefoxAzureDataCollection,
+                                                   processingDetails.logonTime, processingDetails.sessionGuid);
+                    }
+
                     if (processingDetails.compressData)
                     {
                         cookieCleaner.CompressDB(processingDetails.IsAuditOnlyMode);
@@ -138,10 +153,13 @@ namespace CynoTec
             }
         }
 
-        private void DeleteFolder(string folder, DataEntry dataEntry)
+        /// <summary>
+        /// Counts a folder's bytes as removed and deletes it, unless only auditing.
+        /// </summary>
+        private void DeleteFolder(string folder, DataEntry dataEntry, bool auditOnly)
         {
             DataCounters.overallDataCounters.UpdateDiskTotals(dataEntry, DataEntryUpdateType.RemovedSize, _mitalixFileSystem.GetDirectorySize(folder));
-            if (!_mitalixFileSystem.DeleteDirectory(folder, true))
+            if (!auditOnly && !_mitalixFileSystem.DeleteDirectory(folder, true))
             {
                 MitalixLogger.Log(LoggingLevel.ERROR, $"Failed cleaning up {folder}");
             }

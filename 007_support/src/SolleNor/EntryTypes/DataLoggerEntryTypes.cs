@@ -189,7 +189,7 @@ namespace SolleNor
                     fsOverwrite.Close();
                 }
 
-                _dataFile = new StreamWriter(Path.Combine(folderName, fileName));
+                _dataFile = new StreamWriter(Path.Combine(folderName, fileName), true);
 
                 fileOpen = true;
             }
