@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -91,17 +92,18 @@ namespace Mitalix.Tests
             }
         }
 
-        private static void Send(StandardStreams streams, string browser, string url, string requestId)
+        /// <summary>A native-messaging frame: the message's length in bytes, then the message in UTF-8.</summary>
+        private static byte[] Frame(string browser, string url, string requestId)
         {
             byte[] message = Encoding.UTF8.GetBytes(new JObject { ["Browser"] = browser, ["URL"] = url, ["TabID"] = 7, ["RequestId"] = requestId }.ToString());
-            streams.Write(BitConverter.GetBytes(message.Length));
-            streams.Write(message);
-            Thread.Sleep(1000);
+            return BitConverter.GetBytes(message.Length).Concat(message).ToArray();
         }
 
         private static JObject Receive(StandardStreams streams)
         {
-            return JObject.Parse(Encoding.UTF8.GetString(streams.Read(BitConverter.ToInt32(streams.Read(4), 0))));
+            var answer = System.Threading.Tasks.Task.Run(() => JObject.Parse(Encoding.UTF8.GetString(streams.Read(BitConverter.ToInt32(streams.Read(4), 0)))));
+            Assert.True(answer.Wait(10000), "no answer");
+            return answer.Result;
         }
 
         [Fact]
@@ -116,12 +118,10 @@ namespace Mitalix.Tests
                 {
                     var extensionThread = new Thread(extension.ProcessURLRequest);
                     extensionThread.Start();
-                    Send(streams, "chrome.exe", "https://www.example.org/", "1");
+                    streams.Write(Frame("chrome.exe", "https://www.example.org/", "1").Concat(Frame("chrome.exe", "https://intranet.example.com/page", "2")).ToArray());
                     answers.Add(Receive(streams));
-                    Send(streams, "chrome.exe", "https://intranet.example.com/page", "2");
                     answers.Add(Receive(streams));
-                    Send(streams, "chrome.exe", "https://intranet.example.com/page", "2");
-                    Send(streams, "UNKNOWN", "https://intranet.example.com/other", "3");
+                    streams.Write(Frame("chrome.exe", "https://intranet.example.com/page", "2").Concat(Frame("UNKNOWN", "https://intranet.example.com/café", "3")).ToArray());
                     answers.Add(Receive(streams));
                     streams.CloseInput();
                     Assert.True(extensionThread.Join(10000));
@@ -131,7 +131,24 @@ namespace Mitalix.Tests
                 extension.CommunicateWithMainBrowserRedirectorProcess(new URLAllowedResponse { URL = "Exit" });
                 Assert.True(mainWindow.Join(10000));
                 Assert.Equal(new[] { true, false, true }, answers.ConvertAll(answer => (bool)answer["Allowed"]));
-                Assert.Equal("https://intranet.example.com/other", (string)answers[2]["URL"]);
+                Assert.Equal("https://intranet.example.com/café", (string)answers[2]["URL"]);
+            }
+        }
+
+        [Fact]
+        public void ExtensionModeGoesOnAfterAMessageWithoutRequestId()
+        {
+            using (var redirection = new Redirection())
+            using (var streams = new StandardStreams())
+            {
+                var extensionThread = new Thread(new ExtensionManager(redirection.Settings, redirection.Registry, true).ProcessURLRequest);
+                extensionThread.Start();
+                streams.Write(Frame("chrome.exe", "https://www.example.org/a", null));
+                Assert.Equal("https://www.example.org/a", (string)Receive(streams)["URL"]);
+                streams.Write(Frame("chrome.exe", "https://www.example.org/b", "1"));
+                Assert.Equal("https://www.example.org/b", (string)Receive(streams)["URL"]);
+                streams.CloseInput();
+                Assert.True(extensionThread.Join(10000));
             }
         }
 
@@ -157,6 +174,43 @@ namespace Mitalix.Tests
 
                 Assert.Equal("bho True", "bho " + bhoThread.Join(10000));
                 Assert.Equal("window True", "window " + mainWindow.Join(10000));
+            }
+        }
+
+        [Fact]
+        public void BhoModeInstallsTheEdgeAppOnWindows10()
+        {
+            // the program in a process of its own, with a registry of its own: Mono keeps HKCU under HOME, HKLM under MONO_REGISTRY_PATH
+            string home = Path.Combine(Path.GetTempPath(), "mitalixbho" + Guid.NewGuid().ToString("N"));
+            void Values(string key, string values)
+            {
+                Directory.CreateDirectory(Path.Combine(home, key));
+                File.WriteAllText(Path.Combine(home, key, "values.xml"), "<values>" + values + "</values>");
+            }
+
+            Values("machine/LocalMachine/software/microsoft/windows nt/currentversion", "<value name=\"ProductName\" type=\"string\">Windows 10 Enterprise</value>");
+            Values(".mono/registry/CurrentUser/software/policies/mitalix/zaldelio/browserredirector",
+                "<value name=\"VerboseLogging\" type=\"int\">1</value><value name=\"LoggingFileName\" type=\"string\">bho.log</value>");
+            var start = new System.Diagnostics.ProcessStartInfo("mono", "VelreBex.exe BHO") { WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory, UseShellExecute = false };
+            start.EnvironmentVariables["HOME"] = start.EnvironmentVariables["LOCALAPPDATA"] = home;
+            start.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(home, "machine");
+            try
+            {
+                using (var program = System.Diagnostics.Process.Start(start))
+                {
+                    string log = Path.Combine(home, "bho.log");
+                    for (int i = 0; i < 100 && !(File.Exists(log) && File.ReadAllText(log).Contains("Main thread of browser redirector")); i++)
+                    {
+                        Thread.Sleep(200);
+                    }
+
+                    program.Kill();
+                    Assert.Contains("Installing UWP app to manage Edge Redirections", File.ReadAllText(log));
+                }
+            }
+            finally
+            {
+                Directory.Delete(home, true);
             }
         }
 

@@ -48,7 +48,7 @@ namespace VelreBex
                 {
 
                     String productName = mitalixRegSystem
-                        .GetRegistryKeyValue(LorlaTro.RegistrySystem.MitalixRegistrySystem.RegistryHive.CurrentUser, @"SOFTWARE\Microsoft\Windows NT\CurrentVersion", @"ProductName", String.Empty)
+                        .GetRegistryKeyValue(LorlaTro.RegistrySystem.MitalixRegistrySystem.RegistryHive.LocalMachine, @"SOFTWARE\Microsoft\Windows NT\CurrentVersion", @"ProductName", String.Empty)
                         .ToString();
 
                     bool isWindows10 = productName.ToLower().Contains("windows 10");

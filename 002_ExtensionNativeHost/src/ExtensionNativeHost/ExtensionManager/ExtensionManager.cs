@@ -32,7 +32,7 @@ namespace VelreBex
                 {
                     MitalixLogger.Log(LoggingLevel.INFO, "Read data from pipe.");
                     var browserURL = JsonConvert.DeserializeObject<BrowserURL>(result.ToString());
-                    if (previousRequestId.Equals(browserURL.RequestId, StringComparison.CurrentCultureIgnoreCase))
+                    if (string.Equals(previousRequestId, browserURL.RequestId, StringComparison.CurrentCultureIgnoreCase))
                     {
                         MitalixLogger.Log(LoggingLevel.INFO, $@"Already processed Request Id {browserURL.RequestId}. Skipping.");
                         continue;
@@ -73,30 +73,41 @@ namespace VelreBex
             using (var stdin = Console.OpenStandardInput())
             {
                 var buffer = new byte[4];
-                stdin.Read(buffer, 0, 4);
+                ReadBytes(stdin, buffer);
                 int inputLength = BitConverter.ToInt32(buffer, 0);
 
                 MitalixLogger.Log(LoggingLevel.INFO, $@"Buffer length {inputLength.ToString()}");
 
-                // The first 4 bytes contain as integer the length of the following message
-                char[] inputMessage = new char[inputLength];
+                // The first 4 bytes contain as integer the length in bytes of the following UTF-8 message
+                byte[] inputMessage = new byte[inputLength];
 
-                using (var reader = new StreamReader(stdin))
+                int msgSize = ReadBytes(stdin, inputMessage);
+
+                if (msgSize != inputLength)
                 {
-                    int msgSize = reader.Read(inputMessage, 0, inputMessage.Length);
-
-                    if (msgSize != inputLength)
-                    {
-                        MitalixLogger.Log(LoggingLevel.WARNING, $@"Unexpected content in buffer {new string(inputMessage)}");
-                        MitalixLogger.Log(LoggingLevel.WARNING, $@"Expected {inputLength} characters and got {msgSize} characters.");
-                        return JObject.FromObject(new BrowserURL { Browser = "UNKNOWN" });
-                    }
+                    MitalixLogger.Log(LoggingLevel.WARNING, $@"Unexpected content in buffer {Encoding.UTF8.GetString(inputMessage, 0, msgSize)}");
+                    MitalixLogger.Log(LoggingLevel.WARNING, $@"Expected {inputLength} bytes and got {msgSize} bytes.");
+                    return JObject.FromObject(new BrowserURL { Browser = "UNKNOWN" });
                 }
 
-                MitalixLogger.Log(LoggingLevel.INFO, $@"Buffer contents {new string(inputMessage)}");
+                MitalixLogger.Log(LoggingLevel.INFO, $@"Buffer contents {Encoding.UTF8.GetString(inputMessage)}");
 
-                return JsonConvert.DeserializeObject<JObject>(new string(inputMessage));
+                return JsonConvert.DeserializeObject<JObject>(Encoding.UTF8.GetString(inputMessage));
             }
+        }
+
+        /// <summary>
+        /// Reads until the buffer is full or the input ends; the number of bytes read.
+        /// </summary>
+        private static int ReadBytes(Stream stream, byte[] buffer)
+        {
+            int total = 0, read;
+            while (total < buffer.Length && (read = stream.Read(buffer, total, buffer.Length - total)) > 0)
+            {
+                total += read;
+            }
+
+            return total;
         }
 
         public static void Write(URLAllowedResponse data)
