@@ -113,15 +113,17 @@ namespace Mitalix.Tests
             using (var firefox = new FirefoxProfile(chrome.Root))
             using (var registry = new TestPolicyRegistry())
             {
-                WriteBookmarks(chrome, ("Default", "https://www.default.example/"), ("Chrome only", "https://intranet.example/app"), ("Shared", "https://shared.example/"));
+                WriteBookmarks(chrome, ("Default", "https://www.default.example/"), ("Support", "https://support.example/chrome/"), ("Chrome only", "https://intranet.example/app"), ("Shared", "https://shared.example/"));
                 firefox.CreatePlaces();
-                var defaults = new List<DefaultBrowserFavorites> { new DefaultBrowserFavorites { BrowserName = "Chrome", DefaultFavorites = new Dictionary<string, string> { ["Default"] = "http://default.example/" } } };
+                var defaults = new List<DefaultBrowserFavorites> { new DefaultBrowserFavorites { BrowserName = "Chrome",
+                    DefaultFavorites = new Dictionary<string, string> { ["Default"] = "http://default.example/", ["Support"] = "https://support.example/chrome" } } };
                 MasterListManager master = Master(chrome, registry, defaults, new List<string> { "intranet.example" });
 
                 Assert.True(master.SyncBrowserListFromMaster(BrowserName.Firefox));
 
                 string masterFile = File.ReadAllText(Path.Combine(chrome.Root, "master", MasterFile));
                 Assert.DoesNotContain("default.example", masterFile);
+                Assert.DoesNotContain("support.example", masterFile);
                 Assert.Contains("\"BrowserSpecificFavourite\": \"Chrome\"", masterFile);
                 Assert.Equal(1, firefox.Count("places.sqlite", "SELECT count(*) FROM moz_places WHERE url = 'https://shared.example/'"));
                 Assert.Equal(0, firefox.Count("places.sqlite", "SELECT count(*) FROM moz_places WHERE url LIKE '%intranet.example%'"));
@@ -221,20 +223,29 @@ namespace Mitalix.Tests
 
                 string masterFile = File.ReadAllText(Path.Combine(chrome.Root, "master", MasterFile));
                 Assert.Contains("https://added-edge.example/", masterFile);
+                Assert.Contains("https://chrome.example/", masterFile);
                 Assert.Contains("https://edge.example/", masterFile);
                 Assert.DoesNotContain("https://deleted.example/", masterFile);
             }
         }
 
-        /// <summary>Internet Explorer's Favorites folder and MenuOrder key of a test.</summary>
-        private sealed class TestIEConfiguration : IIEConfiguration
+        /// <summary>Internet Explorer's Favorites folder in a test home and a MenuOrder key of the test's own, removed on Dispose.</summary>
+        private sealed class TestIEConfiguration : IIEConfiguration, IDisposable
         {
-            public string Favourites;
-            public string Registry;
+            private readonly string _key = @"Software\MitalixTests\" + Guid.NewGuid().ToString("N");
+            public readonly string Favourites;
+            public string Registry => _key + @"\Favorites";
+
+            public TestIEConfiguration(TestHome home)
+            {
+                Favourites = Path.Combine(home.Root, "favorites");
+                Directory.CreateDirectory(Path.Combine(Favourites, "links"));
+            }
 
             public string GetLocation() => Favourites;
             public string GetLinkLocation() => Path.Combine(Favourites, "links").ToLower();
             public string GetRegistryLocation() => Registry;
+            public void Dispose() => Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(_key, false);
         }
 
         [Fact]
@@ -242,32 +253,78 @@ namespace Mitalix.Tests
         {
             using (var chrome = new ChromeProfile())
             using (var registry = new TestPolicyRegistry())
+            using (var ie = new TestIEConfiguration(chrome))
             {
                 WriteBookmarks(chrome, ("Chrome site", "https://chrome.example/"));
-                var ie = new TestIEConfiguration { Favourites = Path.Combine(chrome.Root, "favorites"), Registry = @"Software\MitalixTests\" + Guid.NewGuid().ToString("N") + @"\Favorites" };
-                Directory.CreateDirectory(Path.Combine(ie.Favourites, "links"));
                 File.WriteAllText(Path.Combine(ie.Favourites, "links", "IE site.url"), "[InternetShortcut]\r\nURL=https://ie.example/\r\n");
-                try
+                MasterListManager master = Master(chrome, registry, new List<DefaultBrowserFavorites>(), new List<string>(),
+                    fileSystem => new MitalixIESyncBrowser(ie, fileSystem, new MitalixRegistrySystem()));
+
+                Assert.True(master.SyncBrowserListFromMaster(BrowserName.IE));
+                Assert.Contains("URL=https://chrome.example/", File.ReadAllText(Path.Combine(ie.Favourites, "links", "Chrome site.url")));
+                IMitalixOrderedDataItem bar = new MitalixIESyncBrowser(ie, new MitalixFileSystem(new FileSystem()), new MitalixRegistrySystem()).GetShortcutDetailsIncFolders().FindFolderEntry(MitalixShortCutManager.BAR_SHORTCUT);
+                Assert.Equal(new[] { "Chrome site", "IE site" }, bar.GetContainerItems().ConvertAll(item => item.dataTitle()));
+                byte[] order = (byte[])new MitalixRegistrySystem().GetRegistryKeyValue(MitalixRegistrySystem.RegistryHive.CurrentUser, ie.Registry + @"\links", "Order");
+                Assert.Contains(BitConverter.ToString(System.Text.Encoding.Unicode.GetBytes("Chrome site.url")), BitConverter.ToString(order));
+
+                File.WriteAllText(Path.Combine(ie.Favourites, "Added in IE.url"), "[InternetShortcut]\r\nURL=https://added-ie.example/\r\n");
+                master.SyncMasterList(BrowserName.IE);
+
+                Assert.Contains("https://added-ie.example/", File.ReadAllText(Path.Combine(chrome.Root, "master", MasterFile)));
+            }
+        }
+
+        [Fact]
+        public void InternetExplorerGetsFoldersWithTheirFavouritesAndKeepsThem()
+        {
+            using (var chrome = new ChromeProfile())
+            using (var registry = new TestPolicyRegistry())
+            using (var ie = new TestIEConfiguration(chrome))
+            {
+                WriteBookmarks(chrome);
+                string bookmarks = Path.Combine(chrome.Profile, "Bookmarks");
+                JObject json = JObject.Parse(File.ReadAllText(bookmarks));
+                foreach (var folder in new[] { ("Work", "Team", "https://team.example/"), ("Tools", "Wiki", "https://wiki.example/") })
                 {
-                    MasterListManager master = Master(chrome, registry, new List<DefaultBrowserFavorites>(), new List<string>(),
-                        fileSystem => new MitalixIESyncBrowser(ie, fileSystem, new MitalixRegistrySystem()));
-
-                    Assert.True(master.SyncBrowserListFromMaster(BrowserName.IE));
-                    Assert.Contains("URL=https://chrome.example/", File.ReadAllText(Path.Combine(ie.Favourites, "links", "Chrome site.url")));
-                    IMitalixOrderedDataItem bar = new MitalixIESyncBrowser(ie, new MitalixFileSystem(new FileSystem()), new MitalixRegistrySystem()).GetShortcutDetailsIncFolders().FindFolderEntry(MitalixShortCutManager.BAR_SHORTCUT);
-                    Assert.Equal(new[] { "Chrome site", "IE site" }, bar.GetContainerItems().ConvertAll(item => item.dataTitle()));
-                    byte[] order = (byte[])new MitalixRegistrySystem().GetRegistryKeyValue(MitalixRegistrySystem.RegistryHive.CurrentUser, ie.Registry + @"\links", "Order");
-                    Assert.Contains(BitConverter.ToString(System.Text.Encoding.Unicode.GetBytes("Chrome site.url")), BitConverter.ToString(order));
-
-                    File.WriteAllText(Path.Combine(ie.Favourites, "Added in IE.url"), "[InternetShortcut]\r\nURL=https://added-ie.example/\r\n");
-                    master.SyncMasterList(BrowserName.IE);
-
-                    Assert.Contains("https://added-ie.example/", File.ReadAllText(Path.Combine(chrome.Root, "master", MasterFile)));
+                    ((JArray)json.SelectToken("roots.bookmark_bar.children")).Add(new JObject { ["name"] = folder.Item1, ["type"] = "folder",
+                        ["children"] = new JArray(new JObject { ["name"] = folder.Item2, ["type"] = "url", ["url"] = folder.Item3 }) });
                 }
-                finally
-                {
-                    Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(ie.Registry.Substring(0, ie.Registry.LastIndexOf('\\')), false);
-                }
+
+                File.WriteAllText(bookmarks, json.ToString());
+                Directory.CreateDirectory(Path.Combine(ie.Favourites, "links", "Work"));
+                File.WriteAllText(Path.Combine(ie.Favourites, "links", "Work", "Old.url"), "[InternetShortcut]\r\nURL=https://old.example/\r\n");
+                MasterListManager master = Master(chrome, registry, new List<DefaultBrowserFavorites>(), new List<string>(),
+                    fileSystem => new MitalixIESyncBrowser(ie, fileSystem, new MitalixRegistrySystem()));
+
+                Assert.True(master.SyncBrowserListFromMaster(BrowserName.IE));
+                Assert.Contains("URL=https://team.example/", File.ReadAllText(Path.Combine(ie.Favourites, "links", "Work", "Team.url")));
+                Assert.Contains("URL=https://wiki.example/", File.ReadAllText(Path.Combine(ie.Favourites, "links", "Tools", "Wiki.url")));
+                master.SyncMasterList(BrowserName.IE);
+
+                string masterFile = File.ReadAllText(Path.Combine(chrome.Root, "master", MasterFile));
+                Assert.Contains("https://team.example/", masterFile);
+                Assert.Contains("https://wiki.example/", masterFile);
+                Assert.Contains("https://old.example/", masterFile);
+            }
+        }
+
+        [Fact]
+        public void InternetExplorerFavouritesAreInTheUserProfileWhereTheSystemNamesNoFavoritesFolder()
+        {
+            string favourites = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "favorites");
+            bool existed = Directory.Exists(favourites);
+            string folder = "mitalixtest" + Guid.NewGuid().ToString("N");
+            Directory.CreateDirectory(Path.Combine(favourites, folder));
+            File.WriteAllText(Path.Combine(favourites, folder, "Site.url"), "[InternetShortcut]\r\nURL=https://ie.example/\r\n");
+            try
+            {
+                var ie = new MitalixIESyncBrowser(new IEBrowserConfiguration(), new MitalixFileSystem(new FileSystem()), new MitalixRegistrySystem());
+
+                Assert.Contains(ie.GetShortcutDetails(), item => item.URL == "https://ie.example/" && !item.IsShortcutBar);
+            }
+            finally
+            {
+                Directory.Delete(existed ? Path.Combine(favourites, folder) : favourites, true);
             }
         }
     }

@@ -38,7 +38,7 @@ namespace VelneNia
                     defaultFavourites.DefaultFavorites.Add(MitalixShortCutManager.CreateCleanFolderDetails(favourite.Key), favourite.Value);
                     if (!String.IsNullOrEmpty(favourite.Value))
                     {
-                        _browserDefaultsStripped.Add(MitalixWebHelper.FormatURL(favourite.Value));
+                        _browserDefaultsStripped.Add(MitalixWebHelper.FormatURL(favourite.Value.EndsWith("/") ? favourite.Value : favourite.Value + "/"));
                     }
                 }
                 _browserDefaultFavorites.Add(defaultFavourites);

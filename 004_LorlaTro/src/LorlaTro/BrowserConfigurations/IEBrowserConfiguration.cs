@@ -13,6 +13,11 @@ namespace LorlaTro.BrowserConfigurations
         public IEBrowserConfiguration( )
         {
             _sourceFolder = Environment.GetFolderPath(Environment.SpecialFolder.Favorites);
+            if (string.IsNullOrEmpty(_sourceFolder))
+            {
+                // the folder Windows uses, where the system names none (as Mono does)
+                _sourceFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "favorites");
+            }
             _linkSourceFolder = Path.Combine(_sourceFolder, "links").ToLower();
             _registryLocation = @"Software\Microsoft\Windows\CurrentVersion\Explorer\MenuOrder\Favorites";
         }

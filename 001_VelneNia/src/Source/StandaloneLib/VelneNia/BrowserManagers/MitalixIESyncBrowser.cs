@@ -423,7 +423,15 @@ namespace VelneNia.BrowserManagers
             MitalixShortCutDetails details = ToDetails(shortcutType, folder, newItem.dataTitle(), newItem.dataURL(), newItem.dataPosition());
             if (newItem.Isfolder())
             {
-                return _mitalixFileSystem.CreateDirectory(Path.Combine(FolderOf(details), newItem.dataTitle()));
+                // the folder and the favourites it holds (those for this browser)
+                bool added = _mitalixFileSystem.CreateDirectory(Path.Combine(FolderOf(details), newItem.dataTitle()));
+                string childFolder = string.IsNullOrEmpty(details.FolderName) ? newItem.dataTitle() : details.FolderName + "\\" + newItem.dataTitle();
+                foreach (IMitalixOrderedDataItem child in newItem.GetContainerItems().Where(x => string.IsNullOrEmpty(x.BrowserSpecificFavourite) || x.BrowserSpecificFavourite.Equals(GetBrowserName().ToString(), StringComparison.CurrentCultureIgnoreCase)))
+                {
+                    added &= AddEntry(shortcutType, childFolder, child);
+                }
+
+                return added;
             }
 
             List<MitalixShortCutDetails> folderList = GetFolderEntries(details);
@@ -478,7 +486,7 @@ namespace VelneNia.BrowserManagers
 
         private static MitalixShortCutDetails ToDetails(SHORTCUT_TYPE shortcutType, string folder, string title, string url, int position)
         {
-            return new MitalixShortCutDetails { FolderName = folder ?? string.Empty, ShortcutTitle = title, URL = url, IsShortcutBar = shortcutType == SHORTCUT_TYPE.Bar, position = position };
+            return new MitalixShortCutDetails { FolderName = (folder ?? string.Empty).Trim('\\'), ShortcutTitle = title, URL = url, IsShortcutBar = shortcutType == SHORTCUT_TYPE.Bar, position = position };
         }
 
         private string FolderOf(MitalixShortCutDetails details)
