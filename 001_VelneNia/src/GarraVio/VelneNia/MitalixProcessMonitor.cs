@@ -87,7 +87,12 @@ namespace VelneNia
             }
 
             MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Exiting process monitor thread of session {0} count {1}", _sessionId, _waitList.Count));
-            WaitHandle.WaitAll(_waitList.ToArray(),3000);
+            WaitHandle[] waitHandles;
+            lock (_waitList)
+            {
+                waitHandles = _waitList.ToArray();
+            }
+            WaitHandle.WaitAll(waitHandles,3000);
             MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Exiting process monitor thread of session {0} count {1} ... completed", _sessionId, _waitList.Count));
         }
 
@@ -98,7 +103,10 @@ namespace VelneNia
 
                 using (ManualResetEvent newEvent = new ManualResetEvent(false))
                 {
-                    _waitList.Add(newEvent);
+                    lock (_waitList)
+                    {
+                        _waitList.Add(newEvent);
+                    }
                     try
                     {
                         bool isFirefox = browserType == BrowserName.Firefox;
@@ -190,7 +198,10 @@ namespace VelneNia
 
                     if (!exitMonitor)
                     {
-                        _waitList.Remove(newEvent);
+                        lock (_waitList)
+                        {
+                            _waitList.Remove(newEvent);
+                        }
                     }
                 }
             });
@@ -201,7 +212,10 @@ namespace VelneNia
             Task.Factory.StartNew(() =>
             {
                 ManualResetEvent sessionEvent = new ManualResetEvent(false);
-                _waitList.Add(sessionEvent);
+                lock (_waitList)
+                {
+                    _waitList.Add(sessionEvent);
+                }
                 try
                 {
                     MitalixLogger.Log(LoggingLevel.DEBUG, "Started session monitor");
@@ -272,7 +286,10 @@ namespace VelneNia
 
                 if (!exitMonitor)
                 {
-                    _waitList.Remove(sessionEvent);
+                    lock (_waitList)
+                    {
+                        _waitList.Remove(sessionEvent);
+                    }
                 }
             });
         }
