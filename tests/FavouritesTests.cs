@@ -87,7 +87,7 @@ namespace Mitalix.Tests
                 var written = new MitalixShortCutManager();
                 written.AddShortCut(SHORTCUT_TYPE.Bar, "", 0, "Top", "https://top.example/");
                 written.AddShortCut(SHORTCUT_TYPE.Bar, "Work\\Team", 1, "Team", "https://team.example/", false, "Chrome");
-                written.AddShortCut(SHORTCUT_TYPE.Other, "", 0, "Other", "https://other.example/");
+                written.AddShortCut(SHORTCUT_TYPE.Other, "", 0, "Café", "https://other.example/");
                 written.LoadedBrowser(BrowserName.Chrome);
                 written.UpdatesComplete();
                 written.OutputToJSON(Path.Combine(folder, "first.json"));
@@ -98,6 +98,7 @@ namespace Mitalix.Tests
 
                 Assert.Equal(File.ReadAllText(Path.Combine(folder, "first.json")), File.ReadAllText(Path.Combine(folder, "second.json")));
                 Assert.Contains("\"BrowserSpecificFavourite\": \"Chrome\"", File.ReadAllText(Path.Combine(folder, "second.json")));
+                Assert.Contains("\"Title\": \"Café\"", File.ReadAllText(Path.Combine(folder, "second.json")));
                 Assert.True(read.IsLoadedBrowser(BrowserName.Chrome));
             }
             finally
@@ -113,7 +114,7 @@ namespace Mitalix.Tests
             using (var firefox = new FirefoxProfile(chrome.Root))
             using (var registry = new TestPolicyRegistry())
             {
-                WriteBookmarks(chrome, ("Default", "https://www.default.example/"), ("Support", "https://support.example/chrome/"), ("Chrome only", "https://intranet.example/app"), ("Shared", "https://shared.example/"));
+                WriteBookmarks(chrome, ("Default", "https://www.default.example/"), ("Support", "https://support.example/chrome/"), ("Chrome only", "https://intranet.example/app"), ("Chrome too", "https://intranet.example/too"), ("Shared", "https://shared.example/"));
                 firefox.CreatePlaces();
                 var defaults = new List<DefaultBrowserFavorites> { new DefaultBrowserFavorites { BrowserName = "Chrome",
                     DefaultFavorites = new Dictionary<string, string> { ["Default"] = "http://default.example/", ["Support"] = "https://support.example/chrome" } } };
@@ -127,6 +128,7 @@ namespace Mitalix.Tests
                 Assert.Contains("\"BrowserSpecificFavourite\": \"Chrome\"", masterFile);
                 Assert.Equal(1, firefox.Count("places.sqlite", "SELECT count(*) FROM moz_places WHERE url = 'https://shared.example/'"));
                 Assert.Equal(0, firefox.Count("places.sqlite", "SELECT count(*) FROM moz_places WHERE url LIKE '%intranet.example%'"));
+                Assert.Equal(0, firefox.Count("places.sqlite", "SELECT position FROM moz_bookmarks WHERE title = 'Shared'"));
                 Assert.Equal("intranet.example/app/", MitalixWebHelper.FormatURL("HTTPS://WWW.Intranet.Example/App/"));
             }
         }
@@ -184,6 +186,42 @@ namespace Mitalix.Tests
             }
         }
 
+        [Fact]
+        public void AFolderThatIsThereAlreadyTakesTheAddedFoldersFavourites()
+        {
+            using (var home = new FirefoxProfile())
+            using (var registry = new TestPolicyRegistry())
+            {
+                home.CreatePlaces();
+                home.Execute("places.sqlite", "INSERT INTO moz_bookmarks (id, type, parent, position, title, guid) VALUES (10, 2, 3, 0, 'Work', 'folder000010')");
+                string spartan = SpartanDb(home);
+                Directory.CreateDirectory(Path.GetDirectoryName(spartan));
+                JObject database = JObject.Parse(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "spartan.template")));
+                JObject edgeWork = Favourite(60, "Work", "");
+                edgeWork["ParentId"] = MitalixEdgeSyncBrowser.BASE_FAVORITES_BAR_GUID_STRING;
+                edgeWork["IsFolder"] = true;
+                ((JArray)database.SelectToken("Tables.Favorites.Rows")).Add(edgeWork);
+                File.WriteAllText(spartan, database.ToString());
+                var fileSystem = new MitalixFileSystem(new FileSystem());
+
+                foreach (IMitalixBrowser browser in new IMitalixBrowser[] { new CynoTecSyncBrowser(new FirefoxBrowserConfiguration(), fileSystem), new MitalixEdgeSyncBrowser(new EdgeBrowserConfiguration(registry), fileSystem, 1809) })
+                {
+                    var folder = new MitalixOrderedData("Work", string.Empty, 0);
+                    folder.SetInternalId(browser is CynoTecSyncBrowser ? (object)99L : Guid.NewGuid());   // the id it has in the list it comes from
+                    folder.UseContainerEntry(true);
+                    folder.AddChildItem(new MitalixOrderedData("Team", "https://team.example/", 0), 0);
+                    browser.StartTransaction();
+                    browser.GetShortcutDetailsIncFolders();
+                    Assert.True(browser.AddEntry(SHORTCUT_TYPE.Bar, "", folder));
+                    browser.StopTransaction(true);
+                }
+
+                Assert.Equal(10, home.Count("places.sqlite", "SELECT b.parent FROM moz_bookmarks b JOIN moz_places p ON b.fk = p.id WHERE p.url = 'https://team.example/'"));
+                JArray rows = (JArray)JObject.Parse(File.ReadAllText(spartan)).SelectToken("Tables.Favorites.Rows");
+                Assert.Contains(rows, row => (string)row["URL"] == "https://team.example/" && (string)row["ParentId"] == (string)edgeWork["ItemId"]);
+            }
+        }
+
         private static string SpartanDb(TestHome home)
         {
             return Path.Combine(home.LocalAppData, "Packages", "Microsoft.MicrosoftEdge_8wekyb3d8bbwe", "AC", "MicrosoftEdge", "User", "Default", "DataStore", "Data", "nouser1", "120712-0049", "DBStore", "spartan.edb");
@@ -208,12 +246,14 @@ namespace Mitalix.Tests
                 ((JArray)database.SelectToken("Tables.Favorites.Rows")).Add(Favourite(60, "Edge site", "https://edge.example/"));
                 ((JArray)database.SelectToken("Tables.Favorites.Rows")).Add(Favourite(61, "Deleted site", "https://deleted.example/", true));
                 File.WriteAllText(spartan, database.ToString());
-                MasterListManager master = Master(chrome, registry, new List<DefaultBrowserFavorites>(), new List<string>(),
+                var defaults = new List<DefaultBrowserFavorites> { new DefaultBrowserFavorites { BrowserName = "MicrosoftEdge",
+                    DefaultFavorites = new Dictionary<string, string> { ["Edge default"] = "https://default-edge.example/" } } };
+                MasterListManager master = Master(chrome, registry, defaults, new List<string>(),
                     fileSystem => new MitalixEdgeSyncBrowser(new EdgeBrowserConfiguration(registry), fileSystem, 1809));
 
                 Assert.True(master.SyncBrowserListFromMaster(BrowserName.MicrosoftEdge));
                 JArray rows = (JArray)JObject.Parse(File.ReadAllText(spartan)).SelectToken("Tables.Favorites.Rows");
-                Assert.Contains(rows, row => (string)row["URL"] == "https://chrome.example/" && (bool?)row["IsDeleted"] != true);
+                Assert.Contains(rows, row => (string)row["URL"] == "https://chrome.example/" && (bool?)row["IsDeleted"] != true && (long)row["OrderNumber"] == 1L << 48);
 
                 rows.Add(Favourite(99, "Added in Edge", "https://added-edge.example/"));
                 database = JObject.Parse(File.ReadAllText(spartan));
@@ -239,11 +279,11 @@ namespace Mitalix.Tests
             public TestIEConfiguration(TestHome home)
             {
                 Favourites = Path.Combine(home.Root, "favorites");
-                Directory.CreateDirectory(Path.Combine(Favourites, "links"));
+                Directory.CreateDirectory(Path.Combine(Favourites, "Links"));
             }
 
             public string GetLocation() => Favourites;
-            public string GetLinkLocation() => Path.Combine(Favourites, "links").ToLower();
+            public string GetLinkLocation() => Path.Combine(Favourites, "Links");
             public string GetRegistryLocation() => Registry;
             public void Dispose() => Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(_key, false);
         }
@@ -256,12 +296,12 @@ namespace Mitalix.Tests
             using (var ie = new TestIEConfiguration(chrome))
             {
                 WriteBookmarks(chrome, ("Chrome site", "https://chrome.example/"));
-                File.WriteAllText(Path.Combine(ie.Favourites, "links", "IE site.url"), "[InternetShortcut]\r\nURL=https://ie.example/\r\n");
+                File.WriteAllText(Path.Combine(ie.Favourites, "Links", "IE site.url"), "[InternetShortcut]\r\nURL=https://ie.example/\r\n");
                 MasterListManager master = Master(chrome, registry, new List<DefaultBrowserFavorites>(), new List<string>(),
                     fileSystem => new MitalixIESyncBrowser(ie, fileSystem, new MitalixRegistrySystem()));
 
                 Assert.True(master.SyncBrowserListFromMaster(BrowserName.IE));
-                Assert.Contains("URL=https://chrome.example/", File.ReadAllText(Path.Combine(ie.Favourites, "links", "Chrome site.url")));
+                Assert.Contains("URL=https://chrome.example/", File.ReadAllText(Path.Combine(ie.Favourites, "Links", "Chrome site.url")));
                 IMitalixOrderedDataItem bar = new MitalixIESyncBrowser(ie, new MitalixFileSystem(new FileSystem()), new MitalixRegistrySystem()).GetShortcutDetailsIncFolders().FindFolderEntry(MitalixShortCutManager.BAR_SHORTCUT);
                 Assert.Equal(new[] { "Chrome site", "IE site" }, bar.GetContainerItems().ConvertAll(item => item.dataTitle()));
                 byte[] order = (byte[])new MitalixRegistrySystem().GetRegistryKeyValue(MitalixRegistrySystem.RegistryHive.CurrentUser, ie.Registry + @"\links", "Order");
@@ -291,14 +331,14 @@ namespace Mitalix.Tests
                 }
 
                 File.WriteAllText(bookmarks, json.ToString());
-                Directory.CreateDirectory(Path.Combine(ie.Favourites, "links", "Work"));
-                File.WriteAllText(Path.Combine(ie.Favourites, "links", "Work", "Old.url"), "[InternetShortcut]\r\nURL=https://old.example/\r\n");
+                Directory.CreateDirectory(Path.Combine(ie.Favourites, "Links", "Work"));
+                File.WriteAllText(Path.Combine(ie.Favourites, "Links", "Work", "Old.url"), "[InternetShortcut]\r\nURL=https://old.example/\r\n");
                 MasterListManager master = Master(chrome, registry, new List<DefaultBrowserFavorites>(), new List<string>(),
                     fileSystem => new MitalixIESyncBrowser(ie, fileSystem, new MitalixRegistrySystem()));
 
                 Assert.True(master.SyncBrowserListFromMaster(BrowserName.IE));
-                Assert.Contains("URL=https://team.example/", File.ReadAllText(Path.Combine(ie.Favourites, "links", "Work", "Team.url")));
-                Assert.Contains("URL=https://wiki.example/", File.ReadAllText(Path.Combine(ie.Favourites, "links", "Tools", "Wiki.url")));
+                Assert.Contains("URL=https://team.example/", File.ReadAllText(Path.Combine(ie.Favourites, "Links", "Work", "Team.url")));
+                Assert.Contains("URL=https://wiki.example/", File.ReadAllText(Path.Combine(ie.Favourites, "Links", "Tools", "Wiki.url")));
                 master.SyncMasterList(BrowserName.IE);
 
                 string masterFile = File.ReadAllText(Path.Combine(chrome.Root, "master", MasterFile));

@@ -41,6 +41,7 @@ namespace Microsoft.Isam.Esent.Interop
     {
         Insert = 0,
         Replace = 2,
+        Cancel = 3,
     }
 
     [Flags]
@@ -343,9 +344,20 @@ namespace Microsoft.Isam.Esent.Interop
         public static void JetPrepareUpdate(JET_SESID sesid, JET_TABLEID tableid, JET_prep prep)
         {
             Cursor cursor = cursors[tableid];
+            if (prep == JET_prep.Cancel)
+            {
+                cursor.Pending = null;
+                return;
+            }
+
             if (cursor.ReadOnly)
             {
                 throw new InvalidOperationException("Esent: the table is open read-only");
+            }
+
+            if (cursor.Pending != null)
+            {
+                throw new InvalidOperationException("Esent: an update is already prepared");
             }
 
             cursor.PendingInsert = prep == JET_prep.Insert;

@@ -1041,7 +1041,7 @@ namespace VelneNia
             {
                 return masterlistFavorites;
             }
-            for (int currentFavouritePos = 0; currentFavouritePos < masterlistFavorites.GetContainerItems().Count; currentFavouritePos++)
+            for (int currentFavouritePos = masterlistFavorites.GetContainerItems().Count - 1; currentFavouritePos >= 0; currentFavouritePos--)
             {
                 //Loop the bookmarks in the master list and remove those that are specific to another browser
                 IMitalixOrderedDataItem bookmark = masterlistFavorites.GetContainerItems()[currentFavouritePos];

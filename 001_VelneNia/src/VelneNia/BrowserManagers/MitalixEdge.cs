@@ -342,7 +342,7 @@ namespace VelneNia.BrowserManagers
                                 Dictionary<Guid, String> nameList = new Dictionary<Guid, String>();
 
                                 // associates the folder name with the guid for quick lookup when we need to associate favorites to a folder
-                                Dictionary<String, Guid> folderAssocationList = new Dictionary<string, Guid>();
+                                List<KeyValuePair<String, Guid>> folderAssocationList = new List<KeyValuePair<String, Guid>>();
 
                                 // final list of favorites
                                 Dictionary<Guid, MitalixShortCutDetails> folderList = new Dictionary<Guid, MitalixShortCutDetails>();
@@ -367,7 +367,7 @@ namespace VelneNia.BrowserManagers
 
                                         if (isanFolder == true)
                                         {
-                                            folderAssocationList.Add(title, currentId);
+                                            folderAssocationList.Add(new KeyValuePair<String, Guid>(title, currentId));
                                             nameList.Add(currentId, title);
                                         }
                                         else
@@ -395,11 +395,11 @@ namespace VelneNia.BrowserManagers
                                 // first we need to built up the folder structure id to names
                                 Dictionary<Guid, string> fullNames = new Dictionary<Guid, string>();
                                 fullNames.Add(new Guid(BASE_FAVORITES_GUID_STRING), "");
-                                foreach (String folder in folderAssocationList.Keys)
+                                foreach (KeyValuePair<String, Guid> folder in folderAssocationList)
                                 {
-                                    String folderAggregate = folder;
+                                    String folderAggregate = folder.Key;
                                     String folderFullName = "";
-                                    Guid folderId = folderAssocationList[folderAggregate];
+                                    Guid folderId = folder.Value;
                                     while (parentList.ContainsKey(folderId) == true)
                                     {
                                         folderAggregate = nameList[folderId];
@@ -407,7 +407,7 @@ namespace VelneNia.BrowserManagers
                                         folderId = parentList[folderId];
                                     }
 
-                                    fullNames.Add(folderAssocationList[folder], folderFullName.Trim(new char[] { '\\' }));
+                                    fullNames.Add(folder.Value, folderFullName.Trim(new char[] { '\\' }));
                                 }
 
                                 MitalixLogger.Log(LoggingLevel.TRACE, $@"Edge: Found folder list count {fullNames.Count}");
@@ -789,7 +789,7 @@ namespace VelneNia.BrowserManagers
                 Dictionary<Guid, String> nameList = new Dictionary<Guid, String>();
 
                 // associates the folder name with the guid for quick lookup when we need to associate favorites to a folder
-                Dictionary<String, Guid> folderAssocationList = new Dictionary<string, Guid>();
+                List<KeyValuePair<String, Guid>> folderAssocationList = new List<KeyValuePair<String, Guid>>();
 
                 Api.MoveBeforeFirst(session, tableId);
                 while (Api.TryMoveNext(session, tableId))
@@ -808,7 +808,7 @@ namespace VelneNia.BrowserManagers
 
                     if (isanFolder == true)
                     {
-                        folderAssocationList.Add(title, currentId);
+                        folderAssocationList.Add(new KeyValuePair<String, Guid>(title, currentId));
                         nameList.Add(currentId, title);
                     }
                 }
@@ -816,11 +816,11 @@ namespace VelneNia.BrowserManagers
                 // first we need to built up the folder structure id to names
                 Dictionary<String, Guid> fullNames = new Dictionary<String, Guid>();
                 fullNames.Add("", new Guid(BASE_FAVORITES_GUID_STRING));
-                foreach (String folder in folderAssocationList.Keys)
+                foreach (KeyValuePair<String, Guid> folder in folderAssocationList)
                 {
-                    String folderAggregate = folder;
+                    String folderAggregate = folder.Key;
                     String folderFullName = "";
-                    Guid folderWorkingId = folderAssocationList[folderAggregate];
+                    Guid folderWorkingId = folder.Value;
                     while (parentList.ContainsKey(folderWorkingId) == true)
                     {
                         folderAggregate = nameList[folderWorkingId];
@@ -828,7 +828,7 @@ namespace VelneNia.BrowserManagers
                         folderWorkingId = parentList[folderWorkingId];
                     }
 
-                    fullNames.Add(folderFullName.Trim(new char[] { '\\' }), folderAssocationList[folder]);
+                    fullNames[folderFullName.Trim(new char[] { '\\' })] = folder.Value;
                 }
 
                 if (fullNames.ContainsKey(folderName) == true)

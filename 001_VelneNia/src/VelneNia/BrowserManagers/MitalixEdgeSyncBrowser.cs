@@ -812,6 +812,10 @@ namespace VelneNia.BrowserManagers
                     formattedFolder.AddChildItem(newItem, newItem.dataPosition());
                     formattedFolder.UseContainerEntry(true);
                 }
+                else // the folder is there already: its children go under its id
+                {
+                    newItem.SetInternalId(formattedFolder.FindFolderEntry(newItem.dataTitle()).dataInternalId());
+                }
 
                 if (!this.ProcessAddFolderChildren(newItem))
                 {
@@ -1027,7 +1031,7 @@ namespace VelneNia.BrowserManagers
                 }
 
                 // update the row
-                mitalixSpartanTable.UpdateRow(orderNumberColumnId, (long)positon);
+                mitalixSpartanTable.UpdateRow(orderNumberColumnId, positon * (long)Math.Pow(2.0, 48.0));
             }
 
             MitalixLogger.Log(LoggingLevel.VERBOSE, string.Format("Edge: updating {0} .. completed", targetId.ToString()));

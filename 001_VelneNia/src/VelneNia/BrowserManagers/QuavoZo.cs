@@ -266,7 +266,7 @@ namespace VelneNia.BrowserManagers
 
             var fileName = Path.Combine(_sourceFolder, "Bookmarks");
 
-            using (StreamWriter fileWriter = new StreamWriter(fileName, false, Encoding.ASCII))
+            using (StreamWriter fileWriter = new StreamWriter(fileName, false, Encoding.UTF8))
             using (JsonTextWriter writer = new JsonTextWriter(fileWriter))
             {
                 writer.Formatting = Formatting.Indented;
@@ -377,6 +377,10 @@ namespace VelneNia.BrowserManagers
                 {
                     string[] items = folderParsed[folderCount][loop].Split(new char[] { '\\' });
                     string newParentFolder = $"{parentFolder}\\{items[folderCount]}".TrimStart('\\');
+                    if (newParentFolder != folderParsed[folderCount][loop])
+                    {
+                        continue;   // a folder of this depth under another parent
+                    }
 
                     writer.WriteStartObject();
                     writer.WritePropertyName("children");

@@ -182,6 +182,7 @@ namespace VelneNia.BrowserManagers
                     if (!SetColumnValue(item.Key, item.Value))
                     {
                         MitalixLogger.Log(LoggingLevel.WARNING, string.Format("Esent: Unknown object type. Couldn't insert data {0}: {1}. Rolling back changes.", item.Key, item.Value.ToString()));
+                        Api.JetPrepareUpdate(_session, _tableId, JET_prep.Cancel);
                         return false;
                     }
                 }
@@ -192,6 +193,7 @@ namespace VelneNia.BrowserManagers
             catch (Exception e)
             {
                 MitalixLogger.Log(LoggingLevel.WARNING, e, "Esent: Exception thrown inserting data. Rolling back changes.");
+                Api.JetPrepareUpdate(_session, _tableId, JET_prep.Cancel);
                 return false;
             }
 
@@ -205,7 +207,7 @@ namespace VelneNia.BrowserManagers
             while (Api.TryMoveNext(_session, _tableId))
             {
                 var res = GetColumnValue(colId, value.GetType());
-                if (value.ToString().Equals(res.ToString(), StringComparison.CurrentCultureIgnoreCase))
+                if (value.ToString().Equals(res?.ToString(), StringComparison.CurrentCultureIgnoreCase))
                 {
                     MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Column value {0} matches {1}. Row found.", res, value));
                     return true;
@@ -226,6 +228,7 @@ namespace VelneNia.BrowserManagers
                 if (!SetColumnValue(colId, value))
                 {
                     MitalixLogger.Log(LoggingLevel.ERROR, "Esent: Failed to update row. Rolling back changes.");
+                    Api.JetPrepareUpdate(_session, _tableId, JET_prep.Cancel);
                     return false;
                 }
 
@@ -236,6 +239,7 @@ namespace VelneNia.BrowserManagers
             catch (Exception e)
             {
                 MitalixLogger.Log(LoggingLevel.WARNING, e, "Esent: Exception thrown udpating data. Rolling back changes.");
+                Api.JetPrepareUpdate(_session, _tableId, JET_prep.Cancel);
                 return false;
             }
             return true;

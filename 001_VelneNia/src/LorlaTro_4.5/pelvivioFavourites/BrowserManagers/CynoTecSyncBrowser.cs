@@ -154,6 +154,10 @@ namespace VelneNia.BrowserManagers
                     folderInMemory.AddChildItem(newItem);
                     folderInMemory.UseContainerEntry(true);
                 }
+                else // the folder is there already: its children go under its id
+                {
+                    newItem.SetInternalId(folderInMemory.FindFolderEntry(newItem.dataTitle()).dataInternalId());
+                }
 
                 // recurse through all the folders children and add them
                 if (!ProcessAddFolderChildren(newItem)) {

@@ -378,7 +378,7 @@ namespace VelneNia.BrowserManagers
             // Populate the folder list.
             Dictionary<long, long> folderParentList = new Dictionary<long, long>();
             Dictionary<long, string> folderTitleList = new Dictionary<long, string>();
-            Dictionary<string, long> postFolderTitleList = new Dictionary<string, long>();
+            List<KeyValuePair<string, long>> postFolderTitleList = new List<KeyValuePair<string, long>>();
 
             try
             {
@@ -404,7 +404,7 @@ namespace VelneNia.BrowserManagers
                 {
                     folderParentList.Add(r.id, r.parent);
                     folderTitleList.Add(r.id, r.title);
-                    postFolderTitleList.Add(r.title, r.id);
+                    postFolderTitleList.Add(new KeyValuePair<string, long>(r.title, r.id));
                 }
             }
             catch (Exception e)
@@ -418,12 +418,12 @@ namespace VelneNia.BrowserManagers
             {
                 Dictionary<string, long> postFolderPaths = new Dictionary<string, long>();
 
-                foreach (string aTitle in postFolderTitleList.Keys)
+                foreach (KeyValuePair<string, long> aTitle in postFolderTitleList)
                 {
-                    string fullPath = aTitle;
+                    string fullPath = aTitle.Key;
                     string value = "";
 
-                    long loopId = postFolderTitleList[fullPath];
+                    long loopId = aTitle.Value;
                     while (folderParentList.ContainsKey(loopId))
                     {
                         fullPath = folderTitleList[loopId];
@@ -432,7 +432,7 @@ namespace VelneNia.BrowserManagers
                         loopId = folderParentList[loopId];
                     }
 
-                    postFolderPaths.Add(value.Trim('\\'), postFolderTitleList[aTitle]);
+                    postFolderPaths[value.Trim('\\')] = aTitle.Value;
                 }
 
                 if (postFolderPaths.ContainsKey(fullFolderName))
@@ -632,7 +632,7 @@ namespace VelneNia.BrowserManagers
             }
 
             MitalixLogger.Log(LoggingLevel.Information, "Calculating next unique value.");
-            int iPelvivioIndex = Int32.Parse(GuidPelvivioIndex.Substring(4));
+            int iPelvivioIndex = Int32.Parse(GuidPelvivioIndex.Substring("Pelvivio_".Length));
 
             iPelvivioIndex++;
             string addValue = string.Format("Pelvivio_{0,8:D8}", iPelvivioIndex);

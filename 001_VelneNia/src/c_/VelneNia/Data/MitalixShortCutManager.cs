@@ -423,7 +423,7 @@ namespace VelneNia.Data
 		/// <param name="outputFilename"></param>
 		public void OutputToJSON(string outputFilename)
 		{
-			using (var textWriter = new StreamWriter(outputFilename, false, Encoding.ASCII))
+			using (var textWriter = new StreamWriter(outputFilename, false, Encoding.UTF8))
 			{
 				using (var writer = new Newtonsoft.Json.JsonTextWriter(textWriter))
 				{

@@ -300,7 +300,7 @@ namespace VelneNia.BrowserManagers
             newDetail.ShortcutTitle = filename.Replace(".url", "");
             newDetail.FolderName = folderName.Replace(_sourceFolder, "").TrimStart(new char[] { '\\' });
             newDetail.URL = iniFile.GetValue("InternetShortcut", "URL");
-            newDetail.IsShortcutBar = folderName.ToLower().StartsWith(_linkSourceFolder);
+            newDetail.IsShortcutBar = folderName.StartsWith(_linkSourceFolder, StringComparison.OrdinalIgnoreCase);
 
             if (newDetail.IsShortcutBar)
             {
