@@ -121,12 +121,16 @@ namespace Mitalix.Tests
                 profile.AddExtension("aaaaaaaa", "Any Extension");
                 Directory.CreateDirectory(Path.Combine(profile.Databases, "Cache"));
                 File.WriteAllText(Path.Combine(profile.Databases, "Cache", "data_1"), "cached");
+                Directory.CreateDirectory(Path.Combine(profile.Databases, "Local Storage"));
+                File.WriteAllText(Path.Combine(profile.Databases, "Local Storage", "chrome-extension_aaaaaaaa_0.localstorage"), "xx");
+                File.WriteAllText(Path.Combine(profile.Databases, "Local Storage", "https_site.example_0.localstorage"), "x");
                 MitalixProcessingOptions options = Options();
                 options.IsAuditOnlyMode = true;
-                options.chromeCookies = options.chromeHistory = options.chromeRemoveTempData = options.chromeRemoveExtensions = true;
+                options.chromeCookies = options.chromeHistory = options.chromeRemoveTempData = options.chromeRemoveExtensions = options.chromeRemoveDOMData = true;
                 options.chromeCookiesCount = options.chromeHistoryCount = 10;
                 options.chromeRemoveExtensionType = 2;
                 int removedBefore = DataCounters.overallDataCounters.CounterInformation[DataEntry.Chrome_Cookies].removedEntries;
+                long domBefore = DataCounters.overallDataCounters.CounterInformation[DataEntry.Chrome_DomEntries].DiskSpaceTotal;
 
                 Assert.True(ProcessChrome(options));
 
@@ -135,6 +139,8 @@ namespace Mitalix.Tests
                 Assert.True(Directory.Exists(Path.Combine(profile.Profile, "Extensions", "aaaaaaaa")));
                 Assert.True(File.Exists(Path.Combine(profile.Databases, "Cache", "data_1")));
                 Assert.Equal(removedBefore + 1, DataCounters.overallDataCounters.CounterInformation[DataEntry.Chrome_Cookies].removedEntries);
+                Assert.Equal(domBefore + 2, DataCounters.overallDataCounters.CounterInformation[DataEntry.Chrome_DomEntries].DiskSpaceTotal);
+                Assert.Equal(2, Directory.GetFiles(Path.Combine(profile.Databases, "Local Storage")).Length);
             }
         }
 
@@ -196,7 +202,7 @@ namespace Mitalix.Tests
                 profile.AddExtension("cccccccc", "Translated", "en", "de", "fr");
                 string localStorage = Path.Combine(profile.Databases, "Local Storage");
                 Directory.CreateDirectory(localStorage);
-                File.WriteAllText(Path.Combine(localStorage, "chrome - extension_cccccccc_0.localstorage"), "x");
+                File.WriteAllText(Path.Combine(localStorage, "chrome-extension_cccccccc_0.localstorage"), "x");
                 File.WriteAllText(Path.Combine(localStorage, "https_site.example_0.localstorage"), "x");
                 MitalixProcessingOptions options = Options();
                 options.chromeRemoveDOMData = true;

@@ -238,7 +238,7 @@ namespace QuavoZo
                         foreach (string file in Directory.EnumerateFiles(folderToBeProcessed))
                         {
                             MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("DOM folder check file {0}", file));
-                            if (!file.ToLower().Contains("chrome-extension_"))
+                            if (file.ToLower().Contains("chrome-extension_"))
                             {
                                 long fileSize = FileManager.GetFileSize(file);
                                 DataCounters.overallDataCounters.UpdateDiskTotals(DataEntry.Chrome_DomEntries, DataEntryUpdateType.OriginalSize, fileSize);
@@ -451,11 +451,11 @@ namespace QuavoZo
                 MitalixLogger.Log(LoggingLevel.VERBOSE, "Processing Chrome DOM data");
                 string folderToBeProcessed = Environment.ExpandEnvironmentVariables(string.Format(@"{0}\Local Storage", userDataDefaultLocation));
                 MitalixLogger.Log(LoggingLevel.VERBOSE, string.Format("DOM folder {0}", folderToBeProcessed));
-                foreach (string file in chromeCleaner.GetFiles(folderToBeProcessed, "*chrome - extension_*", true))
+                foreach (string file in chromeCleaner.GetFiles(folderToBeProcessed, "*chrome-extension_*", true))
                 {
                     DataCounters.overallDataCounters.UpdateDiskTotals(DataEntry.Chrome_DomEntries, DataEntryUpdateType.RemovedSize, chromeCleaner.GetFileSize(file));
                 }
-                if (!chromeCleaner.DeleteFiles(folderToBeProcessed, "*chrome - extension_*", true))
+                if (!chromeCleaner.DeleteFiles(folderToBeProcessed, "*chrome-extension_*", true))
                 {
                     success = false;
                 }
