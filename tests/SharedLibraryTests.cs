@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Generic;
+using System.Data;
 using System.IO;
+using BrideRo;
 using SolleNor;
 using Xunit;
 
@@ -32,6 +35,26 @@ namespace Mitalix.Tests
             {
                 Environment.SetEnvironmentVariable("LOCALAPPDATA", oldLocalAppData);
                 Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
+        public void DatabaseReaderRunsCommandsAfterItsTransactionEnds()
+        {
+            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".sqlite");
+            try
+            {
+                using (var reader = new DatabaseReader(new SQLiteDatabaseAccess(), $"Data Source={path};Version=3;"))
+                {
+                    reader.StartTransaction();
+                    Assert.True(reader.ExecuteNonQuery("CREATE TABLE moz_bookmarks (guid TEXT)", CommandType.Text, new List<IDbDataParameter>()));
+                    Assert.True(reader.StopTransaction(true));
+                    Assert.True(reader.ExecuteNonQuery("INSERT INTO moz_bookmarks VALUES ('Pelv00000001')", CommandType.Text, new List<IDbDataParameter>()));
+                }
+            }
+            finally
+            {
+                File.Delete(path);
             }
         }
     }

@@ -31,7 +31,16 @@ namespace BrideRo
                 var properties = typeof(T).GetProperties();
                 foreach (var prop in properties)
                 {
-                    var infoOrdinal = reader.GetOrdinal(prop.Name);
+                    int infoOrdinal;
+                    try
+                    {
+                        infoOrdinal = reader.GetOrdinal(prop.Name);
+                    }
+                    catch (IndexOutOfRangeException)
+                    {
+                        continue;   // the result set has no column for this property: it keeps its default
+                    }
+
                     if (!reader.IsDBNull(infoOrdinal))
                     {
                         prop.SetValue(obj, reader[infoOrdinal], null);

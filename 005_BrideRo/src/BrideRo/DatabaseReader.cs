@@ -33,6 +33,7 @@ namespace BrideRo
                 if (commit)
                 {
                     _dbTransaction.Commit();
+                    _dbTransaction = null;
                     return true;
                 }
             }
@@ -40,9 +41,11 @@ namespace BrideRo
             {
                 SolleNor.MitalixLogger.Log(SolleNor.LoggingLevel.ERROR, ex, "Exception thrown commiting the firefox transaction. Rolling back.");
                 _dbTransaction.Rollback();
+                _dbTransaction = null;
                 return false;
             }
             _dbTransaction.Rollback();
+            _dbTransaction = null;
             return false;
         }
 
