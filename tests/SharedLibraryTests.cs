@@ -11,12 +11,13 @@ namespace Mitalix.Tests
     public class SharedLibraryTests
     {
         [Fact]
-        public void FileLoggerWritesTheLoggedLinesAtOrAboveTheLevel()
+        public void FileLoggerWritesTheLoggedLinesAtOrAboveTheLevelAndShredsItsFileWhenSetTo()
         {
             string folder = Path.Combine(Path.GetTempPath(), "MitalixLog" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             string oldLocalAppData = Environment.GetEnvironmentVariable("LOCALAPPDATA");
             Environment.SetEnvironmentVariable("LOCALAPPDATA", folder);
+            var settings = (System.Configuration.ApplicationSettingsBase)Type.GetType("SolleNor.Properties.Settings, MitalixShared", true).GetProperty("Default").GetValue(null);
             try
             {
                 MitalixLogger.StartLogging(true);
@@ -30,9 +31,18 @@ namespace Mitalix.Tests
                 Assert.Contains(" Log File appended to", log);
                 Assert.Contains("INFO    : kept at info", log);
                 Assert.DoesNotContain("dropped at debug", log);
+
+                settings["ShredLog"] = true;
+                MitalixLogger.StartLogging(true);
+                MitalixLogger.AddFileLogger("shred.log", LogType.General);
+                MitalixLogger.Log(LoggingLevel.INFO, "shredded at the end");
+                MitalixLogger.StopLogging();
+
+                Assert.DoesNotContain("shredded at the end", File.ReadAllText(Path.Combine(folder, "shred.log")));
             }
             finally
             {
+                settings["ShredLog"] = false;
                 Environment.SetEnvironmentVariable("LOCALAPPDATA", oldLocalAppData);
                 Directory.Delete(folder, true);
             }

@@ -216,11 +216,10 @@ namespace SolleNor
         {
             if (_fileStream != null)
             {
+                string LogFile = _fileStream.Name;
                 _fileStream.Close();
                 _fileStream.Dispose();
                 _fileStream = null;
-
-                string LogFile = Environment.ExpandEnvironmentVariables(Properties.Settings.Default.LogFileLocation);
 
                 if (File.Exists(LogFile))
                 {
