@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.IO;
+using System.IO.Abstractions;
 using BrideRo;
+using LorlaTro;
 using SolleNor;
 using Xunit;
 
@@ -45,6 +47,52 @@ namespace Mitalix.Tests
                 settings["ShredLog"] = false;
                 Environment.SetEnvironmentVariable("LOCALAPPDATA", oldLocalAppData);
                 Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
+        public void FileSystemCopiesToAnExpandedDestinationAndIntoTheSourcesSubfolders()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "mitalixcopy" + Guid.NewGuid().ToString("N"));
+            foreach (string sub in new[] { "a", "b" })
+            {
+                Directory.CreateDirectory(Path.Combine(folder, "source", sub));
+                File.WriteAllText(Path.Combine(folder, "source", sub, "same.txt"), sub);
+            }
+
+            Directory.CreateDirectory(Path.Combine(folder, "target"));
+            Environment.SetEnvironmentVariable("MITALIXTESTCOPY", folder);
+            try
+            {
+                var fileSystem = new MitalixFileSystem(new FileSystem());
+
+                Assert.True(fileSystem.CopyFilesMatchSearchPattern(Path.Combine(folder, "source"), Path.Combine(folder, "target"), "*.txt", true));
+                Assert.Equal("b", File.ReadAllText(Path.Combine(folder, "target", "b", "same.txt")));
+                Assert.True(fileSystem.CopyFileToNewName(Path.Combine(folder, "source", "a"), "%MITALIXTESTCOPY%", "same.txt", "renamed.txt"));
+                Assert.Equal("a", File.ReadAllText(Path.Combine(folder, "renamed.txt")));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("MITALIXTESTCOPY", null);
+                Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
+        public void IniValuesKeepTheirEqualsSigns()
+        {
+            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".ini");
+            File.WriteAllText(path, "[Profile0]\nPath=Profiles/a=b\n");
+            try
+            {
+                using (var ini = new MitalixINIHandler(path, new MitalixFileSystem(new FileSystem())))
+                {
+                    Assert.Equal("Profiles/a=b", ini.GetEntry("Profile0", "Path", string.Empty));
+                }
+            }
+            finally
+            {
+                File.Delete(path);
             }
         }
 

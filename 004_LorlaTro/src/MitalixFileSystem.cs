@@ -205,7 +205,16 @@ namespace LorlaTro
 
             try
             {
-                filesToCopy.ForEach(x => { this._fileSystem.File.Copy(x, $@"{destinationDirectoryExpanded}\{this._fileSystem.Path.GetFileName(x)}"); });
+                filesToCopy.ForEach(x =>
+                {
+                    string relative = x.Substring(sourceExpanded.Length).TrimStart('\\', '/');
+                    if (relative != this._fileSystem.Path.GetFileName(x))   // a file in a subfolder goes to the same subfolder of the destination
+                    {
+                        this._fileSystem.Directory.CreateDirectory($@"{destinationDirectoryExpanded}\{this._fileSystem.Path.GetDirectoryName(relative)}");
+                    }
+
+                    this._fileSystem.File.Copy(x, $@"{destinationDirectoryExpanded}\{relative}");
+                });
             }
             catch (Exception ex)
             {
@@ -462,7 +471,7 @@ namespace LorlaTro
             {
                 bool sourceFileExists = this._fileSystem.File.Exists(sourceFile);
                 bool destinationFileExists = this._fileSystem.File.Exists(destinationFile);
-                bool destinationDirectoryExists = this._fileSystem.Directory.Exists(destination);
+                bool destinationDirectoryExists = this._fileSystem.Directory.Exists(Environment.ExpandEnvironmentVariables(destination));
 
                 MitalixLogger.Log(LoggingLevel.VERBOSE, $@"Source file '{sourceFile}' {(sourceFileExists ? "exists" : "does not exist")}.");
                 MitalixLogger.Log(LoggingLevel.VERBOSE, $@"Destination file '{destinationFile}' {(destinationFileExists ? "exists" : "does not exist")}.");

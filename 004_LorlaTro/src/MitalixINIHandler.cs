@@ -56,7 +56,7 @@ namespace LorlaTro
                 }
                 else if (!string.IsNullOrEmpty(sectionKey))
                 {
-                    var splitLine = localLine.Split('=');
+                    var splitLine = localLine.Split(new[] { '=' }, 2);
                     if (splitLine.Length == 2)
                     {
                         this.INISections[sectionKey].Add(this._caseSensitive ? splitLine[0] : splitLine[0].ToUpper(), splitLine[1]);
