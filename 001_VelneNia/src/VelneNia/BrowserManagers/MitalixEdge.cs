@@ -341,7 +341,7 @@ namespace VelneNia.BrowserManagers
                                 // also track guid = folder name
                                 Dictionary<Guid, String> nameList = new Dictionary<Guid, String>();
 
-                                // associates the folder name with the guid for quick lookup when we need to associate favorites to a folder
+                                // pairs each folder name with its guid (two folders may share a name)
                                 List<KeyValuePair<String, Guid>> folderAssocationList = new List<KeyValuePair<String, Guid>>();
 
                                 // final list of favorites
@@ -788,7 +788,7 @@ namespace VelneNia.BrowserManagers
                 // also track guid = folder name
                 Dictionary<Guid, String> nameList = new Dictionary<Guid, String>();
 
-                // associates the folder name with the guid for quick lookup when we need to associate favorites to a folder
+                // pairs each folder name with its guid (two folders may share a name)
                 List<KeyValuePair<String, Guid>> folderAssocationList = new List<KeyValuePair<String, Guid>>();
 
                 Api.MoveBeforeFirst(session, tableId);
