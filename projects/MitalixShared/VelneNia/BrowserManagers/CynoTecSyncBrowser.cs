@@ -825,7 +825,7 @@ namespace VelneNia.BrowserManagers
                         break;
                 }
 
-                var data = new MitalixOrderedData(x.title,x.type == 2 ? string.Empty : x.url,(int)x.position,x.id,string.Empty);
+                var data = new MitalixOrderedData(x.title,x.type == (int)FireFoxBookmarkType.Folder ? string.Empty : x.url,(int)x.position,x.id,string.Empty);
                 data.UseContainerEntry(true);
                 keylist.Add(x.id, data);     // add data to key list so we can process parents later
                 keylistParent.Add(x.id, x.parent);

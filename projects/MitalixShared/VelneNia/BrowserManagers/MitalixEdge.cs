@@ -779,7 +779,7 @@ namespace VelneNia.BrowserManagers
                 JET_COLUMNID itemId = columNames[FAVORITES_ITEMID_COLUMN];
                 JET_COLUMNID orderNumber = columNames[FAVORITES_ORDER_NUMBER_COLUMN];
                 JET_COLUMNID isFolderColumn = columNames[FAVORITES_ISFOLDER_COLUMN];
-                JET_COLUMNID indexParentFolderId2 = columNames[FAVORITES_PARENTID_COLUMN];
+                JET_COLUMNID parentFolderIdColumn = columNames[FAVORITES_PARENTID_COLUMN];
                 JET_COLUMNID columnTitle = columNames[FAVORITES_TITLE_COLUMN];
 
                 // arrays to keep track of folder hierarchy
@@ -795,7 +795,7 @@ namespace VelneNia.BrowserManagers
                 while (Api.TryMoveNext(session, tableId))
                 {
                     Guid currentId = Api.RetrieveColumnAsGuid(session, tableId, itemId) ?? Guid.NewGuid();
-                    Guid parentFolderId = Api.RetrieveColumnAsGuid(session, tableId, indexParentFolderId2) ?? Guid.NewGuid();
+                    Guid parentFolderId = Api.RetrieveColumnAsGuid(session, tableId, parentFolderIdColumn) ?? Guid.NewGuid();
                     string title = GetTextStringColumn(tableId, session, columnTitle);
                     parentList.Add(currentId, parentFolderId);
 

@@ -550,13 +550,13 @@ namespace VelneNia.BrowserManagers
                 JET_COLUMNID titleColumnId = mitalixSpartanTable.GetColumnId(FAVORITES_TITLE_COLUMN);
                 JET_COLUMNID urlColumnId = mitalixSpartanTable.GetColumnId(FAVORITES_URL_COLUMN);
 
-                List<MitalixOrderedData2> favouriteItems = new List<MitalixOrderedData2>();
+                List<MitalixEdgeFavourite> favouriteItems = new List<MitalixEdgeFavourite>();
 
                 while (mitalixSpartanTable.MoveNextRow())
                 {
                     if (!mitalixSpartanTable.GetColumnDataAsBoolean(isDeletedColumnId))
                     {
-                        var item = new MitalixOrderedData2()
+                        var item = new MitalixEdgeFavourite()
                         {
                             InternalId = mitalixSpartanTable.GetColumnDataAsGuid(itemIdColumnId),
                             ParentId = mitalixSpartanTable.GetColumnDataAsGuid(parentIdColumnId),

@@ -9,7 +9,7 @@ namespace VelneNia.OrderedData {
 		private bool _addContainer;
 		private string _dataTitle = string.Empty;
 		private string _dataUrl = string.Empty;
-		private object _internalId= (int)0;
+		private object _internalId= 0;
 		private int _dataPosition = -1;
 
 		private List<IMitalixOrderedDataItem> _childObjects = new List<IMitalixOrderedDataItem>();

@@ -8,7 +8,7 @@ using System.IO.Abstractions;
 
 namespace VelneNia.BrowserManagers
 {
-    public class MitalixOrderedData2
+    public class MitalixEdgeFavourite
     {
         public string Title { get; set; }
         public string URL { get; set; }
