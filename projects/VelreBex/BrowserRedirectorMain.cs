@@ -149,13 +149,13 @@ namespace VelreBex
         /// <param name="mitalixRegSystem"></param>
         private static void InstallBrowserRedirectorUWPApp(IMitalixRegistrySystem mitalixRegSystem)
         {
-            MitalixLogger.Log(LoggingLevel.INFO, $"Installing UWP app to manage Edge Redirections");
+            MitalixLogger.Log(LoggingLevel.INFO, "Installing UWP app to manage Edge Redirections");
 
             LorlaTro.RegistrySystem.MitalixRegistrySystem.RegistryHive hive = mitalixRegSystem.RegistryValueExists(LorlaTro.RegistrySystem.MitalixRegistrySystem.RegistryHive.LocalMachine, _browserRedirectorRegKey, _enabledUWPAppRegKey)
                  ? LorlaTro.RegistrySystem.MitalixRegistrySystem.RegistryHive.LocalMachine
                  : LorlaTro.RegistrySystem.MitalixRegistrySystem.RegistryHive.CurrentUser;
 
-            if ((int)mitalixRegSystem.GetRegistryKeyValue(hive, _browserRedirectorRegKey, _enabledUWPAppRegKey, 0) != (int) 0 )
+            if ((int)mitalixRegSystem.GetRegistryKeyValue(hive, _browserRedirectorRegKey, _enabledUWPAppRegKey, 0) != 0 )
             {
                 try
                 {
@@ -191,7 +191,7 @@ namespace VelreBex
                             }
                             else if (installOperation.Status == AsyncStatus.Canceled)
                             {
-                                MitalixLogger.Log(LoggingLevel.ERROR, $"Failed to install Browser Redirector UWP App. Operation was cancelled.");
+                                MitalixLogger.Log(LoggingLevel.ERROR, "Failed to install Browser Redirector UWP App. Operation was cancelled.");
                             }
                             else if ( installOperation.Status == AsyncStatus.Completed )
                             {
@@ -199,7 +199,7 @@ namespace VelreBex
                             }
                             else
                             {
-                                MitalixLogger.Log(LoggingLevel.INFO, $"Unknown installation status code {installOperation.Status.ToString()}.");
+                                MitalixLogger.Log(LoggingLevel.INFO, $"Unknown installation status code {installOperation.Status}.");
                             }
 
                         }

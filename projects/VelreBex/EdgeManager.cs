@@ -1,4 +1,3 @@
-using VelreBex;
 using LorlaTro.RegistrySystem;
 using SolleNor;
 using Newtonsoft.Json;
@@ -44,15 +43,15 @@ namespace VelreBex
             MitalixLogger.Log(LoggingLevel.INFO, "Starting Edge Extension Manager");
 
             _connection = new AppServiceConnection();
-            _connection.AppServiceName = $"MitalixEdgeNativeMessaging";
+            _connection.AppServiceName = "MitalixEdgeNativeMessaging";
             _connection.PackageFamilyName = Package.Current.Id.FamilyName;
             _connection.RequestReceived += (sender, e) => Connection_RequestReceived(sender, e, _configuration, _validLicense);
             _connection.ServiceClosed += Connection_ServiceClosed;
 
             MitalixLogger.Log(LoggingLevel.INFO, "Waiting for Edge connection");
-            MitalixLogger.Log(LoggingLevel.INFO, $"{Package.Current.Id.FamilyName}");
+            MitalixLogger.Log(LoggingLevel.INFO, Package.Current.Id.FamilyName);
             var status = await _connection.OpenAsync();
-            MitalixLogger.Log(LoggingLevel.INFO, $"Status {status.ToString()}.");
+            MitalixLogger.Log(LoggingLevel.INFO, $"Status {status}.");
             switch (status)
             {
                 case AppServiceConnectionStatus.Success:
@@ -87,17 +86,17 @@ namespace VelreBex
             string request = args.Request.Message.First().Key;
             string value = args.Request.Message.First().Value.ToString();
 
-            var browserURL = JsonConvert.DeserializeObject<BrowserURL>(value.ToString());
+            var browserURL = JsonConvert.DeserializeObject<BrowserURL>(value);
             MitalixLogger.Log(LoggingLevel.INFO, $@"Received message '{request}' with value '{value}'");
 
             ValueSet ret = new ValueSet();
             var manager = new EdgeManager(configuration, new MitalixRegistrySystem(), validLicense);
-            var broswerDetails = manager.ValidateWhetherURLIsAllowedOnBrowser(browserURL);
+            var response = manager.ValidateWhetherURLIsAllowedOnBrowser(browserURL);
 
             bool processed = true;
-            if (!broswerDetails.Allowed)
+            if (!response.Allowed)
             {
-                processed = manager.CommunicateWithMainBrowserRedirectorProcess(broswerDetails);
+                processed = manager.CommunicateWithMainBrowserRedirectorProcess(response);
                 MitalixLogger.Log(LoggingLevel.INFO, $@"Successfully run alternative browser for URL: '{browserURL.URL}'.");
             }
 
@@ -105,10 +104,10 @@ namespace VelreBex
             if (!processed)
             {
                 MitalixLogger.Log(LoggingLevel.INFO, $@"Unable to process {browserURL.URL}. Allowing {browserURL.Browser} to continue.");
-                broswerDetails.Allowed = true;
+                response.Allowed = true;
             }
 
-            string result = JsonConvert.SerializeObject(broswerDetails);
+            string result = JsonConvert.SerializeObject(response);
             ret.Add("allowed", result);
 
             var status = args.Request.SendResponseAsync(ret);

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
-using VelreBex;
 using LorlaTro.RegistrySystem;
 using SolleNor;
 using Newtonsoft.Json;
@@ -76,7 +75,7 @@ namespace VelreBex
                 ReadBytes(stdin, buffer);
                 int inputLength = BitConverter.ToInt32(buffer, 0);
 
-                MitalixLogger.Log(LoggingLevel.INFO, $@"Buffer length {inputLength.ToString()}");
+                MitalixLogger.Log(LoggingLevel.INFO, $@"Buffer length {inputLength}");
 
                 // The first 4 bytes contain as integer the length in bytes of the following UTF-8 message
                 byte[] inputMessage = new byte[inputLength];
@@ -118,8 +117,7 @@ namespace VelreBex
             result["Allowed"] = data.Allowed;
             MitalixLogger.Log(LoggingLevel.INFO, $@"Responding '{data.URL}' from tab id '{data.TabID}' is allowed '{data.Allowed}'");
 
-            var resultat = result.ToString(Formatting.None);
-            var msgBuffer = Encoding.UTF8.GetBytes(resultat);
+            var msgBuffer = Encoding.UTF8.GetBytes(result.ToString(Formatting.None));
 
             using (var stdout = Console.OpenStandardOutput())
             {

@@ -14,6 +14,6 @@ namespace VelreBex
         void LaunchAlternativeBrowser(URLAllowedResponse browserUrlDetails,
             bool waitForBrowserToExit);
 
-        URLAllowedResponse ValidateWhetherURLIsAllowedOnBrowser(BrowserURL broswerDetails);
+        URLAllowedResponse ValidateWhetherURLIsAllowedOnBrowser(BrowserURL browserDetails);
     }
 }
