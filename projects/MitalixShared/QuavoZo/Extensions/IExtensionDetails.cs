@@ -6,6 +6,6 @@ namespace QuavoZo.Extensions
     {
         List<string> GetInstalledExtensionLocales(string extensionId);
         string GetInstalledExtensionName(string extensionId);
-        List<string> GetInstalledExtensionVerions(string extensionId);
+        List<string> GetInstalledExtensionVersions(string extensionId);
     }
 }

@@ -70,9 +70,9 @@ namespace QuavoZo
 
                 if (removeExpired)
                 {
-                    string retentionCount1Query = string.Format(" expires_utc < {0} ",
+                    string expiredQuery = string.Format(" expires_utc < {0} ",
                         ConvertToUTC(today));
-                    OutputReportInformation(retentionCount1Query, null, null, DataEntryUpdateType.Expired);
+                    OutputReportInformation(expiredQuery, null, null, DataEntryUpdateType.Expired);
                 }
 
                 if (removeThirdParty || removeThirdPartyType)
@@ -288,10 +288,10 @@ namespace QuavoZo
 
                 if (removeExpired)
                 {
-                    string retentionCount1Query = string.Format(" expires_utc < {0} ",
+                    string expiredQuery = string.Format(" expires_utc < {0} ",
                         ConvertToUTC(today));
-                    OutputReportInformation(retentionCount1Query, dataLogger, azureDataLogger, DataEntryUpdateType.Expired);
-                    RemoveData(retentionCount1Query);
+                    OutputReportInformation(expiredQuery, dataLogger, azureDataLogger, DataEntryUpdateType.Expired);
+                    RemoveData(expiredQuery);
                 }
 
                 string blackListQuery = ProcessBlackListSite(blackListList, "host_key");

@@ -2,6 +2,7 @@ using System.Linq;
 using LorlaTro;
 using LorlaTro.Chrome;
 using LorlaTro.RegistrySystem;
+using QuavoZo.Extensions;
 using SolleNor;
 using System;
 using System.Collections.Generic;
@@ -207,7 +208,7 @@ namespace QuavoZo
                         DataCounters.overallDataCounters.UpdateDiskTotals(DataEntry.Chrome_TempFiles, DataEntryUpdateType.OriginalSize, fileSize);
                     }
                     MitalixLogger.Log(LoggingLevel.VERBOSE, "Analysing Chrome Temp and Dump data");
-                    folderToBeProcessed = Environment.ExpandEnvironmentVariables(string.Format(@"{0}", userDataLocationUnresolved));
+                    folderToBeProcessed = Environment.ExpandEnvironmentVariables(userDataLocationUnresolved);
                     MitalixLogger.Log(LoggingLevel.VERBOSE, string.Format("Root directory folder {0}", folderToBeProcessed));
                     if (Directory.Exists(folderToBeProcessed))
                     {
@@ -275,8 +276,8 @@ namespace QuavoZo
         public bool ProcessChrome(string dbLocation, string userDataLocation, string userDataDefaultLocation, MitalixProcessingOptions processingDetails, bool removeFiles = false)
         {
             QuavoZoHelper chromeHelper = new QuavoZoHelper(_mitalixRegistrySystem);
-            QuavoZo.Extensions.ChromeExtensionDetail chromeExtensionDetail = new global::QuavoZo.Extensions.ChromeExtensionDetail(_fileSystem, chromeHelper);
-            QuavoZo.Extensions.ChromeExtensionCleaner chromeExtensionCleaner = new global::QuavoZo.Extensions.ChromeExtensionCleaner(new global::QuavoZo.Extensions.ChromeExtensionHelper(_fileSystem, chromeExtensionDetail, chromeHelper), new LorlaTro.JSONHelper.JSONHelper(_fileSystem), _mitalixFileSystem, string.Format(@"{0}\Default", userDataLocation));
+            ChromeExtensionDetail chromeExtensionDetail = new ChromeExtensionDetail(_fileSystem, chromeHelper);
+            ChromeExtensionCleaner chromeExtensionCleaner = new ChromeExtensionCleaner(new ChromeExtensionHelper(_fileSystem, chromeExtensionDetail, chromeHelper), new LorlaTro.JSONHelper.JSONHelper(_fileSystem), _mitalixFileSystem, string.Format(@"{0}\Default", userDataLocation));
             ChromeCleaner chromeCleaner = new ChromeCleaner(_mitalixFileSystem, chromeExtensionCleaner);
 
             if (MitalixConfigurationSettings.IsAzureOutputValid)
@@ -434,9 +435,9 @@ namespace QuavoZo
                 }
                 
                 MitalixLogger.Log(LoggingLevel.VERBOSE, "Processing temporary and crash dump files");
-                if (!(chromeCleaner.DeleteFiles(string.Format(@"{0}", userDataLocation), "*.tmp", recursive, DataEntry.Chrome_TempFiles, DataEntryUpdateType.RemovedSize) &&
-                      chromeCleaner.DeleteFiles(string.Format(@"{0}", userDataLocation), "*.dmp", recursive, DataEntry.Chrome_TempFiles, DataEntryUpdateType.RemovedSize) &&
-                      chromeCleaner.DeleteFiles(string.Format(@"{0}", userDataLocation), "*.old", recursive, DataEntry.Chrome_TempFiles, DataEntryUpdateType.RemovedSize)
+                if (!(chromeCleaner.DeleteFiles(userDataLocation, "*.tmp", recursive, DataEntry.Chrome_TempFiles, DataEntryUpdateType.RemovedSize) &&
+                      chromeCleaner.DeleteFiles(userDataLocation, "*.dmp", recursive, DataEntry.Chrome_TempFiles, DataEntryUpdateType.RemovedSize) &&
+                      chromeCleaner.DeleteFiles(userDataLocation, "*.old", recursive, DataEntry.Chrome_TempFiles, DataEntryUpdateType.RemovedSize)
                     )
                     )
                 {
@@ -515,7 +516,7 @@ namespace QuavoZo
             foreach (string folderToBeProcessed in tempFolders)
             {
                 MitalixLogger.Log(LoggingLevel.VERBOSE, string.Format("Processing: {0}", folderToBeProcessed));
-                if (!chromeCleaner.DeleteDirectory(string.Format(@"{0}", folderToBeProcessed), recursive, DataEntry.Chrome_TempFiles, DataEntryUpdateType.RemovedSize))
+                if (!chromeCleaner.DeleteDirectory(folderToBeProcessed, recursive, DataEntry.Chrome_TempFiles, DataEntryUpdateType.RemovedSize))
                 {
                     MitalixLogger.Log(LoggingLevel.ERROR, string.Format("Failed cleaning up {0}", folderToBeProcessed));
                     success = false;

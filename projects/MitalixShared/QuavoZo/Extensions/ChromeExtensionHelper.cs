@@ -50,7 +50,7 @@ namespace QuavoZo.Extensions
                 _extensionDetail.GetInstalledExtensionName(chromeExtension.ExtensionId);
 
             chromeExtension.ExtensionVersions =
-                _extensionDetail.GetInstalledExtensionVerions(chromeExtension.ExtensionId);
+                _extensionDetail.GetInstalledExtensionVersions(chromeExtension.ExtensionId);
 
             chromeExtension.Locales =
                 _extensionDetail.GetInstalledExtensionLocales(chromeExtension.ExtensionId);

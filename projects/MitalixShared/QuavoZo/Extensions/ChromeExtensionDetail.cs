@@ -152,7 +152,7 @@ namespace QuavoZo.Extensions
             return extensionName;
         }
 
-        public List<string> GetInstalledExtensionVerions(string extensionId)
+        public List<string> GetInstalledExtensionVersions(string extensionId)
         {
             MitalixLogger.Log(LoggingLevel.DEBUG, $"Getting chrome extension version for chrome extension id: {extensionId}");
 

@@ -6,24 +6,24 @@ namespace QuavoZo
 {
     public class ChromeCleaner
     {
-        private IMitalixFileSystem _directoryCleaner;
+        private IMitalixFileSystem _fileSystem;
         private Extensions.IExtensionCleaner _extensionCleaner;
 
-        public ChromeCleaner(IMitalixFileSystem directoryCleaner, Extensions.IExtensionCleaner extensionCleaner)
+        public ChromeCleaner(IMitalixFileSystem fileSystem, Extensions.IExtensionCleaner extensionCleaner)
         {
-            _directoryCleaner = directoryCleaner;
+            _fileSystem = fileSystem;
             _extensionCleaner = extensionCleaner;
         }
 
         public long GetDirectorySize(string directory)
         {
-            return _directoryCleaner.GetDirectorySize(directory);
+            return _fileSystem.GetDirectorySize(directory);
         }
 
         public bool DeleteDirectory(string directory, bool recursive, DataEntry dataEntry, DataEntryUpdateType dataEntryType)
         {
             // get length of folder, in bytes, and update the data collector
-            long totalSize = _directoryCleaner.GetDirectorySize(directory);
+            long totalSize = _fileSystem.GetDirectorySize(directory);
             DataCounters.overallDataCounters.UpdateDiskTotals(dataEntry, dataEntryType, totalSize);
 
             // if the total size is zero then return success
@@ -38,16 +38,16 @@ namespace QuavoZo
 
         public bool DeleteDirectory(string directory, bool recursive) {
 
-            return _directoryCleaner.DeleteDirectory(directory, recursive);
+            return _fileSystem.DeleteDirectory(directory, recursive);
         }
 
         public bool DeleteFiles(string directory, string searchPattern, bool recursive, DataEntry dataEntry, DataEntryUpdateType dataEntryType)
         {
             // get size of folder, in bytes
             long totalSize = 0;
-            foreach (string file in _directoryCleaner.GetFiles(directory, searchPattern, recursive))
+            foreach (string file in _fileSystem.GetFiles(directory, searchPattern, recursive))
             {
-                totalSize += _directoryCleaner.GetFileSize(file);
+                totalSize += _fileSystem.GetFileSize(file);
             }
 
             DataCounters.overallDataCounters.UpdateDiskTotals(dataEntry, dataEntryType, totalSize);
@@ -64,17 +64,17 @@ namespace QuavoZo
 
         public bool DeleteFiles(string directory, string searchPattern, bool recursive)
         {
-            return _directoryCleaner.DeleteFiles(directory, searchPattern, recursive);
+            return _fileSystem.DeleteFiles(directory, searchPattern, recursive);
         }
         
         public long GetFileSize(string file)
         {
-            return _directoryCleaner.GetFileSize(file);
+            return _fileSystem.GetFileSize(file);
         }
         
         public List<string> GetFiles(string directory, string searchPattern, bool recursive)
         {
-            return _directoryCleaner.GetFiles(directory, searchPattern, recursive);
+            return _fileSystem.GetFiles(directory, searchPattern, recursive);
         }
 
         public bool RemoveBlacklistedExtensions(List<string> blackListedExtensions)
