@@ -266,7 +266,7 @@ namespace QuavoZo
                     }
                 }
 
-                string retentionCount0Query = ProcessKeySite(keySites, "host_key");
+                string keySiteQuery = ProcessKeySite(keySites, "host_key");
 
                 string thirdPartyMatchName = "";
                 if (thirdPartyCookieNames != null)
@@ -278,10 +278,10 @@ namespace QuavoZo
 
                 sbSearchString.Append(string.Format(" last_access_utc < {0} ",
                     ConvertToUTC(today.AddDays(-retentionCountUpdated))));
-                if (!String.IsNullOrEmpty(retentionCount0Query))
+                if (!String.IsNullOrEmpty(keySiteQuery))
                 {
                     sbSearchString.Append(" AND ");
-                    sbSearchString.Append(retentionCount0Query);
+                    sbSearchString.Append(keySiteQuery);
                 }
                 OutputReportInformation(sbSearchString.ToString(), dataLogger, azureDataLogger, DataEntryUpdateType.Removed);
                 RemoveData(sbSearchString.ToString());
@@ -342,10 +342,10 @@ namespace QuavoZo
                     sbSearchString.Append("    ) ");
                     sbSearchString.Append(" ) ");
                     sbSearchString.Append(") ");
-                    if (!String.IsNullOrEmpty(retentionCount0Query))
+                    if (!String.IsNullOrEmpty(keySiteQuery))
                     {
                         sbSearchString.Append(" AND ");
-                        sbSearchString.Append(retentionCount0Query);
+                        sbSearchString.Append(keySiteQuery);
                     }
                     OutputReportInformation(sbSearchString.ToString(), dataLogger, azureDataLogger, DataEntryUpdateType.Removed3rdParty);
                     RemoveData(sbSearchString.ToString());
@@ -358,10 +358,10 @@ namespace QuavoZo
                     {
                         sbSearchString.Append(" (( ");
                         sbSearchString.Append(thirdPartyMatchName);
-                        if (!String.IsNullOrEmpty(retentionCount0Query))
+                        if (!String.IsNullOrEmpty(keySiteQuery))
                         {
                             sbSearchString.Append(") AND (");
-                            sbSearchString.Append(retentionCount0Query); 
+                            sbSearchString.Append(keySiteQuery); 
                         }
                         sbSearchString.Append(" )) ");
 
