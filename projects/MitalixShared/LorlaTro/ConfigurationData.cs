@@ -28,24 +28,24 @@ namespace LorlaTro
         /// <summary>
         /// For printing debug details, name of what you are getting info for
         /// </summary>
-        public ConfigData(string parentKey, string configType, ConfigKeyType keyType, string printName)
+        public ConfigData(string parentKey, string configName, ConfigKeyType keyType, string printName)
         {
             this.ParentKey = parentKey.ToLower();
-            this.ConfigName = configType.ToLower();
+            this.ConfigName = configName.ToLower();
             this.KeyType = keyType;
             this.PrintName = printName; 
         }
 
-        protected string GetConfigValue(string valueValue)
+        protected string GetConfigValue(string value)
         {
-            string valueString = valueValue; //setting value as string so can compare it as more properties added
+            string valueString = value; //setting value as string so can compare it as more properties added
             switch (KeyType)
             {
                 case ConfigKeyType.BOOL:
-                    valueString = (valueValue == "1" ? "True" : "False");
+                    valueString = (value == "1" ? "True" : "False");
                     break;
                 case ConfigKeyType.CLEANDOWN_FILE_REMOVE_TYPE:
-                    switch (valueValue)
+                    switch (value)
                     {
                         case "0": valueString = "Do not remove files on disk"; break;
                         case "1": valueString = "Delete files when reference removed"; break;
@@ -53,7 +53,7 @@ namespace LorlaTro
                     }
                     break;
                 case ConfigKeyType.CLEANDOWN_HISTORY_REMOVE_TYPE:
-                    switch (valueValue)
+                    switch (value)
                     {
                         case "1": valueString = "Retain specified number of calendar days"; break;
                         case "2": valueString = "Clear All History"; break;
@@ -61,7 +61,7 @@ namespace LorlaTro
                     }
                     break;
                 case ConfigKeyType.CLEANDOWN_COOKIE_REMOVE_TYPE:
-                    switch (valueValue)
+                    switch (value)
                     {
                         case "1": valueString = "Retain specified number of calendar days"; break;
                         case "2": valueString = "Clear all cookies"; break;
@@ -75,7 +75,7 @@ namespace LorlaTro
         /// <summary>
         /// Output the property name and values to the debug log output
         /// </summary>
-        public void OutputDebugString(object valueValue)
+        public void OutputDebugString(object value)
         {
             LoggingLevel logLevel = LoggingLevel.DEBUG;
             if ((ParentKey == "filename") || (ConfigName.Contains("thirdpartycookienames")))
@@ -83,13 +83,13 @@ namespace LorlaTro
                 logLevel = LoggingLevel.DEBUG;
             }
 
-            if (this.KeyType == ConfigKeyType.MULTISTRING && valueValue.GetType() == typeof(string[]))
+            if (this.KeyType == ConfigKeyType.MULTISTRING && value.GetType() == typeof(string[]))
             {
-                MitalixLogger.Log(logLevel, String.Format("\t\t{0} \t: '{1}'", this.PrintName, string.Join(",", (string[])valueValue)));
+                MitalixLogger.Log(logLevel, String.Format("\t\t{0} \t: '{1}'", this.PrintName, string.Join(",", (string[])value)));
             }
             else
             {
-                MitalixLogger.Log(logLevel, String.Format("\t\t{0} \t: '{1}'", this.PrintName, GetConfigValue(valueValue.ToString())));
+                MitalixLogger.Log(logLevel, String.Format("\t\t{0} \t: '{1}'", this.PrintName, GetConfigValue(value.ToString())));
             }
         }
     }

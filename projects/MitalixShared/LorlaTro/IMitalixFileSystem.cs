@@ -111,7 +111,7 @@ namespace LorlaTro
         /// <returns>true if file exists</returns>
         bool FileExists(string file);
 
-        bool CreateSubdirectoryWithMasterACLWithPackage(string masterDirectory, string subDirectoryofMaster, string pacakgeSID);
+        bool CreateSubdirectoryWithMasterACLWithPackage(string masterDirectory, string subDirectoryofMaster, string packageSID);
 
         bool CopyFileToNewName(string source, string destination, string sourceName, string destinationName);
     }

@@ -411,7 +411,7 @@ namespace LorlaTro
             }
         }
 
-        public bool CreateSubdirectoryWithMasterACLWithPackage(string masterDirectory, string subDirectoryofMaster, string pacakgeSID)
+        public bool CreateSubdirectoryWithMasterACLWithPackage(string masterDirectory, string subDirectoryofMaster, string packageSID)
         {
             MitalixLogger.Log(LoggingLevel.VERBOSE, $"Creating subdirectory  '{subDirectoryofMaster}' under '{masterDirectory}'");
             try
@@ -425,7 +425,7 @@ namespace LorlaTro
                     DirectorySecurity masterDS = System.IO.Directory.GetAccessControl(masterDirectory);
 
                     // Add Package sid to DS FIle rule.
-                    SecurityIdentifier pSID = new SecurityIdentifier(pacakgeSID);
+                    SecurityIdentifier pSID = new SecurityIdentifier(packageSID);
                     masterDS.AddAccessRule(new FileSystemAccessRule(pSID, FileSystemRights.FullControl, InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.InheritOnly, AccessControlType.Allow));
 
                     // Create Sub Directory Steps

@@ -15,27 +15,27 @@ namespace LorlaTro.Chrome
         public string GetChromeProfileDirectory(string policyName, string defaultValue)
         {
             string cacheLocation = defaultValue;
-            string _keyLocation = @"SOFTWARE\POLICIES\GOOGLE\CHROME";
+            string keyLocation = @"SOFTWARE\POLICIES\GOOGLE\CHROME";
 
             // Check if local machine policy exists
             if (_mitalixRegistrySystem.RegistryKeyExists(MitalixRegistrySystem.RegistryHive.LocalMachine,
-                _keyLocation) &&
+                keyLocation) &&
                 _mitalixRegistrySystem.GetValueNames(MitalixRegistrySystem.RegistryHive.LocalMachine,
-                    _keyLocation).Contains(policyName))
+                    keyLocation).Contains(policyName))
             {
                 SolleNor.MitalixLogger.Log(SolleNor.LoggingLevel.VERBOSE, "Chrome group policy is set for local machine.");
                 cacheLocation = _mitalixRegistrySystem.GetRegistryKeyValue(MitalixRegistrySystem.RegistryHive.LocalMachine,
-                   _keyLocation, policyName).ToString();
+                   keyLocation, policyName).ToString();
             }
             // Check if current user policy exists
             else if (_mitalixRegistrySystem.RegistryKeyExists(MitalixRegistrySystem.RegistryHive.CurrentUser,
-                _keyLocation) &&
+                keyLocation) &&
                 _mitalixRegistrySystem.GetValueNames(MitalixRegistrySystem.RegistryHive.CurrentUser,
-                    _keyLocation).Contains(policyName))
+                    keyLocation).Contains(policyName))
             {
                 SolleNor.MitalixLogger.Log(SolleNor.LoggingLevel.VERBOSE, "Chrome group policy is set for current user.");
                 cacheLocation = _mitalixRegistrySystem.GetRegistryKeyValue(MitalixRegistrySystem.RegistryHive.CurrentUser,
-                    _keyLocation, policyName).ToString();
+                    keyLocation, policyName).ToString();
             }
 
             // Resolve chrome variables

@@ -2,14 +2,14 @@ namespace LorlaTro.MitalixConfiguration
 {
     public class MicrosoftDOMSettings : DOMSettings
     {
-        public enum MicrosoftrDOMCleardownOptions
+        public enum MicrosoftDOMCleardownOptions
         {
             DoNothing = 0,
             DoNotRemoveFilesOnDisk = 1,
             DeleteAllFiles = 2,
         }
 
-        public MicrosoftrDOMCleardownOptions DOMDataCleardown
+        public MicrosoftDOMCleardownOptions DOMDataCleardown
         {
             get;
             set;
