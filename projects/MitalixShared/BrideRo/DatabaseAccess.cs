@@ -37,7 +37,7 @@ namespace BrideRo
         /// <returns>Returns an IEnumerable of type T</returns>
         public IEnumerable<T> ExecuteCommand<T>(IDbCommand cmd) where T : new()
         {
-            List<T> collection = new List<T>();
+            List<T> collection;
             using (var dr = cmd.ExecuteReader())
             {
                 var mapper = new DataObjectMapper<T>();
