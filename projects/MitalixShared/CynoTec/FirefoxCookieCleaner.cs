@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net.NetworkInformation;
 using System.Text;
 using LorlaTro;
 using SolleNor;
@@ -82,7 +81,7 @@ namespace CynoTec
 
                 OutputReportInformation(cookieSearch.ToString(), null, null, DataEntryUpdateType.Removed);
 
-                if (removeExpired == true)
+                if (removeExpired)
                 {
                     String cookieSearchExpired = string.Format(" expiry < {0} ", ConvertToUTC(today)/1000/1000);
 
@@ -91,18 +90,18 @@ namespace CynoTec
 
 
                 // THIRD PARTY FILTERS
-                if ((removeThirdParty == true) || (removeThirdPartyType == true))
+                if (removeThirdParty || removeThirdPartyType)
                 {
                     using (SQLiteCommand sqlCommand = _sqlDB.CreateCommand())
                     {
                         sqlCommand.CommandText = String.Format(@"attach '{0}' as historyDB;", GenerateDBLocation("places.sqlite").Replace("'", "''"));
                         MitalixLogger.Log(LoggingLevel.DEBUG, String.Format("SQL: Attach history DB:{0}", sqlCommand.CommandText));
                         sqlCommand.ExecuteNonQuery();
-                        MitalixLogger.Log(LoggingLevel.DEBUG, String.Format("Attached history DB"));
+                        MitalixLogger.Log(LoggingLevel.DEBUG, "Attached history DB");
                     }
                 }
 
-                if (removeThirdParty == true)
+                if (removeThirdParty)
                 {
                     cookieSearch.Clear();
                     cookieSearch.Append(" host NOT IN ");
@@ -129,7 +128,7 @@ namespace CynoTec
                 }
 
 
-                if (removeThirdPartyType == true)
+                if (removeThirdPartyType)
                 {
                     cookieSearch.Clear();
 
@@ -166,7 +165,7 @@ namespace CynoTec
         {
             int retentionDays = retentionCount;
 
-            if (countActiveDays == true)
+            if (countActiveDays)
             {
                 //SQL
                 using (SQLiteCommand sqlCommand = _sqlDB.CreateCommand())
@@ -293,7 +292,7 @@ namespace CynoTec
             {
                 int retentionDays = retentionCount;
 
-                if (includeActiveDays == true)
+                if (includeActiveDays)
                 {
                     //SQL
                     using (SQLiteCommand sqlCommand = _sqlDB.CreateCommand())
@@ -350,7 +349,7 @@ namespace CynoTec
                 RemoveData(cookieSearch.ToString());
 
 
-                if (removeExpired == true)
+                if (removeExpired)
                 {
                     String cookieSearchExpired = string.Format(" expiry < {0} ", ConvertToUTC(today)/1000 / 1000);
 
@@ -369,18 +368,18 @@ namespace CynoTec
 
 
                 // THIRD PARTY FILTERS
-                if ((removeThirdParty == true) || (removeThirdPartyType == true))
+                if (removeThirdParty || removeThirdPartyType)
                 {
                     using (SQLiteCommand sqlCommand = _sqlDB.CreateCommand())
                     {
                         sqlCommand.CommandText = String.Format(@"attach '{0}' as historyDB;", GenerateDBLocation("places.sqlite").Replace("'", "''"));
                         MitalixLogger.Log(LoggingLevel.DEBUG, String.Format("SQL: Attach history DB:{0}", sqlCommand.CommandText));
                         sqlCommand.ExecuteNonQuery();
-                        MitalixLogger.Log(LoggingLevel.DEBUG, String.Format("Attached history DB"));
+                        MitalixLogger.Log(LoggingLevel.DEBUG, "Attached history DB");
                     }
                 }
 
-                if (removeThirdParty == true)
+                if (removeThirdParty)
                 {
                     cookieSearch.Clear();
                     cookieSearch.Append(" host NOT IN ");
@@ -413,7 +412,7 @@ namespace CynoTec
                 }
 
 
-                if (removeThirdPartyType == true)
+                if (removeThirdPartyType)
                 {
                     cookieSearch.Clear();
 
@@ -532,8 +531,8 @@ namespace CynoTec
 
                 sqlCommand.CommandText = cookieSearch.ToString();
                 MitalixLogger.Log(LoggingLevel.DEBUG, String.Format("cookies:{0}", sqlCommand.CommandText));
-                int afftectedOnFields = sqlCommand.ExecuteNonQuery();
-                MitalixLogger.Log(LoggingLevel.INFO, String.Format("Removed {0} cookie entries", afftectedOnFields));
+                int affectedRows = sqlCommand.ExecuteNonQuery();
+                MitalixLogger.Log(LoggingLevel.INFO, String.Format("Removed {0} cookie entries", affectedRows));
             }
         }
         #endregion
@@ -557,8 +556,8 @@ namespace CynoTec
 
                         sqlCommand.CommandText = sbSql.ToString();
                         MitalixLogger.Log(LoggingLevel.DEBUG, String.Format("compress cookie:{0}", sbSql.ToString()));
-                        int afftectedOnFields = sqlCommand.ExecuteNonQuery();
-                        MitalixLogger.Log(LoggingLevel.INFO, String.Format("Compress cookie {0} entries", afftectedOnFields));
+                        int affectedRows = sqlCommand.ExecuteNonQuery();
+                        MitalixLogger.Log(LoggingLevel.INFO, String.Format("Compress cookie {0} entries", affectedRows));
 
                         summaryResult = true;
                     }

@@ -31,7 +31,7 @@ namespace CynoTec
                     sqlCommand.CommandText = String.Format(@"attach '{0}' as historyDB;", GenerateDBLocation("places.sqlite").Replace("'", "''"));
                     MitalixLogger.Log(LoggingLevel.DEBUG, String.Format("SQL: Attach history DB:{0}", sqlCommand.CommandText));
                     sqlCommand.ExecuteNonQuery();
-                    MitalixLogger.Log(LoggingLevel.DEBUG, String.Format("Attached history DB"));
+                    MitalixLogger.Log(LoggingLevel.DEBUG, "Attached history DB");
                 }
 
 
@@ -50,8 +50,8 @@ namespace CynoTec
 
                     sqlCommand.CommandText = sbSql.ToString();
                     MitalixLogger.Log(LoggingLevel.DEBUG, String.Format("SQL remove icon_mapping:{0}", sqlCommand.CommandText));
-                    int afftectedOnFields = sqlCommand.ExecuteNonQuery();
-                    MitalixLogger.Log(LoggingLevel.INFO, String.Format("Removed {0} favicons entries", afftectedOnFields));
+                    int affectedRows = sqlCommand.ExecuteNonQuery();
+                    MitalixLogger.Log(LoggingLevel.INFO, String.Format("Removed {0} favicons entries", affectedRows));
                 }
 
                 using (SQLiteCommand sqlCommand = _sqlDB.CreateCommand())
@@ -68,8 +68,8 @@ namespace CynoTec
 
                     sqlCommand.CommandText = sbSql.ToString();
                     MitalixLogger.Log(LoggingLevel.DEBUG, String.Format("SQL remove favicons page mapings:{0}", sqlCommand.CommandText));
-                    int afftectedOnFields = sqlCommand.ExecuteNonQuery();
-                    MitalixLogger.Log(LoggingLevel.INFO, String.Format("Removed {0} favicons entries", afftectedOnFields));
+                    int affectedRows = sqlCommand.ExecuteNonQuery();
+                    MitalixLogger.Log(LoggingLevel.INFO, String.Format("Removed {0} favicons entries", affectedRows));
                 }
 
                 using (SQLiteCommand sqlCommand = _sqlDB.CreateCommand())
@@ -86,8 +86,8 @@ namespace CynoTec
 
                     sqlCommand.CommandText = sbSql.ToString();
                     MitalixLogger.Log(LoggingLevel.DEBUG, String.Format("SQL remove favicon_bitmaps:{0}", sqlCommand.CommandText));
-                    int afftectedOnFields = sqlCommand.ExecuteNonQuery();
-                    MitalixLogger.Log(LoggingLevel.INFO, String.Format("Removed {0} favicon icons", afftectedOnFields));
+                    int affectedRows = sqlCommand.ExecuteNonQuery();
+                    MitalixLogger.Log(LoggingLevel.INFO, String.Format("Removed {0} favicon icons", affectedRows));
                 }
 
                 using (SQLiteCommand sqlCommand = _sqlDB.CreateCommand())
@@ -104,8 +104,8 @@ namespace CynoTec
 
                     sqlCommand.CommandText = sbSql.ToString();
                     MitalixLogger.Log(LoggingLevel.DEBUG, String.Format("SQL remove favicon_bitmaps2:{0}", sqlCommand.CommandText));
-                    int afftectedOnFields = sqlCommand.ExecuteNonQuery();
-                    MitalixLogger.Log(LoggingLevel.INFO, String.Format("Removed {0} favicon icons", afftectedOnFields));
+                    int affectedRows = sqlCommand.ExecuteNonQuery();
+                    MitalixLogger.Log(LoggingLevel.INFO, String.Format("Removed {0} favicon icons", affectedRows));
                 }
 
                 summaryResult = true;
@@ -168,8 +168,8 @@ namespace CynoTec
 
                         sqlCommand.CommandText = sbSql.ToString();
                         MitalixLogger.Log(LoggingLevel.DEBUG, String.Format("compress favicons:{0}", sbSql.ToString()));
-                        int afftectedOnFields = sqlCommand.ExecuteNonQuery();
-                        MitalixLogger.Log(LoggingLevel.INFO, String.Format("Compress favicons {0} entries", afftectedOnFields));
+                        int affectedRows = sqlCommand.ExecuteNonQuery();
+                        MitalixLogger.Log(LoggingLevel.INFO, String.Format("Compress favicons {0} entries", affectedRows));
 
                         summaryResult = true;
                     }
