@@ -11,11 +11,11 @@ namespace SolleNor
 {
     public class MitalixDataLogger :IDisposable
     {
-        protected Thread _logProcessinThread;
+        protected Thread _logProcessingThread;
         protected bool _logProcessingCompleted = false;
         private StreamWriter _dataFile;
 
-        protected ConcurrentQueue<string> _logginItems = new ConcurrentQueue<string>();
+        protected ConcurrentQueue<string> _loggingItems = new ConcurrentQueue<string>();
         private AutoResetEvent _processEntries = new AutoResetEvent(false);
 
         protected RSACryptoServiceProvider rsaProvider;
@@ -39,8 +39,8 @@ namespace SolleNor
         public MitalixDataLogger(BrowserType browser, DataCollectionType dataType, string folderName, string dataLogName, bool encryptLogging, string logonTime, int versionNumber, bool anonData, string sessionGuid, bool headersRequired)
         {
 
-            _logProcessinThread = new Thread(ProcessLogs);
-            _logProcessinThread.Start();
+            _logProcessingThread = new Thread(ProcessLogs);
+            _logProcessingThread.Start();
 
             _encryptLogging = encryptLogging;
             _headersRequired = headersRequired;
@@ -107,8 +107,8 @@ namespace SolleNor
         public MitalixDataLogger(string folderName, bool encryptLogging, string logonTime, int versionNumber, bool anonData, string sessionGuid, bool headersRequired)
         {
 
-            _logProcessinThread = new Thread(ProcessLogs);
-            _logProcessinThread.Start();
+            _logProcessingThread = new Thread(ProcessLogs);
+            _logProcessingThread.Start();
 
             _encryptLogging = encryptLogging;
             _headersRequired = headersRequired;
@@ -154,9 +154,9 @@ namespace SolleNor
 
             _logProcessingCompleted = true;
             _processEntries.Set(); // trigger the end of the log processing thread
-            if (_logProcessinThread != null)
+            if (_logProcessingThread != null)
             {
-                _logProcessinThread.Join(); // just to make sure it ended
+                _logProcessingThread.Join(); // just to make sure it ended
             }
             if (_dataFile != null)
             {
@@ -212,7 +212,7 @@ namespace SolleNor
                 _processEntries.WaitOne(); // this processing occurring in a seperate thread so backgrounds until new log items are added
 
                 string logLine;
-                while (_logginItems.TryDequeue(out logLine))
+                while (_loggingItems.TryDequeue(out logLine))
                 {
                     string encryptedLine = string.Format("{0}|{1}", _loglineHeader, logLine);
 
@@ -331,7 +331,7 @@ namespace SolleNor
             switch (_dataType)
             {
                 case DataCollectionType.Cookie:
-                    _logginItems.Enqueue(string.Format("{0}|{1}|{2}|{3}|{4}|{5}|{6}|{7}",
+                    _loggingItems.Enqueue(string.Format("{0}|{1}|{2}|{3}|{4}|{5}|{6}|{7}",
                         dataEntryType.ToString(),
                         baseURL.Replace("|", "<bar>"),
                         lowerCaseURL.Replace("|", "<bar>"),
@@ -342,7 +342,7 @@ namespace SolleNor
                         expiredDate.ToString("dd/MM/yyyy HH:mm:ss")));
                     break;
                 case DataCollectionType.History:
-                    _logginItems.Enqueue(string.Format("{0}|{1}|{2}|{3}|{4}|{5}|{6}",
+                    _loggingItems.Enqueue(string.Format("{0}|{1}|{2}|{3}|{4}|{5}|{6}",
                         dataEntryType.ToString(),
                         baseURL.Replace("|", "<bar>"),
                         lowerCaseURL.Replace("|", "<bar>"),

@@ -24,12 +24,12 @@ namespace SolleNor
             public DateTime timeStamp = DateTime.Now;
         }
 
-        protected ConcurrentQueue<string> _logginItems = new ConcurrentQueue<string>();
+        protected ConcurrentQueue<string> _loggingItems = new ConcurrentQueue<string>();
         protected LoggingLevel loggingLevel { get; set; }
         protected bool EncryptLogging { get; set; }
         private readonly List<AbstractLogger> loggers;
     
-        protected static Thread _logProcessinThread = null;
+        protected static Thread _logProcessingThread = null;
         private static MitalixLogger _logger = null;
         protected bool _logProcessingCompleted = false;
         protected RSACryptoServiceProvider rsaProvider;
@@ -96,11 +96,11 @@ namespace SolleNor
             return LoggingLevel.INFO;
         }
 
-        public static void SetEncryptLogging(bool newLevel)
+        public static void SetEncryptLogging(bool encryptLogging)
         {
             if (_logger != null)
             {
-                _logger.EncryptLogging = newLevel;
+                _logger.EncryptLogging = encryptLogging;
             }
         }
 
@@ -123,8 +123,8 @@ namespace SolleNor
 
         private MitalixLogger(bool DisableConsoleLogging) 
         {
-            _logProcessinThread = new Thread(new ThreadStart(ProcessLogs));
-            _logProcessinThread.Start();
+            _logProcessingThread = new Thread(new ThreadStart(ProcessLogs));
+            _logProcessingThread.Start();
             loggers = new List<AbstractLogger>();
 
             if (!DisableConsoleLogging)
@@ -145,7 +145,7 @@ namespace SolleNor
                 _logger.Dispose();
                 _logger = null;
 
-                while (_logProcessinThread != null)
+                while (_logProcessingThread != null)
                 {
                     Thread.Sleep(100);
                 }
@@ -161,7 +161,7 @@ namespace SolleNor
         {
             _logProcessingCompleted = true;
 
-            while (_logProcessinThread != null)
+            while (_logProcessingThread != null)
             {
                 Thread.Sleep(100);
             }
@@ -179,7 +179,7 @@ namespace SolleNor
 
         protected bool InternalIsLoggingStillToBeDone()
         {
-            return (!_logginItems.IsEmpty);
+            return (!_loggingItems.IsEmpty);
         }
 
         protected void ProcessLogs()
@@ -190,11 +190,11 @@ namespace SolleNor
                 {
                     Thread.Sleep(500);
 
-                    while (!_logginItems.IsEmpty)
+                    while (!_loggingItems.IsEmpty)
                     {
                         string nextEntry;
 
-                        if (_logginItems.TryDequeue(out nextEntry))
+                        if (_loggingItems.TryDequeue(out nextEntry))
                         {
                             string[] sourceMessages = this.EncryptMessage(nextEntry);
                             foreach (string s in sourceMessages)
@@ -213,7 +213,7 @@ namespace SolleNor
 
             }
 
-            _logProcessinThread = null;
+            _logProcessingThread = null;
         }
 
         protected bool ShouldLog(LoggingLevel level)
@@ -288,7 +288,7 @@ namespace SolleNor
         {
             if (ShouldLog(level))
             {
-                _logginItems.Enqueue(MitalixFormatOutput(System.DateTime.Now, Thread.CurrentThread.ManagedThreadId, level, message));
+                _loggingItems.Enqueue(MitalixFormatOutput(System.DateTime.Now, Thread.CurrentThread.ManagedThreadId, level, message));
             }
         }
 
@@ -296,7 +296,7 @@ namespace SolleNor
         {
             if (ShouldLog(level))
             {
-                _logginItems.Enqueue(MitalixFormatOutput(System.DateTime.Now, Thread.CurrentThread.ManagedThreadId, level, string.Format("message {0} \r\n\tException: {1}", message, exceptionObject.Message)));
+                _loggingItems.Enqueue(MitalixFormatOutput(System.DateTime.Now, Thread.CurrentThread.ManagedThreadId, level, string.Format("message {0} \r\n\tException: {1}", message, exceptionObject.Message)));
 
                 if (level == LoggingLevel.DEBUG)
                 {
@@ -308,7 +308,7 @@ namespace SolleNor
                         builder.Append(string.Format("\t\t {0}:{1}\r\n", info.Name, info.GetValue(exceptionObject, null)));
                     }
 
-                    _logginItems.Enqueue(builder.ToString());
+                    _loggingItems.Enqueue(builder.ToString());
                 }
             }
         }
