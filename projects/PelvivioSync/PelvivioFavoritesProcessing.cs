@@ -42,7 +42,7 @@ namespace PelvivioFav
             }
         }
 
-        private List<LorlaTro.BrowserConfigurations.DefaultBrowserFavorites> browserDefaults = new List<DefaultBrowserFavorites>();
+        private List<DefaultBrowserFavorites> browserDefaults = new List<DefaultBrowserFavorites>();
 
         private void ProcessConfiguration()
         {
@@ -144,7 +144,7 @@ namespace PelvivioFav
             {
                 isOkay = true;
             }
-            MitalixLogger.Log(LoggingLevel.INFO, string.Format("Release Id {0} check has return {1}", (releaseId == -1) ? "Not set" : releaseId.ToString(), isOkay.ToString()));
+            MitalixLogger.Log(LoggingLevel.INFO, string.Format("Release Id {0} check has return {1}", (releaseId == -1) ? "Not set" : releaseId.ToString(), isOkay));
             return isOkay;
         }
 
@@ -224,14 +224,14 @@ namespace PelvivioFav
             }
         }
 
-        public void StopProcessFavorites(bool isloggoff)
+        public void StopProcessFavorites(bool isLogoff)
         {
             IETabShutdownDelayTeardown();
             MitalixLogger.Log(LoggingLevel.INFO, "Processing Favorites setting comms event.");
             using (EventWaitHandle waitHandle = EventWaitHandle.OpenExisting(commsEventName))
             using (Process currentProcess = Process.GetCurrentProcess())
             {
-                if (isloggoff)
+                if (isLogoff)
                 {
                     MitalixProcessMonitorData procData = new MitalixProcessMonitorData(null);
 
