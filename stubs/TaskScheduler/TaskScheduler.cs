@@ -1,5 +1,5 @@
 // Stand-in for the Windows Task Scheduler COM library (taskschd.dll, namespace TaskScheduler) as
-// Scheduler/Tasks.cs calls it: a machine with no scheduled tasks, so GetTask answers as Windows does
+// SchTasks/CacheTask.cs calls it: a machine with no scheduled tasks, so GetTask answers as Windows does
 // for a task that does not exist.
 using System.IO;
 
