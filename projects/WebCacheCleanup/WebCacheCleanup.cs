@@ -176,10 +176,10 @@ namespace WebCacheCleanup
             MitalixLogger.Log(LoggingLevel.INFO, "Processing Firefox");
             try
             {
-                FirefoxHandler firefoxer = new FirefoxHandler(new System.IO.Abstractions.FileSystem());
+                FirefoxHandler firefoxHandler = new FirefoxHandler(new System.IO.Abstractions.FileSystem());
                 MitalixProcessingOptions processingOptions = (MitalixProcessingOptions)processingInfo;
 
-                bool retVal = firefoxer.ProcessFireFox((MitalixProcessingOptions)processingInfo);
+                bool retVal = firefoxHandler.ProcessFireFox(processingOptions);
 
                 if (retVal)
                 {
@@ -273,7 +273,7 @@ namespace WebCacheCleanup
 
                 if (processingDetails.firefoxPolicySet || ((processingDetails.blackListSiteList?.Length ?? 0) > 0))
                 {
-                    MitalixLogger.Log(LoggingLevel.INFO, string.Format("Processing Firefox. {0}, {1}", processingDetails.firefoxPolicySet.ToString(), processingDetails.blackListSiteList?.Length ?? 0));
+                    MitalixLogger.Log(LoggingLevel.INFO, string.Format("Processing Firefox. {0}, {1}", processingDetails.firefoxPolicySet, processingDetails.blackListSiteList?.Length ?? 0));
                     _firefoxThread = new Thread(new ParameterizedThreadStart(ProcessFirefox));
                     _firefoxThread.Start(processingDetails);
                 }
@@ -291,13 +291,12 @@ namespace WebCacheCleanup
                         FileInfo f = new FileInfo(fileName);
                         if (f.Length > 0)
                         {
-                            fileName = configSettings.GetConfigEnumValueString(ConfgItem.Filename);
-                            MitalixLogger.Log(LoggingLevel.DEBUG, "Processing " + "IE/Edge/UniversalApps" + " DB");
+                            MitalixLogger.Log(LoggingLevel.DEBUG, "Processing IE/Edge/UniversalApps DB");
 
                             //If recovering fails, it means the DB is already recovered or something else is locking it so we can't/shouldn't process it.
                             if (RecoverTransactionLogs())
                             {
-                                var outputPath = configSettings.GetConfigEnumValueString(ConfgItem.FolderName); ;
+                                var outputPath = configSettings.GetConfigEnumValueString(ConfgItem.FolderName);
                                 var tempPath = Path.Combine(outputPath, "Temp");
 
                                 // Rather than check for existing content, just remove it anyway

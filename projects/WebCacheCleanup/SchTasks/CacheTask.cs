@@ -22,7 +22,7 @@ namespace WebCacheCleanup.SchTasks
                 counter++;
                 int waitAmount = 200 + counter;
                 totalWaitInMs -= waitAmount;
-                System.Threading.Thread.Sleep(waitAmount);
+                Thread.Sleep(waitAmount);
                 totalTime += waitAmount;
             }
 
@@ -56,7 +56,7 @@ namespace WebCacheCleanup.SchTasks
 
                     bool databaseAvailable = WaitForDatabaseAvailable(true, 10);
                     MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("database is available = {0}", databaseAvailable));
-                    MitalixLogger.Log(LoggingLevel.VERBOSE, string.Format("Stopping task completed and DB available"));
+                    MitalixLogger.Log(LoggingLevel.VERBOSE, "Stopping task completed and DB available");
                 }
 
                 CheckforDLLhostEntries();
@@ -102,7 +102,7 @@ namespace WebCacheCleanup.SchTasks
                 }
             }
             catch { }
-            MitalixLogger.Log(LoggingLevel.VERBOSE, string.Format("Checking Task Entries ... completed {0}", (foundTask != null).ToString()));
+            MitalixLogger.Log(LoggingLevel.VERBOSE, string.Format("Checking Task Entries ... completed {0}", foundTask != null));
             return foundTask;
         }
 
@@ -132,7 +132,7 @@ namespace WebCacheCleanup.SchTasks
             {
                 MitalixLogger.Log(LoggingLevel.ERROR, string.Format("Failed to find DLLHosts {0}", e.Message));
             }
-            MitalixLogger.Log(LoggingLevel.VERBOSE, string.Format("Checking DLL Entries ... completed {0}", retVal.ToString()));
+            MitalixLogger.Log(LoggingLevel.VERBOSE, string.Format("Checking DLL Entries ... completed {0}", retVal));
 
             return retVal;
 
