@@ -60,13 +60,13 @@ namespace Chrome
 
                         if (_processedChrome)
                         {
-                            var LogoffTime = DateTime.Now;
+                            var endTime = DateTime.Now;
                             var analyticsLogger = new MitalixWebDataEventLogger();
 
-                            analyticsLogger.PostEventStats(processingOptions.EventDataCollectionRequired, logonDate, LogoffTime, false, false, false, false, false, _processedChrome, 0);
+                            analyticsLogger.PostEventStats(processingOptions.EventDataCollectionRequired, logonDate, endTime, false, false, false, false, false, _processedChrome, 0);
 
                             MitalixLogger.Log(LoggingLevel.INFO,
-                                              $"Chrome Started:{logonDate}, Finished {LogoffTime}, Execution time {LogoffTime.Subtract(logonDate)}");
+                                              $"Chrome Started:{logonDate}, Finished {endTime}, Execution time {endTime.Subtract(logonDate)}");
 
                             if (processingOptions.chromeAzureDataCollection)
                             {
@@ -89,13 +89,13 @@ namespace Chrome
             return returnValue;
         }
 
-        public static void ProcessChrome(Object procesingInfo)
+        public static void ProcessChrome(Object processingInfo)
         {
             try
             {
-                var chrome = new ChromeHandler(new FileSystem(), new MitalixRegistrySystem());
+                var chromeHandler = new ChromeHandler(new FileSystem(), new MitalixRegistrySystem());
 
-                _processedChrome = chrome.ProcessChrome((MitalixProcessingOptions) procesingInfo);
+                _processedChrome = chromeHandler.ProcessChrome((MitalixProcessingOptions) processingInfo);
             }
             catch (Exception ex)
             {
