@@ -97,15 +97,15 @@ namespace Firefox
         /// <summary>
         /// Processing of the Firefox settings on a worker thread
         /// </summary>
-        /// <param name="procesingInfo">Processing options to apply</param>
-        public static void ProcessFirefox(object procesingInfo)
+        /// <param name="processingInfo">Processing options to apply</param>
+        public static void ProcessFirefox(object processingInfo)
         {
             try
             {
-                IFileSystem fileSystem = new System.IO.Abstractions.FileSystem();
-                FirefoxHandler newpc = new FirefoxHandler(fileSystem);
+                IFileSystem fileSystem = new FileSystem();
+                FirefoxHandler firefoxHandler = new FirefoxHandler(fileSystem);
                 
-                _processedFirefox = newpc.ProcessFireFox((MitalixProcessingOptions)procesingInfo);
+                _processedFirefox = firefoxHandler.ProcessFireFox((MitalixProcessingOptions)processingInfo);
             }
             catch (Exception e)
             {
