@@ -156,19 +156,19 @@ namespace VelneNia.BrowserManagers
                                         string entryText = string.Empty;
                                         int internalEntryRecordPosition = itemPosition + entryRecordLength + 8 - 2;
                                         short internalEntryRecordOffset = BitConverter.ToInt16(orderBytes, internalEntryRecordPosition);
-                                        short IndernalEntryRecordLength = BitConverter.ToInt16(orderBytes, itemPosition + internalEntryRecordOffset + 8);
-                                        MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("\t\tEntry Inner: Internal Record length Position: {0} Internal Record Offset: {1}, Internal Record Length: {2}, External Record length: {3}", internalEntryRecordPosition, internalEntryRecordOffset, IndernalEntryRecordLength, entryRecordLength));
+                                        short internalEntryRecordLength = BitConverter.ToInt16(orderBytes, itemPosition + internalEntryRecordOffset + 8);
+                                        MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("\t\tEntry Inner: Internal Record length Position: {0} Internal Record Offset: {1}, Internal Record Length: {2}, External Record length: {3}", internalEntryRecordPosition, internalEntryRecordOffset, internalEntryRecordLength, entryRecordLength));
 
-                                        if (itemPosition + 8 + internalEntryRecordOffset + IndernalEntryRecordLength < orderBytes.Length)
+                                        if (itemPosition + 8 + internalEntryRecordOffset + internalEntryRecordLength < orderBytes.Length)
                                         {
                                             MitalixLogger.Log(LoggingLevel.DEBUG, "\t\tChecking signature good");
                                             if (orderBytes[itemPosition + 8 + internalEntryRecordOffset + 4] == 0x04 && orderBytes[itemPosition + 8 + internalEntryRecordOffset + 5] == 0x00 && orderBytes[itemPosition + 8 + internalEntryRecordOffset + 6] == 0xEF && orderBytes[itemPosition + 8 + internalEntryRecordOffset + 7] == 0xBE)
                                             {
                                                 int textOffset = BitConverter.ToInt16(orderBytes, itemPosition + 8 + internalEntryRecordOffset + 16);
                                                 MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("\t\tText offset: {0}", textOffset));
-                                                if (textOffset < IndernalEntryRecordLength)
+                                                if (textOffset < internalEntryRecordLength)
                                                 {
-                                                    entryText = unicode.GetString(orderBytes, itemPosition + 8 + internalEntryRecordOffset + textOffset, IndernalEntryRecordLength - textOffset);
+                                                    entryText = unicode.GetString(orderBytes, itemPosition + 8 + internalEntryRecordOffset + textOffset, internalEntryRecordLength - textOffset);
                                                     MitalixLogger.Log(LoggingLevel.INFO, string.Format("\t\tInitial Text: '{0}' {1}", entryText, entryText.Length));
 
                                                     int tempPos = entryText.IndexOf('\0');
