@@ -126,7 +126,7 @@ namespace VelneNia
             return true;
         }
 
-        public void LoadMasterList(string storageFolder, string masterFile, List<LorlaTro.BrowserConfigurations.DefaultBrowserFavorites> browserDefaults, List<string> BrowserSpecificList)
+        public void LoadMasterList(string storageFolder, string masterFile, List<DefaultBrowserFavorites> browserDefaults, List<string> BrowserSpecificList)
         {
             _masterListFile = masterFile;
             _masterListFolder = storageFolder;
@@ -416,7 +416,7 @@ namespace VelneNia
             return syncSuccessful;
         }
 
-        private bool AddItemsFromMasterNotInCurrrentToBrowser(SHORTCUT_TYPE shortcutType, IMitalixOrderedDataItem currentBrowser, IMitalixOrderedDataItem masterList, string currentFolder, IMitalixBrowser browser)
+        private bool AddItemsFromMasterNotInCurrentToBrowser(SHORTCUT_TYPE shortcutType, IMitalixOrderedDataItem currentBrowser, IMitalixOrderedDataItem masterList, string currentFolder, IMitalixBrowser browser)
         {
             bool syncSuccessful = true;
             List<IMitalixOrderedDataItem> masterChildItems = masterList.GetContainerItems();
@@ -448,7 +448,7 @@ namespace VelneNia
                 {
                     MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Master: entry {0} is in the browser", masterChildItems[masterFavouritePos].dataTitle()));
 
-                    if (!AddItemsFromMasterNotInCurrrentToBrowser(shortcutType, browserChildItems[masterFavouritePos], masterChildItems[masterFavouritePos], currentFolder + "\\" + browserChildItems[masterFavouritePos].dataTitle(), browser))
+                    if (!AddItemsFromMasterNotInCurrentToBrowser(shortcutType, browserChildItems[masterFavouritePos], masterChildItems[masterFavouritePos], currentFolder + "\\" + browserChildItems[masterFavouritePos].dataTitle(), browser))
                     {
                         syncSuccessful = false;
                         break;
@@ -674,7 +674,7 @@ namespace VelneNia
             return false;
         }
 
-        protected void CheckWhetherFavouriteIsBrowserSpecific(IMitalixOrderedDataItem browserList, string BrowserName)
+        protected void CheckWhetherFavouriteIsBrowserSpecific(IMitalixOrderedDataItem browserList, string browserName)
         {
             if (browserList == null)
             {
@@ -687,11 +687,11 @@ namespace VelneNia
                 IMitalixOrderedDataItem match = browserList.GetContainerItems()[actualPos];
                 if (match.Isfolder())
                 {
-                    CheckWhetherFavouriteIsBrowserSpecific(match, BrowserName);
+                    CheckWhetherFavouriteIsBrowserSpecific(match, browserName);
                 }
                 else
                 {
-                    match.BrowserSpecificFavourite = IsFavouriteBrowserSpecific(match.dataURL(), BrowserName);
+                    match.BrowserSpecificFavourite = IsFavouriteBrowserSpecific(match.dataURL(), browserName);
                 }
             }
         }
@@ -1101,7 +1101,7 @@ namespace VelneNia
             }
 
             // Add any items from the master list that are not yet in the browser
-            if (!AddItemsFromMasterNotInCurrrentToBrowser(shortcutType, browserFavorites, masterlistFavorites, folder, browser))
+            if (!AddItemsFromMasterNotInCurrentToBrowser(shortcutType, browserFavorites, masterlistFavorites, folder, browser))
             {
                 MitalixLogger.Log(LoggingLevel.ERROR, string.Format("Master: Failed to add items to browser {0} from master list.", browser.GetBrowserName()));
                 syncResult = false;
@@ -1110,7 +1110,7 @@ namespace VelneNia
             return syncResult;
         }
 
-        protected void AddFolderTree(SHORTCUT_TYPE mainTree, IMitalixBrowser browserItem, IMitalixOrderedDataItem baseTree, string folderName, bool updateBrowerDirectly)
+        protected void AddFolderTree(SHORTCUT_TYPE mainTree, IMitalixBrowser browserItem, IMitalixOrderedDataItem baseTree, string folderName, bool updateBrowserDirectly)
         {
 
             IMitalixOrderedDataItem currentTree = baseTree;
@@ -1129,7 +1129,7 @@ namespace VelneNia
                         if (datum.dataPosition() < lowestPos)
                         {
                             datum.SetDataPosition(datum.dataPosition() + 1);
-                            if (updateBrowerDirectly)
+                            if (updateBrowserDirectly)
                             {
                                 browserItem.UpdateEntryPosition(mainTree, currentFolderAsString, datum.dataTitle(), datum.dataURL(), datum.dataPosition());
                             }
@@ -1139,7 +1139,7 @@ namespace VelneNia
                     }
                     MitalixOrderedData newFolder = new MitalixOrderedData(currentFolderTitle, string.Empty, 0);
                     currentTree.AddChildItem(newFolder, 0);
-                    if (updateBrowerDirectly)
+                    if (updateBrowserDirectly)
                     {
                         browserItem.AddEntry(mainTree, currentFolderAsString, newFolder);
                     }
@@ -1151,7 +1151,7 @@ namespace VelneNia
             }
         }
 
-        private bool AddDefaultFavorites(IMitalixBrowser browserItem, IMitalixOrderedDataItem currentList, bool updateBrowerDirectly)
+        private bool AddDefaultFavorites(IMitalixBrowser browserItem, IMitalixOrderedDataItem currentList, bool updateBrowserDirectly)
         {
             BrowserName browserName = browserItem.GetBrowserName();
             string browserNameAsString = browserName.ToString();
@@ -1177,7 +1177,7 @@ namespace VelneNia
                 if (specificFolder == null)
                 {
                     //No folder so the folder has to be built
-                    AddFolderTree(newItem.typeEnum, browserItem, typeFolder, newItem.folder, updateBrowerDirectly);
+                    AddFolderTree(newItem.typeEnum, browserItem, typeFolder, newItem.folder, updateBrowserDirectly);
                     specificFolder = typeFolder.FindFolderEntry(newItem.folder);
                     if (specificFolder == null)
                     {
@@ -1191,7 +1191,7 @@ namespace VelneNia
                     if (thisOne.dataPosition() < lowestPos)
                     {
                         thisOne.SetDataPosition(thisOne.dataPosition() + 1);
-                        if (updateBrowerDirectly)
+                        if (updateBrowserDirectly)
                         {
                             if (!browserItem.UpdateEntryPosition(newItem.typeEnum, newItem.folder, thisOne.dataTitle(), thisOne.dataURL(), thisOne.dataPosition()))
                             {
@@ -1205,7 +1205,7 @@ namespace VelneNia
                 specificFolder.UseContainerEntry(true);
                 MitalixOrderedData newFolder = new MitalixOrderedData(newItem.title, newItem.url, 0);
                 specificFolder.AddChildItem(newFolder, 0);
-                if (updateBrowerDirectly)
+                if (updateBrowserDirectly)
                 {
                     if (!browserItem.AddEntry(newItem.typeEnum, newItem.folder, newFolder))
                     {
