@@ -554,7 +554,7 @@ namespace VelneNia.BrowserManagers
             if ((idList != null) && (idList.Count > 0)) // gotcha, pick up latest guid!
             {
                 MitalixLogger.Log(LoggingLevel.VERBOSE, "Successfully selected GUID from Firefox table.");
-                returnValue = idList.First().guid.ToString();
+                returnValue = idList.First().guid;
             }
 
             MitalixLogger.Log(LoggingLevel.VERBOSE, "Calculating next unique value.");
@@ -900,7 +900,7 @@ namespace VelneNia.BrowserManagers
         /// <summary>
         /// Update the position of an entry in the database.
         /// </summary>
-        protected bool UpdateLocalEntry(SHORTCUT_TYPE shortcutType, string folder, string title, string url, int positon)
+        protected bool UpdateLocalEntry(SHORTCUT_TYPE shortcutType, string folder, string title, string url, int position)
         {
 
             MitalixLogger.Log(LoggingLevel.DEBUG, string.Format("Firefox: Updating local entry '{0}'.", title));
@@ -933,7 +933,7 @@ namespace VelneNia.BrowserManagers
                                             SET position = {0}
                                         WHERE
                                             id = {1}
-                                        ", positon, (long)item.dataInternalId());
+                                        ", position, (long)item.dataInternalId());
 
             bool queryResults = _databaseReader.ExecuteNonQuery(sqlCmd, CommandType.Text, new List<IDbDataParameter>());
             MitalixLogger.Log(LoggingLevel.VERBOSE, string.Format("Firefox: Removing entry '{0}' ... completed", title));

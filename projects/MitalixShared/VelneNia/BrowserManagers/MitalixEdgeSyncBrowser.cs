@@ -980,9 +980,9 @@ namespace VelneNia.BrowserManagers
         /// <param name="folder">The folder.</param>
         /// <param name="title">The title.</param>
         /// <param name="url">The URL.</param>
-        /// <param name="positon">The positon.</param>
+        /// <param name="position">The position.</param>
         /// <returns></returns>
-        private bool UpdateLocalEntry(SHORTCUT_TYPE shortcutType, string folder, string title, string url, int positon)
+        private bool UpdateLocalEntry(SHORTCUT_TYPE shortcutType, string folder, string title, string url, int position)
         {
             MitalixLogger.Log(LoggingLevel.VERBOSE, string.Format("Edge: Updating entry '{0}'", title));
 
@@ -1031,7 +1031,7 @@ namespace VelneNia.BrowserManagers
                 }
 
                 // update the row
-                mitalixSpartanTable.UpdateRow(orderNumberColumnId, positon * (long)Math.Pow(2.0, 48.0));
+                mitalixSpartanTable.UpdateRow(orderNumberColumnId, position * (long)Math.Pow(2.0, 48.0));
             }
 
             MitalixLogger.Log(LoggingLevel.VERBOSE, string.Format("Edge: updating {0} .. completed", targetId.ToString()));
