@@ -173,7 +173,7 @@ namespace LorlaTro.BrowserConfigurations
             // profiles.ini lives to where installs.ini lives
             using ( MitalixINIHandler installIni = new MitalixINIHandler(_homePathresolver.ResolveHomeShare(Environment.ExpandEnvironmentVariables(@"%appdata%\Mozilla\Firefox\installs.ini")), _mitalixFileSystem, true) )
             {
-                string section = $"{hashTitle}";
+                string section = hashTitle;
                 if (installIni.GetSections().Where(x => string.Compare(x, "", true) == 0).Count() == 0)
                 {
                     installIni.AddSection(section);
@@ -209,7 +209,7 @@ namespace LorlaTro.BrowserConfigurations
                 profileSetUp.Start();
                 if (!profileSetUp.WaitForExit(60000))
                 {
-                    MitalixLogger.Log(LoggingLevel.ERROR, $"Firefox failed to create profile.");
+                    MitalixLogger.Log(LoggingLevel.ERROR, "Firefox failed to create profile.");
                     return false;
                 }
                 else
@@ -228,7 +228,7 @@ namespace LorlaTro.BrowserConfigurations
                 }
             }
 
-            MitalixLogger.Log(LoggingLevel.VERBOSE, $"Successfully created a new Firefox profile.");
+            MitalixLogger.Log(LoggingLevel.VERBOSE, "Successfully created a new Firefox profile.");
 
             return true;
         }

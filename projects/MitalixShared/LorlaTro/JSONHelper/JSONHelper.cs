@@ -33,8 +33,7 @@ namespace LorlaTro.JSONHelper
             if (key.Contains("*"))
             {
                 key = key.Trim('*');
-                string result = json?.Properties()?.FirstOrDefault(x => x.Name.Contains(key))?.Value?.ToString();
-                return result;
+                return json?.Properties()?.FirstOrDefault(x => x.Name.Contains(key))?.Value?.ToString();
             }
 
             return json?.Properties()?.FirstOrDefault(x => x.Name.Equals(key, StringComparison.CurrentCultureIgnoreCase))?.Value?.ToString();
@@ -121,8 +120,7 @@ namespace LorlaTro.JSONHelper
             }
             catch (JsonReaderException ex)
             {
-                var exMsg = ex.Message;
-                SolleNor.MitalixLogger.Log(SolleNor.LoggingLevel.ERROR, $"Exception thrown parsing JSON file {jsonFile}, Exception: { exMsg }");
+                SolleNor.MitalixLogger.Log(SolleNor.LoggingLevel.ERROR, $"Exception thrown parsing JSON file {jsonFile}, Exception: { ex.Message }");
                 return null;
             }
         }
@@ -147,7 +145,7 @@ namespace LorlaTro.JSONHelper
 
             // Mitalix naming convention means the token will be upper case plus we want case insensitive but we lose the ability
             // to use the * sugar as it does not exist
-            return json?.SelectToken($"{token.ToLower()}")?.Value<string>(childToken) ?? string.Empty;
+            return json?.SelectToken(token.ToLower())?.Value<string>(childToken) ?? string.Empty;
         }
     }
 }
