@@ -77,10 +77,10 @@ namespace VelneNia
 
             if (configSettings.IsPolicySet(MitalixPolicyType.Favorites))
             {
-                var pf = configSettings.GetConfigEnumValueString(ConfgItem.Favorites_Folder);
-                if (!string.IsNullOrEmpty(pf))
+                var folder = configSettings.GetConfigEnumValueString(ConfgItem.Favorites_Folder);
+                if (!string.IsNullOrEmpty(folder))
                 {
-                    ProcessingFolder = pf;
+                    ProcessingFolder = folder;
                 }
 
                 // At this point we have all policies loaded.  Check if browsers are installed and reset policies
@@ -129,15 +129,15 @@ namespace VelneNia
 
             MasterfileName = @"MitalixFavoritesMaster.pelvivio";
 
-            MitalixLogger.Log(LoggingLevel.VERBOSE, $"========= Configuration ===========================");
-            MitalixLogger.Log(LoggingLevel.VERBOSE, $"Process Chrome {ProcessChrome.ToString()}");
-            MitalixLogger.Log(LoggingLevel.VERBOSE, $"Process Firefox {ProcessFirefox.ToString()}");
-            MitalixLogger.Log(LoggingLevel.VERBOSE, $"Process Edge {ProcessEdge.ToString()}");
-            MitalixLogger.Log(LoggingLevel.VERBOSE, $"Process IE {ProcessIE.ToString()}");
+            MitalixLogger.Log(LoggingLevel.VERBOSE, "========= Configuration ===========================");
+            MitalixLogger.Log(LoggingLevel.VERBOSE, $"Process Chrome {ProcessChrome}");
+            MitalixLogger.Log(LoggingLevel.VERBOSE, $"Process Firefox {ProcessFirefox}");
+            MitalixLogger.Log(LoggingLevel.VERBOSE, $"Process Edge {ProcessEdge}");
+            MitalixLogger.Log(LoggingLevel.VERBOSE, $"Process IE {ProcessIE}");
 
             MitalixLogger.Log(LoggingLevel.VERBOSE, $"Processing folder {ProcessingFolder}");
             MitalixLogger.Log(LoggingLevel.VERBOSE, $"Master Filename {MasterfileName}");
-            MitalixLogger.Log(LoggingLevel.VERBOSE, $"===================================================");
+            MitalixLogger.Log(LoggingLevel.VERBOSE, "===================================================");
         }
 
         private bool ChromeInstalled()
@@ -164,7 +164,7 @@ namespace VelneNia
             {
                 MitalixLogger.Log(LoggingLevel.VERBOSE, $"Loading registry value for reg key: {name}");
                 var regValue = _mitalixRegSystem.GetRegistryKeyValue(curUser ? RegistryHive.CurrentUser : RegistryHive.LocalMachine, registryKey, name);
-                string strVal = (regValue).ToString();
+                string strVal = regValue.ToString();
                 MitalixLogger.Log(LoggingLevel.VERBOSE, $"Reg Key: {name}, Value: {strVal ?? string.Empty}");
                 favoriteList.Add(name, strVal ?? string.Empty);
             }
@@ -174,11 +174,11 @@ namespace VelneNia
         private void LoadBrowserSpecificValues()
         {
             MitalixLogger.Log(LoggingLevel.VERBOSE, $"Loading browser specific list from: {mitalixBrowserSpecificList}\\{mitalixBrowserSpecificListValueName}");
-            object regValArry = _mitalixRegSystem.GetRegistryKeyValue(RegistryHive.LocalMachine, mitalixBrowserSpecificList, mitalixBrowserSpecificListValueName);
+            object regValArray = _mitalixRegSystem.GetRegistryKeyValue(RegistryHive.LocalMachine, mitalixBrowserSpecificList, mitalixBrowserSpecificListValueName);
             BrowserSpecificList = new List<string>();
-            if (regValArry != null)
+            if (regValArray != null)
             {
-                BrowserSpecificList.AddRange((string[])regValArry);
+                BrowserSpecificList.AddRange((string[])regValArray);
                 foreach (string str in BrowserSpecificList)
                 {
                     MitalixLogger.Log(LoggingLevel.VERBOSE, $"\t\t: {str}");
@@ -205,10 +205,10 @@ namespace VelneNia
         public int GetWindows10ReleaseNumber()
         {
             int ret = -1;
-            var x = _mitalixRegSystem.GetRegistryKeyValue(RegistryHive.LocalMachine,
+            var releaseId = _mitalixRegSystem.GetRegistryKeyValue(RegistryHive.LocalMachine,
                                                    "SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion",
                                                    "ReleaseId");
-            if (x == null || !int.TryParse(x.ToString(), out ret))
+            if (releaseId == null || !int.TryParse(releaseId.ToString(), out ret))
                 ret = -1;
             return ret;
         }
