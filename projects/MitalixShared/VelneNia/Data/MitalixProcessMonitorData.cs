@@ -27,7 +27,7 @@ namespace VelneNia.Data {
 		/// <summary>
 		/// Used to get the Firefox process name for monitoring
 		/// </summary>
-		/// <returns>the process name of Firefoxon this system</returns>
+		/// <returns>the process name of Firefox on this system</returns>
 		public string GetFirefoxName() {
 			return "Firefox.exe";
 		}
