@@ -66,7 +66,7 @@ namespace VelreBex
                 {
                     MitalixLogger.Log(LoggingLevel.INFO, $"Browser {x.Browser}. URLS");
                     x.URLs.ForEach(y => MitalixLogger.Log(LoggingLevel.INFO, $"      {y}"));
-                    MitalixLogger.Log(LoggingLevel.INFO, $"");
+                    MitalixLogger.Log(LoggingLevel.INFO, "");
                 }
             );
 

@@ -47,7 +47,7 @@ namespace VelreBex
                     bool processed = true;
                     if (!response.Allowed)
                     { //We need to redirect
-                        MitalixLogger.Log(LoggingLevel.INFO, $@"Communicating with Browser Redirector to handle redirect.");
+                        MitalixLogger.Log(LoggingLevel.INFO, "Communicating with Browser Redirector to handle redirect.");
                         processed = CommunicateWithMainBrowserRedirectorProcess(response);
                     }
 
