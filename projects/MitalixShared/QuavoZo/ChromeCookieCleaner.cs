@@ -83,7 +83,7 @@ namespace QuavoZo
                         sqlAttachQuery.Parameters.AddWithValue("@historyLocation", GenerateDBLocation("history"));
                         MitalixLogger.Log(LoggingLevel.DEBUG, $"SQL: Attach history DB:{sqlAttachQuery.CommandText}");
                         sqlAttachQuery.ExecuteNonQuery();
-                        MitalixLogger.Log(LoggingLevel.DEBUG, $"Attached history DB");
+                        MitalixLogger.Log(LoggingLevel.DEBUG, "Attached history DB");
                     }
                 }
 
@@ -309,7 +309,7 @@ namespace QuavoZo
                         sqlAttachQuery.Parameters.AddWithValue("@historyLocation", GenerateDBLocation("history"));
                         MitalixLogger.Log(LoggingLevel.DEBUG, $"SQL: Attach history DB:{sqlAttachQuery.CommandText}");
                         sqlAttachQuery.ExecuteNonQuery();
-                        MitalixLogger.Log(LoggingLevel.DEBUG, $"Attached history DB");
+                        MitalixLogger.Log(LoggingLevel.DEBUG, "Attached history DB");
                     }
                 }
 
@@ -444,7 +444,7 @@ namespace QuavoZo
                     }
                     sqlData.Close();
                 }
-                MitalixLogger.Log(LoggingLevel.DEBUG, $"Cookie report SQL completed");
+                MitalixLogger.Log(LoggingLevel.DEBUG, "Cookie report SQL completed");
                 DataCounters.overallDataCounters.UpdateCounterTotals(
                     DataEntry.Chrome_Cookies, dataType, count);
             }

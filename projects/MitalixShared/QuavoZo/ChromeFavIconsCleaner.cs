@@ -24,7 +24,7 @@ namespace QuavoZo
                     sqlAttachQuery.Parameters.AddWithValue("@historyLocation", GenerateDBLocation("history"));
                     MitalixLogger.Log(LoggingLevel.DEBUG, $"SQL: Attach history DB:{sqlAttachQuery.CommandText}");
                     sqlAttachQuery.ExecuteNonQuery();
-                    MitalixLogger.Log(LoggingLevel.DEBUG, $"Attached history DB");
+                    MitalixLogger.Log(LoggingLevel.DEBUG, "Attached history DB");
                 }
 
                 using (SQLiteCommand sqlCommand = this._sqlDB.CreateCommand())
