@@ -103,9 +103,9 @@ namespace VelneNia.BrowserManagers
 			string fileName = _mitalixFileSystem.CombinePaths (new List<string> () { _sourceFolder, "Bookmarks" });
             try
             {
-                using (StreamWriter r = new StreamWriter(fileName, false, Encoding.UTF8))
+                using (StreamWriter streamWriter = new StreamWriter(fileName, false, Encoding.UTF8))
                 {
-                    using (JsonTextWriter writer = new JsonTextWriter(r))
+                    using (JsonTextWriter writer = new JsonTextWriter(streamWriter))
                     {
                         writer.Formatting = Formatting.Indented;
 
@@ -161,7 +161,7 @@ namespace VelneNia.BrowserManagers
             }
             catch (Exception ex)
             {
-                MitalixLogger.Log(LoggingLevel.CRITICAL, ex, string.Format("Chrome: Exception thrown writing bookmark file."));
+                MitalixLogger.Log(LoggingLevel.CRITICAL, ex, "Chrome: Exception thrown writing bookmark file.");
                 return false;
             }
 
@@ -178,40 +178,40 @@ namespace VelneNia.BrowserManagers
         {
             if (currentItem != null)
             {
-                foreach (IMitalixOrderedDataItem chi in currentItem.GetContainerItems())
+                foreach (IMitalixOrderedDataItem childItem in currentItem.GetContainerItems())
                 {
-                    if (!string.IsNullOrEmpty(chi.BrowserSpecificFavourite))
+                    if (!string.IsNullOrEmpty(childItem.BrowserSpecificFavourite))
                     {
-                        if (!chi.BrowserSpecificFavourite.Equals(GetBrowserName().ToString(), StringComparison.CurrentCultureIgnoreCase))
+                        if (!childItem.BrowserSpecificFavourite.Equals(GetBrowserName().ToString(), StringComparison.CurrentCultureIgnoreCase))
                         {
-                            MitalixLogger.Log(LoggingLevel.VERBOSE, String.Format("Chrome: Favourite {0} not being added as it is not for Chrome", chi.dataURL()));
+                            MitalixLogger.Log(LoggingLevel.VERBOSE, String.Format("Chrome: Favourite {0} not being added as it is not for Chrome", childItem.dataURL()));
                             continue;
                         }
                     }
-                    MitalixLogger.Log(LoggingLevel.VERBOSE, String.Format("Chrome: Adding Favourite {0} {1}", chi.dataURL(), chi.BrowserSpecificFavourite));
+                    MitalixLogger.Log(LoggingLevel.VERBOSE, String.Format("Chrome: Adding Favourite {0} {1}", childItem.dataURL(), childItem.BrowserSpecificFavourite));
 
                     writer.WriteStartObject();
-                    if (chi.Isfolder())
+                    if (childItem.Isfolder())
                     {
                         writer.WritePropertyName("children");
 
                         writer.WriteStartArray();
-                        AddFoldersAndShortCuts(writer, chi);
+                        AddFoldersAndShortCuts(writer, childItem);
                         writer.WriteEndArray();
 
                         writer.WritePropertyName("name");
-                        writer.WriteValue(chi.dataTitle());
+                        writer.WriteValue(childItem.dataTitle());
                         writer.WritePropertyName("type");
                         writer.WriteValue("folder");
                     }
                     else
                     {
                         writer.WritePropertyName("name");
-                        writer.WriteValue(chi.dataTitle());
+                        writer.WriteValue(childItem.dataTitle());
                         writer.WritePropertyName("type");
                         writer.WriteValue("url");
                         writer.WritePropertyName("url");
-                        writer.WriteValue(chi.dataURL());
+                        writer.WriteValue(childItem.dataURL());
                     }
                     writer.WriteEndObject();
                 }
