@@ -2,7 +2,6 @@ using LorlaTro;
 using LorlaTro.JSONHelper;
 using SolleNor;
 using VelneNia;
-using VelneNia.Data;
 using VelneNia.Interfaces;
 using VelneNia.OrderedData;
 using System;
